@@ -1,0 +1,33 @@
+using Log;
+using Ninject;
+using System;
+using Newtonsoft.Json;
+
+namespace Kernel
+{
+    public class Logic_Log
+    {
+        CsKernel kernel;
+
+        [Inject]
+        private Log.ILog Log { get; set; }
+
+        public Logic_Log(CsKernel _kernel)
+        {
+            this.kernel = _kernel;
+        }
+
+        public bool WriteLog(csLog.LogTypus _logTypus, Exception _ex, System.Drawing.Bitmap _captura)
+        {
+            try
+            {                
+                Exception ex = new Exception(_ex.Message + Environment.NewLine + "Operaciones en curso: " + JsonConvert.SerializeObject(kernel.Operaciones_en_curso, Newtonsoft.Json.Formatting.Indented));
+                return ((csLog)kernel.n_kernel.Get<ILog>()).WriteLog(_logTypus, ex, _captura);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}
