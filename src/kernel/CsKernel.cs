@@ -4,7 +4,6 @@ using Ninject;
 using Model;
 using Communications;
 using Log;
-using Upload;
 using System.Configuration;
 using Print;
 

@@ -17,7 +17,7 @@ namespace Kernel
             this.kernel = _kernel;
         }
 
-        public bool WriteLog(csLog.LogTypus _logTypus, Exception _ex, System.Drawing.Bitmap _captura)
+        public bool WriteLog(csLog.LogTypus _logTypus, Exception _ex, System.Drawing.Bitmap _captura = null)
         {
             try
             {                

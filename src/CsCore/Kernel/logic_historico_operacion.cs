@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Database.TPVRepo;
+using static Database.TPVRepo;
 using Model;
 
 namespace Kernel
@@ -45,7 +45,7 @@ namespace Kernel
         {
             try
             {
-                CsTransaccion transaction = this.kernel.Logic_Transaccion.GetTransactionById(_transaccion_id).FirstOrDefault();
+                CsTransaccion transaction = Record<CsTransaccion>.GetObject(_transaccion_id).FirstOrDefault();
 
                 return this.SetHistorico_operacion(_tipo_historico_operacion, transaction, -1.00M, null, -1, null);
             }

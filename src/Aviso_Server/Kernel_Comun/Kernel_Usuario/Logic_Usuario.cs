@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using System.Configuration;
-using Database.TPVRepo;
+using static Database.TPVRepo;
 using Model;
 using Model.Interfaces;
 
