@@ -142,14 +142,14 @@ public sealed class Host
                 if (child is Foldout foldout)
                 {
                     var tally = foldout.Q<UnityEngine.UIElements.Toggle>().Q<Label>(className: "kernel-value")?.text;
-                    text.AppendLine($"{indent}{(foldout.value ? "▾" : "▸")} {foldout.text,-30} {tally}");
+                    text.AppendLine($"{indent}{(foldout.value ? "▾" : "▸")} {foldout.text}".PadRight(40) + tally);
                     Print(foldout, depth + 1);
                 }
                 else if (child.ClassListContains("kernel-row"))
                 {
                     var labels = child.Children().OfType<Label>().Select(l => l.text).ToList();
                     var name = string.Join(", ", labels.Take(labels.Count - 1));
-                    text.AppendLine($"{indent}{(child.ClassListContains("kernel-row--complete") ? "✓" : "·")} {name,-30} {labels[^1]}");
+                    text.AppendLine($"{indent}{(child.ClassListContains("kernel-row--complete") ? "✓" : "·")} {name}".PadRight(40) + labels[^1]);
                 }
             }
         }
