@@ -83,7 +83,7 @@ namespace com.entree.kernel
 			else
 			{
 				//..if it's not XML, read the layout.xml file first 
-				newdom.loadFile(ocm.Application("ROMEpath")+"xml\\_en_layout.xml");
+				newdom.loadFile(ocm.Application("ROMEpath")+"xml/_en_layout.xml");
 			}
 
 			//..insert the background image
@@ -509,8 +509,8 @@ namespace com.entree.kernel
 		{
 			try
 			{
-				if (sElement == null) xmlmn.loadFile(ocm.Application("ROMEpath")+"xml\\"+ocm.Session("xmlDir")+menuid+".xml");
-				else xmlmn.loadFile(ocm.Application("ROMEpath")+"xml\\"+ocm.Session("xmlDir")+menuid+".xml",sElement);
+				if (sElement == null) xmlmn.loadFile(ocm.Application("ROMEpath")+"xml/"+ocm.Session("xmlDir")+menuid+".xml");
+				else xmlmn.loadFile(ocm.Application("ROMEpath")+"xml/"+ocm.Session("xmlDir")+menuid+".xml",sElement);
 			}
 			catch (Exception e) {
 
@@ -523,8 +523,8 @@ namespace com.entree.kernel
 				String xmlDir = xml.getAttr("id",node.ParentNode);
 				if (xmlDir.Equals("")) throw e;
 				
-				if (sElement == null) xmlmn.loadFile(ocm.Application("ROMEpath")+"xml\\"+xmlDir+"\\"+menuid+".xml");
-				else xmlmn.loadFile(ocm.Application("ROMEpath")+"xml\\"+xmlDir+"\\"+menuid+".xml",sElement);
+				if (sElement == null) xmlmn.loadFile(ocm.Application("ROMEpath")+"xml/"+xmlDir+"/"+menuid+".xml");
+				else xmlmn.loadFile(ocm.Application("ROMEpath")+"xml/"+xmlDir+"/"+menuid+".xml",sElement);
 			}
 		}
 		

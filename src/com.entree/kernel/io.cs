@@ -2024,7 +2024,7 @@ namespace com.entree.kernel
 						bool	useSeperateConnection;
 						if ( isViewXML ) {
 							vdb = new com.entree.utility.xmlDB();
-							vdb.createDB( ocm.Application( "ROMEpath" ) + "xml\\" + sViewXML );
+							vdb.createDB( ocm.Application( "ROMEpath" ) + "xml/" + sViewXML );
 							useSeperateConnection=true;
 						} else if ( ocm.io.db == null ) {
 							vdb = new DB(ocm);
@@ -3040,7 +3040,7 @@ namespace com.entree.kernel
 				// do query
 				try {
 					db.Execute( sqlcommand, true );
-				} catch ( System.Data.OleDb.OleDbException ie ) {
+				} catch ( System.Data.Odbc.OdbcException ie ) {
 					bool maybeFullText = true;
 					for ( j=0; maybeFullText && j < ie.Errors.Count; j++ ) {
 						for ( int jj=0; maybeFullText && jj<FULLTEXTIGNOREMSG.Length; jj++ ) {

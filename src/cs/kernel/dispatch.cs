@@ -342,7 +342,7 @@ public class controller
 						/* Handle Ajax Inner Page Process Here */
 						if (oXML.selectNode("//Page") != null) /* select inner page */
 						{
-							oXML.loadFile(ocm.Application("ROMEpath") + "xml\\_en_ajaxSelectPage.xml");
+							oXML.loadFile(ocm.Application("ROMEpath") + "xml/_en_ajaxSelectPage.xml");
 							/* call kernel for regenerate form/inner page */
 							if (oXML.selectNode("//Field[@id='v.page']") != null)
 								oXML.setAttr("value", ocm.argv("_enid"));
@@ -622,7 +622,7 @@ public class controller
 				if (isNoDefaultBrowserCache) setBrowserCache();
 				try {
 				xmldom oRom = new xmldom();
-				oRom.loadFile(ocm.Application("ROMEpath") + "xml\\_en_xsltcp.xml");
+				oRom.loadFile(ocm.Application("ROMEpath") + "xml/_en_xsltcp.xml");
 				XmlNode xmlCluster = oRom.selectNode("/Content/xsltcp");
 				if (xmlCluster != null && node_tmp != null) oXML.appendNode(xmlCluster, node_tmp);
 				} catch (Exception) { }
@@ -782,7 +782,7 @@ public class controller
 		}
 		catch  
 		{
-			oXML.loadFile(ocm.Application("ROMEpath") + "xml\\_en_system.xml");
+			oXML.loadFile(ocm.Application("ROMEpath") + "xml/_en_system.xml");
 		}
 		if (e != null) ocm.addMessage(e);
 		if (isNotBrowserCache) setBrowserCache();
@@ -1079,14 +1079,14 @@ public class controller
 		string module_id = oXml.getAttr("id", nodeClass.ParentNode.ParentNode);
 		ocm.setSession("$TBLogProjID", module_id);
 		ocm.setSession("$TBLogProjModuleCP", module_cp);
-		if (module_id != "") module_id += "\\";
+		if (module_id != "") module_id += "/";
 		ocm.setSession("xmlDir", module_id);
 		string route = oXml.getAttr("xsl", nodeClass);
 		if (classname == "default") // System Root Page
 		{
 			ocm.setSession("objname", "com.entree.kernel.defaultobj");
 			if (route.ToLower() == "default" | route == "") ocm.setSession("objxsl", ocm.Application("entreeXSL"));
-			else ocm.setSession("objxsl", ocm.Application("ROMEpath") + "xslt\\" + module_id + menu_id + "_" + route + ".xsl");
+			else ocm.setSession("objxsl", ocm.Application("ROMEpath") + "xslt/" + module_id + menu_id + "_" + route + ".xsl");
 		}
 		else
 		{
@@ -1097,10 +1097,10 @@ public class controller
 			{
 				if (!string.Equals(route, "")) route = menu_id + "_" + route;
 				else route = menu_id + "_" + classname;
-				ocm.setSession("objxsl", ocm.Application("ROMEpath") + "xslt\\" + module_id + route + ".xsl");
+				ocm.setSession("objxsl", ocm.Application("ROMEpath") + "xslt/" + module_id + route + ".xsl");
 			}
 		}
-		ocm.setSession("objxml", ocm.Application("ROMEpath") + "xml\\" + module_id + sID + ".xml");
+		ocm.setSession("objxml", ocm.Application("ROMEpath") + "xml/" + module_id + sID + ".xml");
 	}
 	private string trimQ(string s)
 	{

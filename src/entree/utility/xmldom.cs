@@ -459,7 +459,7 @@ public class xmldom {
                 if(sublist!=null) {
                     tp=getAttr("tp",sublist).ToLower();
                     if(tp.Equals("xml")) {
-                       subform.loadFile(ocm.Application("ROMEpath")+"xml\\"+getAttr("data")+".xml");
+                       subform.loadFile(ocm.Application("ROMEpath")+"xml/"+getAttr("data")+".xml");
                        sublist.ParentNode.ReplaceChild(dom.ImportNode(subform.selectNode("//SubList"),true),sublist);
                     } else if(tp.Equals("db")) {
                         ocm.io.getSubList(sublist);
@@ -495,7 +495,7 @@ public class xmldom {
     } //end includeSubForm
     private XmlNode getNode(common ocm,String path) {
         xmldom xml=new xmldom();
-        xml.dom.Load(ocm.Application("ROMEpath")+"xml\\"+path);
+        xml.dom.Load(ocm.Application("ROMEpath")+"xml/"+path);
         if(xml.selectNode("//Section[@id='_sub_form']")!=null) {
             xml.setAttr("timestamp",Convert.ToString(DateTime.Now.ToFileTime()));
             xml.setAttr("fullpath",path);
@@ -570,9 +570,9 @@ public class xmldom {
         String path=wdom.getAttr("class",nd);
         String nodeparentID=wdom.getAttr("id",nd.ParentNode);
         String appname=wdom.getAttr("id",nd.ParentNode.ParentNode);
-        if (!appname.Equals("")) appname+="\\";
+        if (!appname.Equals("")) appname+="/";
 
-        wdom.loadFile(ocm.Application("ROMEpath")+"xml\\"+appname+id+".xml");
+        wdom.loadFile(ocm.Application("ROMEpath")+"xml/"+appname+id+".xml");
     }
 
     XmlNode holdNode=t.ParentNode;
@@ -659,10 +659,10 @@ public class xmldom {
  }// end addLevel
 
  private String getFileName(common ocm) {
-     return(ocm.Application("xmlCache")+ocm.Session("token")+"\\");
+     return(ocm.Application("xmlCache")+ocm.Session("token")+"/");
  }
  private String getFileName(common ocm, String s) {
-    return(ocm.Application("xmlCache")+ocm.Session("token")+"\\_"+s+".xml");
+    return(ocm.Application("xmlCache")+ocm.Session("token")+"/_"+s+".xml");
  }
 
 

@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using System.Data.OleDb;
+using System.Data.Odbc;
 using System.Collections;
 using System.IO;
 using com.entree.kernel;
@@ -9,9 +9,9 @@ namespace com.entree.utility
 {
 public class DB
 {
-  OleDbConnection dbconn;
-  OleDbTransaction dbtran;
-  public OleDbDataReader oRS;
+  OdbcConnection dbconn;
+  OdbcTransaction dbtran;
+  public OdbcDataReader oRS;
   string conn;
   int iTimeout;
   string dbtype;
@@ -103,7 +103,7 @@ public class DB
 	public virtual void createDB(string trace)
 	{
 		if (dbtran!=null) dbtran = null;
-		dbconn = new OleDbConnection (conn);
+		dbconn = new OdbcConnection (conn);
 		dbconn.Open();
 		initDbSession();
 		if (trace.ToLower() == "true")
@@ -253,8 +253,8 @@ public class DB
 			  trace(sSql);
 			if (oRS != null)
 			  oRS.Close();
-			OleDbCommand objCom = new OleDbCommand(sSql, dbconn);
-			OleDbDataAdapter objAdapter = new OleDbDataAdapter();
+			OdbcCommand objCom = new OdbcCommand(sSql, dbconn);
+			OdbcDataAdapter objAdapter = new OdbcDataAdapter();
 			if (iTimeout>=0)
 				objCom.CommandTimeout=iTimeout;
 			objCom.Transaction = dbtran;
@@ -269,7 +269,7 @@ public class DB
 		}
 	}
 	
-	public virtual OleDbDataAdapter getDataAdapter(string sSql)
+	public virtual OdbcDataAdapter getDataAdapter(string sSql)
 	{
 		try
 		{
@@ -277,8 +277,8 @@ public class DB
 			  trace(sSql);
 			if (oRS != null)
 			  oRS.Close();
-			OleDbCommand objCom = new OleDbCommand(sSql, dbconn);
-			OleDbDataAdapter objAdapter = new OleDbDataAdapter();
+			OdbcCommand objCom = new OdbcCommand(sSql, dbconn);
+			OdbcDataAdapter objAdapter = new OdbcDataAdapter();
 			if (iTimeout>=0)
 				objCom.CommandTimeout=iTimeout;
 			objCom.Transaction = dbtran;
@@ -300,7 +300,7 @@ public class DB
 			    trace(sSql);
 			if (oRS != null)
 			    oRS.Close();
-			OleDbCommand objCom = new OleDbCommand(sSql, dbconn);
+			OdbcCommand objCom = new OdbcCommand(sSql, dbconn);
 			if (iTimeout>=0)
 				objCom.CommandTimeout=iTimeout;
 			objCom.Transaction = dbtran;
@@ -332,7 +332,7 @@ public class DB
 		{
 			if (isTrace)
 			  trace(sSql);
-			OleDbCommand objCom = new OleDbCommand();
+			OdbcCommand objCom = new OdbcCommand();
 			if (iTimeout>=0)
 				objCom.CommandTimeout=iTimeout;
 			objCom.Transaction = dbtran;
@@ -344,10 +344,10 @@ public class DB
 			{
 				for (int j=0; j<paramSet1.Count; j++)
 				{
-					OleDbParameter oleDbparam;
+					OdbcParameter oleDbparam;
 					if (paramSet1[j] == null)
 					{
-						oleDbparam = objCom.Parameters.Add("",OleDbType.VarWChar);
+						oleDbparam = objCom.Parameters.Add("",OdbcType.NVarChar);
 						oleDbparam.IsNullable= true;
 						oleDbparam.Value=DBNull.Value;
 					}
@@ -355,13 +355,13 @@ public class DB
 					{
 						if (paramSet1[j].GetType().ToString().Equals("System.Byte[]"))
 						{
-							oleDbparam = objCom.Parameters.Add("",OleDbType.LongVarBinary);
+							oleDbparam = objCom.Parameters.Add("",OdbcType.VarBinary);
 							byte[] o = (byte[])paramSet1[j];
 							oleDbparam.Size=o.Length;
 							oleDbparam.Direction=ParameterDirection.Input;
 						}
 						else
-							oleDbparam = objCom.Parameters.Add("", OleDbType.VarWChar);
+							oleDbparam = objCom.Parameters.Add("", OdbcType.NVarChar);
 						oleDbparam.Value=paramSet1[j];
 					}
 				}
@@ -370,10 +370,10 @@ public class DB
 			{
 				for (int j=0; j<paramSet2.Count; j++)
 				{
-					OleDbParameter oleDbparam;
+					OdbcParameter oleDbparam;
 					if (paramSet2[j] == null)
 					{
-						oleDbparam = objCom.Parameters.Add("",OleDbType.VarWChar);
+						oleDbparam = objCom.Parameters.Add("",OdbcType.NVarChar);
 						oleDbparam.IsNullable= true;
 						oleDbparam.Value=DBNull.Value;
 					}
@@ -381,13 +381,13 @@ public class DB
 					{
 						if (paramSet2[j].GetType().ToString().Equals("System.Byte[]"))
 						{
-							oleDbparam = objCom.Parameters.Add("",OleDbType.LongVarBinary);
+							oleDbparam = objCom.Parameters.Add("",OdbcType.VarBinary);
 							byte[] o = (byte[])paramSet2[j];
 							oleDbparam.Size=o.Length;
 							oleDbparam.Direction=ParameterDirection.Input;
 						}
 						else
-							oleDbparam = objCom.Parameters.Add("", OleDbType.VarWChar);
+							oleDbparam = objCom.Parameters.Add("", OdbcType.NVarChar);
 
 						oleDbparam.Value=paramSet2[j];
 					}
@@ -416,7 +416,7 @@ public class DB
 		{
 			if (isTrace)
 			  trace(sSql);
-			OleDbCommand objCom = new OleDbCommand();
+			OdbcCommand objCom = new OdbcCommand();
 			if (iTimeout>=0)
 				objCom.CommandTimeout=iTimeout;
 			objCom.Transaction = dbtran;
@@ -427,16 +427,16 @@ public class DB
 			objCom.CommandText= sSql;
 			foreach (Object o in param)
 			{
-				OleDbParameter oleDbparam;
+				OdbcParameter oleDbparam;
 				if (o == null) 
 				{
-					oleDbparam = objCom.Parameters.Add("",OleDbType.VarWChar);
+					oleDbparam = objCom.Parameters.Add("",OdbcType.NVarChar);
 					oleDbparam.IsNullable= true;
 					oleDbparam.Value=DBNull.Value;
 				}
 				else 
 				{
-					oleDbparam = objCom.Parameters.Add("", OleDbType.VarWChar);
+					oleDbparam = objCom.Parameters.Add("", OdbcType.NVarChar);
 					oleDbparam.Value=o.ToString().Replace("''", "'");
 				}
 			}
@@ -462,7 +462,7 @@ public class DB
 		{
 			if (isTrace)
 			   trace(sSql);
-			OleDbCommand objCom = new OleDbCommand(sSql, dbconn);
+			OdbcCommand objCom = new OdbcCommand(sSql, dbconn);
 			if (iTimeout>=0)
 				objCom.CommandTimeout=iTimeout;
 			objCom.Transaction = dbtran;

@@ -193,7 +193,7 @@ namespace com.entree.kernel
 	    bool GetMenu()
 	    {
 	      XmlNode clipsElement = newdom.loadFile(
-	        ocm.Application("ROMEpath")+ "xml\\"+ocm.Session("xmlDir")+
+	        ocm.Application("ROMEpath")+ "xml/"+ocm.Session("xmlDir")+
 	        ocm.argv("_MenuID") + ".xml", "//Clips");
 	      if (clipsElement != null)
 	      {
