@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Entree.Tests
+{
+	/// <summary>
+	/// The sample site served as its users reach it: a copy of Entree/site on a database of its own (entree_test_&lt;pid&gt;,
+	/// loaded from Entree/entree.sql), started with Entree/serve on a free port of 127.0.0.1.
+	/// </summary>
+	public class Site : IDisposable
+	{
+		public readonly string Root, Db, Url;
+		readonly string web;
+		readonly Process host;
+
+		public Site()
+		{
+			Root = AppContext.BaseDirectory;
+			while (!File.Exists(Path.Combine(Root, "Backend.sln"))) Root = Path.GetDirectoryName(Root);
+			Db = "entree_test_" + Environment.ProcessId;
+			Sql("DROP DATABASE IF EXISTS " + Db + "; CREATE DATABASE " + Db + " CHARACTER SET utf8mb4", null);
+			Sql(File.ReadAllText(Path.Combine(Root, "Entree/entree.sql")), Db);
+			web = Path.Combine(Path.GetTempPath(), Db);
+			if (Directory.Exists(web)) Directory.Delete(web, true);
+			copy(Path.Combine(Root, "Entree/site"), web);
+			string config = Path.Combine(web, "web.config");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("Database=entree;", "Database=" + Db + ";"));
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			Url = "http://127.0.0.1:" + port;
+			host = Process.Start(new ProcessStartInfo("bash", new[] { Path.Combine(Root, "Entree/serve"), port.ToString(), web })
+				{ RedirectStandardOutput = true, RedirectStandardError = true });
+			host.OutputDataReceived += (s, e) => { };
+			host.ErrorDataReceived += (s, e) => { };
+			host.BeginOutputReadLine();
+			host.BeginErrorReadLine();
+			using (var c = new HttpClient())
+				for (var until = DateTime.Now.AddSeconds(90); ; Thread.Sleep(500))
+				{
+					try { if (c.GetAsync(Url + "/login.aspx").Result.StatusCode == HttpStatusCode.OK) break; }
+					catch (AggregateException) { }
+					if (DateTime.Now > until || host.HasExited) throw new Exception("entree did not start at " + Url);
+				}
+		}
+
+		static void copy(string from, string to)
+		{
+			Directory.CreateDirectory(to);
+			foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+			foreach (string d in Directory.GetDirectories(from))
+				if (Path.GetFileName(d) != "App_Data") copy(d, Path.Combine(to, Path.GetFileName(d)));
+		}
+
+		/// <summary>runs SQL on the test's database (or on none), returns its rows as tab-separated lines</summary>
+		public string Sql(string sql, string db)
+		{
+			var p = Process.Start(new ProcessStartInfo("mariadb", "--protocol=tcp -h127.0.0.1 -ubackend -pbackend -N -B " + (db ?? ""))
+				{ RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
+			p.StandardInput.Write(sql);
+			p.StandardInput.Close();
+			string o = p.StandardOutput.ReadToEnd(), e = p.StandardError.ReadToEnd();
+			p.WaitForExit();
+			if (p.ExitCode != 0) throw new Exception(e);
+			return o.Trim();
+		}
+
+		public string Sql(string sql) => Sql(sql, Db);
+
+		public Browser Browser() => new Browser(Url);
+
+		public void Dispose()
+		{
+			try { host.Kill(true); host.WaitForExit(10000); } catch (InvalidOperationException) { }
+			Sql("DROP DATABASE IF EXISTS " + Db, null);
+			Directory.Delete(web, true);
+		}
+	}
+
+	[CollectionDefinition("site")]
+	public class SiteCollection : ICollectionFixture<Site> { }
+
+	/// <summary>
+	/// A browser on the site: keeps its cookie, follows redirects, and posts the page's form back the way entree.js does
+	/// (every field of the page, with the arguments a click sets).
+	/// </summary>
+	public class Browser
+	{
+		readonly HttpClient client;
+		public string Page = "", Location = "";
+
+		public Browser(string url)
+		{
+			client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url) };
+		}
+
+		string read(HttpResponseMessage r)
+		{
+			Location = r.RequestMessage.RequestUri.AbsolutePath;
+			return Page = r.Content.ReadAsStringAsync().Result;
+		}
+
+		public string Get(string path) => read(client.GetAsync(path).Result);
+
+		public string Post(string path, IDictionary<string, string> form) => read(client.PostAsync(path, new FormUrlEncodedContent(form)).Result);
+
+		public string SignIn(string login, string password)
+		{
+			Get("/entree.aspx");
+			return Post("/login.aspx", new Dictionary<string, string> { ["loginid"] = login, ["password"] = password });
+		}
+
+		/// <summary>the page's form fields: hidden and text inputs, text areas</summary>
+		public Dictionary<string, string> Fields()
+		{
+			var d = new Dictionary<string, string>();
+			foreach (Match m in Regex.Matches(Page, "<input type=\"(?:hidden|text)\" name=\"([^\"]*)\" value=\"([^\"]*)\""))
+				d[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(m.Groups[2].Value);
+			foreach (Match m in Regex.Matches(Page, "<textarea name=\"([^\"]*)\">([^<]*)</textarea>"))
+				d[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(m.Groups[2].Value);
+			return d;
+		}
+
+		public string Submit(params (string name, string value)[] set)
+		{
+			var d = Fields();
+			foreach (var (n, v) in set) d[n] = v;
+			return Post("/entree.aspx", d);
+		}
+	}
+}
