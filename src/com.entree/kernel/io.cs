@@ -4098,7 +4098,7 @@ namespace com.entree.kernel
 					objtype = ai[2].ToString();
 					path = ai[3].ToString();
 
-					db.ExecuteUpdate( "delete \"_en_attachobject\" where status='PENDING_DELETE' and id='"+objkey
+					db.ExecuteUpdate( "delete from \"_en_attachobject\" where status='PENDING_DELETE' and id='"+objkey
 						+"' and pid='"+objpid+"' and LogID=" + objtp );
 
 					db.Execute("select id from \"_en_attachobject\" where id='"+ objkey +"'");
