@@ -2,6 +2,7 @@
 -- (one portal, one application class and application "Contacts", two users, their ACL, a few contacts).
 -- Loaded by .ci/mariadb into the database entree; it keeps what is there (IF NOT EXISTS, INSERT IGNORE).
 -- The engine's connection sets sql_mode ANSI_QUOTES,NO_BACKSLASH_ESCAPES (web.config).
+SET NAMES utf8mb4;
 
 -- portals, applications, users
 CREATE TABLE IF NOT EXISTS _en_group (objid varchar(40) PRIMARY KEY, objname nvarchar(255), pobjid varchar(40), defsobjid varchar(40),
