@@ -217,7 +217,7 @@ namespace Kernel
                 string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
                 int timeout = 120;
-                PingReply reply = myPing.Send("192.168.2.178", timeout, buffer, pingOptions);
+                PingReply reply = myPing.Send(new Uri(ConfigurationSettings.AppSettings["url"].ToString()).Host, timeout, buffer, pingOptions);
                 if (reply.Status == IPStatus.Success)
                 {
                     MessageBox.Show("Ping realizado correctamente", "Información Server");

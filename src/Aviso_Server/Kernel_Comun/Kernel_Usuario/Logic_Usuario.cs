@@ -173,7 +173,7 @@ namespace Kernel
             {
                 bool permitido = false;
                 CsUsuario usuario = null;
-                List<CsUsuario> users = Record<CsUsuario>.GetObjectBy("password", _password).ToList();
+                List<CsUsuario> users = Record<CsUsuario>.GetObjectBy("password", Logic_Utils.MD5EncodePassword(_password)).ToList();
                 if (users.Count > 0)
                     usuario = users[0];
 
