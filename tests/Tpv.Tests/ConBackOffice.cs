@@ -1,0 +1,93 @@
+using BackOffice;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace Tpv.Tests
+{
+    /// <summary>
+    /// El servidor del back-office (stubs/BackOffice) con sus datos, en un puerto libre de 127.0.0.1 al que apunta el ajuste url;
+    /// y lo que las pruebas usan para hablar con el núcleo como lo hace su programa: ajustes, rejillas, combos y MessageBox.
+    /// </summary>
+    static class ConBackOffice
+    {
+        public static readonly ServidorBackOffice Servidor = Arrancar();
+
+        static ServidorBackOffice Arrancar()
+        {
+            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            Ajuste("url", "http://127.0.0.1:" + puerto + "/");
+            return new ServidorBackOffice(puerto, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backoffice.json"));
+        }
+
+        /// <summary>
+        /// Cambia un ajuste de la configuración cargada, la que lee el núcleo (ConfigurationSettings.AppSettings).
+        /// </summary>
+        public static void Ajuste(string _clave, string _valor)
+        {
+            object sistema = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Configuration configuracion = (Configuration)sistema.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sistema);
+            configuracion.AppSettings.Settings[_clave].Value = _valor;
+        }
+
+        // fuera de un formulario, rejillas y combos necesitan su BindingContext para crear columnas y elementos
+        public static DataGridView Rejilla()
+        {
+            return new DataGridView { BindingContext = new BindingContext() };
+        }
+
+        public static ComboBox Combo()
+        {
+            return new ComboBox { BindingContext = new BindingContext() };
+        }
+
+        /// <summary>
+        /// Lo que muestra cada elemento del combo (su DisplayMember).
+        /// </summary>
+        public static string[] Textos(ComboBox _combo)
+        {
+            return _combo.Items.Cast<object>().Select(i => Convert.ToString(TypeDescriptor.GetProperties(i).Find(_combo.DisplayMember, true).GetValue(i))).ToArray();
+        }
+
+        /// <summary>
+        /// Las filas de la tabla de la rejilla, cada una con sus valores separados por "|".
+        /// </summary>
+        public static string[] Filas(DataGridView _rejilla)
+        {
+            return ((DataTable)_rejilla.DataSource).Rows.Cast<DataRow>().Select(f => string.Join("|", f.ItemArray)).ToArray();
+        }
+
+        /// <summary>
+        /// Hace _accion cerrando cada MessageBox que abra; devuelve sus textos.
+        /// </summary>
+        public static List<string> Mensajes(Action _accion)
+        {
+            List<string> textos = new List<string>();
+            using (Timer reloj = new Timer { Interval = 100 })
+            {
+                reloj.Tick += (s, e) =>
+                {
+                    foreach (Form caja in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                    {
+                        textos.Add((string)caja.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(caja));
+                        caja.Close();
+                    }
+                };
+                reloj.Start();
+                _accion();
+            }
+            return textos;
+        }
+    }
+}
