@@ -23,6 +23,9 @@ namespace Log
             Exception = ERROR
         }
 
+        // también escribe en el log el hilo de Logic_Remote_operations
+        static readonly object escribiendo = new object();
+
         public bool WriteLog(LogTypus _logTypus, Exception _ex, System.Drawing.Bitmap _captura)
         {
             string carpeta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
@@ -34,7 +37,8 @@ namespace Log
                 _captura.Save(Path.Combine(carpeta, captura), ImageFormat.Png);
                 linea += Environment.NewLine + "Captura: " + captura;
             }
-            File.AppendAllText(Path.Combine(carpeta, "tpv.log"), linea + Environment.NewLine);
+            lock (escribiendo)
+                File.AppendAllText(Path.Combine(carpeta, "tpv.log"), linea + Environment.NewLine);
             return true;
         }
     }
