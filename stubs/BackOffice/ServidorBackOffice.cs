@@ -54,12 +54,11 @@ namespace BackOffice
 
         void Escuchar()
         {
-            while (true)
+            // una conexión cortada no para el servidor; cerrado, deja de escuchar
+            while (listener.IsListening)
             {
-                HttpListenerContext contexto;
-                try { contexto = listener.GetContext(); }
-                catch (Exception) { return; }
-                Atender(contexto);
+                try { Atender(listener.GetContext()); }
+                catch (Exception) { }
             }
         }
 
