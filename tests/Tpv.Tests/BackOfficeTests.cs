@@ -135,7 +135,7 @@ namespace Tpv.Tests
                 var productos = Rejilla();
                 var marcas = Combo();
                 Assert.True(kernel.Logic_Producto.LoadDTGBySkuGarleto(productos, "000000100004", null));
-                Assert.Contains("PD2|LV501|Levi's|Vaquero 501|T: 34, C: Azul|99,95€|41%|59,95€|1|0|34|Azul|4438", Filas(productos));
+                Assert.Contains("PD2|LV501|Levi's|Vaquero 501|T: 34, C: Azul|99,95€|40%|59,95€|1|0|34|Azul|4438", Filas(productos));
                 Assert.True(kernel.Logic_Producto.LoadMarcas(marcas, new CsCampanya { Campanya_id = "4438" }, null));
                 Assert.Equal(new[] { "", "Levi's" }, Textos(marcas));
             }

@@ -750,7 +750,7 @@ namespace Kernel
                     drArray[4] = atributos;
                     drArray[5] = producto_datos.Precio_anterior.ToString("0.00") + "€";
                     if (producto_datos.Precio_anterior != 0)
-                        drArray[6] = (100 - (Int32)((producto_datos.Precio_venta / producto_datos.Precio_anterior) * 100)).ToString() + "%";
+                        drArray[6] = (100 - (Int32)Math.Round((producto_datos.Precio_venta / producto_datos.Precio_anterior) * 100)).ToString() + "%";
                     else
                         drArray[6] = "0%";
                     drArray[7] = producto_datos.Precio_venta.ToString("0.00") + "€";
