@@ -47,8 +47,8 @@ namespace KSP.Game
         public AssetProvider Assets => GameManager.Instance?.Assets;
     }
 
-    /// <summary>Assets by address: those the host registered, else files under Folder (.uxml, .png, .json, .txt).
-    /// A load completes on the next frame, as Addressables do.</summary>
+    /// <summary>Assets by address: those the host registered, else files under Folder (.uxml with the templates it
+    /// names beside it, .png, .json, .txt). A load completes on the next frame, as Addressables do.</summary>
     public class AssetProvider
     {
         readonly Dictionary<string, Object> _assets = new();
@@ -66,7 +66,7 @@ namespace KSP.Game
 
         public void ReleaseAsset(Object asset) { }
 
-        Object Find(string key)
+        internal Object Find(string key)
         {
             if (_assets.TryGetValue(key, out var asset)) return asset;
             var path = Path.Combine(Folder, key);
@@ -74,7 +74,8 @@ namespace KSP.Game
             switch (Path.GetExtension(path))
             {
                 case ".uxml":
-                    return VisualTreeAsset.FromUxml(Path.GetFileNameWithoutExtension(path), File.ReadAllText(path));
+                    return VisualTreeAsset.FromUxml(Path.GetFileNameWithoutExtension(path), File.ReadAllText(path),
+                        src => (VisualTreeAsset)Find(Path.Combine(Path.GetDirectoryName(key), src)));
                 case ".png":
                     var header = File.ReadAllBytes(path);
                     int Int(int at) => header[at] << 24 | header[at + 1] << 16 | header[at + 2] << 8 | header[at + 3];

@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEvents, EventSystems and UGUI (with the KSP2 additions that live in
-// UnityEngine.UI), TextMeshPro's label, the input system and Addressables' location look-up. Toggles and events
-// work; images, sprites and visual transitions are plain storage; there is no input.
+// UnityEngine.UI), TextMeshPro's label, the input system and Addressables' location look-up. Toggles, their
+// groups and events work; scrollbars, images, sprites and visual transitions are plain storage; there is no input.
 using System;
 using System.Collections.Generic;
 using KSP.Game;
@@ -105,6 +105,18 @@ namespace UnityEngine.UI
         public SpriteState spriteState { get; set; }
     }
 
+    /// <summary>Toggles of which one is on: turning one on turns the others off.</summary>
+    public class ToggleGroup : MonoBehaviour
+    {
+        internal void NotifyToggleOn(Toggle toggle, bool sendCallback)
+        {
+            foreach (var other in GetComponentsInChildren<Toggle>(true))
+                if (other.group == this && other != toggle)
+                    if (sendCallback) other.isOn = false;
+                    else other.SetIsOnWithoutNotify(false);
+        }
+    }
+
     public class Toggle : Selectable
     {
         public class ToggleEvent : UnityEvent<bool> { }
@@ -113,18 +125,23 @@ namespace UnityEngine.UI
 
         public ToggleEvent onValueChanged = new();
 
+        public ToggleGroup group;
+
         public bool isOn
         {
             get => _isOn;
-            set
-            {
-                if (_isOn == value) return;
-                _isOn = value;
-                onValueChanged?.Invoke(value);
-            }
+            set => Set(value, true);
         }
 
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        void Set(bool value, bool sendCallback)
+        {
+            if (_isOn == value) return;
+            _isOn = value;
+            if (value && group != null) group.NotifyToggleOn(this, sendCallback);
+            if (sendCallback) onValueChanged?.Invoke(value);
+        }
 
         /// <summary>Stand-in for a player's click: flips the toggle.</summary>
         public virtual void Click() => isOn = !isOn;

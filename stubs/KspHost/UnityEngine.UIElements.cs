@@ -1,6 +1,7 @@
 // Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): the element tree with names, classes, content
 // containers and queries; Label, Button, Foldout, Toggle, ScrollView; events that bubble to the ancestors;
-// inline styles as plain values; UXML turned into elements; converter groups. Nothing is laid out or drawn.
+// inline styles as plain values; UXML turned into elements, with its templates and its data bindings (updated with
+// the panel, through converter groups). Nothing is laid out or drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +32,7 @@ namespace UnityEngine.UIElements
         readonly HashSet<string> _classes = new();
         readonly List<(Type Type, Delegate Callback)> _callbacks = new();
         internal IPanel OwnPanel;
+        internal readonly List<DataBinding> Bindings = new();
 
         public string name { get; set; }
 
@@ -100,6 +102,32 @@ namespace UnityEngine.UIElements
                     if (type == evt.GetType()) callback.DynamicInvoke(evt);
         }
 
+        /// <summary>The panel's update of the bindings here and below: each target property gets its source's
+        /// value, from the nearest data source up the tree, through the binding's converter groups.</summary>
+        internal void UpdateBindings(object source = null)
+        {
+            source = dataSource ?? source;
+            if (source != null)
+                foreach (var binding in Bindings) Bind(binding, source);
+            foreach (var child in _hierarchy) child.UpdateBindings(source);
+        }
+
+        void Bind(DataBinding binding, object source)
+        {
+            var value = source.GetType().GetProperty(binding.Path).GetValue(source);
+            object target = this;
+            var property = binding.Property;
+            if (property.StartsWith("style."))
+            {
+                target = style;
+                property = property.Substring("style.".Length);
+            }
+            var setter = target.GetType().GetProperty(property);
+            if (value != null && binding.Converters != null && ConverterGroups.TryGetConverterGroup(binding.Converters, out var group))
+                value = group.Convert(value, setter.PropertyType);
+            setter.SetValue(target, value);
+        }
+
         public sealed class Scheduler
         {
             /// <summary>Runs on the panel's next update.</summary>
@@ -108,6 +136,13 @@ namespace UnityEngine.UIElements
     }
 
     public class TemplateContainer : VisualElement { }
+
+    /// <summary>A UXML DataBinding: the element's property (or "style.property") takes the data source's
+    /// property at the path, one way.</summary>
+    internal sealed class DataBinding
+    {
+        public string Property, Path, Converters;
+    }
 
     public class TextElement : VisualElement
     {
@@ -251,24 +286,41 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>A UXML document: Instantiate builds its elements, each UXML namespace naming a C# one.</summary>
+    /// <summary>A UXML document: Instantiate builds its elements, each UXML namespace naming a C# one. Its
+    /// Templates, read through the given loader by their src, are its templateDependencies.</summary>
     public class VisualTreeAsset : Object
     {
         XElement _root;
 
         public List<VisualTreeAsset> templateDependencies { get; } = new();
 
-        public static VisualTreeAsset FromUxml(string name, string uxml) => new() { name = name, _root = XElement.Parse(uxml) };
+        public static VisualTreeAsset FromUxml(string name, string uxml, Func<string, VisualTreeAsset> loadTemplate = null)
+        {
+            var asset = new VisualTreeAsset { name = name, _root = XElement.Parse(uxml) };
+            foreach (var template in asset._root.Elements().Where(e => e.Name.LocalName == "Template"))
+                asset.templateDependencies.Add(loadTemplate((string)template.Attribute("src")));
+            return asset;
+        }
 
         public TemplateContainer Instantiate()
         {
             var container = new TemplateContainer();
-            foreach (var element in _root.Elements()) Build(element, container);
+            foreach (var element in _root.Elements().Where(e => e.Name.LocalName != "Template")) Build(element, container);
             return container;
         }
 
         static void Build(XElement uxml, VisualElement parent)
         {
+            if (uxml.Name.LocalName == "Bindings")
+            {
+                parent.Bindings.AddRange(uxml.Elements().Select(binding => new DataBinding
+                {
+                    Property = (string)binding.Attribute("property"),
+                    Path = (string)binding.Attribute("data-source-path"),
+                    Converters = (string)binding.Attribute("source-to-ui-converters")
+                }));
+                return;
+            }
             var typeName = uxml.Name.NamespaceName + "." + uxml.Name.LocalName;
             var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null)
                 ?? throw new InvalidOperationException($"No element type {typeName}");
@@ -295,6 +347,7 @@ namespace UnityEngine.UIElements
         public StyleColor unityBackgroundImageTintColor { get; set; }
         public StyleBackground backgroundImage { get; set; }
         public StyleScale scale { get; set; }
+        public StyleRotate rotate { get; set; }
     }
 
     public enum LengthUnit { Pixel, Percent }
@@ -401,6 +454,10 @@ namespace UnityEngine.UIElements
 
         public void AddConverter<TSource, TDestination>(TypeConverter<TSource, TDestination> converter) =>
             _converters[(typeof(TSource), typeof(TDestination))] = converter;
+
+        /// <summary>The value as the destination type, by the converter between the two, else as it is.</summary>
+        internal object Convert(object value, Type destination) =>
+            _converters.TryGetValue((value.GetType(), destination), out var converter) ? converter.DynamicInvoke(value) : value;
 
         public bool TryConvert<TSource, TDestination>(ref TSource source, out TDestination destination)
         {

@@ -1,6 +1,8 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Transform, MonoBehaviour),
-// its clock and the plain assets the KERNEL mod touches (Sprite, Texture2D, TextAsset). Objects live in one
-// scene; KspHost.Engine runs the MonoBehaviour messages frame by frame. Rendering and GPU read-back are inert.
+// its clock and the plain assets the KERNEL mod touches (Sprite, Texture2D, TextAsset, Material). Objects live in
+// one scene; KspHost.Engine runs the MonoBehaviour messages frame by frame. RectTransforms are laid out from their
+// anchors, unrotated and unscaled, with world space as screen pixels (an overlay canvas). Nothing is drawn; a
+// blit copies pixels on the CPU, nearest first.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -295,9 +297,14 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
-        public Vector3 TransformPoint(Vector3 position) => position;
+        /// <summary>Where the object sits in its parent's space: a plain transform sits on its parent.</summary>
+        internal virtual Vector2 LocalPosition => default;
 
-        public Vector3 InverseTransformPoint(Vector3 position) => position;
+        internal Vector2 Position => (parent?.Position ?? default) + LocalPosition;
+
+        public Vector3 TransformPoint(Vector3 position) => new(position.x + Position.x, position.y + Position.y, position.z);
+
+        public Vector3 InverseTransformPoint(Vector3 position) => new(position.x - Position.x, position.y - Position.y, position.z);
     }
 
     public class RectTransform : Transform
@@ -306,12 +313,38 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }
         public Vector2 sizeDelta { get; set; }
-        public Vector2 offsetMin { get; set; }
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
 
-        public Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        /// <summary>The lower left corner from the lower left anchor.</summary>
+        public Vector2 offsetMin => anchoredPosition - Scale(sizeDelta, pivot);
 
-        public void GetWorldCorners(Vector3[] fourCornersArray) { }
+        /// <summary>Around the pivot: the anchors' share of the parent's rect, grown by sizeDelta.</summary>
+        public Rect rect
+        {
+            get
+            {
+                var size = Scale(ParentRect.size, anchorMax - anchorMin) + sizeDelta;
+                return new(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        Rect ParentRect => parent is RectTransform rectParent ? rectParent.rect : default;
+
+        /// <summary>The pivot, at anchoredPosition from the point of the anchors that the pivot names.</summary>
+        internal override Vector2 LocalPosition =>
+            ParentRect.position + Scale(ParentRect.size, anchorMin + Scale(anchorMax - anchorMin, pivot)) + anchoredPosition;
+
+        static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
+
+        /// <summary>Lower left, upper left, upper right, lower right.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            var r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.x, r.y, 0));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.x, r.y + r.height, 0));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.x + r.width, r.y + r.height, 0));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.x + r.width, r.y, 0));
+        }
     }
 
     public static class Time
@@ -331,34 +364,43 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
+    /// <summary>Pixels held in memory, row by row from the bottom.</summary>
     public class Texture : Object
     {
+        internal Color32[] Pixels;
+
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
         public bool isReadable => true;
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-    }
 
-    /// <summary>Pixels held in memory, row by row from the bottom.</summary>
-    public class Texture2D : Texture
-    {
-        Color32[] _pixels;
-
-        public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = false)
+        internal void SetSize(int width, int height)
         {
             this.width = width;
             this.height = height;
-            _pixels = new Color32[width * height];
+            Pixels = new Color32[width * height];
         }
+    }
 
-        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
+    public class Texture2D : Texture
+    {
+        public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = false) => SetSize(width, height);
 
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
+        public void SetPixels32(Color32[] colors) => Pixels = (Color32[])colors.Clone();
+
+        public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
 
         public void Apply() { }
 
-        public void ReadPixels(Rect source, int destX, int destY) { }
+        /// <summary>Copies the active render texture's pixels in the rect to the given place.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var from = RenderTexture.active;
+            for (var y = 0; y < (int)source.height; y++)
+                for (var x = 0; x < (int)source.width; x++)
+                    Pixels[(destY + y) * width + destX + x] = from.Pixels[((int)source.y + y) * from.width + (int)source.x + x];
+        }
     }
 
     public class Sprite : Object
@@ -378,19 +420,35 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new();
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
+        {
+            var texture = new RenderTexture();
+            texture.SetSize(width, height);
+            return texture;
+        }
+
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) { }
+        /// <summary>Scales the source's pixels to the destination's size, each from the nearest one.</summary>
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            for (var y = 0; y < dest.height; y++)
+                for (var x = 0; x < dest.width; x++)
+                    dest.Pixels[y * dest.width + x] = source.Pixels[y * source.height / dest.height * source.width + x * source.width / dest.width];
+        }
     }
 
+    /// <summary>A material's textures by property name.</summary>
     public class Material : Object
     {
-        public bool HasProperty(string name) => false;
-        public Texture GetTexture(string name) => null;
+        readonly Dictionary<string, Texture> _textures = new();
+
+        public bool HasProperty(string name) => _textures.ContainsKey(name);
+        public Texture GetTexture(string name) => _textures.TryGetValue(name, out var texture) ? texture : null;
+        public void SetTexture(string name, Texture value) => _textures[name] = value;
     }
 
     public class Renderer : Component
@@ -409,14 +467,28 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
+        /// <summary>The point in the rect's space; world space is the screen (no camera, an overlay canvas).</summary>
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
-            localPoint = screenPoint;
-            return false;
+            var local = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, 0));
+            localPoint = new Vector2(local.x, local.y);
+            return true;
         }
 
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => new(worldPoint.x, worldPoint.y);
 
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => default;
+        /// <summary>The reach of the transform's rect and its descendants' in its own space (max only).</summary>
+        public static Bounds CalculateRelativeRectTransformBounds(Transform trans)
+        {
+            var corners = new Vector3[4];
+            var max = new Vector3(float.MinValue, float.MinValue, 0);
+            foreach (var rect in trans.GetComponentsInChildren<RectTransform>(true))
+            {
+                rect.GetWorldCorners(corners);
+                var local = trans.InverseTransformPoint(corners[2]);
+                max = new Vector3(Math.Max(max.x, local.x), Math.Max(max.y, local.y), 0);
+            }
+            return new Bounds { max = max };
+        }
     }
 }

@@ -412,7 +412,7 @@ namespace KERNEL.UI
         /// A stable text hash: string.GetHashCode is randomised per process, so
         /// using it would reroll the whole sidebar on every restart.
         /// </summary>
-        private static uint Hash(string text)
+        internal static uint Hash(string text)
         {
             uint hash = 2166136261;
             foreach (char c in text)

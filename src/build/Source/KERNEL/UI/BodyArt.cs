@@ -702,7 +702,7 @@ internal static class BodyArt
         var palette = SunColours(light);
         var glow = Glow(pixels);
         var side = pixels + (glow * 2);
-        var rand = new System.Random(name.GetHashCode()); // seeded by name: the same sun each time
+        var rand = new System.Random((int)ResearchSidebar.Hash(name)); // seeded by name: the same sun each time
         var colours = new Color32[side * side];
         var center = side / 2f;
         var radius = pixels / 2f;
