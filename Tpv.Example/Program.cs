@@ -2,7 +2,9 @@ using Kernel;
 using Model;
 using System;
 using System.Data;
+using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace Tpv.Example
@@ -11,12 +13,24 @@ namespace Tpv.Example
     /// Lo primero que hace el programa del TPV con el servidor del back-office (url): crea el núcleo, trae usuarios, campañas y
     /// productos, entra con un usuario de los traídos (login y contraseña de los argumentos; si no, ana/1234), muestra su nombre,
     /// busca un SKU (tercer argumento; si no, 000000100001) en la rejilla de productos como la pantalla de venta y la escribe.
+    /// Después vende ese SKU y otro con el código de descuento BIENVENIDA10, cobra en efectivo con cambio, factura y escribe el
+    /// ticket; y devuelve la segunda línea contra ese ticket. Los MessageBox del núcleo se cierran sin aceptarlos y se escriben.
     /// </summary>
     static class Program
     {
         static int Main(string[] _args)
         {
             Console.OutputEncoding = new System.Text.UTF8Encoding(false);
+            Timer mensajes = new Timer { Interval = 100 };
+            mensajes.Tick += (s, e) =>
+            {
+                foreach (Form caja in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    Console.WriteLine("Mensaje: " + caja.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(caja));
+                    caja.Close();
+                }
+            };
+            mensajes.Start();
             try
             {
                 using (CsKernel kernel = new CsKernel())
@@ -38,13 +52,37 @@ namespace Tpv.Example
                     if (!kernel.Logic_Producto.LoadDTGBySkuGarleto(productos, sku, null))
                         throw new Exception("No se encuentra el SKU " + sku + ".");
                     Console.WriteLine("SKU " + sku + ":");
-                    DataGridViewColumn[] columnas = productos.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).ToArray();
-                    Console.WriteLine("  " + string.Join(" | ", columnas.Select(c => c.Name)));
-                    foreach (DataRow fila in ((DataTable)productos.DataSource).Rows)
-                        Console.WriteLine("  " + string.Join(" | ", columnas.Select(c => fila[c.Name])));
+                    Escribir(productos);
                     PictureBox imagen = new PictureBox();
                     kernel.Logic_Producto.LoadImageByProducto_datos_id(imagen, (string)((DataTable)productos.DataSource).Rows[0]["producto_datos_id"]);
                     Console.WriteLine("Imagen: " + imagen.Image.Width + "x" + imagen.Image.Height);
+
+                    // la venta de ese SKU y otro, con el código de descuento, cobrada en efectivo con cambio, y su factura
+                    Logic_Operacion_en_curso venta = new Logic_Operacion_en_curso(kernel);
+                    venta.SetOperacion((int)Logic_Operacion.Tipo_operacion.Venta);
+                    venta.SetOperacionDetalle(sku, 0);
+                    int linea = venta.SetOperacionDetalle("000000300001", 0);
+                    int descuento_id = kernel.Logic_Descuento.GetCodigoDescuento("BIENVENIDA10", venta.GetResumen_venta());
+                    if (descuento_id != 0) venta.SetDescuentoOperacion(descuento_id, "BIENVENIDA10");
+                    venta.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Efectivo);
+                    venta.Cobrar(venta.GetResumen_venta(), 100);
+                    venta.SetFactura();
+                    venta.SaveRemote_operacion();
+                    Escribir("Venta", venta);
+
+                    // la devolución de la segunda línea contra su ticket: se devuelve en efectivo lo cobrado de más
+                    Logic_Operacion_en_curso original = kernel.Logic_Operacion.LoadOperacionByTicket(Convert.ToInt32(kernel.Logic_Operacion.Format_devolucion(Ticket(venta))));
+                    Logic_Operacion_en_curso devolucion = new Logic_Operacion_en_curso(kernel);
+                    if (!original.CheckOperacionVinculada()) return 1;
+                    devolucion.SetOperacion((int)Logic_Operacion.Tipo_operacion.Devolucion);
+                    devolucion.VincularOperaciones(original);
+                    devolucion.AnularOperacion_Detalle(devolucion.operacion_detalles.Single(d => d.Operacion_detalle_vinculada_id == linea).Id);
+                    decimal a_devolver = devolucion.GetResumen_venta() - devolucion.GetTotal_cobrado_Operacion_vinculada(devolucion.operacion);
+                    devolucion.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Efectivo);
+                    devolucion.Cobrar(a_devolver, a_devolver);
+                    devolucion.SetFactura();
+                    devolucion.SaveRemote_operacion();
+                    Escribir("Devolución del ticket " + Ticket(original), devolucion);
                 }
                 return 0;
             }
@@ -53,6 +91,38 @@ namespace Tpv.Example
                 Console.Error.WriteLine(ex.Message);
                 return 1;
             }
+        }
+
+        static string Ticket(Logic_Operacion_en_curso _operacion)
+        {
+            return "5" + _operacion.GetTicketNum().ToString().PadLeft(11, '0');
+        }
+
+        /// <summary>
+        /// El ticket de la operación: sus líneas (la rejilla de la pantalla de venta), total, cobrado y formas de pago.
+        /// </summary>
+        static void Escribir(string _titulo, Logic_Operacion_en_curso _operacion)
+        {
+            Console.WriteLine(_titulo + ": ticket " + Ticket(_operacion));
+            DataGridView lineas = new DataGridView { BindingContext = new BindingContext() };
+            _operacion.LoadDTG(lineas, -1);
+            Escribir(lineas);
+            Console.WriteLine("  Total: " + _operacion.GetPVP().ToString("0.00") + " €" + (_operacion.operacion.Descuento_id != 0 ? " (" + _operacion.operacion.Descuento.Nombre + ")" : "")
+                + ", cobrado: " + _operacion.GetTotal_cobrado().ToString("0.00") + " €");
+            DataGridView pagos = new DataGridView { BindingContext = new BindingContext() };
+            _operacion.LoadDTGDetalleTransacciones(pagos);
+            Escribir(pagos);
+        }
+
+        /// <summary>
+        /// Las columnas visibles de la rejilla (sin las de iconos; con el estado de cada línea de venta) y sus filas.
+        /// </summary>
+        static void Escribir(DataGridView _rejilla)
+        {
+            DataGridViewColumn[] columnas = _rejilla.Columns.Cast<DataGridViewColumn>().Where(c => (c.Visible || c.Name == "estado") && c.ValueType != typeof(Image)).ToArray();
+            Console.WriteLine("  " + string.Join(" | ", columnas.Select(c => c.Name)));
+            foreach (DataRow fila in ((DataTable)_rejilla.DataSource).Rows)
+                Console.WriteLine("  " + string.Join(" | ", columnas.Select(c => fila[c.Name])));
         }
     }
 }

@@ -279,3 +279,6 @@ INSERT INTO descuento (id, nombre) VALUES (1, 'Tarjeta VIP'), (3, 'Cambio de pre
 INSERT INTO tipo_iva (tipo_iva) VALUES (21);
 -- usuario del terminal (login tpv, contraseña tpv) hasta que llegan los del servidor
 INSERT INTO usuario (usuario_id, login, password, name) VALUES (1, 'tpv', MD5('tpv'), 'Usuario TPV');
+-- un descuento del 10 % desde 50 € y su código, de un solo uso
+INSERT INTO descuento (id, nombre, descuento, visible, aut_importe_minimo) VALUES (4, 'Bienvenida 10%', 10, 1, 50);
+INSERT INTO codigo_descuento (codigo_descuento, descuento_id, activo, unico_uso, inicio, fin, importe_minimo) VALUES ('BIENVENIDA10', 4, 1, 1, '2024-01-01', '2099-12-31', 50);

@@ -593,6 +593,7 @@ namespace Kernel
         {
             CsTransaccion transaccion = null;
             CsTransaccion_has_operacion transaccion_has_operacion = null;
+            decimal total_cobrado = operacion.Total_cobrado;
 
             try
             {
@@ -634,8 +635,7 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (transaccion.Efectivo >= transaccion.Importe) operacion.Total_cobrado -= transaccion.Importe;
-                else operacion.Total_cobrado -= transaccion.Efectivo;
+                operacion.Total_cobrado = total_cobrado;
 
                 operacion.Save();
 
@@ -844,9 +844,9 @@ namespace Kernel
             try
             {
                 if (operacion.Tarjeta_vip == "" || operacion.Tarjeta_vip == null)
-                    _btTarjetaVIP.Image = Image.FromFile("Images\\Scan.png");
+                    _btTarjetaVIP.Image = Image.FromFile("Images/Scan.png");
                 else
-                    _btTarjetaVIP.Image = Image.FromFile("Images\\Tarjeta_vip.png");
+                    _btTarjetaVIP.Image = Image.FromFile("Images/Tarjeta_vip.png");
 
             }
             catch (Exception ex)
@@ -1311,9 +1311,9 @@ namespace Kernel
                     {
                         row[5] = operacion_detalle.Producto_datos.Precio_anterior + "€";
                         if (operacion_detalle.Descuento_id == 0)
-                            row[6] = (100 - (int)((operacion_detalle.Precio_venta / operacion_detalle.Producto_datos.Precio_anterior) * 100)) + "%";
+                            row[6] = (100 - (int)Math.Round((operacion_detalle.Precio_venta / operacion_detalle.Producto_datos.Precio_anterior) * 100)) + "%";
                         else
-                            row[6] = (100 - (int)((operacion_detalle.Descuento_precio_venta / operacion_detalle.Producto_datos.Precio_anterior) * 100)) + "%";
+                            row[6] = (100 - (int)Math.Round((operacion_detalle.Descuento_precio_venta / operacion_detalle.Producto_datos.Precio_anterior) * 100)) + "%";
                     }
 
                     if (operacion_detalle.Descuento_id == 0)
@@ -1324,9 +1324,9 @@ namespace Kernel
                     Image x = null;
 
                     if (operacion_detalle.Estado != "Anulado")
-                        x = Image.FromFile("Images\\borrar.gif");
+                        x = Image.FromFile("Images/borrar.gif");
                     else
-                        x = Image.FromFile("Images\\tick.png");
+                        x = Image.FromFile("Images/tick.png");
 
                     row[8] = x;
                     row[9] = operacion_detalle.Id;
@@ -1336,13 +1336,13 @@ namespace Kernel
                     if (operacion_detalle.Estado != "Anulado")
                     {
                         if (operacion_detalle.Descuento_id == 0)
-                            y = Image.FromFile("Images\\descuento.gif");
+                            y = Image.FromFile("Images/descuento.gif");
                         else
 
-                            y = Image.FromFile("Images\\descuento_active.gif");
+                            y = Image.FromFile("Images/descuento_active.gif");
                     }
                     else
-                        y = Image.FromFile("Images\\descuento.png");
+                        y = Image.FromFile("Images/descuento.png");
 
                     row[11] = y;
 
