@@ -77,7 +77,8 @@ CREATE TABLE IF NOT EXISTS _en_wk_delegation (fromuid varchar(40), touid varchar
   enddt datetime, diagid varchar(40));
 CREATE TABLE IF NOT EXISTS _en_wk_standby (fromuid varchar(40), touid varchar(40), status char(1), diagid varchar(40), priority int);
 CREATE TABLE IF NOT EXISTS _en_wk_customlookup (custname varchar(255), classname varchar(255), funcname varchar(255), status char(1));
-CREATE TABLE IF NOT EXISTS _en_mc_todo (objid varchar(40) PRIMARY KEY, touid varchar(40), fromuid varchar(40), sent_date datetime, recv_date datetime);
+CREATE TABLE IF NOT EXISTS _en_mc_todo (objid varchar(40), touid varchar(40), fromuid varchar(40), sent_date datetime, recv_date datetime,
+  PRIMARY KEY (objid, touid));
 
 -- the sample application
 CREATE TABLE IF NOT EXISTS contacts (id varchar(40) PRIMARY KEY, name nvarchar(100), email varchar(100), phone varchar(40), city nvarchar(60),

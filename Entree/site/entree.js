@@ -52,3 +52,8 @@ function pageSubmit(view, page) {
 	else { setv(view + "PageNumber", page); setv(view + "NextPage", ""); }
 	go("", "_OPEN");
 }
+// a button of the workflow (workflow.cs genAction): the action of the user's step, with the comment typed on the page
+function workflowSubmit(action) {
+	setv("_wkaction", action);
+	form().submit();
+}

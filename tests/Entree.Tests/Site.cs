@@ -7,17 +7,20 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using netDumbster.smtp;
 using Xunit;
 
 namespace Entree.Tests
 {
 	/// <summary>
 	/// The sample site served as its users reach it: a copy of Entree/site on a database of its own (entree_test_&lt;pid&gt;,
-	/// loaded from Entree/entree.sql), started with Entree/serve on a free port of 127.0.0.1.
+	/// loaded from Entree/entree.sql and Entree/workflow.sql), started with Entree/serve on a free port of 127.0.0.1; its mail goes to
+	/// Mail, a stand-in SMTP server on 127.0.0.1 that keeps what it receives.
 	/// </summary>
 	public class Site : IDisposable
 	{
 		public readonly string Root, Db, Url;
+		public readonly SimpleSmtpServer Mail = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
 		readonly string web;
 		readonly Process host;
 
@@ -28,11 +31,13 @@ namespace Entree.Tests
 			Db = "entree_test_" + Environment.ProcessId;
 			Sql("DROP DATABASE IF EXISTS " + Db + "; CREATE DATABASE " + Db + " CHARACTER SET utf8mb4", null);
 			Sql(File.ReadAllText(Path.Combine(Root, "Entree/entree.sql")), Db);
+			Sql(File.ReadAllText(Path.Combine(Root, "Entree/workflow.sql")), Db);
 			web = Path.Combine(Path.GetTempPath(), Db);
 			if (Directory.Exists(web)) Directory.Delete(web, true);
 			copy(Path.Combine(Root, "Entree/site"), web);
 			string config = Path.Combine(web, "web.config");
 			File.WriteAllText(config, File.ReadAllText(config).Replace("Database=entree;", "Database=" + Db + ";"));
+			File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:2525", "127.0.0.1:" + Mail.Configuration.Port));
 			var l = new TcpListener(IPAddress.Loopback, 0);
 			l.Start();
 			int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -64,8 +69,8 @@ namespace Entree.Tests
 		/// <summary>runs SQL on the test's database (or on none), returns its rows as tab-separated lines</summary>
 		public string Sql(string sql, string db)
 		{
-			var p = Process.Start(new ProcessStartInfo("mariadb", "--protocol=tcp -h127.0.0.1 -ubackend -pbackend -N -B " + (db ?? ""))
-				{ RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
+			var p = Process.Start(new ProcessStartInfo("mariadb", "--local-infile=1 --protocol=tcp -h127.0.0.1 -ubackend -pbackend -N -B " + (db ?? ""))
+				{ WorkingDirectory = Root, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
 			p.StandardInput.Write(sql);
 			p.StandardInput.Close();
 			string o = p.StandardOutput.ReadToEnd(), e = p.StandardError.ReadToEnd();
@@ -81,6 +86,7 @@ namespace Entree.Tests
 		public void Dispose()
 		{
 			try { host.Kill(true); host.WaitForExit(10000); } catch (InvalidOperationException) { }
+			Mail.Stop();
 			Sql("DROP DATABASE IF EXISTS " + Db, null);
 			Directory.Delete(web, true);
 		}

@@ -16,7 +16,7 @@
 <body>
 <xsl:if test="/Content/Form/@onload != ''"><xsl:attribute name="onload"><xsl:value-of select="/Content/Form/@onload"/></xsl:attribute></xsl:if>
 <form name="entree" method="post" action="entree.aspx" enctype="multipart/form-data">
-<xsl:for-each select="/Content/Form/Hidden/* | /Content/Form//View/Hidden/*">
+<xsl:for-each select="/Content/Form/Hidden/*[name() != '_wklogID'] | /Content/Form//View/Hidden/*">
 <input type="hidden" name="{name()}" value="{.}"/>
 </xsl:for-each>
 <xsl:choose>
@@ -99,6 +99,26 @@
 </xsl:template>
 <xsl:template match="Button">
 <button type="button" onclick="btnSubmit('{@action}','{@enid}')"><xsl:value-of select="@cp"/></button>
+</xsl:template>
+
+<!-- the record's workflow: its state, pending steps and history; the buttons of the user's step post a comment, and the
+     user's pending step of this record (none when the flow has just started: the engine finds it) -->
+<xsl:template match="Workflow">
+<fieldset class="workflow"><legend><xsl:value-of select="(@state[. != ''] | Pending/@cp)[1]"/></legend>
+<input type="hidden" name="_wklogID" value="{@wklogid}"/>
+<xsl:for-each select="Pending"><p><xsl:value-of select="../@cpPendingProcess"/>: <xsl:value-of select="@cp"/>, <xsl:value-of select="@users"/>, <xsl:value-of select="@createdate"/></p></xsl:for-each>
+<xsl:if test="Btn">
+<div class="field"><label><xsl:value-of select="@cpEnterComment"/></label><textarea name="wkflow_Comment"></textarea></div>
+<xsl:for-each select="Btn"><a href="{@href}"><xsl:value-of select="@cp"/></a>&#160;</xsl:for-each>
+</xsl:if>
+<xsl:if test="History">
+<table class="view"><tr><th colspan="4"><xsl:value-of select="@cpHistoryComment"/></th></tr>
+<xsl:for-each select="History"><tr><td><xsl:value-of select="@actiondate"/></td><td><xsl:value-of select="@processname"/></td>
+<td><xsl:value-of select="@actionname"/>: <xsl:value-of select="@actionby"/><xsl:if test="@primaryusers != ''"> (<xsl:value-of select="@primaryusers"/>)</xsl:if></td>
+<td><xsl:value-of select="@comment"/></td></tr></xsl:for-each>
+</table>
+</xsl:if>
+</fieldset>
 </xsl:template>
 
 <!-- a view: its rows, a row's link opens it, its pages -->

@@ -577,8 +577,8 @@ namespace com.entree.kernel {
 			if (allowNext) {
 				tmpstr = "update \"_en_wk_log\" set actiondate=" + ocm.saveDateTime(DateTime.Now) + 
 						",description=N'" + wkdescription + "',actionby = '" + ocm.Session("UID") + 
-						"',actionbyname = N'" + ocm.Session("FullName") + 
-						"',actionname=N'" + actname + "', class= '" + ocm.argv("_enid") + "', dockey= '" + dockey + "', docvalue= '" + docvalue + "', \"comment\"=N'" + ocm.trim(ocm.argv("wkflow_Comment"), 2000) + "'";
+						"',actionbyname = N'" + ocm.EscapeSQL(ocm.Session("FullName")) + 
+						"',actionname=N'" + actname + "', class= '" + ocm.argv("_enid") + "', dockey= '" + dockey + "', docvalue= '" + docvalue + "', \"comment\"=N'" + ocm.EscapeSQL(ocm.trim(ocm.argv("wkflow_Comment"), 2000)) + "'";
 				if (verEngine >= 1) {
 					if (curactid==null || curactid.Equals("")) tmpstr += ",actid=NULL"; else tmpstr += ",actid='" + curactid + "'";
 				}
@@ -1111,7 +1111,7 @@ namespace com.entree.kernel {
 				notifyrcpt = db.rs("notifyrcpt");
 			}
             if (duehour==null || duehour.Equals("") || duehour.Equals("0")) duehour = db.rs("duehour");
-			string cldrname = db.rs("");
+			string cldrname = db.rs("cldrname");
 			bool isResultConfirmed = false;
 			bool isNoti2 = false;
 			string[] urlName = null;
@@ -1249,11 +1249,11 @@ namespace com.entree.kernel {
             temp = "insert into \"_en_wk_log\" (id, flowid, processid, class, action, dockey, docvalue, path, createdate, description, fromid, fromname";
 
 			string vstr = "'" + logID + "','" + flowID + "','" + pid + "','" + pageid + "','" + action + "','" + key + "','" + keyvalue + "'," + path + 
-							"," + ocm.saveDateTime(ts) + ",N'" + wkdescription + "','" + fromid + "',N'" + fromname + "'";
+							"," + ocm.saveDateTime(ts) + ",N'" + wkdescription + "','" + fromid + "',N'" + ocm.EscapeSQL(fromname) + "'";
 			if (actionname!=null) {
 				temp += ",actiondate,actionname,actionby,actionbyname,\"comment\"";
 				vstr += "," + ocm.timeStamp() + ",N'" + ocm.EscapeSQL(actionname) + "','" + ocm.Session("UID") + 
-						"',N'" + ocm.Session("FullName") + "',N'" + comment + "'";
+						"',N'" + ocm.EscapeSQL(ocm.Session("FullName")) + "',N'" + ocm.EscapeSQL(comment) + "'";
 			}
 			if (verEngine >= 1) {
 				tstr = "NULL";
@@ -1272,7 +1272,7 @@ namespace com.entree.kernel {
 		}
 
 		void insertPending(string logID, string uid, string fullname, string tp) {
-			db.ExecuteUpdate("insert into \"_en_wk_logpending\" (logid, id, username, tp) values ('" + logID + "','" + uid + "',N'" + fullname + "','" + tp + "')");
+			db.ExecuteUpdate("insert into \"_en_wk_logpending\" (logid, id, username, tp) values ('" + logID + "','" + uid + "',N'" + ocm.EscapeSQL(fullname) + "','" + tp + "')");
 		}
 
         public string workflowInit(string wkid,string key,string keyvalue,string pageid) {
@@ -1977,7 +1977,7 @@ namespace com.entree.kernel {
 				db.ExecuteUpdate("update \"_en_mc_todo\" set touid='ABCDEFGHIJKLMNOPQRSTUVWXYZ012345',fromuid='" + ocm.EscapeSQL(ocm.Session("UID")) + "',sent_date=" + timestamp + ",recv_date=" + timestamp + ",objid='" + guid + "' where objid='" + lastobjid + "' and touid='" + lasttouid + "'");
 			}
 			db.ExecuteUpdate("delete from \"_en_wk_logpending\" where logid in (select id from \"_en_wk_log\" where flowid = '" + flowid + "' and actionby is null)");
-			db.ExecuteUpdate("update \"_en_wk_log\" set actionby='" + ocm.Session("UID") +"', actionbyname='" + ocm.Session("FullName") + "', actionname='TERMINATE', actiondate=" + timestamp + ", todoid=NULL, msgboxid=NULL where flowid = '" + flowid + "' and actionby is null");
+			db.ExecuteUpdate("update \"_en_wk_log\" set actionby='" + ocm.Session("UID") +"', actionbyname='" + ocm.EscapeSQL(ocm.Session("FullName")) + "', actionname='TERMINATE', actiondate=" + timestamp + ", todoid=NULL, msgboxid=NULL where flowid = '" + flowid + "' and actionby is null");
 			if (verEngine >= 1) {
 				string tstr = jumptoend?"E":"T";
 				db.ExecuteUpdate("update \"_en_wk_flow\" set endby='" + ocm.Session("UID") + "',enddt=" + timestamp + ",status='" + tstr + "' where id='" + flowid + "'");
