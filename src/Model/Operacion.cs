@@ -2,6 +2,7 @@ using Database;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Model
 {
@@ -29,7 +30,8 @@ namespace Model
         [JsonIgnore] public CsDescuento Descuento { get => Uno<CsDescuento>(Descuento_id); set => Asignar(value); }
         [JsonIgnore] public CsCodigo_descuento CodigoDescuento { get => Uno<CsCodigo_descuento>(Codigo_descuento, "codigo_descuento"); set => Asignar(value); }
         [JsonIgnore] public CsOperacion Operacion_vinculada { get => Uno<CsOperacion>(Operacion_vinculada_id); set => Asignar(value); }
-        [JsonIgnore] public List<CsOperacion_detalle> Operacion_detalles { get => Varios<CsOperacion_detalle>(Id, "operacion_id"); set => Asignar(value); }
+        // se leen cada vez: la venta en curso cambia sus líneas en la base de datos (Logic_Descuento.LoadDTGAplicados las lee aquí)
+        [JsonIgnore] public List<CsOperacion_detalle> Operacion_detalles => CsOperacion_detalle.GetObjectBy("operacion_id", Id).ToList();
         [JsonIgnore] public List<CsTransaccion_has_operacion> Transacciones_has_operacion { get => Varios<CsTransaccion_has_operacion>(Id, "operacion_id"); set => Asignar(value); }
         [JsonIgnore] public CsFactura Factura { get => Uno<CsFactura>(Id, "operacion_id"); set => Asignar(value); }
     }

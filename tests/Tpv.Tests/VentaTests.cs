@@ -177,6 +177,21 @@ namespace Tpv.Tests
         }
 
         [Fact]
+        public void Un_cobro_que_no_se_puede_guardar_deja_lo_cobrado_como_estaba()
+        {
+            using (CsKernel kernel = new CsKernel())
+            {
+                Logic_Operacion_en_curso venta = Venta(kernel, camiseta);
+                CobrarEnEfectivo(venta, 10);
+                // más de lo que cabe en la columna importe: la transacción no se guarda
+                venta.SetPagoStrategy(Logic_Operacion.Metodo_Pago.TPV_Externo);
+                Assert.ThrowsAny<Exception>(() => venta.Cobrar(10000000000m, 0));
+                Assert.Equal(10m, venta.GetTotal_cobrado());
+                Assert.Equal(10m, CsOperacion.GetObject(venta.GetOperacionId()).Single().Total_cobrado);
+            }
+        }
+
+        [Fact]
         public void Con_tarjeta_VIP_y_codigo_de_descuento_la_venta_se_rebaja_y_al_facturar_el_codigo_queda_usado()
         {
             using (CsKernel kernel = new CsKernel())
@@ -184,15 +199,23 @@ namespace Tpv.Tests
                 Logic_Operacion_en_curso venta = Venta(kernel);
                 venta.SetTarjeta_vip("VIP0001");
                 venta.SetDescuento_maximo(15);
-                venta.SetOperacionDetalle(camiseta, 0);
+                int camiseta_id = venta.SetOperacionDetalle(camiseta, 0);
                 venta.SetOperacionDetalle(vestido, 0);
+                DataGridView aplicados = Rejilla();
                 Assert.Equal(16.96m, venta.operacion_detalles[0].Descuento_precio_venta);
                 Assert.Equal(66.86m, venta.GetPVP());
+                Assert.True(kernel.Logic_Descuento.LoadDTGAplicados(aplicados, venta, camiseta_id));
+                Assert.Equal(new[] { "Tarjeta VIP" }, Columnas(aplicados, "Nombre"));
+                Assert.True(venta.DeleteDescuentoTarjetaVIP());
+                Assert.Equal(69.85m, venta.GetPVP());
+                Assert.False(kernel.Logic_Descuento.LoadDTGAplicados(aplicados, venta, camiseta_id));
 
                 int descuento_id = kernel.Logic_Descuento.GetCodigoDescuento("BIENVENIDA10", venta.GetResumen_venta());
                 Assert.Equal(4, descuento_id);
                 Assert.True(venta.SetDescuentoOperacion(descuento_id, "BIENVENIDA10"));
-                Assert.Equal(60.17m, venta.GetPVP());
+                Assert.Equal(62.87m, venta.GetPVP());
+                Assert.True(kernel.Logic_Descuento.LoadDTGAplicados(aplicados, venta));
+                Assert.Equal(new[] { "Bienvenida 10%|10,00%" }, Columnas(aplicados, "Nombre", "Descuento"));
 
                 venta.SetFactura();
                 Assert.True(CsCodigo_descuento.GetObjectBy("codigo_descuento", "BIENVENIDA10").Single().Uso);
