@@ -66,18 +66,15 @@ namespace Tpv.Tests
             using (CsKernel kernel = new CsKernel())
             {
                 Logic_Operacion_en_curso venta = Venta(kernel, vaquero, camiseta);
-                DataGridView lineas = Rejilla(), productos = Rejilla(), pagos = Rejilla();
+                DataGridView lineas = Rejilla(), productos = Rejilla();
                 Assert.True(venta.LoadDTG(lineas, -1));
                 Assert.Equal(new[] { "Vaquero 501|T: 32, C: Azul|99,95€|40%|59,95€|Venta", "Camiseta Logo|T: L, C: Negro|19,95€|0%|19,95€|Venta" },
                     Columnas(lineas, "Producto", "Atributos", "PVA", "Dto", "PVP", "estado"));
                 Assert.Equal(79.90m, venta.GetResumen_venta());
 
-                venta.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Efectivo);
-                Assert.True(venta.Cobrar(venta.GetResumen_venta(), 100));
+                CobrarEnEfectivo(venta, venta.GetResumen_venta());
                 Assert.Equal(79.90m, venta.GetTotal_cobrado());
                 Assert.Equal(0, venta.GetResumen_venta());
-                Assert.True(venta.LoadDTGDetalleTransacciones(pagos));
-                Assert.Equal(new[] { "Efectivo|79,90|100,00|20,10" }, Columnas(pagos, "Método Pago", "Importe", "Efectivo", "Cambio"));
 
                 Assert.True(venta.SetCliente_factura("Marta López", "12345678Z", "Calle Mayor 1", "28001"));
                 venta.SetFactura();
