@@ -1,6 +1,6 @@
 -- entree's database for MariaDB: every table that the engine's SQL names, and the seed of the sample site
--- (one portal, one application class and application "Contacts", two users, their ACL, a few contacts).
--- Loaded by .ci/mariadb into the database entree; it keeps what is there (IF NOT EXISTS, INSERT IGNORE).
+-- (a portal with a workgroup, the applications "Contacts" and "Places", two users, their ACL and menu ACL, contacts,
+-- places, the home page's frame and news). Loaded by .ci/mariadb into the database entree, made anew each time.
 -- The engine's connection sets sql_mode ANSI_QUOTES,NO_BACKSLASH_ESCAPES (web.config).
 SET NAMES utf8mb4;
 
@@ -82,22 +82,48 @@ CREATE TABLE IF NOT EXISTS _en_mc_todo (objid varchar(40), touid varchar(40), fr
 
 -- the sample application
 CREATE TABLE IF NOT EXISTS contacts (id varchar(40) PRIMARY KEY, name nvarchar(100), email varchar(100), phone varchar(40), city nvarchar(60),
-  note nvarchar(1000));
+  note nvarchar(1000), kind varchar(20), company nvarchar(100), nextcall date, street nvarchar(100), zip varchar(10), bio varchar(40));
+-- regions (no parent) and their cities
+CREATE TABLE IF NOT EXISTS places (code varchar(10) PRIMARY KEY, name nvarchar(60), parent varchar(10));
 
-INSERT IGNORE INTO _en_group (objid, objname, pobjid, defsobjid, sequence, status, rootid, depth) VALUES ('PT01', 'Entree', NULL, 'AP01', 1, 'A', 'PT01', 0);
-INSERT IGNORE INTO _en_appclass (classid, classname, defmenuid, defaultapp) VALUES ('CL01', 'Contacts', 'contacts_menu', 'contacts_list|_OPEN');
-INSERT IGNORE INTO _en_application (objid, objname, classid, pobjid, status, sequence, description) VALUES ('AP01', 'Contacts', 'CL01', 'PT01', 'A', 1, 'The people we work with');
+INSERT IGNORE INTO _en_group (objid, objname, pobjid, defsobjid, sequence, status, rootid, depth) VALUES ('PT01', 'Entree', NULL, 'AP01', 1, 'A', 'PT01', 0),
+  ('WG01', 'Sales', 'PT01', 'AP02', 1, 'A', 'PT01', 1);
+INSERT IGNORE INTO _en_appclass (classid, classname, defmenuid, defaultapp) VALUES ('CL01', 'Contacts', 'contacts_menu', 'contacts_list|_OPEN'),
+  ('CL02', 'Places', 'places_menu', 'places_tree|_OPEN');
+INSERT IGNORE INTO _en_application (objid, objname, classid, pobjid, status, sequence, description) VALUES ('AP01', 'Contacts', 'CL01', 'PT01', 'A', 1, 'The people we work with'),
+  ('AP02', 'Places', 'CL02', 'WG01', 'A', 1, 'Regions and cities');
 -- passwords: alice123 and bob123, stored as sha-256 of uid + password (common.GetDigest)
 INSERT IGNORE INTO _en_user (uid, loginid, password, fullname, email, pickorder, deflanguage, defgrpid, defappid) VALUES
   ('U01', 'alice', '724b72a733a7c59679cfead43a20e1ab0a6bd06b131c564d97047e777ddc7b2e', 'Alice Editor', 'alice@localhost', 1, '', 'PT01', 'AP01'),
   ('U02', 'bob', '26df7c03797bfe0bfceadd265a31b7a74af170d7a71e76674f71aef14259235b', 'Bob Reader', 'bob@localhost', 2, '', 'PT01', 'AP01');
-INSERT IGNORE INTO _en_acl (objid, pobjid) VALUES ('PT01', 'PT01'), ('AP01', 'AP01');
+INSERT IGNORE INTO _en_acl (objid, pobjid) VALUES ('PT01', 'PT01'), ('WG01', 'PT01'), ('AP01', 'AP01'), ('AP02', 'AP02');
 INSERT IGNORE INTO _en_aclentry (entryid, objid, uid, role) VALUES ('E01', 'PT01', 'U01', 'rd'), ('E02', 'PT01', 'U02', 'rd'),
-  ('E03', 'AP01', 'U01', 'rd,cr,ed,de'), ('E04', 'AP01', 'U02', 'rd');
-INSERT IGNORE INTO contacts (id, name, email, phone, city) VALUES
-  ('C01', 'Ana García', 'ana@example.com', '600100101', 'Madrid'), ('C02', 'Bruno Díaz', 'bruno@example.com', '600100102', 'Sevilla'),
-  ('C03', 'Carmen Ruiz', 'carmen@example.com', '600100103', 'Valencia'), ('C04', 'David López', 'david@example.com', '600100104', 'Bilbao'),
-  ('C05', 'Elena Martín', 'elena@example.com', '600100105', 'Zaragoza'), ('C06', 'Fernando Gil', 'fernando@example.com', '600100106', 'Málaga'),
-  ('C07', 'Gloria Sanz', 'gloria@example.com', '600100107', 'Murcia'), ('C08', 'Hugo Torres', 'hugo@example.com', '600100108', 'Palma'),
-  ('C09', 'Inés Vega', 'ines@example.com', '600100109', 'Granada'), ('C10', 'Jorge Romero', 'jorge@example.com', '600100110', 'Alicante'),
-  ('C11', 'Lucía Navarro', 'lucia@example.com', '600100111', 'Córdoba'), ('C12', 'Mario Ortega', 'mario@example.com', '600100112', 'Vigo');
+  ('E03', 'AP01', 'U01', 'rd,cr,ed,de'), ('E04', 'AP01', 'U02', 'rd'), ('E05', 'AP02', 'U01', 'rd,cr,ed,de'), ('E06', 'AP02', 'U02', 'rd');
+-- the menu's ACL: bob does not see "New contact" (rd 'x' shows an item, anything else hides it)
+INSERT IGNORE INTO _en_appmenuacl (appid, menuid, ugid, rd, tp) VALUES ('AP01', 'm_new', 'U02', '', 'u');
+INSERT IGNORE INTO places (code, name, parent) VALUES ('AN', 'Andalucía', NULL), ('AR', 'Aragón', NULL), ('GA', 'Galicia', NULL),
+  ('IB', 'Illes Balears', NULL), ('MD', 'Comunidad de Madrid', NULL), ('MU', 'Región de Murcia', NULL), ('PV', 'País Vasco', NULL),
+  ('VC', 'Comunitat Valenciana', NULL), ('MAD', 'Madrid', 'MD'), ('SVQ', 'Sevilla', 'AN'), ('AGP', 'Málaga', 'AN'), ('GRX', 'Granada', 'AN'),
+  ('ODB', 'Córdoba', 'AN'), ('VLC', 'Valencia', 'VC'), ('ALC', 'Alicante', 'VC'), ('BIO', 'Bilbao', 'PV'), ('ZAZ', 'Zaragoza', 'AR'),
+  ('RMU', 'Murcia', 'MU'), ('PMI', 'Palma', 'IB'), ('VGO', 'Vigo', 'GA');
+INSERT IGNORE INTO contacts (id, name, email, phone, city, kind, company, nextcall, street, zip) VALUES
+  ('C01', 'Ana García', 'ana@example.com', '600100101', 'Madrid', 'client', 'Aceites del Sur', '2024-02-10', 'Calle Mayor 1', '28013'),
+  ('C02', 'Bruno Díaz', 'bruno@example.com', '600100102', 'Sevilla', 'supplier', 'Bodegas Díaz', '2024-02-14', NULL, NULL),
+  ('C03', 'Carmen Ruiz', 'carmen@example.com', '600100103', 'Valencia', 'private', NULL, '2024-02-26', NULL, NULL),
+  ('C04', 'David López', 'david@example.com', '600100104', 'Bilbao', 'client', 'Ferrería López', NULL, NULL, NULL),
+  ('C05', 'Elena Martín', 'elena@example.com', '600100105', 'Zaragoza', 'client', 'Martín y Cía', NULL, NULL, NULL),
+  ('C06', 'Fernando Gil', 'fernando@example.com', '600100106', 'Málaga', 'private', NULL, NULL, NULL, NULL),
+  ('C07', 'Gloria Sanz', 'gloria@example.com', '600100107', 'Murcia', 'client', 'Conservas Sanz', NULL, NULL, NULL),
+  ('C08', 'Hugo Torres', 'hugo@example.com', '600100108', 'Palma', 'supplier', 'Torres Náutica', NULL, NULL, NULL),
+  ('C09', 'Inés Vega', 'ines@example.com', '600100109', 'Granada', 'private', NULL, NULL, NULL, NULL),
+  ('C10', 'Jorge Romero', 'jorge@example.com', '600100110', 'Alicante', 'client', 'Romero Textil', NULL, NULL, NULL),
+  ('C11', 'Lucía Navarro', 'lucia@example.com', '600100111', 'Córdoba', 'supplier', 'Navarro Cuero', NULL, NULL, NULL),
+  ('C12', 'Mario Ortega', 'mario@example.com', '600100112', 'Vigo', 'client', 'Pescados Ortega', NULL, NULL, NULL);
+-- a contact's notes are the rich text (_en_richtext) of the id in its column bio
+UPDATE contacts SET bio = CONCAT('BIO', id) WHERE bio IS NULL;
+-- the home page's frame (_en_appstyle: the application's layout 1 is the rich text FS01) and its news (_sf_news)
+INSERT IGNORE INTO _en_appstyle (appid, sort, style, timestamp) VALUES ('AP01', 1, 'FS01', '2024-01-01');
+INSERT IGNORE INTO _sf_news (id, html, sort) VALUES ('AP01', 'NW01', 1);
+INSERT IGNORE INTO _en_richtext (id, tp, text, timestamp) VALUES
+  ('FS01', 'A', '<Frame><Column id="c1" wd="60%"><Element tp="calls" cp="Next calls"/></Column><Column id="c2" wd="40%"><Element tp="news" cp="News"/></Column></Frame>', '2024-01-01'),
+  ('NW01', 'U', '<p>Welcome to <b>Contacts</b>: the people we work with.</p>', '2024-01-01');

@@ -103,6 +103,7 @@ namespace Entree.Tests
 	{
 		readonly HttpClient client;
 		public string Page = "", Location = "";
+		public HttpResponseMessage Response;
 
 		public Browser(string url)
 		{
@@ -111,6 +112,7 @@ namespace Entree.Tests
 
 		string read(HttpResponseMessage r)
 		{
+			Response = r;
 			Location = r.RequestMessage.RequestUri.AbsolutePath;
 			return Page = r.Content.ReadAsStringAsync().Result;
 		}
@@ -125,7 +127,7 @@ namespace Entree.Tests
 			return Post("/login.aspx", new Dictionary<string, string> { ["loginid"] = login, ["password"] = password });
 		}
 
-		/// <summary>the page's form fields: hidden and text inputs, text areas</summary>
+		/// <summary>the page's form fields: hidden and text inputs, text areas, the option selected in each list</summary>
 		public Dictionary<string, string> Fields()
 		{
 			var d = new Dictionary<string, string>();
@@ -133,14 +135,18 @@ namespace Entree.Tests
 				d[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(m.Groups[2].Value);
 			foreach (Match m in Regex.Matches(Page, "<textarea name=\"([^\"]*)\">([^<]*)</textarea>"))
 				d[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(m.Groups[2].Value);
+			foreach (Match m in Regex.Matches(Page, "<select name=\"([^\"]*)\">(.*?)</select>", RegexOptions.Singleline))
+				d[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(Regex.Match(m.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Groups[1].Value);
 			return d;
 		}
 
-		public string Submit(params (string name, string value)[] set)
+		public string Submit(params (string name, string value)[] set) => SubmitTo("/entree.aspx", set);
+
+		public string SubmitTo(string path, params (string name, string value)[] set)
 		{
 			var d = Fields();
 			foreach (var (n, v) in set) d[n] = v;
-			return Post("/entree.aspx", d);
+			return Post(path, d);
 		}
 	}
 }

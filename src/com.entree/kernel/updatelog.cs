@@ -5,6 +5,8 @@ namespace com.entree.kernel
 	/// <summary>
 	/// The changes of one save, for the field audit (_en_logupdate): a field with its previous and new value;
 	/// a marker row (">UPDATE", ">INSERT") has no field and keeps its caption there, with the table and the key.
+	/// io.insertLog writes them as they are inside N'...': they are kept as SQL text, a value that comes as an SQL
+	/// literal (an insert's N'...') as its text.
 	/// </summary>
 	public class updatelog
 	{
@@ -14,9 +16,17 @@ namespace com.entree.kernel
 
 		public void add(string f, string caption, string pre, string post)
 		{
-			field.Add(f == null || f.Equals("") ? caption : f);
-			prevalue.Add(pre == null ? "" : pre);
-			postvalue.Add(post == null ? "" : post);
+			field.Add(sql(f == null || f.Equals("") ? caption : f));
+			prevalue.Add(sql(pre));
+			postvalue.Add(sql(post));
+		}
+
+		static string sql(string s)
+		{
+			if (s == null) return "";
+			int i = s.StartsWith("N'") ? 2 : s.StartsWith("'") ? 1 : 0;
+			if (i > 0 && s.Length > i && s.EndsWith("'")) return s.Substring(i, s.Length - i - 1);
+			return s.Replace("'", "''");
 		}
 
 		public void clear()

@@ -1078,7 +1078,7 @@ public class controller
 		string module_cp = oXml.getAttr("cp", nodeClass.ParentNode);
 		string module_id = oXml.getAttr("id", nodeClass.ParentNode.ParentNode);
 		ocm.setSession("$TBLogProjID", module_id);
-		ocm.setSession("$TBLogProjModuleCP", module_cp);
+		ocm.setSession("$TBLogProjModuleName", module_cp);
 		if (module_id != "") module_id += "/";
 		ocm.setSession("xmlDir", module_id);
 		string route = oXml.getAttr("xsl", nodeClass);
