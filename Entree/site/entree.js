@@ -92,10 +92,11 @@ function closeme(call) {
 	if (call && window.opener && window.opener[call]) window.opener[call]();
 	window.close();
 }
-// the opener of a closed popup shows its page again with what it holds
+// the opener of a closed popup shows its page again with what it holds (_REFRESH keeps what is posted, though the popup
+// was another page of the session)
 function reloadPage() {
 	setv("REFRESHACTION", "true");
-	form().submit();
+	go("", "_REFRESH");
 }
 // an AJAX page: the page as XML (xml.aspx), made HTML here with this stylesheet
 function ajaxPage(enid) {
