@@ -99,6 +99,9 @@ INSERT IGNORE INTO _en_user (uid, loginid, password, fullname, email, pickorder,
 INSERT IGNORE INTO _en_acl (objid, pobjid) VALUES ('PT01', 'PT01'), ('WG01', 'PT01'), ('AP01', 'AP01'), ('AP02', 'AP02');
 INSERT IGNORE INTO _en_aclentry (entryid, objid, uid, role) VALUES ('E01', 'PT01', 'U01', 'rd'), ('E02', 'PT01', 'U02', 'rd'),
   ('E03', 'AP01', 'U01', 'rd,cr,ed,de'), ('E04', 'AP01', 'U02', 'rd'), ('E05', 'AP02', 'U01', 'rd,cr,ed,de'), ('E06', 'AP02', 'U02', 'rd');
+-- the application's role "editor" (rule role(editor)) is alice's
+INSERT IGNORE INTO _en_approle (classid, rolename, role) VALUES ('CL01', 'editor', 'ED');
+INSERT IGNORE INTO _en_aclrole (entryid, role) VALUES ('E03', 'ED');
 -- the menu's ACL: bob does not see "New contact" (rd 'x' shows an item, anything else hides it)
 INSERT IGNORE INTO _en_appmenuacl (appid, menuid, ugid, rd, tp) VALUES ('AP01', 'm_new', 'U02', '', 'u');
 INSERT IGNORE INTO places (code, name, parent) VALUES ('AN', 'Andalucía', NULL), ('AR', 'Aragón', NULL), ('GA', 'Galicia', NULL),

@@ -33,13 +33,17 @@ namespace Entree.Tests
 		}
 
 		[Fact]
-		public void RuleHidesTheCompanyOfAPrivateContact()
+		public void RulesHideAFieldByTheRecordsValueAndButtonsByTheUsersRole()
 		{
 			var b = SignIn();
 			Open(b, "C03");
 			Assert.DoesNotContain("<label>Company</label>", b.Page);
 			Open(b, "C01");
 			Assert.Matches(new Regex("<label>Company</label>\\s*<span class=\"value\">Aceites del Sur</span>"), b.Page);
+			Assert.Contains(">Delete</button>", b.Page);
+			var bob = SignIn("bob", "bob123");
+			Open(bob, "C01");
+			Assert.DoesNotContain(">Delete</button>", bob.Page);
 		}
 
 		[Fact]
