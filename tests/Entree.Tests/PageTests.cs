@@ -33,7 +33,7 @@ namespace Entree.Tests
 		}
 
 		[Fact]
-		public void RulesHideAFieldByTheRecordsValueAndButtonsByTheUsersRole()
+		public void RulesHideAFieldOrAButtonAndMakeAFieldReadOnly()
 		{
 			var b = SignIn();
 			Open(b, "C03");
@@ -44,6 +44,9 @@ namespace Entree.Tests
 			var bob = SignIn("bob", "bob123");
 			Open(bob, "C01");
 			Assert.DoesNotContain(">Delete</button>", bob.Page);
+			Open(b, "C01", "_EDIT");
+			Assert.Contains("<input type=\"text\" name=\"df.name\"", b.Page);
+			Assert.Contains("<span class=\"value\">ana@example.com</span>", b.Page);
 		}
 
 		[Fact]
