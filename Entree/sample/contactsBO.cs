@@ -1,3 +1,4 @@
+using System.Xml;
 using com.entree.kernel;
 using com.entree.utility;
 
@@ -5,7 +6,8 @@ namespace contacts
 {
 	/// <summary>
 	/// The contact form's BO (entree.xml: contacts_form class="contactsBO"): deletes a contact (the default BO deletes
-	/// nothing) and copies one (the custom action _COPY); both go on to the next page through _URL.
+	/// nothing) and copies one (the custom action _COPY); both go on to the next page through _URL. As the class of the
+	/// page's sub-form (Section _sub_form) it lists the other contacts of the city.
 	/// </summary>
 	public class contactsBO : entreeBO
 	{
@@ -29,6 +31,20 @@ namespace contacts
 				+ "', name, email, phone, city, note, kind, company, street, zip, '" + ocm.CreateGUID() + "' from contacts where id = " + key());
 			ocm.setargv("_KEY.df", "df.id='" + id + "'");
 			ocm.setargv("_URL", "contacts_form|action=_EDIT");
+		}
+
+		public override void infoPostDispatch(XmlNode nd, string clipid)
+		{
+			XmlNode city = oXML.selectNode("//Field[@id='df.city']");
+			if (city == null) return;
+			db.Execute("select name from contacts where city = N'" + ocm.EscapeSQL(oXML.getAttr("value", city)) + "' and id <> " + key() + " order by name");
+			while (db.next())
+			{
+				oXML.addElem("Field", nd);
+				oXML.setAttr("rd", "true");
+				oXML.setAttr("value", db.rs("name"));
+			}
+			db.rsClose();
 		}
 	}
 

@@ -63,10 +63,12 @@ namespace Entree.Tests
 		}
 
 		[Fact]
-		public void IncludedSubFormShowsTheAddress()
+		public void SubFormsShowTheAddressAndTheOthersOfTheCity()
 		{
+			site.Sql("insert into contacts (id, name, city) values ('D20', 'Zz Neighbour', 'Madrid')");
 			var b = SignIn();
 			Open(b, "C01");
+			Assert.Matches(new Regex("<legend>In the same city</legend>\\s*<div class=\"field\">\\s*<label>\\s*</label>\\s*<span class=\"value\">Zz Neighbour</span>"), b.Page);
 			Assert.Matches(new Regex("<legend>Address</legend>\\s*<div class=\"field\">\\s*<label>Street</label>\\s*<span class=\"value\">Calle Mayor 1</span>"), b.Page);
 		}
 
