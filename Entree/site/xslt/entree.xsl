@@ -141,7 +141,7 @@
 </xsl:template>
 
 <!-- a frame: its columns, their elements, a block of rich text -->
-<xsl:template match="Frame"><div class="frame"><xsl:apply-templates select="Column"/></div></xsl:template>
+<xsl:template match="Frame[Column]"><div class="frame"><xsl:apply-templates select="Column"/></div></xsl:template>
 <xsl:template match="Column"><div class="column" style="width:{@wd}"><xsl:apply-templates select="Element"/></div></xsl:template>
 <xsl:template match="Frame//Element"><div class="element"><h2><xsl:value-of select="@cp"/></h2><xsl:apply-templates select="*"/></div></xsl:template>
 <xsl:template match="Block"><div class="block"><xsl:value-of select="@value" disable-output-escaping="yes"/></div></xsl:template>
