@@ -437,7 +437,7 @@ namespace Kernel
                         strError = GetError_OperPinPad(res);
                         if (strError != null)
                         {
-                            if (CheckErrorTimeout(res, ticket_num))
+                            if (CheckErrorTimeout(res, ticket_num, buffer))
                                 strError = null;
                         }
 
@@ -460,7 +460,7 @@ namespace Kernel
                             strError = GetError_OperComContable(res);
                             if (strError != null)
                             {
-                                if (CheckErrorTimeout(res, ticket_num))
+                                if (CheckErrorTimeout(res, ticket_num, buffer))
                                     strError = null;
                             }
 
@@ -656,7 +656,7 @@ namespace Kernel
         /// <param name="_error">Código del error devuelto</param>
         /// <param name="_factura">Factura</param>
         /// <returns>true si la operacion ha sido autorizada</returns>
-        private bool CheckErrorTimeout(int _error,string _factura)
+        private bool CheckErrorTimeout(int _error,string _factura, System.Text.StringBuilder buffer)
         {
             try
             {
@@ -668,7 +668,7 @@ namespace Kernel
 
                     string tipo_operacion = "PAGO";
                     string resultado = "AUTORIZADA";
-                    System.Text.StringBuilder buffer = new System.Text.StringBuilder(10 * 1024);
+                    buffer.Clear();
                     int res = ClienteTpvpcLatente.ClsTpvpcLatente.fnDllOperConsulta(null,null,_factura, null,null, tipo_operacion, resultado, "0", buffer, buffer.Capacity);
 
                     string strError3 = "";

@@ -234,7 +234,7 @@ namespace Kernel
                 // Establece la alineacion de la imagen       
                 Allign(Logic_Print.AlignTypus.Center);
 
-                using (Bitmap imageTemp = System.Drawing.Image.FromFile("Images\\" + ConfigurationSettings.AppSettings["Logo"].ToString()) as Bitmap)
+                using (Bitmap imageTemp = System.Drawing.Image.FromFile("Images/" + ConfigurationSettings.AppSettings["Logo"].ToString()) as Bitmap)
                 {
                     if (imageTemp.Width % 8 != 0 || imageTemp.Height % 8 != 0)
                     {
@@ -480,8 +480,8 @@ namespace Kernel
                         }
                         else if (_operacion_en_curso.operacion.Descuento.Importe_fijo != 0)
                         {
-                            base_imponible_descuento = Math.Round(_operacion_en_curso.operacion.Descuento.Importe_fijo - (_operacion_en_curso.operacion.Descuento.Importe_fijo * Convert.ToDecimal(ConfigurationSettings.AppSettings["iva_defecto"]) / 100), 2, MidpointRounding.AwayFromZero);
-                            iva_descuento = Math.Round(_operacion_en_curso.operacion.Descuento.Importe_fijo * Convert.ToDecimal(ConfigurationSettings.AppSettings["iva_defecto"]) / 100, 2, MidpointRounding.AwayFromZero);
+                            base_imponible_descuento = Math.Round(_operacion_en_curso.operacion.Descuento.Importe_fijo / (1 + Convert.ToDecimal(ConfigurationSettings.AppSettings["iva_defecto"]) / 100), 2, MidpointRounding.AwayFromZero);
+                            iva_descuento = _operacion_en_curso.operacion.Descuento.Importe_fijo - base_imponible_descuento;
                         }
                         base_imponible -= base_imponible_descuento;
                         pvp -=(base_imponible_descuento + iva_descuento);
