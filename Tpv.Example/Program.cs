@@ -5,6 +5,8 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows.Forms;
 
 namespace Tpv.Example
@@ -15,6 +17,10 @@ namespace Tpv.Example
     /// busca un SKU (tercer argumento; si no, 000000100001) en la rejilla de productos como la pantalla de venta y la escribe.
     /// Después vende ese SKU y otro con el código de descuento BIENVENIDA10, cobra en efectivo con cambio, factura y escribe el
     /// ticket; y devuelve la segunda línea contra ese ticket. Los MessageBox del núcleo se cierran sin aceptarlos y se escriben.
+    /// Con los dispositivos (pc_tactil): imprime el ticket de la venta, abre el cajón y muestra el total en el visor; cobra otra
+    /// venta con tarjeta en el datáfono, que imprime sus recibos, e imprime su ticket. Las impresoras son ficheros .prn en la
+    /// carpeta del programa (stubs/winspool); el visor es un pseudoterminal que el programa abre con el nombre visor
+    /// (puerto_visor) y del que escribe al final lo que recibió.
     /// </summary>
     static class Program
     {
@@ -31,6 +37,7 @@ namespace Tpv.Example
                 }
             };
             mensajes.Start();
+            int visor = Visor();
             try
             {
                 using (CsKernel kernel = new CsKernel())
@@ -69,6 +76,10 @@ namespace Tpv.Example
                     venta.SetFactura();
                     venta.SaveRemote_operacion();
                     Escribir("Venta", venta);
+                    kernel.Logic_Print.PrintFactura(venta, false, false);
+                    kernel.Logic_Print.OpenCashDrawer();
+                    kernel.Logic_Visor.Clear();
+                    kernel.Logic_Visor.WriteLine("TOTAL " + venta.GetPVP().ToString("0.00"));
 
                     // la devolución de la segunda línea contra su ticket: se devuelve en efectivo lo cobrado de más
                     Logic_Operacion_en_curso original = kernel.Logic_Operacion.LoadOperacionByTicket(Convert.ToInt32(kernel.Logic_Operacion.Format_devolucion(Ticket(venta))));
@@ -83,7 +94,22 @@ namespace Tpv.Example
                     devolucion.SetFactura();
                     devolucion.SaveRemote_operacion();
                     Escribir("Devolución del ticket " + Ticket(original), devolucion);
+
+                    // otra venta, cobrada con tarjeta en el datáfono (imprime las copias del comercio y del cliente), y su ticket
+                    Logic_Operacion_en_curso con_tarjeta = new Logic_Operacion_en_curso(kernel);
+                    con_tarjeta.SetOperacion((int)Logic_Operacion.Tipo_operacion.Venta);
+                    con_tarjeta.SetOperacionDetalle("000000200003", 0);
+                    con_tarjeta.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Tarjeta);
+                    if (!con_tarjeta.Cobrar(con_tarjeta.GetResumen_venta(), 0)) return 1;
+                    con_tarjeta.SetFactura();
+                    con_tarjeta.SaveRemote_operacion();
+                    kernel.Logic_Print.PrintFactura(con_tarjeta, false, false);
+                    Escribir("Venta con tarjeta", con_tarjeta);
                 }
+                Console.WriteLine("Impresora ticket: " + new System.IO.FileInfo("ticket.prn").Length + " bytes en ticket.prn");
+                byte[] leido = new byte[4096];
+                int n = read(visor, leido, leido.Length);
+                Console.WriteLine("Visor: " + string.Concat(leido.Take(Math.Max(n, 0)).Select(b => b < 32 ? "<" + b.ToString("X2") + ">" : ((char)b).ToString())));
                 return 0;
             }
             catch (Exception ex)
@@ -91,6 +117,27 @@ namespace Tpv.Example
                 Console.Error.WriteLine(ex.Message);
                 return 1;
             }
+        }
+
+        [DllImport("libc")] static extern int posix_openpt(int flags);
+        [DllImport("libc")] static extern int grantpt(int fd);
+        [DllImport("libc")] static extern int unlockpt(int fd);
+        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] static extern int symlink(string target, string linkpath);
+        [DllImport("libc")] static extern int read(int fd, byte[] buf, int count);
+
+        /// <summary>
+        /// El visor del cliente: un pseudoterminal (O_RDWR | O_NOCTTY | O_NONBLOCK) cuyo lado del puerto serie se llama visor en la
+        /// carpeta del programa; devuelve el otro lado, el que lee lo que muestra.
+        /// </summary>
+        static int Visor()
+        {
+            int visor = posix_openpt(0x2 | 0x100 | 0x800);
+            grantpt(visor);
+            unlockpt(visor);
+            System.IO.File.Delete("visor");
+            symlink(Marshal.PtrToStringAnsi(ptsname(visor)), "visor");
+            return visor;
         }
 
         static string Ticket(Logic_Operacion_en_curso _operacion)
