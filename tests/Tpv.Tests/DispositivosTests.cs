@@ -191,9 +191,16 @@ namespace Tpv.Tests
                 {
                     kernel.Logic_Visor.Clear();
                     kernel.Logic_Visor.WriteLine("TOTAL 79,90");
+                    // el pseudoterminal entrega lo escrito poco después
+                    string esperado = "\u001BI\u0016TOTAL 79,90\n\r", recibido = "";
                     byte[] leido = new byte[256];
-                    int n = read(visor, leido, leido.Length);
-                    Assert.Equal("\u001BI\u0016TOTAL 79,90\n\r", Encoding.ASCII.GetString(leido, 0, Math.Max(n, 0)));
+                    for (int i = 0; i < 100 && recibido.Length < esperado.Length; i++)
+                    {
+                        int n = read(visor, leido, leido.Length);
+                        if (n > 0) recibido += Encoding.ASCII.GetString(leido, 0, n);
+                        else System.Threading.Thread.Sleep(20);
+                    }
+                    Assert.Equal(esperado, recibido);
                 }
             }
             finally
