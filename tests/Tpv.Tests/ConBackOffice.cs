@@ -1,4 +1,5 @@
 using BackOffice;
+using Kernel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -10,6 +11,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
+using Xunit;
 
 namespace Tpv.Tests
 {
@@ -66,6 +68,19 @@ namespace Tpv.Tests
         public static string[] Filas(DataGridView _rejilla)
         {
             return ((DataTable)_rejilla.DataSource).Rows.Cast<DataRow>().Select(f => string.Join("|", f.ItemArray)).ToArray();
+        }
+
+        /// <summary>
+        /// Entra el usuario del terminal y empieza una venta con una línea por SKU.
+        /// </summary>
+        public static Logic_Operacion_en_curso Venta(CsKernel _kernel, params string[] _skus)
+        {
+            _kernel.Logic_Usuario.ValidateUsuario("tpv", "tpv");
+            Logic_Operacion_en_curso venta = new Logic_Operacion_en_curso(_kernel);
+            venta.SetOperacion((int)Logic_Operacion.Tipo_operacion.Venta);
+            foreach (string sku in _skus)
+                Assert.NotEqual(0, venta.SetOperacionDetalle(sku, 0));
+            return venta;
         }
 
         /// <summary>

@@ -28,16 +28,6 @@ namespace Tpv.Tests
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
         }
 
-        static Logic_Operacion_en_curso Venta(CsKernel _kernel, params string[] _skus)
-        {
-            _kernel.Logic_Usuario.ValidateUsuario("tpv", "tpv");
-            Logic_Operacion_en_curso venta = new Logic_Operacion_en_curso(_kernel);
-            venta.SetOperacion((int)Logic_Operacion.Tipo_operacion.Venta);
-            foreach (string sku in _skus)
-                Assert.NotEqual(0, venta.SetOperacionDetalle(sku, 0));
-            return venta;
-        }
-
         static bool CobrarConTarjeta(Logic_Operacion_en_curso _operacion, decimal _importe)
         {
             _operacion.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Tarjeta);

@@ -28,19 +28,6 @@ namespace Tpv.Tests
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
         }
 
-        /// <summary>
-        /// Entra el usuario del terminal y empieza una venta con una línea por SKU.
-        /// </summary>
-        static Logic_Operacion_en_curso Venta(CsKernel _kernel, params string[] _skus)
-        {
-            _kernel.Logic_Usuario.ValidateUsuario("tpv", "tpv");
-            Logic_Operacion_en_curso venta = new Logic_Operacion_en_curso(_kernel);
-            venta.SetOperacion((int)Logic_Operacion.Tipo_operacion.Venta);
-            foreach (string sku in _skus)
-                Assert.NotEqual(0, venta.SetOperacionDetalle(sku, 0));
-            return venta;
-        }
-
         static void CobrarEnEfectivo(Logic_Operacion_en_curso _operacion, decimal _importe)
         {
             _operacion.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Efectivo);
