@@ -1,6 +1,6 @@
 -- entree's database for MariaDB: every table that the engine's SQL names, and the seed of the sample site
--- (a portal with a workgroup, the applications "Contacts" and "Places", two users, their ACL and menu ACL, contacts,
--- places, the home page's frame and news). Loaded by .ci/mariadb into the database entree, made anew each time.
+-- (a portal with a workgroup, the applications "Contacts" and "Places", two users and the guest, their ACL and menu ACL,
+-- contacts, places, the home page's frame and news, two external links). Loaded by .ci/mariadb into the database entree, made anew each time.
 -- The engine's connection sets sql_mode ANSI_QUOTES,NO_BACKSLASH_ESCAPES (web.config).
 SET NAMES utf8mb4;
 
@@ -82,7 +82,11 @@ CREATE TABLE IF NOT EXISTS _en_mc_todo (objid varchar(40), touid varchar(40), fr
 
 -- the sample application
 CREATE TABLE IF NOT EXISTS contacts (id varchar(40) PRIMARY KEY, name nvarchar(100), email varchar(100), phone varchar(40), city nvarchar(60),
-  note nvarchar(1000), kind varchar(20), company nvarchar(100), nextcall date, street nvarchar(100), zip varchar(10), bio varchar(40));
+  note nvarchar(1000), kind varchar(20), company nvarchar(100), nextcall date, street nvarchar(100), zip varchar(10), bio varchar(40),
+  files varchar(40));
+-- the site's system log (setting entreeSysLog, the class contacts.syslogBO): a row a request
+CREATE TABLE IF NOT EXISTS syslog (startdt datetime, enddt datetime, userid varchar(40), clientip varchar(40), appid varchar(40),
+  enid varchar(255), action varchar(255), module nvarchar(255), error nvarchar(1000));
 -- regions (no parent) and their cities
 CREATE TABLE IF NOT EXISTS places (code varchar(10) PRIMARY KEY, name nvarchar(60), parent varchar(10));
 
@@ -95,10 +99,13 @@ INSERT IGNORE INTO _en_application (objid, objname, classid, pobjid, status, seq
 -- passwords: alice123 and bob123, stored as sha-256 of uid + password (common.GetDigest)
 INSERT IGNORE INTO _en_user (uid, loginid, password, fullname, email, pickorder, deflanguage, defgrpid, defappid) VALUES
   ('U01', 'alice', '724b72a733a7c59679cfead43a20e1ab0a6bd06b131c564d97047e777ddc7b2e', 'Alice Editor', 'alice@localhost', 1, '', 'PT01', 'AP01'),
-  ('U02', 'bob', '26df7c03797bfe0bfceadd265a31b7a74af170d7a71e76674f71aef14259235b', 'Bob Reader', 'bob@localhost', 2, '', 'PT01', 'AP01');
+  ('U02', 'bob', '26df7c03797bfe0bfceadd265a31b7a74af170d7a71e76674f71aef14259235b', 'Bob Reader', 'bob@localhost', 2, '', 'PT01', 'AP01'),
+  ('U00', 'guest', NULL, 'Guest', NULL, 9, '', 'WG01', 'AP02');
+-- the guest (setting AllowAnonymousAccount) is who comes without signing in (with no password, the login page never lets him in): he reads the places
 INSERT IGNORE INTO _en_acl (objid, pobjid) VALUES ('PT01', 'PT01'), ('WG01', 'PT01'), ('AP01', 'AP01'), ('AP02', 'AP02');
 INSERT IGNORE INTO _en_aclentry (entryid, objid, uid, role) VALUES ('E01', 'PT01', 'U01', 'rd'), ('E02', 'PT01', 'U02', 'rd'),
-  ('E03', 'AP01', 'U01', 'rd,cr,ed,de'), ('E04', 'AP01', 'U02', 'rd'), ('E05', 'AP02', 'U01', 'rd,cr,ed,de'), ('E06', 'AP02', 'U02', 'rd');
+  ('E03', 'AP01', 'U01', 'rd,cr,ed,de'), ('E04', 'AP01', 'U02', 'rd'), ('E05', 'AP02', 'U01', 'rd,cr,ed,de'), ('E06', 'AP02', 'U02', 'rd'),
+  ('E07', 'PT01', 'U00', 'rd'), ('E08', 'AP02', 'U00', 'rd');
 -- the application's role "editor" (rule role(editor)) is alice's
 INSERT IGNORE INTO _en_approle (classid, rolename, role) VALUES ('CL01', 'editor', 'ED');
 INSERT IGNORE INTO _en_aclrole (entryid, role) VALUES ('E03', 'ED');
@@ -130,3 +137,7 @@ INSERT IGNORE INTO _sf_news (id, html, sort) VALUES ('AP01', 'NW01', 1);
 INSERT IGNORE INTO _en_richtext (id, tp, text, timestamp) VALUES
   ('FS01', 'A', '<Frame><Column id="c1" wd="60%"><Element tp="calls" cp="Next calls"/></Column><Column id="c2" wd="40%"><Element tp="news" cp="News"/></Column></Frame>', '2024-01-01'),
   ('NW01', 'U', '<p>Welcome to <b>Contacts</b>: the people we work with.</p>', '2024-01-01');
+-- external links (entree.aspx?LINKID=...): a contact's page for who signs in, a place's page for anyone (anonymous)
+INSERT IGNORE INTO _en_extlink (linkid, appid, linkdetail, anonymous) VALUES
+  ('ANA', 'AP01', '_enid=contacts_form&_Action=_OPEN&_AppID=AP01&_KEY.df=df.id%3D%27C01%27', 'N'),
+  ('SEVILLA', 'AP02', '_enid=places_form&_Action=_OPEN&_AppID=AP02&_KEY.df=df.code%3D%27SVQ%27', 'Y');

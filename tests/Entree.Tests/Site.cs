@@ -142,6 +142,17 @@ namespace Entree.Tests
 
 		public string Submit(params (string name, string value)[] set) => SubmitTo("/entree.aspx", set);
 
+		/// <summary>Submit with a file chosen in the file field name (the page's form is multipart)</summary>
+		public string Upload(string name, string file, byte[] data, params (string name, string value)[] set)
+		{
+			var d = Fields();
+			foreach (var (n, v) in set) d[n] = v;
+			var c = new MultipartFormDataContent();
+			foreach (var f in d) c.Add(new StringContent(f.Value), f.Key);
+			c.Add(new ByteArrayContent(data), name, file);
+			return read(client.PostAsync("/entree.aspx", c).Result);
+		}
+
 		public string SubmitTo(string path, params (string name, string value)[] set)
 		{
 			var d = Fields();

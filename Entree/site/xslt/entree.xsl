@@ -36,7 +36,8 @@
 <xsl:template match="Element"/>
 <xsl:template match="Element[@tp='p_welcome']">
 <div class="welcome"><xsl:value-of select="$cp/Item[@id='welcome']/@cp"/>&#160;<xsl:value-of select="WelcomeMessage/@user"/>
-&#160;<a href="javascript:langSubmit('')">English</a>&#160;<a href="javascript:langSubmit('es')">Español</a></div>
+&#160;<a href="javascript:langSubmit('')">English</a>&#160;<a href="javascript:langSubmit('es')">Español</a>
+&#160;<a href="login.aspx"><xsl:value-of select="$cp/Item[@id='signin']/@cp"/></a></div>
 </xsl:template>
 <xsl:template match="Element[@tp='p_plist']">
 <ul class="portals">
@@ -113,6 +114,16 @@
 <xsl:if test="not(@rd='true' or @disable='true')"><input type="hidden" name="$PRE.{@id}" value="{@prevalue}"/></xsl:if>
 </div>
 </xsl:template>
+<!-- a field's files, each a link that downloads it (a picture's link shows its thumbnail, the prefix thn_); a file to upload -->
+<xsl:template match="Field[@tp='Attachment' or @tp='ImageRef']">
+<div class="field"><label><xsl:value-of select="@cp"/></label>
+<span class="value"><xsl:for-each select="Attach"><a href="{@urlprefix}{@id}{@urlsuffix}">
+<xsl:if test="contains('|jpg|jpeg|jpe|gif|', concat('|', translate(substring-after(@id, '.'), 'JPEGIF', 'jpegif'), '|'))"><img src="{@urlprefix}thn_{@id}{@urlsuffix}" alt=""/></xsl:if>
+<xsl:value-of select="@value"/></a> (<xsl:value-of select="@size"/> KB)&#160;</xsl:for-each></span>
+<xsl:if test="not(@rd='true' or @disable='true')"><input type="hidden" name="{@id}" value="{@value}"/><input type="hidden" name="$PRE.{@id}" value="{@prevalue}"/></xsl:if>
+</div>
+</xsl:template>
+<xsl:template match="Field[@tp='Upload']"><div class="field"><label><xsl:value-of select="@cp"/></label><input type="file" name="{@id}"/></div></xsl:template>
 <xsl:template match="Button">
 <xsl:choose>
 <xsl:when test="@popup='1'"><button type="button" onclick="popupSubmit('{@enid}','{@action}')"><xsl:value-of select="@cp"/></button></xsl:when>

@@ -1387,6 +1387,7 @@ namespace com.entree.kernel
 			while ( db.next() ) {
 				name  = db.rs( "name" );
 				fname = urlEncodeToUtf8(name);
+				oXML.addElem("Attach",extent);
 				oXML.setAttr("value", name );
 				oXML.setAttr("escfname", fname );
 				oXML.setAttr("id", urlEncodeToUtf8(db.rs("id")));
@@ -1395,7 +1396,6 @@ namespace com.entree.kernel
 				oXML.setAttr("folder",  db.rs("folder" ) );
 				oXML.setAttr("urlprefix", ocm.Application("entree")+"?ATTID=" );
 				oXML.setAttr("urlsuffix", "&WINID="+ocm.argv( "_window" )+"&ORGFNAME=/"+ fname );
-				oXML.addElem("Attach",extent);
 			}
 
 			db.rsClose();
@@ -3693,6 +3693,7 @@ namespace com.entree.kernel
 				}
 				catch(Exception) {
 					path = ocm.prepareUploadPath(true);
+					System.IO.File.Move( ocm.Application( "UploadPath" ) + sp[1], path[0] + sp[1] );
 				}
 			}
 
@@ -3703,7 +3704,7 @@ namespace com.entree.kernel
 			decimal fsize = Convert.ToDecimal(filesize) / 1000;
 
 			db.ExecuteUpdate("insert into \"_en_attachobject\" (pid, tp, id, name, \"size\", \"date\", folder, path) values ('"+
-				trimQuote(id)+sept+tp+sept+fileid+sept+ocm.EscapeSQL(ocm.argv(name))+sept+fsize.ToString("0.#")+"'," + ocm.saveDateTime(DateTime.Now) +" ,'"+ path + sept + refpath.Replace("\\", "/") +"')");
+				trimQuote(id)+sept+tp+sept+fileid+sept+ocm.EscapeSQL(ocm.argv(name))+sept+fsize.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)+"'," + ocm.saveDateTime(DateTime.Now) +" ,'"+ path + sept + refpath.Replace("\\", "/") +"')");
 			if (tp.ToLower()=="image") 
 			{
 				string	sw = "";

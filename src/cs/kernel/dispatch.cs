@@ -1296,7 +1296,7 @@ public class controller
 		else if (ocm.Session("token").Equals(""))
 		{
 			res.Clear();
-			res.StatusCode = 304;
+			res.StatusCode = 403;
 			res.Write("Access Denied!");
 			return true;
 		}
