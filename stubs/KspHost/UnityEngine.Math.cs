@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x, y;
 
@@ -26,10 +26,6 @@ namespace UnityEngine
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-        public bool Equals(Vector2 other) => this == other;
-        public override bool Equals(object obj) => obj is Vector2 v && this == v;
-        public override int GetHashCode() => (x, y).GetHashCode();
         public override string ToString() => $"({x}, {y})";
     }
 
@@ -51,7 +47,7 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     }
 
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         public float x, y, width, height;
 
@@ -71,10 +67,6 @@ namespace UnityEngine
 
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
-
-        public bool Equals(Rect other) => this == other;
-        public override bool Equals(object obj) => obj is Rect r && this == r;
-        public override int GetHashCode() => (x, y, width, height).GetHashCode();
     }
 
     public struct Bounds

@@ -185,9 +185,8 @@ namespace UnityEngine.UIElements
             set
             {
                 if (EqualityComparer<TValueType>.Default.Equals(_value, value)) return;
-                var previous = _value;
                 SetValueWithoutNotify(value);
-                SendEvent(new ChangeEvent<TValueType>(previous, value));
+                SendEvent(new ChangeEvent<TValueType>(value));
             }
         }
 
@@ -237,13 +236,8 @@ namespace UnityEngine.UIElements
 
     public class ChangeEvent<T> : EventBase
     {
-        public ChangeEvent(T previousValue, T newValue)
-        {
-            this.previousValue = previousValue;
-            this.newValue = newValue;
-        }
+        public ChangeEvent(T newValue) => this.newValue = newValue;
 
-        public T previousValue { get; }
         public T newValue { get; }
     }
 

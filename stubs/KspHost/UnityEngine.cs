@@ -233,9 +233,7 @@ namespace UnityEngine
         internal bool Started;
         internal IEnumerator Coroutine;
 
-        public bool enabled { get; set; } = true;
-
-        internal bool IsActiveAndEnabled => !Destroyed && enabled && gameObject.activeInHierarchy;
+        internal bool IsActiveAndEnabled => !Destroyed && gameObject.activeInHierarchy;
 
         internal override void ResetMessages() => _awake = _enabledSent = Started = false;
 
@@ -244,7 +242,7 @@ namespace UnityEngine
         {
             if (!gameObject.activeInHierarchy) { if (_enabledSent) { _enabledSent = false; Engine.Send(this, "OnDisable"); } return; }
             if (!_awake) { _awake = true; Engine.Send(this, "Awake"); }
-            if (enabled && !_enabledSent && !Destroyed) { _enabledSent = true; Engine.Send(this, "OnEnable"); }
+            if (!_enabledSent && !Destroyed) { _enabledSent = true; Engine.Send(this, "OnEnable"); }
         }
 
         internal override void Remove()
