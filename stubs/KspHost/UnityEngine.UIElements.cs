@@ -452,14 +452,6 @@ namespace UnityEngine.UIElements
         /// <summary>The value as the destination type, by the converter between the two, else as it is.</summary>
         internal object Convert(object value, Type destination) =>
             _converters.TryGetValue((value.GetType(), destination), out var converter) ? converter.DynamicInvoke(value) : value;
-
-        public bool TryConvert<TSource, TDestination>(ref TSource source, out TDestination destination)
-        {
-            destination = default;
-            if (!_converters.TryGetValue((typeof(TSource), typeof(TDestination)), out var converter)) return false;
-            destination = ((TypeConverter<TSource, TDestination>)converter)(ref source);
-            return true;
-        }
     }
 
     public static class ConverterGroups

@@ -220,23 +220,4 @@ public class KernelPluginTests
         Assert.Null(renamed.Game.UI.LoadingBarText);
         Assert.Contains(renamed.Log.Lines, l => l.StartsWith("[Warning] The 'K.E.R.N.E.L: Preparing planet art' loading step didn't run"));
     }
-
-    [Fact]
-    public void ConvertersTurnABoolIntoDisplayAndArrowRotation()
-    {
-        Host.Start();
-        bool on = true, off = false;
-
-        Assert.True(ConverterGroups.TryGetConverterGroup("KernelBoolToDisplay", out var display));
-        display.TryConvert(ref on, out StyleEnum<DisplayStyle> shown);
-        display.TryConvert(ref off, out StyleEnum<DisplayStyle> hidden);
-        Assert.Equal((DisplayStyle.Flex, DisplayStyle.None), (shown.value, hidden.value));
-        Assert.True(ConverterGroups.TryGetConverterGroup("KernelInvertedBoolToDisplay", out var inverted));
-        inverted.TryConvert(ref on, out StyleEnum<DisplayStyle> invertedOn);
-        Assert.Equal(DisplayStyle.None, invertedOn.value);
-        Assert.True(ConverterGroups.TryGetConverterGroup("KernelBoolToOpenArrow", out var arrow));
-        arrow.TryConvert(ref on, out StyleRotate open);
-        arrow.TryConvert(ref off, out StyleRotate closed);
-        Assert.Equal((90f, 0f), (open.value.angle.value, closed.value.angle.value));
-    }
 }

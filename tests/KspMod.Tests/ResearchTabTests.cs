@@ -127,4 +127,20 @@ public class ResearchTabTests
         Engine.Tick();
         Assert.Equal("  Radiation Scan (Grasslands, Low orbit): No field report has been filed here yet.", Report());
     }
+
+    [Fact]
+    public void ConvertersTurnABoolIntoDisplayAndArrowRotation()
+    {
+        var host = OpenStarMap(); // Kerbin is selected first, its areas closed
+        var open = host.SidebarArea("Grasslands");
+        var closed = host.SidebarArea("Shores");
+        open.Q<Button>("header").Click();
+        Engine.Tick();
+        host.SidebarExperiment("Grasslands", "Crew Observation, Landed").Click(); // it has a field report
+        Engine.Tick();
+
+        Assert.Equal((DisplayStyle.Flex, DisplayStyle.None), (open.Q("experiments").style.display.value, closed.Q("experiments").style.display.value));
+        Assert.Equal(DisplayStyle.None, host.Sidebar.Q("report-hint").style.display.value);
+        Assert.Equal((90f, 0f), (open.Q("arrow").style.rotate.value.angle.value, closed.Q("arrow").style.rotate.value.angle.value));
+    }
 }
