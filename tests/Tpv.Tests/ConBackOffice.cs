@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -81,6 +82,24 @@ namespace Tpv.Tests
             foreach (string sku in _skus)
                 Assert.NotEqual(0, venta.SetOperacionDetalle(sku, 0));
             return venta;
+        }
+
+        /// <summary>
+        /// Los bytes que ha recibido la impresora _nombre desde la última vez (un carácter por byte); la deja vacía.
+        /// </summary>
+        public static string Impreso(string _nombre)
+        {
+            string fichero = _nombre + ".prn";
+            if (!File.Exists(fichero)) return "";
+            string bytes = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(fichero));
+            File.Delete(fichero);
+            return bytes;
+        }
+
+        // una línea del ticket a dos columnas (47 caracteres)
+        public static string Linea(string _izquierda, string _derecha)
+        {
+            return _izquierda.PadRight(47 - _derecha.Length) + _derecha;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using Kernel;
 using Model;
 using System;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -32,24 +31,6 @@ namespace Tpv.Tests
         {
             _operacion.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Tarjeta);
             return _operacion.Cobrar(_importe, 0);
-        }
-
-        /// <summary>
-        /// Los bytes que ha recibido la impresora _nombre desde la última vez (un carácter por byte); la deja vacía.
-        /// </summary>
-        static string Impreso(string _nombre)
-        {
-            string fichero = _nombre + ".prn";
-            if (!File.Exists(fichero)) return "";
-            string bytes = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(fichero));
-            File.Delete(fichero);
-            return bytes;
-        }
-
-        // una línea del ticket a dos columnas (47 caracteres)
-        static string Linea(string _izquierda, string _derecha)
-        {
-            return _izquierda.PadRight(47 - _derecha.Length) + _derecha;
         }
 
         [Fact]
