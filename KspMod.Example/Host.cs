@@ -159,9 +159,12 @@ public sealed class Host
         SidebarArea(area).Q("experiments").Children().Where(row => RowText(row) == experiment).Select(row => row.Q<Button>("experiment")).First();
 
     static string RowText(VisualElement row) =>
-        row.Q<Label>("name").text + (row.Q("situation").style.display.value == DisplayStyle.Flex ? ", " + row.Q<Label>("situation").text : "");
+        row.Q<Label>("name").text + (Shown(row.Q("situation")) ? ", " + row.Q<Label>("situation").text : "");
 
-    static IEnumerable<VisualElement> Descendants(VisualElement element) =>
+    static bool Shown(VisualElement element) => element.style.display.value == DisplayStyle.Flex;
+
+    /// <summary>The element's children and theirs, depth first.</summary>
+    public static IEnumerable<VisualElement> Descendants(VisualElement element) =>
         element.Children().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
     /// <summary>The system map as text: a line per column with its bodies and their sizes, [the selected one],
@@ -191,7 +194,6 @@ public sealed class Host
         var bar = Sidebar;
         var text = new StringBuilder();
         string Text(VisualElement element, string name) => element.Q<Label>(name).text;
-        bool Shown(VisualElement element) => element.style.display.value == DisplayStyle.Flex;
         text.AppendLine($"{Text(bar, "body-name")}: {Text(bar, "biomes-explored")} areas explored, {Text(bar, "science-gained")} science");
         foreach (var area in bar.Q("biome-list").Children())
         {
@@ -212,15 +214,7 @@ public sealed class Host
     public UIValue_WriteBool_Toggle FlightButton => GameObject.Find("BTN-KERNEL-Flight")?.GetComponent<UIValue_WriteBool_Toggle>();
 
     /// <summary>The ledger window's root element.</summary>
-    public VisualElement LedgerWindow
-    {
-        get
-        {
-            VisualElement root = null;
-            Plugin.LedgerWindow.GetComponent<PanelRenderer>().OnWindowRoot(r => root = r);
-            return root;
-        }
-    }
+    public VisualElement LedgerWindow => WindowRoot("KERNEL_LedgerWindow");
 
     /// <summary>The ledger window's tree as text: ▾/▸ open and closed foldouts with their tallies, ✓ for a
     /// complete row.</summary>

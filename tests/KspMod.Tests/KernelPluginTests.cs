@@ -30,8 +30,7 @@ public class KernelPluginTests
     static LocationEntry Location(Host host, string locationId, string experiment) =>
         Locations(host).Single(l => l.Location.ResearchLocationId == locationId && l.Experiment.ExperimentID == experiment);
 
-    static IEnumerable<Foldout> Foldouts(VisualElement element) =>
-        element.Children().SelectMany(child => (child is Foldout f ? [f] : Array.Empty<Foldout>()).Concat(Foldouts(child)));
+    static IEnumerable<Foldout> Foldouts(VisualElement element) => Host.Descendants(element).OfType<Foldout>();
 
     bool IsOpen(Host host) => host.Plugin.LedgerWindow.IsOpen;
 
