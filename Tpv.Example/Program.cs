@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
+using Tipo = Kernel.Logic_Historico_operacion.Tipo_historico_operacion;
 
 namespace Tpv.Example
 {
@@ -20,7 +21,9 @@ namespace Tpv.Example
     /// Con los dispositivos (pc_tactil): imprime el ticket de la venta, abre el cajón y muestra el total en el visor; cobra otra
     /// venta con tarjeta en el datáfono, que imprime sus recibos, e imprime su ticket. Las impresoras son ficheros .prn en la
     /// carpeta del programa (stubs/winspool); el visor es un pseudoterminal que el programa abre con el nombre visor
-    /// (puerto_visor) y del que escribe al final lo que recibió.
+    /// (puerto_visor) y del que escribe al final lo que recibió. La caja: se abre con su recuento antes de las ventas, se retira
+    /// efectivo una vez, se cierra con el recuento final y se arquea: escribe las cifras del día y la diferencia, imprime el
+    /// comprobante del arqueo y lo deja en cola para el servidor.
     /// </summary>
     static class Program
     {
@@ -53,6 +56,18 @@ namespace Tpv.Example
                     Label usuario = new Label();
                     kernel.Logic_Usuario.LoadUsuarioName(usuario);
                     Console.WriteLine("Usuario: " + usuario.Text);
+
+                    // la apertura de la caja con el cambio contado por billetes y monedas: 2 de 50, 2 de 20, 2 de 10, 4 de 5, 5 monedas
+                    // de 2 y 10 de 1, 200 €; si ya está abierta (lo dice su mensaje), sigue con esa
+                    Logic_Arqueo_caja caja = kernel.Logic_Arqueo_caja;
+                    Logic_Historico_operacion historico = kernel.Logic_Historico_operacion;
+                    string responsable = kernel.UserLogged.Name;
+                    if (caja.ComprobacionesArqueo(Tipo.Abrir_caja))
+                    {
+                        int apertura = historico.GuardarHistoricoOperacionDetalle(Tipo.Abrir_caja, 0, 0, 0, 2, 2, 2, 4, 5, 10, 0, 0, 0, 0, 0, 0, 200);
+                        historico.SetHistorico_operacion(Tipo.Abrir_caja, 200, responsable, apertura, "");
+                        Console.WriteLine("Caja abierta: " + caja.GetEstadoAperturaCaja() + ", " + Euros(caja.GetAperturaCajaSaldoInicial()) + " (" + Recuento(historico, apertura) + ")");
+                    }
 
                     string sku = _args.Length > 2 ? _args[2] : "000000100001";
                     DataGridView productos = new DataGridView { BindingContext = new BindingContext() };
@@ -95,6 +110,11 @@ namespace Tpv.Example
                     devolucion.SaveRemote_operacion();
                     Escribir("Devolución del ticket " + Ticket(original), devolucion);
 
+                    // una retirada de efectivo de la caja
+                    if (caja.ComprobacionesArqueo(Tipo.Retirada_o_ingreso_efectivo)
+                        && historico.SetHistorico_operacion(Tipo.Retirada_o_ingreso_efectivo, -100, responsable, -1, "Ingreso en el banco"))
+                        Console.WriteLine("Retirada de efectivo: " + Euros(-100) + " (Ingreso en el banco)");
+
                     // otra venta, cobrada con tarjeta en el datáfono (imprime las copias del comercio y del cliente), y su ticket
                     Logic_Operacion_en_curso con_tarjeta = new Logic_Operacion_en_curso(kernel);
                     con_tarjeta.SetOperacion((int)Logic_Operacion.Tipo_operacion.Venta);
@@ -105,6 +125,30 @@ namespace Tpv.Example
                     con_tarjeta.SaveRemote_operacion();
                     kernel.Logic_Print.PrintFactura(con_tarjeta, false, false);
                     Escribir("Venta con tarjeta", con_tarjeta);
+
+                    // el cierre con el recuento final: 1 billete de 100, 1 de 50, 1 moneda de 2, 1 de 1, 1 de 0,50 y 2 de 0,20, 153,90 €
+                    if (caja.ComprobacionesArqueo(Tipo.Cerrar_caja))
+                    {
+                        int cierre = historico.GuardarHistoricoOperacionDetalle(Tipo.Cerrar_caja, 0, 0, 1, 1, 0, 0, 0, 1, 1, 1, 2, 0, 0, 0, 0, 153.90m);
+                        historico.SetHistorico_operacion(Tipo.Cerrar_caja, 153.90m, responsable, cierre, "");
+                        Console.WriteLine("Caja cerrada: " + caja.GetEstadoCierreCaja() + ", " + Euros(caja.GetSaldoFinalArqueo()) + " (" + Recuento(historico, cierre) + ")");
+                    }
+                    if (!caja.ComprobacionesArqueo(Tipo.Arqueo_caja)) return 1;
+
+                    // el arqueo: las cifras del día (las ventas y devoluciones en efectivo entre la apertura y el cierre), su diferencia con lo
+                    // contado; quedan en la caja 100 € de cambio (2 billetes de 20, 2 de 10, 4 de 5 y 10 monedas de 2) y el resto se entrega
+                    decimal[] cifras = { caja.GetAperturaCajaSaldoInicial(), caja.GetIngresosVentas(), caja.GetDevolucionesVentas(), caja.GetOtrosIngresos(),
+                        caja.GetOtrosPagos(), caja.GetSaldoFinalTeorico(), caja.GetSaldoFinalArqueo(), caja.GetDiferencia() };
+                    string[] nombres = { "Apertura de caja", "Ingresos por ventas", "Devoluciones", "Otros ingresos", "Otros pagos", "Saldo final teórico",
+                        "Saldo final contado", "Diferencia" };
+                    Console.WriteLine("Cifras del día:");
+                    for (int i = 0; i < cifras.Length; i++)
+                        Console.WriteLine("  " + (nombres[i] + ":").PadRight(21) + Euros(cifras[i]).PadLeft(10));
+                    int reposicion = historico.GuardarHistoricoOperacionDetalle(Tipo.Arqueo_caja, 0, 0, 0, 0, 2, 2, 4, 10, 0, 0, 0, 0, 0, 0, 0, 100);
+                    if (!caja.GuardarArqueoCaja(cifras[0], cifras[1], cifras[3], cifras[2], cifras[4], cifras[5], cifras[6], 100, cifras[6] - 100, reposicion)) return 1;
+                    CsArqueo_Caja arqueo = CsArqueo_Caja.GetAll(null, "id").Last();
+                    Console.WriteLine("Arqueo " + arqueo.Id + ": quedan en la caja " + Euros(arqueo.Reposicion_caja) + ", se entregan " + Euros(arqueo.Retirado)
+                        + "; comprobante impreso; en cola para " + CsRemote_operations.GetAll(null, "id").Last().Url);
                 }
                 Console.WriteLine("Impresora ticket: " + new System.IO.FileInfo("ticket.prn").Length + " bytes en ticket.prn");
                 byte[] leido = new byte[4096];
@@ -138,6 +182,24 @@ namespace Tpv.Example
             System.IO.File.Delete("visor");
             symlink(Marshal.PtrToStringAnsi(ptsname(visor)), "visor");
             return visor;
+        }
+
+        static string Euros(decimal _importe)
+        {
+            return _importe.ToString("0.00") + " €";
+        }
+
+        /// <summary>
+        /// Los billetes y monedas del recuento _detalle_id, los que hay.
+        /// </summary>
+        static string Recuento(Logic_Historico_operacion _historico, int _detalle_id)
+        {
+            int[] cantidades = { _historico.GetBillete500(_detalle_id), _historico.GetBillete200(_detalle_id), _historico.GetBillete100(_detalle_id),
+                _historico.GetBillete50(_detalle_id), _historico.GetBillete20(_detalle_id), _historico.GetBillete10(_detalle_id), _historico.GetBillete5(_detalle_id),
+                _historico.GetMoneda2(_detalle_id), _historico.GetMoneda1(_detalle_id), _historico.GetMoneda050(_detalle_id), _historico.GetMoneda020(_detalle_id),
+                _historico.GetMoneda010(_detalle_id), _historico.GetMoneda005(_detalle_id), _historico.GetMoneda002(_detalle_id), _historico.GetMoneda001(_detalle_id) };
+            string[] valores = { "500", "200", "100", "50", "20", "10", "5", "2", "1", "0,50", "0,20", "0,10", "0,05", "0,02", "0,01" };
+            return string.Join(", ", Enumerable.Range(0, 15).Where(i => cantidades[i] > 0).Select(i => cantidades[i] + " x " + valores[i] + " €"));
         }
 
         static string Ticket(Logic_Operacion_en_curso _operacion)
