@@ -101,7 +101,8 @@ INSERT IGNORE INTO _en_user (uid, loginid, password, fullname, email, pickorder,
   ('U01', 'alice', '724b72a733a7c59679cfead43a20e1ab0a6bd06b131c564d97047e777ddc7b2e', 'Alice Editor', 'alice@localhost', 1, '', 'PT01', 'AP01'),
   ('U02', 'bob', '26df7c03797bfe0bfceadd265a31b7a74af170d7a71e76674f71aef14259235b', 'Bob Reader', 'bob@localhost', 2, '', 'PT01', 'AP01'),
   ('U00', 'guest', NULL, 'Guest', NULL, 9, '', 'WG01', 'AP02');
--- the guest (setting AllowAnonymousAccount) is who comes without signing in (with no password, the login page never lets him in): he reads the places
+-- the guest is who comes without signing in when the setting AllowAnonymousAccount names him (the sample ships with it empty;
+-- with no password, the login page never lets him in): he reads the places
 INSERT IGNORE INTO _en_acl (objid, pobjid) VALUES ('PT01', 'PT01'), ('WG01', 'PT01'), ('AP01', 'AP01'), ('AP02', 'AP02');
 INSERT IGNORE INTO _en_aclentry (entryid, objid, uid, role) VALUES ('E01', 'PT01', 'U01', 'rd'), ('E02', 'PT01', 'U02', 'rd'),
   ('E03', 'AP01', 'U01', 'rd,cr,ed,de'), ('E04', 'AP01', 'U02', 'rd'), ('E05', 'AP02', 'U01', 'rd,cr,ed,de'), ('E06', 'AP02', 'U02', 'rd'),
@@ -137,7 +138,7 @@ INSERT IGNORE INTO _sf_news (id, html, sort) VALUES ('AP01', 'NW01', 1);
 INSERT IGNORE INTO _en_richtext (id, tp, text, timestamp) VALUES
   ('FS01', 'A', '<Frame><Column id="c1" wd="60%"><Element tp="calls" cp="Next calls"/></Column><Column id="c2" wd="40%"><Element tp="news" cp="News"/></Column></Frame>', '2024-01-01'),
   ('NW01', 'U', '<p>Welcome to <b>Contacts</b>: the people we work with.</p>', '2024-01-01');
--- external links (entree.aspx?LINKID=...): a contact's page for who signs in, a place's page for anyone (anonymous)
+-- external links (entree.aspx?LINKID=...): a contact's page for who signs in, a place's page for anyone (anonymous, with the guest)
 INSERT IGNORE INTO _en_extlink (linkid, appid, linkdetail, anonymous) VALUES
   ('ANA', 'AP01', '_enid=contacts_form&_Action=_OPEN&_AppID=AP01&_KEY.df=df.id%3D%27C01%27', 'N'),
   ('SEVILLA', 'AP02', '_enid=places_form&_Action=_OPEN&_AppID=AP02&_KEY.df=df.code%3D%27SVQ%27', 'Y');

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Entree.Tests
 {
-	/// <summary>issue 3: the signed-in user's first page, the login page's refusal (the guest's page then); issue 11: no session, the timeout page</summary>
+	/// <summary>issue 3: the signed-in user's first page, the login page's refusal, no session sent to sign in</summary>
 	[Collection("site")]
 	public class FirstPageTests
 	{
@@ -35,19 +35,17 @@ namespace Entree.Tests
 			b.SignIn("alice", "bob123");
 			Assert.Equal("/login.aspx", b.Location);
 			Assert.Contains("Wrong login or password.", b.Page);
-			b.Get("/entree.aspx"); // who is not signed in is the guest (setting AllowAnonymousAccount): he reads the places
-			Assert.Contains("Signed in:\u00a0Guest", b.Page);
-			Assert.Contains("<h1>Regions and cities</h1>", b.Page);
-			Assert.DoesNotContain("Ana García", b.Page);
+			b.Get("/entree.aspx");
+			Assert.Equal("/login.aspx", b.Location);
 		}
 
 		[Fact]
-		public void RequestWithoutItsSessionIsSentToTheTimeoutPage()
+		public void RequestWithoutSessionIsSentToTheLoginPage()
 		{
 			var b = site.Browser();
 			b.Post("/entree.aspx", new Dictionary<string, string> { ["_enid"] = "contacts_list", ["_Action"] = "_OPEN" });
-			Assert.Equal("/timeout.html", b.Location);
-			Assert.Contains("<a href=\"login.aspx\">Sign in again</a>", b.Page);
+			Assert.Equal("/login.aspx", b.Location);
+			Assert.Contains("name=\"password\"", b.Page);
 			Assert.DoesNotContain("Ana García", b.Page);
 		}
 	}

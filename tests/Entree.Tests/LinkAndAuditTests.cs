@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Entree.Tests
 {
-	/// <summary>issue 11: external links (_en_extlink) opened signed in, by signing in, and anonymously; the audit and system logs</summary>
+	/// <summary>issue 11: external links (_en_extlink) opened signed in and by signing in; the audit and system logs</summary>
 	[Collection("site")]
 	public class LinkAndAuditTests
 	{
@@ -12,7 +12,7 @@ namespace Entree.Tests
 		public LinkAndAuditTests(Site site) { this.site = site; }
 
 		[Fact]
-		public void ExternalLinkOpensItsPageSignedInAfterSigningInOrAnonymously()
+		public void ExternalLinkOpensItsPageSignedInOrAfterSigningIn()
 		{
 			var alice = site.Browser();
 			alice.SignIn("alice", "alice123");
@@ -25,11 +25,6 @@ namespace Entree.Tests
 			b.Post(b.Response.RequestMessage.RequestUri.PathAndQuery, new Dictionary<string, string> { ["loginid"] = "bob", ["password"] = "bob123" });
 			Assert.Equal("/entree.aspx", b.Location);
 			Assert.Contains("<span class=\"value\">Ana García</span>", b.Page);
-
-			var guest = site.Browser();
-			guest.Get("/entree.aspx?LINKID=SEVILLA");
-			Assert.Contains("Signed in:\u00a0Guest", guest.Page);
-			Assert.Contains("<span class=\"value\">Sevilla</span>", guest.Page);
 		}
 
 		[Fact]

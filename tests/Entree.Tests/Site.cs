@@ -13,9 +13,9 @@ using Xunit;
 namespace Entree.Tests
 {
 	/// <summary>
-	/// The sample site served as its users reach it: a copy of Entree/site on a database of its own (entree_test_&lt;pid&gt;,
+	/// The sample site served as its users reach it: a copy of Entree/site on a database of its own (entree_test_&lt;class&gt;_&lt;pid&gt;,
 	/// loaded from Entree/entree.sql and Entree/workflow.sql), started with Entree/serve on a free port of 127.0.0.1; its mail goes to
-	/// Mail, a stand-in SMTP server on 127.0.0.1 that keeps what it receives.
+	/// Mail, a stand-in SMTP server on 127.0.0.1 that keeps what it receives. A subclass sets settings in its copy of web.config.
 	/// </summary>
 	public class Site : IDisposable
 	{
@@ -24,11 +24,13 @@ namespace Entree.Tests
 		readonly string web;
 		readonly Process host;
 
-		public Site()
+		public Site() : this(new (string, string)[0]) { }
+
+		protected Site(params (string key, string value)[] settings)
 		{
 			Root = AppContext.BaseDirectory;
 			while (!File.Exists(Path.Combine(Root, "Backend.sln"))) Root = Path.GetDirectoryName(Root);
-			Db = "entree_test_" + Environment.ProcessId;
+			Db = "entree_test_" + GetType().Name.ToLowerInvariant() + "_" + Environment.ProcessId;
 			Sql("DROP DATABASE IF EXISTS " + Db + "; CREATE DATABASE " + Db + " CHARACTER SET utf8mb4", null);
 			Sql(File.ReadAllText(Path.Combine(Root, "Entree/entree.sql")), Db);
 			Sql(File.ReadAllText(Path.Combine(Root, "Entree/workflow.sql")), Db);
@@ -38,6 +40,8 @@ namespace Entree.Tests
 			string config = Path.Combine(web, "web.config");
 			File.WriteAllText(config, File.ReadAllText(config).Replace("Database=entree;", "Database=" + Db + ";"));
 			File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:2525", "127.0.0.1:" + Mail.Configuration.Port));
+			foreach (var (key, value) in settings)
+				File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "(key=\"" + key + "\" value=\")[^\"]*", "${1}" + value));
 			var l = new TcpListener(IPAddress.Loopback, 0);
 			l.Start();
 			int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -94,6 +98,15 @@ namespace Entree.Tests
 
 	[CollectionDefinition("site")]
 	public class SiteCollection : ICollectionFixture<Site> { }
+
+	/// <summary>the site with the two settings that the sample ships empty: the guest (anonymous links) and the timeout page</summary>
+	public class GuestSite : Site
+	{
+		public GuestSite() : base(("AllowAnonymousAccount", "guest"), ("TimeoutPage", "timeout.html")) { }
+	}
+
+	[CollectionDefinition("guest site")]
+	public class GuestSiteCollection : ICollectionFixture<GuestSite> { }
 
 	/// <summary>
 	/// A browser on the site: keeps its cookie, follows redirects, and posts the page's form back the way entree.js does

@@ -36,8 +36,7 @@
 <xsl:template match="Element"/>
 <xsl:template match="Element[@tp='p_welcome']">
 <div class="welcome"><xsl:value-of select="$cp/Item[@id='welcome']/@cp"/>&#160;<xsl:value-of select="WelcomeMessage/@user"/>
-&#160;<a href="javascript:langSubmit('')">English</a>&#160;<a href="javascript:langSubmit('es')">Español</a>
-&#160;<a href="login.aspx"><xsl:value-of select="$cp/Item[@id='signin']/@cp"/></a></div>
+&#160;<a href="javascript:langSubmit('')">English</a>&#160;<a href="javascript:langSubmit('es')">Español</a></div>
 </xsl:template>
 <xsl:template match="Element[@tp='p_plist']">
 <ul class="portals">
