@@ -19,8 +19,7 @@ namespace Tpv.Tests
     {
         static BackOfficeTests()
         {
-            BaseDeDatos.Crear("tpv_test_backoffice");
-            Assert.NotNull(Servidor);
+            Preparar("tpv_test_backoffice");
         }
 
         static BackgroundWorker Trabajador()

@@ -24,6 +24,9 @@ namespace Tpv.Tests
     {
         public static readonly ServidorBackOffice Servidor = Arrancar();
 
+        // de sus datos: Vaquero 501, 59,95 € (antes 99,95 €); Vestido Flores, 49,90 €; Camiseta Logo, 19,95 €, con descuento de tarjeta VIP
+        public const string vaquero = "000000100001", vestido = "000000200003", camiseta = "000000300001";
+
         static ServidorBackOffice Arrancar()
         {
             TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
@@ -32,6 +35,17 @@ namespace Tpv.Tests
             libre.Stop();
             Ajuste("url", "http://127.0.0.1:" + puerto + "/");
             return new ServidorBackOffice(puerto, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backoffice.json"));
+        }
+
+        /// <summary>
+        /// Crea de nuevo la base de datos _nombre (BaseDeDatos.Crear) con el servidor en marcha, en la carpeta del programa: ahí
+        /// lee el núcleo sus Images/ y ahí quedan las impresoras.
+        /// </summary>
+        public static void Preparar(string _nombre)
+        {
+            BaseDeDatos.Crear(_nombre);
+            Assert.NotNull(Servidor);
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
         }
 
         /// <summary>
@@ -64,11 +78,12 @@ namespace Tpv.Tests
         }
 
         /// <summary>
-        /// Las filas de la tabla de la rejilla, cada una con sus valores separados por "|".
+        /// Las filas de la tabla de la rejilla, cada una con los valores de _columnas (sin ellas, todos) separados por "|".
         /// </summary>
-        public static string[] Filas(DataGridView _rejilla)
+        public static string[] Filas(DataGridView _rejilla, params string[] _columnas)
         {
-            return ((DataTable)_rejilla.DataSource).Rows.Cast<DataRow>().Select(f => string.Join("|", f.ItemArray)).ToArray();
+            return ((DataTable)_rejilla.DataSource).Rows.Cast<DataRow>()
+                .Select(f => string.Join("|", _columnas.Length == 0 ? f.ItemArray : _columnas.Select(c => f[c]))).ToArray();
         }
 
         /// <summary>
@@ -82,6 +97,21 @@ namespace Tpv.Tests
             foreach (string sku in _skus)
                 Assert.NotEqual(0, venta.SetOperacionDetalle(sku, 0));
             return venta;
+        }
+
+        /// <summary>
+        /// Cobra _importe con _metodo como la pantalla de cobro; en efectivo se entrega justo el importe.
+        /// </summary>
+        public static bool Cobrar(Logic_Operacion_en_curso _operacion, Logic_Operacion.Metodo_Pago _metodo, decimal _importe)
+        {
+            _operacion.SetPagoStrategy(_metodo);
+            return _operacion.Cobrar(_importe, _importe);
+        }
+
+        // el código de barras del ticket: "5" y el número de ticket en 11 cifras
+        public static string Ticket(Logic_Operacion_en_curso _operacion)
+        {
+            return "5" + _operacion.GetTicketNum().ToString().PadLeft(11, '0');
         }
 
         /// <summary>

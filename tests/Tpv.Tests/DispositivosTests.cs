@@ -16,21 +16,9 @@ namespace Tpv.Tests
     /// </summary>
     public class DispositivosTests
     {
-        // Vaquero 501: 59,95 €; Vestido Flores: 49,90 €; Camiseta Logo: 19,95 €
-        const string vaquero = "000000100001", vestido = "000000200003", camiseta = "000000300001";
-
         static DispositivosTests()
         {
-            BaseDeDatos.Crear("tpv_test_dispositivos");
-            Assert.NotNull(Servidor);
-            // el programa lee sus imágenes de Images/, en la carpeta en que arranca; ahí quedan también las impresoras
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-        }
-
-        static bool CobrarConTarjeta(Logic_Operacion_en_curso _operacion, decimal _importe)
-        {
-            _operacion.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Tarjeta);
-            return _operacion.Cobrar(_importe, 0);
+            Preparar("tpv_test_dispositivos");
         }
 
         [Fact]
@@ -45,7 +33,7 @@ namespace Tpv.Tests
                 venta.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Efectivo);
                 Assert.True(venta.Cobrar(69.90m, 100));
                 venta.SetFactura();
-                string ticket = "5" + venta.GetTicketNum().ToString().PadLeft(11, '0');
+                string ticket = Ticket(venta);
                 Impreso("ticket");
 
                 Assert.True(kernel.Logic_Print.PrintFactura(venta, false, false));
@@ -80,7 +68,7 @@ namespace Tpv.Tests
             {
                 Logic_Operacion_en_curso venta = Venta(kernel, vaquero, camiseta);
                 Impreso("ticket");
-                Assert.True(CobrarConTarjeta(venta, 79.90m));
+                Assert.True(Cobrar(venta, Logic_Operacion.Metodo_Pago.Tarjeta, 79.90m));
                 CsTransaccion pago = venta.transacciones.Single();
                 Assert.Equal(0, venta.GetResumen_venta());
                 Assert.Equal(79.90m, CsOperacion.GetObject(venta.GetOperacionId()).Single().Total_cobrado);
@@ -99,7 +87,7 @@ namespace Tpv.Tests
 
                 Logic_Operacion_en_curso cara = Venta(kernel, vaquero, vestido, camiseta);
                 bool cobrado = true;
-                Assert.Equal(new[] { "La operación no ha sido autorizada: Disponible insuficiente" }, Mensajes(() => cobrado = CobrarConTarjeta(cara, 129.80m)));
+                Assert.Equal(new[] { "La operación no ha sido autorizada: Disponible insuficiente" }, Mensajes(() => cobrado = Cobrar(cara, Logic_Operacion.Metodo_Pago.Tarjeta, 129.80m)));
                 Assert.False(cobrado);
                 Assert.Empty(cara.transacciones);
                 Assert.Equal(129.80m, cara.GetResumen_venta());
@@ -118,7 +106,7 @@ namespace Tpv.Tests
             using (CsKernel kernel = new CsKernel())
             {
                 Logic_Operacion_en_curso venta = Venta(kernel, vaquero, camiseta);
-                Assert.True(CobrarConTarjeta(venta, 79.90m));
+                Assert.True(Cobrar(venta, Logic_Operacion.Metodo_Pago.Tarjeta, 79.90m));
                 venta.SetFactura();
                 Logic_Operacion_en_curso devolucion = new Logic_Operacion_en_curso(kernel);
                 devolucion.SetOperacion((int)Logic_Operacion.Tipo_operacion.Devolucion);
@@ -126,7 +114,7 @@ namespace Tpv.Tests
                 devolucion.AnularOperacion_Detalle(devolucion.operacion_detalles[1].Id);
                 Impreso("ticket");
 
-                Assert.True(CobrarConTarjeta(devolucion, -19.95m));
+                Assert.True(Cobrar(devolucion, Logic_Operacion.Metodo_Pago.Tarjeta, -19.95m));
                 CsTransaccion abono = devolucion.transacciones.Single();
                 Assert.Equal(-19.95m, abono.Importe);
                 Assert.Equal(-19.95m, devolucion.GetTotal_cobrado());

@@ -2,7 +2,6 @@ using Kernel;
 using Model;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -17,34 +16,9 @@ namespace Tpv.Tests
     /// </summary>
     public class VentaTests
     {
-        // Vaquero 501: 59,95 € (antes 99,95 €); Vestido Flores: 49,90 €; Camiseta Logo: 19,95 €, con descuento de tarjeta VIP
-        const string vaquero = "000000100001", vestido = "000000200003", camiseta = "000000300001";
-
         static VentaTests()
         {
-            BaseDeDatos.Crear("tpv_test_venta");
-            Assert.NotNull(Servidor);
-            // el programa lee los iconos de sus rejillas de Images/, en la carpeta en que arranca
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-        }
-
-        static void CobrarEnEfectivo(Logic_Operacion_en_curso _operacion, decimal _importe)
-        {
-            _operacion.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Efectivo);
-            Assert.True(_operacion.Cobrar(_importe, _importe));
-        }
-
-        static string Ticket(Logic_Operacion_en_curso _operacion)
-        {
-            return "5" + _operacion.GetTicketNum().ToString().PadLeft(11, '0');
-        }
-
-        /// <summary>
-        /// Las filas de la rejilla con los valores de _columnas separados por "|".
-        /// </summary>
-        static string[] Columnas(DataGridView _rejilla, params string[] _columnas)
-        {
-            return ((DataTable)_rejilla.DataSource).Rows.Cast<DataRow>().Select(f => string.Join("|", _columnas.Select(c => f[c]))).ToArray();
+            Preparar("tpv_test_venta");
         }
 
         [Fact]
@@ -56,10 +30,10 @@ namespace Tpv.Tests
                 DataGridView lineas = Rejilla(), productos = Rejilla();
                 Assert.True(venta.LoadDTG(lineas, -1));
                 Assert.Equal(new[] { "Vaquero 501|T: 32, C: Azul|99,95€|40%|59,95€|Venta", "Camiseta Logo|T: L, C: Negro|19,95€|0%|19,95€|Venta" },
-                    Columnas(lineas, "Producto", "Atributos", "PVA", "Dto", "PVP", "estado"));
+                    Filas(lineas, "Producto", "Atributos", "PVA", "Dto", "PVP", "estado"));
                 Assert.Equal(79.90m, venta.GetResumen_venta());
 
-                CobrarEnEfectivo(venta, venta.GetResumen_venta());
+                Assert.True(Cobrar(venta, Logic_Operacion.Metodo_Pago.Efectivo, venta.GetResumen_venta()));
                 Assert.Equal(79.90m, venta.GetTotal_cobrado());
                 Assert.Equal(0, venta.GetResumen_venta());
 
@@ -72,7 +46,7 @@ namespace Tpv.Tests
                 Assert.Equal(66.04m, factura.Base_imponible);
                 Assert.Equal(new[] { "Vaquero 501", "Camiseta Logo" }, factura.Factura_detalles.Select(d => d.Nombre));
                 Assert.True(venta.LoadDTGDetalleProductos(productos));
-                Assert.Equal(new[] { "000000100001|LV501|59,95", "000000300001|PJ200|19,95" }, Columnas(productos, "Sku", "Matrícula", "PVP"));
+                Assert.Equal(new[] { "000000100001|LV501|59,95", "000000300001|PJ200|19,95" }, Filas(productos, "Sku", "Matrícula", "PVP"));
 
                 Assert.True(venta.SaveRemote_operacion());
                 CsRemote_operations envio = CsRemote_operations.GetObjectBy("operacion_id", venta.GetOperacionId()).Single();
@@ -140,7 +114,7 @@ namespace Tpv.Tests
 
                 DataGridView pagos = Rejilla();
                 Assert.True(venta.LoadDTGDetalleTransacciones(pagos));
-                Assert.Equal(new[] { "Efectivo|40,00|50,00|10,00", "TPV Externo|19,95|19,95|0,00" }, Columnas(pagos, "Método Pago", "Importe", "Efectivo", "Cambio"));
+                Assert.Equal(new[] { "Efectivo|40,00|50,00|10,00", "TPV Externo|19,95|19,95|0,00" }, Filas(pagos, "Método Pago", "Importe", "Efectivo", "Cambio"));
                 Assert.Equal(new[] { "1|40,00|1", "1|19,95|3" }, venta.transacciones.Select(t => CsHistorico_operacion.GetObjectBy("transaccion_id", t.Id).Single())
                     .Select(h => h.Tipo + "|" + h.Importe + "|" + h.Metodo_pago_id));
             }
@@ -166,7 +140,7 @@ namespace Tpv.Tests
             using (CsKernel kernel = new CsKernel())
             {
                 Logic_Operacion_en_curso venta = Venta(kernel, camiseta);
-                CobrarEnEfectivo(venta, 10);
+                Assert.True(Cobrar(venta, Logic_Operacion.Metodo_Pago.Efectivo, 10));
                 // más de lo que cabe en la columna importe: la transacción no se guarda
                 venta.SetPagoStrategy(Logic_Operacion.Metodo_Pago.TPV_Externo);
                 Assert.ThrowsAny<Exception>(() => venta.Cobrar(10000000000m, 0));
@@ -189,7 +163,7 @@ namespace Tpv.Tests
                 Assert.Equal(16.96m, venta.operacion_detalles[0].Descuento_precio_venta);
                 Assert.Equal(66.86m, venta.GetPVP());
                 Assert.True(kernel.Logic_Descuento.LoadDTGAplicados(aplicados, venta, camiseta_id));
-                Assert.Equal(new[] { "Tarjeta VIP" }, Columnas(aplicados, "Nombre"));
+                Assert.Equal(new[] { "Tarjeta VIP" }, Filas(aplicados, "Nombre"));
                 Assert.True(venta.DeleteDescuentoTarjetaVIP());
                 Assert.Equal(69.85m, venta.GetPVP());
                 Assert.False(kernel.Logic_Descuento.LoadDTGAplicados(aplicados, venta, camiseta_id));
@@ -199,7 +173,7 @@ namespace Tpv.Tests
                 Assert.True(venta.SetDescuentoOperacion(descuento_id, "BIENVENIDA10"));
                 Assert.Equal(62.87m, venta.GetPVP());
                 Assert.True(kernel.Logic_Descuento.LoadDTGAplicados(aplicados, venta));
-                Assert.Equal(new[] { "Bienvenida 10%|10,00%" }, Columnas(aplicados, "Nombre", "Descuento"));
+                Assert.Equal(new[] { "Bienvenida 10%|10,00%" }, Filas(aplicados, "Nombre", "Descuento"));
 
                 venta.SetFactura();
                 Assert.True(CsCodigo_descuento.GetObjectBy("codigo_descuento", "BIENVENIDA10").Single().Uso);
@@ -239,7 +213,7 @@ namespace Tpv.Tests
             using (CsKernel kernel = new CsKernel())
             {
                 Logic_Operacion_en_curso venta = Venta(kernel, vaquero, camiseta);
-                CobrarEnEfectivo(venta, venta.GetResumen_venta());
+                Assert.True(Cobrar(venta, Logic_Operacion.Metodo_Pago.Efectivo, venta.GetResumen_venta()));
                 venta.SetFactura();
 
                 Logic_Operacion_en_curso original = kernel.Logic_Operacion.LoadOperacionByTicket(Convert.ToInt32(kernel.Logic_Operacion.Format_devolucion(Ticket(venta))));
@@ -255,7 +229,7 @@ namespace Tpv.Tests
 
                 decimal a_devolver = devolucion.GetResumen_venta() - devolucion.GetTotal_cobrado_Operacion_vinculada(devolucion.operacion);
                 Assert.Equal(-19.95m, a_devolver);
-                CobrarEnEfectivo(devolucion, a_devolver);
+                Assert.True(Cobrar(devolucion, Logic_Operacion.Metodo_Pago.Efectivo, a_devolver));
                 devolucion.SetFactura();
                 Assert.Equal(-19.95m, devolucion.GetTotal_cobrado());
                 Assert.Equal(original.factura.Id, CsFactura.GetObjectBy("operacion_id", devolucion.GetOperacionId()).Single().Factura_vinculada_id);
@@ -292,19 +266,19 @@ namespace Tpv.Tests
             using (CsKernel kernel = new CsKernel())
             {
                 Logic_Operacion_en_curso venta = Venta(kernel, vestido, camiseta);
-                CobrarEnEfectivo(venta, venta.GetResumen_venta());
+                Assert.True(Cobrar(venta, Logic_Operacion.Metodo_Pago.Efectivo, venta.GetResumen_venta()));
                 venta.SetFactura();
                 string ticket = Ticket(venta);
                 DataGridView historico = Rejilla();
 
                 Assert.True(kernel.Logic_Operacion.LoadDTG(historico, ticket, true, false, DateTime.Today));
-                Assert.Equal(new[] { "Venta|" + ticket + "|69,85|2" }, Columnas(historico, "Tipo", "Ticket", "Total (€)", "Nº Art."));
+                Assert.Equal(new[] { "Venta|" + ticket + "|69,85|2" }, Filas(historico, "Tipo", "Ticket", "Total (€)", "Nº Art."));
                 Assert.True(kernel.Logic_Operacion.LoadDTG(historico, vestido, true, false, DateTime.Today));
-                Assert.Contains(ticket, Columnas(historico, "Ticket"));
+                Assert.Contains(ticket, Filas(historico, "Ticket"));
                 Assert.True(kernel.Logic_Operacion.LoadDTG(historico, null, true, true, DateTime.Today));
-                Assert.Contains(ticket, Columnas(historico, "Ticket"));
+                Assert.Contains(ticket, Filas(historico, "Ticket"));
                 Assert.True(kernel.Logic_Operacion.LoadDTG(historico, null, false, true, DateTime.Today));
-                Assert.Contains(ticket, Columnas(historico, "Ticket"));
+                Assert.Contains(ticket, Filas(historico, "Ticket"));
                 Assert.False(kernel.Logic_Operacion.LoadDTG(historico, null, true, true, DateTime.Today.AddDays(-1)));
             }
         }
