@@ -216,8 +216,8 @@ namespace Tpv.Example
             DataGridView lineas = new DataGridView { BindingContext = new BindingContext() };
             _operacion.LoadDTG(lineas, -1);
             Escribir(lineas);
-            Console.WriteLine("  Total: " + _operacion.GetPVP().ToString("0.00") + " €" + (_operacion.operacion.Descuento_id != 0 ? " (" + _operacion.operacion.Descuento.Nombre + ")" : "")
-                + ", cobrado: " + _operacion.GetTotal_cobrado().ToString("0.00") + " €");
+            Console.WriteLine("  Total: " + Euros(_operacion.GetPVP()) + (_operacion.operacion.Descuento_id != 0 ? " (" + _operacion.operacion.Descuento.Nombre + ")" : "")
+                + ", cobrado: " + Euros(_operacion.GetTotal_cobrado()));
             DataGridView pagos = new DataGridView { BindingContext = new BindingContext() };
             _operacion.LoadDTGDetalleTransacciones(pagos);
             Escribir(pagos);
