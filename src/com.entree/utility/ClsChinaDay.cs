@@ -14,23 +14,17 @@ namespace com.entree.utility
 
 		public class ChinaInfo
 		{
-			public int Year, Month, Day;
-			public bool IsLeapMonth;
 			public string AllInfo;
 		}
 
 		public ChinaInfo GetChinaInfo(DateTime d)
 		{
+			int year = cal.GetYear(d), month = cal.GetMonth(d), leap = cal.GetLeapMonth(year), sb = cal.GetSexagenaryYear(d);
+			bool isLeapMonth = leap > 0 && month == leap;
+			if (leap > 0 && month >= leap) month--;
 			ChinaInfo c = new ChinaInfo();
-			c.Year = cal.GetYear(d);
-			int m = cal.GetMonth(d);
-			int leap = cal.GetLeapMonth(c.Year);
-			c.IsLeapMonth = leap > 0 && m == leap;
-			c.Month = leap > 0 && m >= leap ? m - 1 : m;
-			c.Day = cal.GetDayOfMonth(d);
-			int sb = cal.GetSexagenaryYear(d);
 			c.AllInfo = STEM[cal.GetCelestialStem(sb) - 1].ToString() + BRANCH[cal.GetTerrestrialBranch(sb) - 1] + "年"
-				+ (c.IsLeapMonth ? "閏" : "") + MONTH[c.Month - 1] + "月" + dayText(c.Day);
+				+ (isLeapMonth ? "閏" : "") + MONTH[month - 1] + "月" + dayText(cal.GetDayOfMonth(d));
 			return c;
 		}
 
