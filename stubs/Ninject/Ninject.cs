@@ -8,7 +8,7 @@ namespace Ninject
     public interface IKernel : IDisposable
     {
         Binding<T> Bind<T>();
-        object Get(Type _service);
+        T Get<T>();
     }
 
     public class StandardKernel : IKernel
@@ -20,9 +20,9 @@ namespace Ninject
             return new Binding<T>(factories);
         }
 
-        public object Get(Type _service)
+        public T Get<T>()
         {
-            return factories[_service]();
+            return (T)factories[typeof(T)]();
         }
 
         public void Dispose()
@@ -51,14 +51,6 @@ namespace Ninject
             Func<object> create = factories[typeof(T)];
             object instance = null;
             factories[typeof(T)] = () => instance ?? (instance = create());
-        }
-    }
-
-    public static class ResolutionExtensions
-    {
-        public static T Get<T>(this IKernel _kernel)
-        {
-            return (T)_kernel.Get(typeof(T));
         }
     }
 
