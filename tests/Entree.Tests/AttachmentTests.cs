@@ -24,9 +24,8 @@ namespace Entree.Tests
 		Browser Edit(string login, string id, string name)
 		{
 			site.Sql("INSERT IGNORE INTO contacts (id, name) VALUES ('" + id + "', '" + name + "')");
-			var b = site.Browser();
-			b.SignIn(login, login + "123");
-			b.Submit(("_enid", "contacts_form"), ("_Action", "_EDIT"), ("_KEY.df", "df.id='" + id + "'"));
+			var b = site.SignIn(login, login + "123");
+			b.OpenContact(id, "_EDIT");
 			return b;
 		}
 
@@ -70,8 +69,7 @@ namespace Entree.Tests
 			var nobody = site.Browser();
 			nobody.Get("/entree.aspx?ATTID=A2.txt&WINID=");
 			Assert.Equal(403, (int)nobody.Response.StatusCode);
-			var bob = site.Browser();
-			bob.SignIn("bob", "bob123");
+			var bob = site.SignIn("bob", "bob123");
 			bob.Get("/entree.aspx?ATTID=A2.txt&WINID=");
 			Assert.Equal(403, (int)bob.Response.StatusCode);
 		}
@@ -79,9 +77,8 @@ namespace Entree.Tests
 		[Fact]
 		public void BOSendsTheContactAsAVCard()
 		{
-			var b = site.Browser();
-			b.SignIn("bob", "bob123");
-			b.Submit(("_enid", "contacts_form"), ("_Action", "_OPEN"), ("_KEY.df", "df.id='C02'"));
+			var b = site.SignIn("bob", "bob123");
+			b.OpenContact("C02");
 			b.Submit(("_Action", "_VCARD"));
 			Assert.Equal("text/vcard", b.Response.Content.Headers.ContentType.MediaType);
 			Assert.Contains("filename=\"Bruno%20D%C3%ADaz.vcf\"", b.Response.Content.Headers.NonValidated["Content-Disposition"].ToString());

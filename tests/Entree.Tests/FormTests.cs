@@ -13,21 +13,11 @@ namespace Entree.Tests
 
 		public FormTests(Site site) { this.site = site; }
 
-		Browser SignIn(string login = "alice", string password = "alice123")
-		{
-			var b = site.Browser();
-			b.SignIn(login, password);
-			return b;
-		}
-
-		static string Open(Browser b, string id, string action = "_OPEN") =>
-			b.Submit(("_enid", "contacts_form"), ("_Action", action), ("_KEY.df", "df.id='" + id + "'"));
-
 		[Fact]
 		public void OpenShowsTheRecordReadOnly()
 		{
-			var b = SignIn();
-			Open(b, "C01");
+			var b = site.SignIn();
+			b.OpenContact("C01");
 			Assert.Contains("<span class=\"value\">Ana García</span>", b.Page);
 			Assert.Contains("<span class=\"value\">ana@example.com</span>", b.Page);
 			Assert.DoesNotContain("name=\"df.name\"", b.Page);
@@ -38,11 +28,11 @@ namespace Entree.Tests
 		[Fact]
 		public void NewGivesAnEmptyFormAndIsRefusedToTheReader()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "contacts_form"), ("_Action", "_NEW"), ("_KEY.df", ""));
 			Assert.Contains("<input type=\"text\" name=\"df.name\" value=\"\"", b.Page);
 			Assert.Contains("btnSubmit('_SAVE'", b.Page);
-			var bob = SignIn("bob", "bob123");
+			var bob = site.SignIn("bob", "bob123");
 			bob.Submit(("_enid", "contacts_form"), ("_Action", "_NEW"), ("_KEY.df", ""));
 			Assert.Contains("You are not allowed to do this.", bob.Page);
 			Assert.DoesNotContain("name=\"df.name\"", bob.Page);
@@ -51,8 +41,8 @@ namespace Entree.Tests
 		[Fact]
 		public void EditGivesTheRecordToChange()
 		{
-			var b = SignIn();
-			Open(b, "C01", "_EDIT");
+			var b = site.SignIn();
+			b.OpenContact("C01", "_EDIT");
 			Assert.Contains("<input type=\"text\" name=\"df.name\" value=\"Ana García\"", b.Page);
 			Assert.Contains("name=\"$PRE.df.name\" value=\"Ana García\"", b.Page);
 			Assert.Contains("btnSubmit('_SAVE'", b.Page);
@@ -62,7 +52,7 @@ namespace Entree.Tests
 		[Fact]
 		public void SaveInsertsANewRecordUnderAGeneratedKey()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "contacts_form"), ("_Action", "_NEW"), ("_KEY.df", ""));
 			b.Submit(("_Action", "_SAVE"), ("df.name", "Zoe Insert"), ("df.city", "Vigo"), ("df.nextcall", "2024/03/05"));
 			Assert.Matches("^[0-9A-F]{32}\tVigo\t2024-03-05$", site.Sql("select id, city, nextcall from contacts where name = 'Zoe Insert'"));
@@ -71,8 +61,8 @@ namespace Entree.Tests
 		[Fact]
 		public void SaveUpdatesOnlyTheChangedFieldAndAuditsIt()
 		{
-			var b = SignIn();
-			Open(b, "C04", "_EDIT");
+			var b = site.SignIn();
+			b.OpenContact("C04", "_EDIT");
 			site.Sql("update contacts set note = 'written meanwhile' where id = 'C04'");
 			b.Submit(("_Action", "_SAVE"), ("df.phone", "699000004"));
 			Assert.Equal("699000004\twritten meanwhile\tBilbao", site.Sql("select phone, note, city from contacts where id = 'C04'"));
@@ -83,7 +73,7 @@ namespace Entree.Tests
 		[Fact]
 		public void SaveRefusesADuplicateOfAUniqueKey()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "places_form"), ("_Action", "_NEW"), ("_AppID", "AP02"), ("_KEY.df", ""));
 			b.Submit(("_Action", "_SAVE"), ("df.code", "MAD"), ("df.name", "Madrid bis"), ("df.parent", "MD"));
 			Assert.Contains("This record already exists (code='MAD').", b.Page);
@@ -95,8 +85,8 @@ namespace Entree.Tests
 		public void DeleteGoesThroughTheApplicationsBO()
 		{
 			site.Sql("insert into contacts (id, name) values ('D05', 'Zz Delete me')");
-			var b = SignIn();
-			Open(b, "D05");
+			var b = site.SignIn();
+			b.OpenContact("D05");
 			b.Submit(("_Action", "_DELETE"));
 			Assert.Equal("", site.Sql("select id from contacts where id = 'D05'"));
 			Assert.Contains("<h1>Contacts</h1>", b.Page);
@@ -106,14 +96,14 @@ namespace Entree.Tests
 		public void ExecuteRunsTheViewsDeleteOnTheCheckedRowsAndAFormsStatement()
 		{
 			site.Sql("insert into contacts (id, name) values ('D61', 'Zz Checked one'), ('D62', 'Zz Checked two'), ('D63', 'Zz Unchecked')");
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("list_sch_df.name", "Zz Checked"));
 			var boxes = Regex.Matches(b.Page, "name=\"(list_DEL_[^\"]*)\" value=\"([^\"]*)\"")
 				.Select(m => (m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))).ToList();
 			Assert.Equal(2, boxes.Count);
 			b.Submit(boxes.Append(("_Action", "_EXECUTE")).Append(("_statement", "list|delete from contacts")).ToArray());
 			Assert.Equal("D63", site.Sql("select id from contacts where id like 'D6%'"));
-			Open(b, "C02");
+			b.OpenContact("C02");
 			b.Submit(("_Action", "_EXECUTE"), ("_statement", "update contacts set nextcall = null where id = %1%|$df.id"));
 			Assert.Equal("NULL", site.Sql("select nextcall from contacts where id = 'C02'"));
 			Assert.Contains("<span class=\"value\">Bruno Díaz</span>", b.Page);
@@ -122,8 +112,8 @@ namespace Entree.Tests
 		[Fact]
 		public void CustomActionOfTheBOCopiesTheContactAndOpensTheCopy()
 		{
-			var b = SignIn();
-			Open(b, "C12");
+			var b = site.SignIn();
+			b.OpenContact("C12");
 			b.Submit(("_Action", "_COPY"));
 			Assert.Contains("<input type=\"text\" name=\"df.name\" value=\"Mario Ortega\"", b.Page);
 			string copy = Regex.Match(b.Page, "name=\"_KEY.df\" value=\"df.id='([0-9A-F]{32})'\"").Groups[1].Value;
@@ -133,8 +123,8 @@ namespace Entree.Tests
 		[Fact]
 		public void RefreshRebuildsTheFormFromWhatIsPosted()
 		{
-			var b = SignIn();
-			Open(b, "C05", "_EDIT");
+			var b = site.SignIn();
+			b.OpenContact("C05", "_EDIT");
 			b.Submit(("REFRESHACTION", "true"), ("df.city", "Sevilla"), ("df.phone", "611"));
 			Assert.Contains("<option value=\"Sevilla\" selected>", b.Page);
 			Assert.Contains("<span class=\"value\">Andalucía</span>", b.Page);
@@ -145,8 +135,8 @@ namespace Entree.Tests
 		[Fact]
 		public void CancelGoesBackPageByPage()
 		{
-			var b = SignIn();
-			Open(b, "C03");
+			var b = site.SignIn();
+			b.OpenContact("C03");
 			b.Submit(("_Action", "_EDIT"));
 			b.Submit(("_Action", "_CANCEL"));
 			Assert.Contains("<span class=\"value\">Carmen Ruiz</span>", b.Page);
@@ -159,7 +149,7 @@ namespace Entree.Tests
 		[Fact]
 		public void PopupClosesItselfAfterItsSave()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "places_form"), ("_Action", "_NEW"), ("_PopUP", "1"), ("_window", "pop"), ("_AppID", "AP02"), ("_KEY.df", ""));
 			Assert.DoesNotContain("class=\"menu\"", b.Page);
 			b.Submit(("_Action", "_SAVE"), ("df.code", "CUE"), ("df.name", "Cuenca"), ("df.parent", "MD"),
@@ -174,8 +164,8 @@ namespace Entree.Tests
 		[Fact]
 		public void KeptPageIsRestoredWithItsValues()
 		{
-			var b = SignIn();
-			Open(b, "C06", "_EDIT");
+			var b = site.SignIn();
+			b.OpenContact("C06", "_EDIT");
 			b.Submit(("_Action", "_EDIT|CACHE"), ("REFRESHACTION", "true"), ("df.phone", "622"));
 			b.Submit(("_enid", "contacts_list"), ("_Action", "_OPEN"));
 			b.Submit(("_enid", "contacts_form"), ("_Action", "_RESTORE"));

@@ -14,8 +14,7 @@ namespace Entree.Tests
 		[Fact]
 		public void ExternalLinkOpensItsPageSignedInOrAfterSigningIn()
 		{
-			var alice = site.Browser();
-			alice.SignIn("alice", "alice123");
+			var alice = site.SignIn();
 			alice.Get("/entree.aspx?LINKID=ANA");
 			Assert.Contains("<span class=\"value\">Ana García</span>", alice.Page);
 
@@ -30,11 +29,10 @@ namespace Entree.Tests
 		[Fact]
 		public void EachRequestIsWrittenToTheAuditLogAndTheSystemLog()
 		{
-			var b = site.Browser();
-			b.SignIn("bob", "bob123");
+			var b = site.SignIn("bob", "bob123");
 			string count = "SELECT COUNT(*) FROM syslog WHERE userid = 'U02' AND enid = 'contacts_form' AND action = '_OPEN' AND module = 'Contacts' AND error IS NULL";
 			string before = site.Sql(count);
-			b.Submit(("_enid", "contacts_form"), ("_Action", "_OPEN"), ("_KEY.df", "df.id='C04'"));
+			b.OpenContact("C04");
 			Assert.Equal("bob\tBob Reader\t_OPEN\tcontacts_form\tU02\tAP01",
 				site.Sql("SELECT userid, username, action, pageto, realuid, appid FROM _en_log WHERE id = '" + b.Fields()["_LogID"] + "'"));
 			Assert.Equal(int.Parse(before) + 1, int.Parse(site.Sql(count)));

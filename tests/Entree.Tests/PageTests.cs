@@ -14,37 +14,27 @@ namespace Entree.Tests
 
 		public PageTests(Site site) { this.site = site; }
 
-		Browser SignIn(string login = "alice", string password = "alice123")
-		{
-			var b = site.Browser();
-			b.SignIn(login, password);
-			return b;
-		}
-
-		static string Open(Browser b, string id, string action = "_OPEN") =>
-			b.Submit(("_enid", "contacts_form"), ("_Action", action), ("_KEY.df", "df.id='" + id + "'"));
-
 		[Fact]
 		public void ComputedFieldShowsTheRegionOfTheCity()
 		{
-			var b = SignIn();
-			Open(b, "C01");
+			var b = site.SignIn();
+			b.OpenContact("C01");
 			Assert.Matches(new Regex("<label>Region</label>\\s*<span class=\"value\">Comunidad de Madrid</span>"), b.Page);
 		}
 
 		[Fact]
 		public void RulesHideAFieldOrAButtonAndMakeAFieldReadOnly()
 		{
-			var b = SignIn();
-			Open(b, "C03");
+			var b = site.SignIn();
+			b.OpenContact("C03");
 			Assert.DoesNotContain("<label>Company</label>", b.Page);
-			Open(b, "C01");
+			b.OpenContact("C01");
 			Assert.Matches(new Regex("<label>Company</label>\\s*<span class=\"value\">Aceites del Sur</span>"), b.Page);
 			Assert.Contains(">Delete</button>", b.Page);
-			var bob = SignIn("bob", "bob123");
-			Open(bob, "C01");
+			var bob = site.SignIn("bob", "bob123");
+			bob.OpenContact("C01");
 			Assert.DoesNotContain(">Delete</button>", bob.Page);
-			Open(b, "C01", "_EDIT");
+			b.OpenContact("C01", "_EDIT");
 			Assert.Contains("<input type=\"text\" name=\"df.name\"", b.Page);
 			Assert.Contains("<span class=\"value\">ana@example.com</span>", b.Page);
 		}
@@ -52,7 +42,7 @@ namespace Entree.Tests
 		[Fact]
 		public void FrameOfTheHomePageHoldsTheCallsAndTheNews()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			for (int i = 0; i < 2; i++) // built, then from its cache (_en_richtext)
 			{
 				b.Submit(("_enid", "contacts_home"), ("_Action", "_OPEN"));
@@ -66,8 +56,8 @@ namespace Entree.Tests
 		public void SubFormsShowTheAddressAndTheOthersOfTheCity()
 		{
 			site.Sql("insert into contacts (id, name, city) values ('D20', 'Zz Neighbour', 'Madrid')");
-			var b = SignIn();
-			Open(b, "C01");
+			var b = site.SignIn();
+			b.OpenContact("C01");
 			Assert.Matches(new Regex("<legend>In the same city</legend>\\s*<div class=\"field\">\\s*<label>\\s*</label>\\s*<span class=\"value\">Zz Neighbour</span>"), b.Page);
 			Assert.Matches(new Regex("<legend>Address</legend>\\s*<div class=\"field\">\\s*<label>Street</label>\\s*<span class=\"value\">Calle Mayor 1</span>"), b.Page);
 		}
@@ -75,18 +65,18 @@ namespace Entree.Tests
 		[Fact]
 		public void RichTextIsSavedApartAndShownAsHtml()
 		{
-			var b = SignIn();
-			Open(b, "C08", "_EDIT");
+			var b = site.SignIn();
+			b.OpenContact("C08", "_EDIT");
 			b.Submit(("_Action", "_SAVE"), ("rt_df.bio", "<b>Sails</b> in Palma"));
 			Assert.Equal("<b>Sails</b> in Palma", site.Sql("select text from _en_richtext where id = 'BIOC08'"));
-			Open(b, "C08");
+			b.OpenContact("C08");
 			Assert.Contains("<div class=\"richtext\"><b>Sails</b> in Palma</div>", b.Page);
 		}
 
 		[Fact]
 		public void PageFrameListsPortalWorkgroupsApplicationsAndTheMenuOfTheUser()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			Assert.Contains("portalSubmit('PT01')\">Entree</a>", b.Page);
 			Assert.Contains("portalSubmit('WG01')\">. Sales</a>", b.Page);
 			Assert.Contains("appSubmit('AP01','_OPEN')\">Contacts</a>", b.Page);
@@ -95,7 +85,7 @@ namespace Entree.Tests
 			Assert.Contains("appSubmit('AP02','_OPEN')\">Places</a>", b.Page);
 			Assert.DoesNotContain("appSubmit('AP01'", b.Page);
 			Assert.Contains("menuSubmit('places_tree','_OPEN','p_tree')", b.Page);
-			var bob = SignIn("bob", "bob123"); // the menu's ACL hides "New contact" from him
+			var bob = site.SignIn("bob", "bob123"); // the menu's ACL hides "New contact" from him
 			Assert.Contains("menuSubmit('contacts_list','_OPEN','m_list')", bob.Page);
 			Assert.DoesNotContain("menuSubmit('contacts_form','_NEW','m_new')", bob.Page);
 		}
@@ -103,7 +93,7 @@ namespace Entree.Tests
 		[Fact]
 		public void LanguageSwitchTranslatesThePageAndIsKeptForTheUser()
 		{
-			var b = SignIn("bob", "bob123");
+			var b = site.SignIn("bob", "bob123");
 			b.Submit(("_language", "es"), ("_Action", "_RELOADCACHE"));
 			Assert.Contains("Usuario:\u00a0Bob Reader", b.Page);
 			Assert.Contains("<th>Teléfono</th>", b.Page);
@@ -116,7 +106,7 @@ namespace Entree.Tests
 		[Fact]
 		public void ExportIsSentAsASpreadsheet()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "contacts_export"), ("_Action", "_OPEN"));
 			Assert.Equal("application/vnd.ms-excel", b.Response.Content.Headers.ContentType.MediaType);
 			Assert.Equal("contacts.xls", b.Response.Content.Headers.ContentDisposition.FileName);
@@ -127,7 +117,7 @@ namespace Entree.Tests
 		[Fact]
 		public void XmlOutputIsThePageNotTransformed()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.SubmitTo("/xml.aspx", ("_enid", "contacts_list"), ("_Action", "_OPEN"));
 			Assert.Equal("text/xml", b.Response.Content.Headers.ContentType.MediaType);
 			Assert.Matches(new Regex("<View name=\"list\"[^>]*>.*<Row [^>]*>.*<Col value=\"Ana García\"", RegexOptions.Singleline), b.Page);
@@ -136,7 +126,7 @@ namespace Entree.Tests
 		[Fact]
 		public void AjaxPageAnswersWithItsLoaderThenItsContentAsXml()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "contacts_card"), ("_Action", "_OPEN"), ("_KEY.df", "df.id='C01'"));
 			Assert.Contains("<script>ajaxPage('contacts_card')</script>", b.Page);
 			Assert.DoesNotContain("Ana García", b.Page);

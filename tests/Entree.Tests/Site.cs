@@ -87,6 +87,14 @@ namespace Entree.Tests
 
 		public Browser Browser() => new Browser(Url);
 
+		/// <summary>a browser signed in (as alice, the editor, unless said)</summary>
+		public Browser SignIn(string login = "alice", string password = "alice123")
+		{
+			var b = Browser();
+			b.SignIn(login, password);
+			return b;
+		}
+
 		public void Dispose()
 		{
 			try { host.Kill(true); host.WaitForExit(10000); } catch (InvalidOperationException) { }
@@ -154,6 +162,10 @@ namespace Entree.Tests
 		}
 
 		public string Submit(params (string name, string value)[] set) => SubmitTo("/entree.aspx", set);
+
+		/// <summary>the sample's contact id on its record form (contacts_form), opened with action</summary>
+		public string OpenContact(string id, string action = "_OPEN") =>
+			Submit(("_enid", "contacts_form"), ("_Action", action), ("_KEY.df", "df.id='" + id + "'"));
 
 		/// <summary>Submit with a file chosen in the file field name (the page's form is multipart)</summary>
 		public string Upload(string name, string file, byte[] data, params (string name, string value)[] set)

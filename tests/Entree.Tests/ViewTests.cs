@@ -11,17 +11,10 @@ namespace Entree.Tests
 
 		public ViewTests(Site site) { this.site = site; }
 
-		Browser SignIn(string login = "alice", string password = "alice123")
-		{
-			var b = site.Browser();
-			b.SignIn(login, password);
-			return b;
-		}
-
 		[Fact]
 		public void ListSearchesPagesAndSorts()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("list_sch_df.name", "Lu"));
 			Assert.Contains(">Lucía Navarro</a>", b.Page);
 			Assert.DoesNotContain(">Ana García</a>", b.Page);
@@ -39,18 +32,18 @@ namespace Entree.Tests
 		[Fact]
 		public void PageSizeOfTheUserIsKept()
 		{
-			var b = SignIn("bob", "bob123");
+			var b = site.SignIn("bob", "bob123");
 			b.Submit(("listPageSize", "4"));
 			Assert.Equal(4, Regex.Matches(b.Page, "<input type=\"checkbox\"").Count);
 			Assert.Equal("U02\tlist\t4", site.Sql("select ugid, viewname, nrow from _en_viewnrow where enid = 'contacts_list'"));
-			var again = SignIn("bob", "bob123");
+			var again = site.SignIn("bob", "bob123");
 			Assert.Equal(4, Regex.Matches(again.Page, "<input type=\"checkbox\"").Count);
 		}
 
 		[Fact]
 		public void TreeOpensARegionToItsCities()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_GID", "WG01"), ("_AppID", ""), ("_enid", ""), ("_KEY.df", ""));
 			Assert.Contains(">Andalucía</a>", b.Page);
 			Assert.DoesNotContain(">Sevilla</a>", b.Page);
@@ -62,7 +55,7 @@ namespace Entree.Tests
 		[Fact]
 		public void CalendarShowsTheCallsByMonthWeekAndDayWithTheLunarDate()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "contacts_calendar"), ("_Action", "_OPEN"));
 			b.Submit(("cal_cal_year", "2024"), ("cal_cal_month", "2"));
 			Assert.Matches(new Regex("10\u00a0<small>甲辰年正月初一</small></div>\\s*<div>\\s*<a [^>]*>Ana García</a>"), b.Page);
@@ -78,7 +71,7 @@ namespace Entree.Tests
 		[Fact]
 		public void ViewOverAnXmlFileShowsItsRows()
 		{
-			var b = SignIn();
+			var b = site.SignIn();
 			b.Submit(("_enid", "contacts_calendar"), ("_Action", "_OPEN"));
 			Assert.Matches(new Regex("<td>2024/10/12</td>\\s*<td>Fiesta Nacional de España</td>"), b.Page);
 		}
@@ -86,8 +79,8 @@ namespace Entree.Tests
 		[Fact]
 		public void DropDownListsComeFromThePageAndFromTheDatabase()
 		{
-			var b = SignIn();
-			b.Submit(("_enid", "contacts_form"), ("_Action", "_EDIT"), ("_KEY.df", "df.id='C01'"));
+			var b = site.SignIn();
+			b.OpenContact("C01", "_EDIT");
 			Assert.Contains("<option value=\"client\" selected>Client</option>", b.Page);
 			Assert.Contains("<option value=\"private\">Private</option>", b.Page);
 			Assert.Contains("<option value=\"Madrid\" selected>Madrid</option>", b.Page);

@@ -22,8 +22,7 @@ namespace Entree.Tests
 		Browser open(string login, string id)
 		{
 			site.Sql("INSERT IGNORE INTO contacts (id, name) VALUES ('" + id + "', 'Wendy " + id + "')");
-			var b = site.Browser();
-			b.SignIn(login, login + "123");
+			var b = site.SignIn(login, login + "123");
 			b.Submit(("_enid", "contacts_approval"), ("_Action", "_OPEN"), ("_KEY.df", "df.id='" + id + "'"));
 			return b;
 		}
@@ -64,8 +63,7 @@ namespace Entree.Tests
 			Assert.Equal("U02", site.Sql("SELECT t.touid FROM _en_mc_todo t JOIN _en_wk_log l ON l.todoid = t.objid WHERE l.actionby IS NULL AND l.docvalue LIKE '%W1%'"));
 
 			var link = Regex.Match(mailTo("bob@localhost", "Contact Wendy W1").MessageParts[0].BodyData, "http://\\S+LINKID=\\w+").Value;
-			var bob = site.Browser();
-			bob.SignIn("bob", "bob123");
+			var bob = site.SignIn("bob", "bob123");
 			bob.Get(link);
 			Assert.Contains("Wendy W1", bob.Page);
 			act(bob, "Approve", "Fine");
