@@ -100,6 +100,18 @@ namespace Tpv.Tests
         }
 
         /// <summary>
+        /// La devolución de _venta, vinculada a ella, con su línea _linea devuelta (anulada).
+        /// </summary>
+        public static Logic_Operacion_en_curso Devolucion(CsKernel _kernel, Logic_Operacion_en_curso _venta, int _linea)
+        {
+            Logic_Operacion_en_curso devolucion = new Logic_Operacion_en_curso(_kernel);
+            devolucion.SetOperacion((int)Logic_Operacion.Tipo_operacion.Devolucion);
+            devolucion.VincularOperaciones(_venta);
+            devolucion.AnularOperacion_Detalle(devolucion.operacion_detalles[_linea].Id);
+            return devolucion;
+        }
+
+        /// <summary>
         /// Cobra _importe con _metodo como la pantalla de cobro; en efectivo se entrega justo el importe.
         /// </summary>
         public static bool Cobrar(Logic_Operacion_en_curso _operacion, Logic_Operacion.Metodo_Pago _metodo, decimal _importe)

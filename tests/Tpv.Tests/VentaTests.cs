@@ -246,15 +246,11 @@ namespace Tpv.Tests
                 // el cobro que apunta el datáfono al autorizarlo
                 venta.SetTransaccion((int)Logic_Operacion.Metodo_Pago.Tarjeta, venta.GetResumen_venta());
                 venta.SetFactura();
-                Logic_Operacion_en_curso devolucion = new Logic_Operacion_en_curso(kernel);
-                devolucion.SetOperacion((int)Logic_Operacion.Tipo_operacion.Devolucion);
-                devolucion.VincularOperaciones(venta);
-                devolucion.AnularOperacion_Detalle(devolucion.operacion_detalles[0].Id);
+                Logic_Operacion_en_curso devolucion = Devolucion(kernel, venta, 0);
 
                 bool cobrado = true;
-                devolucion.SetPagoStrategy(Logic_Operacion.Metodo_Pago.Efectivo);
                 Assert.Equal(new[] { "La operación original fué realizada con tarjeta, ¿Desea continuar con la devolución en efectivo?" },
-                    Mensajes(() => cobrado = devolucion.Cobrar(-19.95m, -19.95m)));
+                    Mensajes(() => cobrado = Cobrar(devolucion, Logic_Operacion.Metodo_Pago.Efectivo, -19.95m)));
                 Assert.False(cobrado);
                 Assert.Empty(devolucion.transacciones);
             }
