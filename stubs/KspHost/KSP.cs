@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace KSP.Game
 {
-    public enum GameState { MainMenu, KerbalSpaceCenter, VehicleAssemblyBuilder, Launchpad, FlightView, ResearchAndDevelopment }
+    public enum GameState { MainMenu, KerbalSpaceCenter, VehicleAssemblyBuilder, Launchpad, Runway, FlightView, Map3DView, ResearchAndDevelopment }
 
     public class GameManager
     {

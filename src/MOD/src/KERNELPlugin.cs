@@ -22,7 +22,9 @@ public class KERNELPlugin : KerbalMod
     private static readonly HashSet<GameState> FlightStates = new()
     {
         GameState.Launchpad,
-        GameState.FlightView
+        GameState.Runway,
+        GameState.FlightView,
+        GameState.Map3DView
     };
 
     private Sprite _toolbarIcon;
