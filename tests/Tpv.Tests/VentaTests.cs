@@ -183,6 +183,19 @@ namespace Tpv.Tests
         }
 
         [Fact]
+        public void Un_descuento_en_un_producto_sin_precio_anterior_se_calcula_sobre_su_precio()
+        {
+            using (CsKernel kernel = new CsKernel())
+            {
+                Logic_Operacion_en_curso venta = Venta(kernel, vestido);
+                CsOperacion_detalle linea = venta.operacion_detalles.Single();
+                linea.Producto_datos.Precio_anterior = 0;
+                Assert.True(venta.SetDescuentoOperacionDetalleByDescuentoId(4, linea.Id, null));
+                Assert.Equal(44.91m, linea.Descuento_precio_venta);
+            }
+        }
+
+        [Fact]
         public void Un_descuento_no_se_aplica_por_debajo_de_su_importe_minimo_y_uno_automatico_se_aplica_desde_el()
         {
             CsDescuento automatico = new CsDescuento { Nombre = "Rebajas", Descuento = 20, Automatico = true, Aut_Importe_minimo = 60, Aut_Fecha_inicial = DateTime.Today, Aut_Fecha_final = DateTime.Today };

@@ -235,6 +235,7 @@ namespace Kernel
             {
                 if (operacion_detalle != null)
                 {
+                    operacion_detalles.Remove(operacion_detalle);
                     operacion_detalle.Delete();
                 }
 
@@ -347,7 +348,9 @@ namespace Kernel
 
                                 if (operacion_detalle.Producto_datos != null)
                                 {
-                                    decimal PVPAnterior = Math.Round(100 - (operacion_detalle.Precio_venta / operacion_detalle.Producto_datos.Precio_anterior) * 100, 2, MidpointRounding.AwayFromZero);
+                                    decimal PVPAnterior = 0;
+                                    if (operacion_detalle.Producto_datos.Precio_anterior != 0)
+                                        PVPAnterior = Math.Round(100 - (operacion_detalle.Precio_venta / operacion_detalle.Producto_datos.Precio_anterior) * 100, 2, MidpointRounding.AwayFromZero);
 
                                     decimal descuentoActual = 0;
 
@@ -392,7 +395,7 @@ namespace Kernel
                             {
                                 if (_descuento.Descuento != 0)
                                 {
-                                    if (operacion_detalle.Producto_datos != null)
+                                    if (operacion_detalle.Producto_datos != null && operacion_detalle.Producto_datos.Precio_anterior != 0)
                                     {
                                         operacion_detalle.Descuento_precio_venta = Math.Round(operacion_detalle.Producto_datos.Precio_anterior - ((operacion_detalle.Producto_datos.Precio_anterior * _descuento.Descuento) / 100), 2, MidpointRounding.AwayFromZero);
                                     }
@@ -403,7 +406,7 @@ namespace Kernel
                                 }
                                 else if (_descuento.Importe_fijo != 0)
                                 {
-                                    if (operacion_detalle.Producto_datos != null)
+                                    if (operacion_detalle.Producto_datos != null && operacion_detalle.Producto_datos.Precio_anterior != 0)
                                     {
                                         operacion_detalle.Descuento_precio_venta = Math.Round(operacion_detalle.Producto_datos.Precio_anterior - _descuento.Importe_fijo, 2, MidpointRounding.AwayFromZero);
                                     }
@@ -641,6 +644,8 @@ namespace Kernel
 
                 if (transaccion != null) transaccion.Delete();
                 if (transaccion_has_operacion != null) transaccion_has_operacion.Delete();
+                transacciones.Remove(transaccion);
+                transacciones_has_operacion.Remove(transaccion_has_operacion);
 
                 throw ex;
             }
@@ -843,10 +848,12 @@ namespace Kernel
         {
             try
             {
+                Image anterior = _btTarjetaVIP.Image;
                 if (operacion.Tarjeta_vip == "" || operacion.Tarjeta_vip == null)
                     _btTarjetaVIP.Image = Image.FromFile("Images/Scan.png");
                 else
                     _btTarjetaVIP.Image = Image.FromFile("Images/Tarjeta_vip.png");
+                if (anterior != null) anterior.Dispose();
 
             }
             catch (Exception ex)
@@ -1003,7 +1010,7 @@ namespace Kernel
 
         #region Delete
 
-        public void Delete()
+        public void Delete(bool _reintentar = true)
         {
             try
             {
@@ -1043,7 +1050,7 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (CheckError(ex)) Delete();
+                if (_reintentar && CheckError(ex)) Delete(false);
                 else throw ex;
             }
         }
