@@ -1,8 +1,8 @@
 /* Stand-in for the Windows print spooler (winspool.drv) and kernel32's GetLastError, as the TPV kernel calls them
    (Kernel.Logic_Print in Printer.cs, Print.Logic_Print_Etiquetas): Mono maps them here through <dllmap> in Kernel.dll.config.
    Each printer is a file named after it, <name>.prn in the folder the program runs in (or <name>.prn where an absolute
-   name points); every print job's RAW bytes are appended to it. A handle closed twice (Logic_Print.Dispose closes again)
-   is refused, not closed twice. Built by Tpv/Tpv.csproj with gcc into libwinspool.so. */
+   name points); every print job's RAW bytes are appended to it. A handle closed twice, or one never opened (0), is
+   refused. Built by Tpv/Tpv.csproj with gcc into libwinspool.so. */
 #include <stdio.h>
 #include <stdint.h>
 

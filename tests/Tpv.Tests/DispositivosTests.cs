@@ -62,6 +62,26 @@ namespace Tpv.Tests
         }
 
         [Fact]
+        public void Una_impresora_que_no_se_puede_abrir_no_queda_como_la_impresora_del_TPV()
+        {
+            // su carpeta no existe
+            Ajuste("Printer", "desconectada/ticket");
+            try
+            {
+                using (CsKernel kernel = new CsKernel())
+                {
+                    Logic_Print impresora = null;
+                    Assert.Equal(new[] { "Compruebe que la impresora esté conectada al TPV." }, Mensajes(() => impresora = kernel.Logic_Print));
+                    Assert.Null(impresora);
+                }
+            }
+            finally
+            {
+                Ajuste("Printer", "ticket");
+            }
+        }
+
+        [Fact]
         public void El_datafono_autoriza_un_pago_hasta_su_limite_con_los_dos_recibos_y_deniega_uno_mayor()
         {
             using (CsKernel kernel = new CsKernel())

@@ -273,7 +273,7 @@ namespace Kernel
         {
             try
             {
-                Initialize();
+                if (!Initialize()) return false;
 
                 #region CABECERA
                 PrintCabecera_Factura(_operacion_en_curso, _factura, _regalo);
@@ -313,7 +313,7 @@ namespace Kernel
                 {
                     if (_operacion_en_curso.operacion.Tipo_operacion_id > 1)
                     {
-                        TimeSpan dif = operacion.Created_at.Subtract(sDate);
+                        TimeSpan dif = operacion.Created_at.Date.Subtract(sDate.Date);
 
                         if (dif.Days > 0)//Si el día es anterior al día de la operación en curso
                         {
@@ -335,7 +335,7 @@ namespace Kernel
                         PrintText(operacion.Producto_sku, Logic_Print.AlignTypus.Left);
 
                     String nombre = "Producto Outlet";
-                    if (operacion.ProductoSku != null && operacion.ProductoSku.Producto_datos.ProductoAtributos != null
+                    if (operacion.ProductoSku != null && operacion.ProductoSku.Producto_datos != null && operacion.ProductoSku.Producto_datos.ProductoAtributos != null
                         && operacion.ProductoSku.Producto_datos.ProductoAtributos.Producto != null)
                     {
                         if (operacion.ProductoSku.Producto_datos.ProductoAtributos.Producto.Nombre.Length > 30)
@@ -374,7 +374,7 @@ namespace Kernel
                 //Imprimimos productos anulados
                 foreach (CsOperacion_detalle operacion in operaciones_anuladas)
                 {
-                    TimeSpan dif = operacion.Created_at.Subtract(sDate);
+                    TimeSpan dif = operacion.Created_at.Date.Subtract(sDate.Date);
 
                     if (dif.Days > 0)//Si el día es anterior al día de la operación en curso
                     {
@@ -395,7 +395,7 @@ namespace Kernel
                         PrintText(operacion.Producto_sku, Logic_Print.AlignTypus.Left);
 
                     String nombre = "Producto Outlet";
-                    if (operacion.ProductoSku != null && operacion.ProductoSku.Producto_datos.ProductoAtributos != null
+                    if (operacion.ProductoSku != null && operacion.ProductoSku.Producto_datos != null && operacion.ProductoSku.Producto_datos.ProductoAtributos != null
                         && operacion.ProductoSku.Producto_datos.ProductoAtributos.Producto != null)
                     {
                         if (operacion.ProductoSku.Producto_datos.ProductoAtributos.Producto.Nombre.Length > 30)
@@ -432,7 +432,7 @@ namespace Kernel
                         PrintText(operacion.Producto_sku, Logic_Print.AlignTypus.Left);
 
                     String nombre = "Producto Outlet";
-                    if (operacion.ProductoSku != null && operacion.ProductoSku.Producto_datos.ProductoAtributos != null
+                    if (operacion.ProductoSku != null && operacion.ProductoSku.Producto_datos != null && operacion.ProductoSku.Producto_datos.ProductoAtributos != null
                         && operacion.ProductoSku.Producto_datos.ProductoAtributos.Producto != null)
                     {
                         if (operacion.ProductoSku.Producto_datos.ProductoAtributos.Producto.Nombre.Length > 30)
@@ -585,6 +585,7 @@ namespace Kernel
                 EndPagePrinter(hPrinter);
                 EndDocPrinter(hPrinter);
                 ClosePrinter(hPrinter);
+                hPrinter = IntPtr.Zero;
             }
         }
 
@@ -635,7 +636,7 @@ namespace Kernel
         {
             try
             {
-                Initialize();
+                if (!Initialize()) return false;
 
                 Bold(Logic_Print.BoldMode.On);
                 PrintText("SERVIRED", Logic_Print.AlignTypus.Center);
@@ -776,6 +777,7 @@ namespace Kernel
                 EndPagePrinter(hPrinter);
                 EndDocPrinter(hPrinter);
                 ClosePrinter(hPrinter);
+                hPrinter = IntPtr.Zero;
             }
         }
 
@@ -788,7 +790,7 @@ namespace Kernel
         {
             try
             {
-                Initialize();
+                if (!Initialize()) return false;
 
                 Bold(Logic_Print.BoldMode.On);
                 PrintText("SERVIRED", Logic_Print.AlignTypus.Center);
@@ -965,6 +967,7 @@ namespace Kernel
                 EndPagePrinter(hPrinter);
                 EndDocPrinter(hPrinter);
                 ClosePrinter(hPrinter);
+                hPrinter = IntPtr.Zero;
             }
         }
 
@@ -1094,6 +1097,7 @@ namespace Kernel
                 EndPagePrinter(hPrinter);
                 EndDocPrinter(hPrinter);
                 ClosePrinter(hPrinter);
+                hPrinter = IntPtr.Zero;
             }
 
         }
@@ -1389,13 +1393,14 @@ namespace Kernel
                         if (showMessage)
                             MessageBox.Show("Compruebe que la impresora esté conectada al TPV.", "Información Impresora");
                     }
-                    if (!ClosePrinter(hPrinter))
+                    else if (!ClosePrinter(hPrinter))
                     {
                         //Imprimimos error
                         if (showMessage)
                             MessageBox.Show("Compruebe que la impresora esté conectada al TPV.", "Información Impresora");
                     }
-                    result = true;
+                    else result = true;
+                    hPrinter = IntPtr.Zero;
                 }
 
                 return result;
@@ -1666,7 +1671,7 @@ namespace Kernel
                 CsHistorico_operacion açtualizacion_apertura = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Abrir_caja);
                 CsHistorico_operacion actualizacion_cierre = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Cerrar_caja);              
 
-                Initialize();
+                if (!Initialize()) return false;
 
                 PrintLogo();
                 PrintText("Fecha: " + _datos_arqueo_caja.Created_at.ToString(), Logic_Print.AlignTypus.Center);
@@ -1716,6 +1721,7 @@ namespace Kernel
                 EndPagePrinter(hPrinter);
                 EndDocPrinter(hPrinter);
                 ClosePrinter(hPrinter);
+                hPrinter = IntPtr.Zero;
             }
         }
 
