@@ -48,6 +48,25 @@ namespace Tpv.Tests
         }
 
         [Fact]
+        public void ValidateUsuario_sin_usuarios_en_local_no_entra()
+        {
+            using (CsKernel kernel = new CsKernel())
+            {
+                var usuarios = TPVRepo.Record<CsUsuario>.GetAll().ToList();
+                usuarios.ForEach(u => u.Delete());
+                try
+                {
+                    Assert.Equal("No existe el usuario introducido.", Assert.Throws<Exception>(() => kernel.Logic_Usuario.ValidateUsuario("tpv", "otra")).Message);
+                    Assert.Null(kernel.UserLogged);
+                }
+                finally
+                {
+                    kernel.Logic_Usuario.SaveUsuarios(usuarios, null);
+                }
+            }
+        }
+
+        [Fact]
         public void SaveUsuario_da_de_alta_el_usuario_del_servidor_y_despues_lo_actualiza()
         {
             using (CsKernel kernel = new CsKernel())

@@ -126,7 +126,7 @@ namespace Kernel
                         throw new Exception("No existe el usuario introducido.");
                 }
                 else
-                    return true;
+                    throw new Exception("No existe el usuario introducido.");
             }
             catch (Exception ex)
             {
