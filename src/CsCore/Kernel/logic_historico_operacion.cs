@@ -149,6 +149,8 @@ namespace Kernel
                 else
                 {
                     detalle = GetHistoricoOperacionDetalleByHistoricoOperacionId(historico_operacion.Id);
+                    if (detalle == null)
+                        detalle = new CsHistorico_operacion_detalle() { Historico_operacion_id = historico_operacion.Id };
                 }
 
                 detalle.Billete_500 = _billete_500;
