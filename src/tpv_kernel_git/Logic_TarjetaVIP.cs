@@ -61,7 +61,7 @@ namespace Kernel
                 bool result = false;
                 if (_tarjetaVIP != null || _telefono != null || _email != null)
                 {
-                    List<Model.CsTarjetaVIP> tarjetasVIP = kernel.Logic_Communications.GetTarjetaVIP(_tarjetaVIP, _telefono, _email, ConfigurationSettings.AppSettings["inventario_almacen_id"].ToString());
+                    List<Model.CsTarjetaVIP> tarjetasVIP = kernel.Logic_Communications.GetTarjetaVIP(_tarjetaVIP, _telefono, _email, ConfigurationSettings.AppSettings["inventario_almacen_id"]);
                     if (tarjetasVIP.Count == 0)
                     {
                         MessageBox.Show("No existe ninguna tarjeta VIP con esos datos.", ConfigurationSettings.AppSettings["Title"].ToString(), MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);

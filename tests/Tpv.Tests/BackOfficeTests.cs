@@ -141,6 +141,24 @@ namespace Tpv.Tests
         }
 
         [Fact]
+        public void Sin_almacen_en_los_ajustes_un_sku_y_una_tarjeta_VIP_se_buscan_en_el_servidor()
+        {
+            Ajuste("inventario_almacen_id", null);
+            try
+            {
+                using (CsKernel kernel = new CsKernel())
+                {
+                    Assert.Equal("PD2", kernel.Logic_Producto.GetAndSaveProducto_skuFromBack("000000100004").Single().Producto_datos_id);
+                    Assert.True(kernel.Logic_TarjetaVIP.LoadDTGTarjetasVIP(Rejilla(), "VIP0001", null, null));
+                }
+            }
+            finally
+            {
+                Ajuste("inventario_almacen_id", "1");
+            }
+        }
+
+        [Fact]
         public void LoadDTGTarjetasVIP_busca_la_tarjeta_en_el_servidor()
         {
             using (CsKernel kernel = new CsKernel())

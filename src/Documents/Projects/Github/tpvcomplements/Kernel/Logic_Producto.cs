@@ -468,7 +468,7 @@ namespace Kernel
                 List<String> campanyas = kernel.Logic_Campanya.GetCampanyasActivas();
                 foreach (String campanya_id in campanyas)
                 {
-                    List<CsProductoServer> productos = kernel.Logic_Communications.GetProducto(_producto_sku, campanya_id, null, null, null, null, null, null, 0, 0, true, ConfigurationSettings.AppSettings["inventario_almacen_id"].ToString());
+                    List<CsProductoServer> productos = kernel.Logic_Communications.GetProducto(_producto_sku, campanya_id, null, null, null, null, null, null, 0, 0, true, ConfigurationSettings.AppSettings["inventario_almacen_id"]);
                     if (productos != null && productos.Count > 0)
                     {
                         foreach (CsProductoServer productoServer in productos)
@@ -480,8 +480,8 @@ namespace Kernel
                                 {
                                     if (producto_sku.Producto_sku == _producto_sku)
                                     {
-                                        SaveProductos(productoServer, null);
-                                        return GetAvailableProducto_sku(_producto_sku);
+                                        if (SaveProductos(productoServer, null))
+                                            return GetAvailableProducto_sku(_producto_sku);
                                     }
                                 }
                             }
