@@ -21,7 +21,7 @@ namespace Kernel
         {
             try
             {                
-                Exception ex = new Exception(_ex.Message + Environment.NewLine + "Operaciones en curso: " + JsonConvert.SerializeObject(kernel.Operaciones_en_curso, Newtonsoft.Json.Formatting.Indented));
+                Exception ex = new Exception(_ex.Message + Environment.NewLine + "Operaciones en curso: " + JsonConvert.SerializeObject(kernel.Operaciones_en_curso, Newtonsoft.Json.Formatting.Indented), _ex);
                 return ((csLog)kernel.n_kernel.Get<ILog>()).WriteLog(_logTypus, ex, _captura);
             }
             catch

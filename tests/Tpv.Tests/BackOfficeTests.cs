@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -42,6 +43,24 @@ namespace Tpv.Tests
             {
                 Ajuste("password", "tpv");
             }
+        }
+
+        [Fact]
+        public void Sin_respuesta_del_servidor_el_error_queda_en_el_log_con_su_traza()
+        {
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "tpv.log"), url = ConfigurationManager.AppSettings["url"];
+            int escrito = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+            Ajuste("url", "http://127.0.0.1:1/");
+            try
+            {
+                using (CsKernel kernel = new CsKernel())
+                    Assert.Null(kernel.Idu);
+            }
+            finally
+            {
+                Ajuste("url", url);
+            }
+            Assert.Contains("CsCommunications.Enviar", File.ReadAllText(log).Substring(escrito));
         }
 
         [Fact]
