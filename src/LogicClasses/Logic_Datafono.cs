@@ -437,7 +437,7 @@ namespace Kernel
                         strError = GetError_OperPinPad(res);
                         if (strError != null)
                         {
-                            if (CheckErrorTimeout(res, ticket_num, buffer))
+                            if (CheckErrorTimeout(res, ticket_num, tipo_operacion, buffer))
                                 strError = null;
                         }
 
@@ -460,7 +460,7 @@ namespace Kernel
                             strError = GetError_OperComContable(res);
                             if (strError != null)
                             {
-                                if (CheckErrorTimeout(res, ticket_num, buffer))
+                                if (CheckErrorTimeout(res, ticket_num, tipo_operacion, buffer))
                                     strError = null;
                             }
 
@@ -601,10 +601,11 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (transaccion != null)
+                //Una operación autorizada (con su respuesta guardada) queda aunque falle la impresión de sus recibos
+                if (transaccion != null && transaccion.Respuesta == null)
                     _operacion_en_curso.DeleteTransaccion(transaccion.Id);
                 this.kernel.Logic_Log.WriteLog(Log.csLog.LogTypus.WARNING, new Exception("Excepcion: " + ex.Message + ". Respuesta: " + buffer.ToString()), null);
-                return false;
+                return transaccion != null && transaccion.Respuesta != null;
             }
             finally
             {
@@ -621,7 +622,9 @@ namespace Kernel
             try
             {
                 ManagementObjectSearcher myDeviceCollection = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPSignedDriver");
-                foreach (ManagementObject queryObj in myDeviceCollection.Get())
+                using (myDeviceCollection)
+                using (ManagementObjectCollection dispositivos = myDeviceCollection.Get())
+                foreach (ManagementObject queryObj in dispositivos)
                 {
                     if (queryObj["DeviceName"] != null)
                     {
@@ -655,8 +658,9 @@ namespace Kernel
         /// </summary>
         /// <param name="_error">Código del error devuelto</param>
         /// <param name="_factura">Factura</param>
+        /// <param name="_tipo_operacion">Tipo de la operación sin respuesta: PAGO o DEVOLUCION</param>
         /// <returns>true si la operacion ha sido autorizada</returns>
-        private bool CheckErrorTimeout(int _error,string _factura, System.Text.StringBuilder buffer)
+        private bool CheckErrorTimeout(int _error,string _factura, string _tipo_operacion, System.Text.StringBuilder buffer)
         {
             try
             {
@@ -666,10 +670,9 @@ namespace Kernel
                 {
                     #region Comprobamos que esta operación se ha realizado
 
-                    string tipo_operacion = "PAGO";
                     string resultado = "AUTORIZADA";
                     buffer.Clear();
-                    int res = ClienteTpvpcLatente.ClsTpvpcLatente.fnDllOperConsulta(null,null,_factura, null,null, tipo_operacion, resultado, "0", buffer, buffer.Capacity);
+                    int res = ClienteTpvpcLatente.ClsTpvpcLatente.fnDllOperConsulta(null,null,_factura, null,null, _tipo_operacion, resultado, "0", buffer, buffer.Capacity);
 
                     string strError3 = "";
                     switch(res)

@@ -101,6 +101,28 @@ namespace Tpv.Tests
         }
 
         [Fact]
+        public void Un_pago_con_tarjeta_autorizado_queda_cobrado_aunque_sus_recibos_no_se_impriman()
+        {
+            using (CsKernel kernel = new CsKernel())
+            {
+                Logic_Operacion_en_curso venta = Venta(kernel, camiseta);
+                Assert.NotNull(kernel.Logic_Datafono);
+                // sin impresora de tickets en los ajustes
+                Ajuste("Printer", null);
+                try
+                {
+                    Assert.True(Cobrar(venta, Logic_Operacion.Metodo_Pago.Tarjeta, 19.95m));
+                }
+                finally
+                {
+                    Ajuste("Printer", "ticket");
+                }
+                Assert.NotEmpty(CsTransaccion.GetObject(venta.transacciones.Single().Id).Single().IdentificadorRTS);
+                Assert.Equal(0, venta.GetResumen_venta());
+            }
+        }
+
+        [Fact]
         public void La_devolucion_de_una_venta_con_tarjeta_se_abona_en_la_tarjeta_y_se_reimprimen_sus_recibos()
         {
             using (CsKernel kernel = new CsKernel())
