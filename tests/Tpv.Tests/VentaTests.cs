@@ -278,5 +278,20 @@ namespace Tpv.Tests
                 Assert.False(kernel.Logic_Operacion.LoadDTG(historico, null, true, true, DateTime.Today.AddDays(-1)));
             }
         }
+
+        [Fact]
+        public void El_historico_de_ventas_busca_un_SKU_que_empieza_por_5()
+        {
+            new CsProducto_sku { Producto_sku = "512345678901" }.Save();
+            CsOperacion operacion = new CsOperacion { Ticket_num = 777, Created_at = DateTime.Now };
+            operacion.Save();
+            new CsOperacion_detalle { Operacion_id = operacion.Id, Producto_sku = "512345678901" }.Save();
+            using (CsKernel kernel = new CsKernel())
+            {
+                DataGridView historico = Rejilla();
+                Assert.True(kernel.Logic_Operacion.LoadDTG(historico, "512345678901", true, false, DateTime.Today));
+                Assert.Equal(new[] { "500000000777" }, Filas(historico, "Ticket"));
+            }
+        }
     }
 }

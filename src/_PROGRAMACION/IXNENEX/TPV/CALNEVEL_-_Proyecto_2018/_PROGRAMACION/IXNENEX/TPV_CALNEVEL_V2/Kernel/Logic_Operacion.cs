@@ -167,9 +167,10 @@ namespace Kernel
                 List<CsOperacion> operaciones = null;
                 if (_search != null && _search != "")
                 {
+                    string ticket = _search;
                     if (_search.StartsWith("5")&&_search.Length>=12)
-                        _search = _search.Substring(1, 11);
-                    operaciones = TPVRepo.Record<CsOperacion>.GetObjectBy("ticket_num", _search, null, "created_at").Reverse().ToList();
+                        ticket = _search.Substring(1, 11);
+                    operaciones = TPVRepo.Record<CsOperacion>.GetObjectBy("ticket_num", ticket, null, "created_at").Reverse().ToList();
                     if (operaciones.Count == 0)
                     {
                         _search = kernel.Logic_Operacion.Format_producto_sku(_search);
