@@ -171,7 +171,11 @@ namespace Kernel
                 if (logic_visor == null)
                 {
                     logic_visor = new Logic_Visor(this);
-                    if (!logic_visor.CheckStatus()) logic_visor = null;
+                    if (!logic_visor.CheckStatus())
+                    {
+                        logic_visor.Dispose();
+                        logic_visor = null;
+                    }
                 }
                 return logic_visor;
             }

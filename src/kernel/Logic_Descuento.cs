@@ -203,7 +203,7 @@ namespace Kernel
                 if (codigo != null)
                 {
                     bool delete = false;
-                    if (codigo.Importe_minimo != 0 && _operacion_en_curso.GetResumen_venta() <= codigo.Importe_minimo) delete = true;
+                    if (codigo.Importe_minimo != 0 && _operacion_en_curso.GetResumen_venta() < codigo.Importe_minimo) delete = true;
 
                     if (delete)
                     {
@@ -219,7 +219,7 @@ namespace Kernel
 
                     if (descuento.Automatico)
                     {
-                        if (descuento.Aut_Importe_minimo != 0 && _operacion_en_curso.GetResumen_venta() <= descuento.Aut_Importe_minimo) delete = true;
+                        if (descuento.Aut_Importe_minimo != 0 && _operacion_en_curso.GetResumen_venta() < descuento.Aut_Importe_minimo) delete = true;
                     }
 
                     if (delete)

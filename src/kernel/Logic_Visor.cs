@@ -105,7 +105,9 @@ namespace Kernel
 
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_SerialPort");
                 String[] split;
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (searcher)
+                using (ManagementObjectCollection puertos = searcher.Get())
+                foreach (ManagementObject queryObj in puertos)
                 {
                     if (queryObj["Name"] != null && queryObj["Name"].ToString().Contains("Posiflex PD2800"))
                     {
