@@ -4,6 +4,7 @@ using System;
 using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -42,6 +43,24 @@ namespace Tpv.Tests
             {
                 Ajuste("password", "tpv");
             }
+        }
+
+        [Fact]
+        public void Sin_respuesta_del_servidor_el_error_queda_en_el_log_con_su_traza()
+        {
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "tpv.log"), url = ConfigurationManager.AppSettings["url"];
+            int escrito = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+            Ajuste("url", "http://127.0.0.1:1/");
+            try
+            {
+                using (CsKernel kernel = new CsKernel())
+                    Assert.Null(kernel.Idu);
+            }
+            finally
+            {
+                Ajuste("url", url);
+            }
+            Assert.Contains("CsCommunications.Enviar", File.ReadAllText(log).Substring(escrito));
         }
 
         [Fact]
@@ -137,6 +156,24 @@ namespace Tpv.Tests
                 Assert.Contains("PD2|LV501|Levi's|Vaquero 501|T: 34, C: Azul|99,95€|40%|59,95€|1|0|34|Azul|4438", Filas(productos));
                 Assert.True(kernel.Logic_Producto.LoadMarcas(marcas, new CsCampanya { Campanya_id = "4438" }, null));
                 Assert.Equal(new[] { "", "Levi's" }, Textos(marcas));
+            }
+        }
+
+        [Fact]
+        public void Sin_almacen_en_los_ajustes_un_sku_y_una_tarjeta_VIP_se_buscan_en_el_servidor()
+        {
+            Ajuste("inventario_almacen_id", null);
+            try
+            {
+                using (CsKernel kernel = new CsKernel())
+                {
+                    Assert.Equal("PD2", kernel.Logic_Producto.GetAndSaveProducto_skuFromBack("000000100004").Single().Producto_datos_id);
+                    Assert.True(kernel.Logic_TarjetaVIP.LoadDTGTarjetasVIP(Rejilla(), "VIP0001", null, null));
+                }
+            }
+            finally
+            {
+                Ajuste("inventario_almacen_id", "1");
             }
         }
 
