@@ -313,7 +313,7 @@ namespace Kernel
         #endregion
 
         #region GetMethods
-        public CsProducto_sku GetProducto_sku(string _producto_sku_id)
+        public CsProducto_sku GetProducto_sku(string _producto_sku_id, bool _reintentar = true)
         {
             try
             {
@@ -334,15 +334,15 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Connection must be valid and open"))
+                if (_reintentar && ex.Message.Contains("Connection must be valid and open"))
                 {
                     Database.TPVRepo.ResetInstance();
-                    return GetProducto_sku(_producto_sku_id);
+                    return GetProducto_sku(_producto_sku_id, false);
                 }
                 throw ex;
             }
         }
-        public List<string> GetAvailableProducto_sku(Int32 _producto_datos_id, Int32 _cantidad)
+        public List<string> GetAvailableProducto_sku(Int32 _producto_datos_id, Int32 _cantidad, bool _reintentar = true)
         {
             try
             {
@@ -376,15 +376,15 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Connection must be valid and open"))
+                if (_reintentar && ex.Message.Contains("Connection must be valid and open"))
                 {
                     Database.TPVRepo.ResetInstance();
-                    return GetAvailableProducto_sku(_producto_datos_id, _cantidad);
+                    return GetAvailableProducto_sku(_producto_datos_id, _cantidad, false);
                 }
                 throw ex;
             }
         }
-        public List<CsProducto_sku> GetAvailableProducto_sku(string _producto_sku)
+        public List<CsProducto_sku> GetAvailableProducto_sku(string _producto_sku, bool _reintentar = true)
         {
             try
             {
@@ -410,15 +410,15 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Connection must be valid and open"))
+                if (_reintentar && ex.Message.Contains("Connection must be valid and open"))
                 {
                     Database.TPVRepo.ResetInstance();
-                    return GetAvailableProducto_sku(_producto_sku);
+                    return GetAvailableProducto_sku(_producto_sku, false);
                 }
                 throw ex;
             }
         }
-        public Boolean GetAndSaveProductoFromBack(Object _campanya, Object _temporada, String _matricula, String _atributo1, String _atributo2)
+        public Boolean GetAndSaveProductoFromBack(Object _campanya, Object _temporada, String _matricula, String _atributo1, String _atributo2, bool _reintentar = true)
         {
             try
             {
@@ -447,10 +447,10 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Connection must be valid and open"))
+                if (_reintentar && ex.Message.Contains("Connection must be valid and open"))
                 {
                     Database.TPVRepo.ResetInstance();
-                    return GetAndSaveProductoFromBack(_campanya, _temporada, _matricula, _atributo1, _atributo2);
+                    return GetAndSaveProductoFromBack(_campanya, _temporada, _matricula, _atributo1, _atributo2, false);
                 }
                 throw ex;
             }
@@ -459,7 +459,7 @@ namespace Kernel
                 Cursor.Current = Cursors.Default;
             }
         }
-        public List<CsProducto_sku> GetAndSaveProducto_skuFromBack(string _producto_sku)
+        public List<CsProducto_sku> GetAndSaveProducto_skuFromBack(string _producto_sku, bool _reintentar = true)
         {
             try
             {
@@ -492,10 +492,10 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Connection must be valid and open"))
+                if (_reintentar && ex.Message.Contains("Connection must be valid and open"))
                 {
                     Database.TPVRepo.ResetInstance();
-                    return GetAndSaveProducto_skuFromBack(_producto_sku);
+                    return GetAndSaveProducto_skuFromBack(_producto_sku, false);
                 }
                 throw ex;
             }
@@ -504,7 +504,7 @@ namespace Kernel
                 Cursor.Current = Cursors.Default;
             }
         }
-        public CsProducto_datos GetProducto_datos(String _producto_datos_id)
+        public CsProducto_datos GetProducto_datos(String _producto_datos_id, bool _reintentar = true)
         {
             try
             {
@@ -521,10 +521,10 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                if (ex.Message.Contains("Connection must be valid and open"))
+                if (_reintentar && ex.Message.Contains("Connection must be valid and open"))
                 {
                     Database.TPVRepo.ResetInstance();
-                    return GetProducto_datos(_producto_datos_id);
+                    return GetProducto_datos(_producto_datos_id, false);
                 }
                 throw ex;
             }
