@@ -320,6 +320,29 @@ public class DB
 		Execute(sSql, false);
 	}
 
+	public virtual void Execute (string sSql, ArrayList param)
+	{
+		try
+		{
+			if (isTrace)
+			    trace(sSql);
+			if (oRS != null)
+			    oRS.Close();
+			OdbcCommand objCom = new OdbcCommand(sSql, dbconn);
+			if (iTimeout>=0)
+				objCom.CommandTimeout=iTimeout;
+			objCom.Transaction = dbtran;
+			foreach (Object o in param)
+				objCom.Parameters.Add("", OdbcType.NVarChar).Value = o;
+			oRS = objCom.ExecuteReader();
+		}
+		catch(Exception e)
+		{
+			tools.printErr(e, sSql);
+		    throw new EntreeKernelException(e.Message+"\n"+sSql);
+		}
+	}
+
 	public virtual int ExecuteNonQuery(string sSql, ArrayList paramSet1, ArrayList paramSet2)
 	{
 		return ExecuteNonQuery(sSql, paramSet1, paramSet2, false);
