@@ -649,7 +649,7 @@ public class DB
 
 		string tmpStr = (isTrace) ? "true":"false";
 
-      	newDB = new DB(conn, tmpStr);
+      	newDB = new DB(conn, tmpStr, dbtype, iTimeout);
 
 		return newDB;
 	}
@@ -658,15 +658,15 @@ public class DB
 	  (common ocm, string svalue, string key, string table)
 	{
 	  Execute("select "+key+" from "+table+
-		" where "+key+"='"+svalue+"'");
+		" where "+key+"=?", new ArrayList(new object[] {svalue}));
       if (!next()) 
 	    {
 		  string value = ocm.CreateGUID();
-		  ExecuteUpdate("insert ("+key+") values ('"+value+"')");
+		  ExecuteUpdate("insert into "+table+" ("+key+") values ('"+value+"')");
           return value;
 	    }
       else
-        return key;
+        return rs(1);
 	}
 
 	public DataTable getResultSetSchemaTable()
