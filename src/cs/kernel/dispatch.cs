@@ -229,6 +229,7 @@ public class controller
 						argvLang = lookupDB.rs("deflanguage");
 						ocm.setSession("language", argvLang);
 					}
+					lookupDB.close();
 				}
 				ocm.setargv("_language", argvLang);
 			}
@@ -244,6 +245,7 @@ public class controller
 				{
 					lookupDB = new DB(ocm);
 					lookupDB.ExecuteUpdate("update \"_en_user\" set deflanguage='" + ocm.EscapeSQL(ocm.argv("_language")) + "' where \"uid\"='" + ocm.EscapeSQL(ocm.Session("UID")) + "' ");
+					lookupDB.close();
 					ocm.setSession("language", ocm.argv("_language"));
 					chgLang = "_language";
 				}
@@ -263,9 +265,18 @@ public class controller
 				DB looktmp = new DB(ocm);
 				tmpStrArr = fld_AppID.Substring(1).Split('|');
 				string[] objidPth = tmpStrArr[0].Split(',');
-				fld_AppID = looktmp.getValue("a.objid", "a.objname", "\"_en_application\" a, " + objidPth[0] + " " + tmpStrArr[1] + " where a.objid=" + tmpStrArr[1] + "." + (objidPth.Length > 1 ? objidPth[1] : "appid") + " and " + ocm.argv("_KEY." + tmpStrArr[1]));
+				ArrayList keyPrm = new ArrayList();
+				string keyCond = "";
+				foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(ocm.argv("_KEY." + tmpStrArr[1]), "(\\w+)\\.(\\w+)\\s*=\\s*N?'((?:[^']|'')*)'"))
+				{
+					keyCond += (keyCond == "" ? "" : " and ") + sqlName(m.Groups[1].Value) + "." + sqlName(m.Groups[2].Value) + "=?";
+					keyPrm.Add(m.Groups[3].Value.Replace("''", "'"));
+				}
+				looktmp.Execute("select a.objid, a.objname from \"_en_application\" a, " + sqlName(objidPth[0]) + " " + sqlName(tmpStrArr[1]) + " where a.objid=" + sqlName(tmpStrArr[1]) + "." + sqlName(objidPth.Length > 1 ? objidPth[1] : "appid") + " and " + keyCond, keyPrm);
+				fld_AppID = looktmp.next() ? looktmp.rs(1) : "";
 				ocm.setargv("_AppID", fld_AppID);
 				ocm.setargv("_AppObjName", looktmp.rs("objname"));
+				looktmp.close();
 			}
 			if (ocm.isArgv("$CLOSEIF")) closeIf = ocm.argv("$CLOSEIF");
 			if (ocm.isArgv("$NEWPOPUP") && ocm.argv("$NEWPOPUP").Equals("1")) ocm.setSession("enid", "");
@@ -348,6 +359,7 @@ public class controller
 								oXML.setAttr("value", ocm.argv("_enid"));
 							ocm.io.addArgv();
 							iAltResponse = 2;
+							ocm.io.db.commitTran();
 							break;
 						}
 					}
@@ -633,7 +645,7 @@ public class controller
 				{
 					string xfunc = ocm.argv("$CLOSEANDCALL");
 					if (xfunc.Equals("")) xfunc = "closeme";
-					else xfunc = "closeme(\"" + xfunc + "\")";
+					else xfunc = "closeme(\"" + HttpUtility.JavaScriptStringEncode(xfunc) + "\")";
 					oXML.setAttr("onload", xfunc);
 				}
 				string afterlogin_appref = ocm.Session("E2DBVerAppSpPopup");
@@ -1036,7 +1048,7 @@ public class controller
 						if (db.next()) enidOld = db.rs("objid");
 						else enidOld = "";
 					}
-					if (enidOld.Equals("")) throw new Exception("AclNotAllowed");
+					if (enidOld.Equals("")) { db.close(); throw new Exception("AclNotAllowed"); }
 					ocm.setargv("_AppID", enidOld);
 				}
 			}
@@ -1054,7 +1066,7 @@ public class controller
 					if (tmpStrArr.Length > 1) ocm.setargv("_Action", tmpStrArr[1].Trim());
 				}
 				ocm.setargv("_GID", db.rs("pobjid"));
-				if (objlayout != null && !objlayout.findAllowedMenuItem(db)) throw new Exception("AclNotAllowed");
+				if (objlayout != null && !objlayout.findAllowedMenuItem(db)) { db.close(); throw new Exception("AclNotAllowed"); }
 			}
 		}
 		prepareE2DBVer(ocm, db);
@@ -1369,6 +1381,12 @@ public class controller
 		streamFileToClient(ocm, oXml.getAttr("folder", attachnode) + attachpre + attidorg, oXml.getAttr("value", attachnode), oXml.getAttr("folder", attachnode) + attachpre + attidorg);
 		}
 		return true;
+	}
+
+	/* a name of the request (table, alias, column) as a quoted SQL identifier */
+	private static string sqlName(string s)
+	{
+		return "\"" + s.Replace("\"", "\"\"") + "\"";
 	}
 
 	private string urlEncodeToUtf8(string s)
