@@ -12,7 +12,7 @@ namespace Entree.Direct.Tests
 	/// <summary>
 	/// issue 11: what the engine offers its applications' code and no page of the tree calls, called as such code calls it:
 	/// io's cascade deletes of the administration on a database of its own (entree_direct_&lt;pid&gt;, from Entree/entree.sql),
-	/// and CRC32
+	/// DB.checkID, and CRC32
 	/// </summary>
 	public class DirectTests : IDisposable
 	{
@@ -39,14 +39,25 @@ namespace Entree.Direct.Tests
 			return o.Trim();
 		}
 
+		DB Db() => new DB("Driver={MariaDB Unicode};Server=127.0.0.1;Port=3306;Database=" + name
+			+ ";User=backend;Password=backend;InitStmt=SET SESSION sql_mode='ANSI_QUOTES,NO_BACKSLASH_ESCAPES'", "false");
+
+		[Fact]
+		public void CheckIdFindsAnIdOrAddsANewOne()
+		{
+			var ocm = new common(new Page());
+			Assert.Equal("SEVILLA", Db().checkID(ocm, "SEVILLA", "linkid", "\"_en_extlink\""));
+			string id = Db().checkID(ocm, "O'BRIEN", "linkid", "\"_en_extlink\"");
+			Assert.Equal(id, Sql("SELECT linkid FROM _en_extlink WHERE appid IS NULL"));
+		}
+
 		[Fact]
 		public void AdminDeletesAnApplicationClassAndAPortalWithAllTheyHold()
 		{
 			Sql("INSERT INTO _sf_doc (id, appid) VALUES ('D01', 'AP02'); INSERT INTO _en_aclentry (entryid, objid, uid, role) VALUES ('ED1', 'D01', 'U01', 'rd');"
 				+ "INSERT INTO _en_grouplist (objid, pid) VALUES ('PT01', 'PT01'), ('PT01', 'WG01')");
 			var ocm = new common(new Page());
-			ocm.io.db = new DB("Driver={MariaDB Unicode};Server=127.0.0.1;Port=3306;Database=" + name
-				+ ";User=backend;Password=backend;InitStmt=SET SESSION sql_mode='ANSI_QUOTES,NO_BACKSLASH_ESCAPES'", "false");
+			ocm.io.db = Db();
 
 			ocm.io.delAppClass("'CL02'"); // Places: its class, its application, the application's documents and their ACL entries
 			Assert.Equal("CL01 AP01", Sql("SELECT GROUP_CONCAT(classid) FROM _en_appclass; SELECT GROUP_CONCAT(objid) FROM _en_application").Replace('\n', ' '));
