@@ -107,10 +107,11 @@ namespace Entree.Tests
 	[CollectionDefinition("site")]
 	public class SiteCollection : ICollectionFixture<Site> { }
 
-	/// <summary>the site with the two settings that the sample ships empty: the guest (anonymous links) and the timeout page</summary>
+	/// <summary>the site with the two settings that the sample ships empty: the guest (anonymous links) and the timeout page; its
+	/// workflow sends no to-dos (WFSendToDoBU off: a step's pending users are not expanded from its groups)</summary>
 	public class GuestSite : Site
 	{
-		public GuestSite() : base(("AllowAnonymousAccount", "guest"), ("TimeoutPage", "timeout.html")) { }
+		public GuestSite() : base(("AllowAnonymousAccount", "guest"), ("TimeoutPage", "timeout.html"), ("WFSendToDoBU", "")) { }
 	}
 
 	[CollectionDefinition("guest site")]

@@ -103,6 +103,14 @@ namespace Entree.Tests
 		}
 
 		[Fact]
+		public void PickedUsersAreKeptToTheStepsRecipients()
+		{
+			var alice = open("alice", "W6");
+			alice.Submit(("_wkaction", "A1"), ("wkflow_Comment", ""), ("$WFACTUSR.A1", "U02,UW01")); // carol is no approver
+			Assert.Equal("U02", site.Sql("SELECT p.id FROM _en_wk_logpending p JOIN _en_wk_log l ON l.id = p.logid WHERE l.actionby IS NULL AND l.docvalue LIKE '%W6%'"));
+		}
+
+		[Fact]
 		public void FlowIsTerminatedStartedAgainAndDeleted()
 		{
 			var alice = open("alice", "W4");

@@ -634,7 +634,7 @@ namespace com.entree.kernel {
 						else
 							curmsgparam = (string)pendingMsgParam[ii];
 
-						ocm.sendNotification(curmsgid,curmsgparam,null,sss[0],sss[1],ocm.Session("UID"),senderemail,rcpt,false,false,true,null,msgbox,dbApp,wkdescription,wfToDoSystemId,null);
+						ocm.sendNotification(curmsgid,curmsgparam,null,sss==null?null:sss[0],sss==null?null:sss[1],ocm.Session("UID"),senderemail,rcpt,false,false,true,null,msgbox,dbApp,wkdescription,wfToDoSystemId,null);
 					}
 				}
 			}
@@ -742,7 +742,7 @@ namespace com.entree.kernel {
 			}
 
 			if (needGroupExpansion()) return false;
-			return true;
+			return ocm.Application("WFAnybodyStart").Equals("true") && path == 1 && db.getValue("tp", "\"_en_wk_process\" where wkid='" + wkid + "' and id='" + pid + "'").Equals("start");
 		}
 
 		int getAnyone(string s) {
@@ -1124,6 +1124,8 @@ namespace com.entree.kernel {
                 else {
                     templist = ocm.Split(rank,",");
                     alist = new ArrayList(templist);
+					ArrayList allowed = processACL(duacllist,flowID,null);
+					for (j=alist.Count-1;j>=0;j--) if (!allowed.Contains(alist[j])) alist.RemoveAt(j);
 					processDelegation(alist, duistodo);
 					processAclBackupUser(duacllist, flowID, backuptodolist);
                 }
@@ -1927,6 +1929,7 @@ namespace com.entree.kernel {
 							dispatch();
 						}
 					}
+					else ret = null;
 				} finally {
 					restoreArgvXml(ht, orgdom);
 					actAsDummyUser = false;
