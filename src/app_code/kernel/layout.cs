@@ -507,6 +507,7 @@ namespace com.entree.kernel
 		}
 		private void loadMenuDom(xmldom xmlmn, String sElement, String menuid)
 		{
+			menuid = System.IO.Path.GetFileName(menuid.Replace('\\', '/'));
 			try
 			{
 				if (sElement == null) xmlmn.loadFile(ocm.Application("ROMEpath")+"xml/"+ocm.Session("xmlDir")+menuid+".xml");
@@ -547,7 +548,7 @@ namespace com.entree.kernel
 					if (sNodeID.Equals(""))
 					{
 						sNodeID = ocm.CreateGUID();
-						xmlmn.setAttr("id",sNodeID);
+						xmlmn.setAttr("id",sNodeID,n);
 						touch = true;
 					}
 					node = newdom.appendNode(n.CloneNode(false), myMenuNode);

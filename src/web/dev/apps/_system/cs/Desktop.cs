@@ -163,10 +163,11 @@ namespace com.entree.kernel
 	    string GetGroupLogo(string sGroup_ID)
 	    {
 		  string CurID = sGroup_ID;
-		  string Logo = "";
+		  string Logo = null;
+		  com.entree.utility.DB efEntCom = null;
 		  try
 		  {
-		    com.entree.utility.DB efEntCom = new com.entree.utility.DB(ocm);
+		    efEntCom = new com.entree.utility.DB(ocm);
 		    do
 		    {
 		      efEntCom.Execute("SELECT objlogourl, pobjid FROM \"_en_group\" "+
@@ -179,6 +180,8 @@ namespace com.entree.kernel
 		            CurID = efEntCom.rs("pobjid");
 		        else
 		          Logo = efEntCom.rs("objlogourl");
+		      else
+		        Logo = "";
 		    } while (Logo==null);
 		    efEntCom.close();
 		    efEntCom = null;
@@ -186,6 +189,7 @@ namespace com.entree.kernel
 		  }
 		  catch
 		  {
+			if (efEntCom != null) efEntCom.close();
 			return "";
 		  }
 	    }
@@ -194,7 +198,7 @@ namespace com.entree.kernel
 	    {
 	      XmlNode clipsElement = newdom.loadFile(
 	        ocm.Application("ROMEpath")+ "xml/"+ocm.Session("xmlDir")+
-	        ocm.argv("_MenuID") + ".xml", "//Clips");
+	        System.IO.Path.GetFileName(ocm.argv("_MenuID").Replace('\\', '/')) + ".xml", "//Clips");
 	      if (clipsElement != null)
 	      {
 	        newdom.setAttr("cp", ocm.Session("APPName"), clipsElement);
