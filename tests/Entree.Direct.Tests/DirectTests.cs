@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -12,7 +14,7 @@ namespace Entree.Direct.Tests
 	/// <summary>
 	/// issue 11: what the engine offers its applications' code and no page of the tree calls, called as such code calls it:
 	/// io's cascade deletes of the administration on a database of its own (entree_direct_&lt;pid&gt;, from Entree/entree.sql),
-	/// and CRC32
+	/// CRC32, a picture's thumbnail without the watermark
 	/// </summary>
 	public class DirectTests : IDisposable
 	{
@@ -64,6 +66,16 @@ namespace Entree.Direct.Tests
 		{
 			Assert.Equal(0xCBF43926u, new CRC32().getCrc32(new MemoryStream(Encoding.ASCII.GetBytes("123456789"))));
 			Assert.Equal(0xB26B8940u, new CRC32().getCrc32(new MemoryStream(Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray()))); // three reads
+		}
+
+		[Fact]
+		public void ThumbnailOfAJpegWithoutAWatermarkIsTheSources()
+		{
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name)).FullName;
+			using (var b = new Bitmap(640, 480)) b.Save(Path.Combine(dir, "p.jpg"), ImageFormat.Jpeg);
+			new MImage().GenImages(Path.Combine(dir, "p.jpg"), Path.Combine(dir, "w.jpg"), Path.Combine(dir, "thn_p.jpg"));
+			using (var t = Image.FromFile(Path.Combine(dir, "thn_p.jpg"))) Assert.Equal((100, 75), (t.Width, t.Height));
+			Directory.Delete(dir, true);
 		}
 	}
 }

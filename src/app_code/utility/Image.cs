@@ -55,7 +55,7 @@ namespace com.entree.utility
 			{
 				case ".JPE" : case ".JPG": case ".JPEG" :
 					JPEGAddWatermark(srcImgName, destImgName);
-					JPEGGenThumbnail(destImgName, destThumbName);
+					JPEGGenThumbnail(waterMarkPath == "" ? srcImgName : destImgName, destThumbName);
 					break;
 				case ".GIF" : 
 					JPEGAddWatermark(srcImgName, destImgName);
@@ -72,14 +72,14 @@ namespace com.entree.utility
 
 			int height;
 			
-			System.Drawing.Image imgPhoto = System.Drawing.Image.FromFile(srcImgName);
-			System.Drawing.Image imgWatermark = System.Drawing.Image.FromFile(waterMarkPath);
-
-			System.Drawing.Bitmap trgImg = new System.Drawing.Bitmap(imgPhoto);
-			System.Drawing.Bitmap wtrImg = new System.Drawing.Bitmap(imgWatermark);
-			System.Drawing.Bitmap myImage = new System.Drawing.Bitmap(imgPhoto.Width, imgPhoto.Height, trgImg.PixelFormat);
-
-			System.Drawing.Graphics grphPhoto = System.Drawing.Graphics.FromImage(myImage);
+			using (System.Drawing.Image imgPhoto = System.Drawing.Image.FromFile(srcImgName))
+			using (System.Drawing.Image imgWatermark = System.Drawing.Image.FromFile(waterMarkPath))
+			using (System.Drawing.Bitmap trgImg = new System.Drawing.Bitmap(imgPhoto))
+			using (System.Drawing.Bitmap wtrImg = new System.Drawing.Bitmap(imgWatermark))
+			using (System.Drawing.Bitmap myImage = new System.Drawing.Bitmap(imgPhoto.Width, imgPhoto.Height, trgImg.PixelFormat))
+			{
+			using (System.Drawing.Graphics grphPhoto = System.Drawing.Graphics.FromImage(myImage))
+			{
 			grphPhoto.CompositingMode = CompositingMode.SourceOver;
 			
 			RectangleF rectDestination = new RectangleF(0,0,imgPhoto.Width, imgPhoto.Height);
@@ -104,15 +104,18 @@ namespace com.entree.utility
 				rectDestination,
 				rectSource,
 				GraphicsUnit.Pixel);
+			}
 			
 			imgPhoto.Dispose();
 			SaveImg(myImage, destImgName);
+			}
 		}
 		
 		// from high resolution to a thumbnail no larger than 100x100, keeping the source ratio.
 		private void JPEGGenThumbnail(string srcImgName, String destImgName)
 		{
-			System.Drawing.Image imgPhoto = System.Drawing.Image.FromFile(srcImgName);
+			using (System.Drawing.Image imgPhoto = System.Drawing.Image.FromFile(srcImgName))
+			{
 			int width = imgPhoto.Width;
 			int height = imgPhoto.Height;
 			if (imgPhoto.Height > imgPhoto.Width) 
@@ -135,18 +138,22 @@ namespace com.entree.utility
 			RectangleF rectDestination = new RectangleF(0,0, width, height);
 			RectangleF rectSource = new RectangleF(0,0,imgPhoto.Width, imgPhoto.Height);
 
-			Bitmap trgImg = new System.Drawing.Bitmap(imgPhoto);
-			Bitmap myImage = new System.Drawing.Bitmap(width, height, trgImg.PixelFormat);
-			Graphics grphThumb = System.Drawing.Graphics.FromImage(myImage);
-
+			using (Bitmap trgImg = new System.Drawing.Bitmap(imgPhoto))
+			using (Bitmap myImage = new System.Drawing.Bitmap(width, height, trgImg.PixelFormat))
+			{
+			using (Graphics grphThumb = System.Drawing.Graphics.FromImage(myImage))
+			{
 			grphThumb.InterpolationMode = InterpolationMode.HighQualityBicubic;
 			grphThumb.DrawImage(imgPhoto,
 				rectDestination,
 				rectSource,
 				GraphicsUnit.Pixel);
+			}
 				
 			SaveImg(myImage, destImgName);
 			imgPhoto.Dispose();
+			}
+			}
 		}
 
 		private void SaveImg(Bitmap bmp, string imageName)
