@@ -41,6 +41,7 @@ namespace com.entree.utility {
 
             string[] variables;
             variables = s1[0].Split(delimiterChar);
+            fields.Clear();
             foreach (string k in variables) {
                 fields.Add(k.Substring(k.IndexOf('.') + 1));
             }

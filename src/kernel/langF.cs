@@ -11,7 +11,7 @@ namespace com.entree.kernel
 		public auditLog(com.entree.utility.common ocm, com.entree.utility.DB db)
 		{
 			this.ocm = ocm;
-			this.db = new com.entree.utility.DB(ocm);
+			this.db = db;
 		}
 
 		public void init(string msg)

@@ -14,7 +14,7 @@ namespace Entree.Direct.Tests
 	/// <summary>
 	/// issue 11: what the engine offers its applications' code and no page of the tree calls, called as such code calls it:
 	/// io's cascade deletes of the administration on a database of its own (entree_direct_&lt;pid&gt;, from Entree/entree.sql),
-	/// CRC32, a picture's thumbnail without the watermark
+	/// CRC32, a picture's thumbnail without the watermark, a view over an XML file queried again
 	/// </summary>
 	public class DirectTests : IDisposable
 	{
@@ -76,6 +76,26 @@ namespace Entree.Direct.Tests
 			new MImage().GenImages(Path.Combine(dir, "p.jpg"), Path.Combine(dir, "w.jpg"), Path.Combine(dir, "thn_p.jpg"));
 			using (var t = Image.FromFile(Path.Combine(dir, "thn_p.jpg"))) Assert.Equal((100, 75), (t.Width, t.Height));
 			Directory.Delete(dir, true);
+		}
+
+		xmlDB Rows(string rows)
+		{
+			string file = Path.Combine(Path.GetTempPath(), name);
+			File.WriteAllText(file + ".xml", "<Rows>" + rows + "</Rows>");
+			var db = new xmlDB();
+			db.createDB(file);
+			File.Delete(file + ".xml");
+			return db;
+		}
+
+		[Fact]
+		public void ViewOverXmlQueriedAgainReadsTheNewColumns()
+		{
+			var db = Rows("<Row code='AN' name='Andalucía'/>");
+			db.Execute("v.code,v.name|//Row");
+			db.Execute("v.name|//Row");
+			Assert.True(db.next());
+			Assert.Equal("Andalucía", db.rs(1));
 		}
 	}
 }
