@@ -4,8 +4,10 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web.UI;
+using System.Xml;
 using com.entree.utility;
 using Xunit;
 
@@ -14,7 +16,8 @@ namespace Entree.Direct.Tests
 	/// <summary>
 	/// issue 11: what the engine offers its applications' code and no page of the tree calls, called as such code calls it:
 	/// io's cascade deletes of the administration on a database of its own (entree_direct_&lt;pid&gt;, from Entree/entree.sql),
-	/// CRC32, a picture's thumbnail without the watermark, a view over an XML file queried again
+	/// CRC32, a picture's thumbnail without the watermark, a view over an XML file queried again, the tree of portals, a document
+	/// kept after its xmldom
 	/// </summary>
 	public class DirectTests : IDisposable
 	{
@@ -96,6 +99,37 @@ namespace Entree.Direct.Tests
 			db.Execute("v.name|//Row");
 			Assert.True(db.next());
 			Assert.Equal("Andalucía", db.rs(1));
+		}
+
+		[Fact]
+		public void TreeOfPortalsHoldsTheFirstOfEachLevel()
+		{
+			var db = Rows("<Row depth='0' objid='PT01' objname='Entree' link=''/><Row depth='1' objid='WG01' objname='Sales' link=''/>"
+				+ "<Row depth='1' objid='WG02' objname='Support' link=''/><Row depth='0' objid='PT02' objname='Intranet' link=''/>");
+			db.Execute("objid|//Row");
+			var x = new xmldom();
+			x.loadXML("<Clips/>");
+			x.genTree(null, db, "/Clips", "Portal");
+			Assert.Equal("PT01:WG01,WG02 PT02:", string.Join(" ", x.selectNodes("/Clips/Portal/Level").Cast<XmlNode>()
+				.Select(l => l.Attributes["id"].Value + ":" + string.Join(",", l.ChildNodes.Cast<XmlNode>().Select(c => c.Attributes["id"].Value)))));
+		}
+
+		// a document (or a node of it) kept when its xmldom is gone, as dispatch keeps the node of _en_xsltcp.xml it appends
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static XmlDocument Loaded()
+		{
+			var x = new xmldom();
+			x.loadXML("<Content><Form/></Content>");
+			return x.dom;
+		}
+
+		[Fact]
+		public void DocumentOutlivesItsXmldom()
+		{
+			var d = Loaded();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Equal("<Content><Form /></Content>", d.OuterXml);
 		}
 	}
 }

@@ -26,7 +26,6 @@ public class xmldom {
   }
 
   ~xmldom() {
-    removeNodes(dom.DocumentElement);
     dom=null;
     node=null;
     oElem=null;
@@ -112,7 +111,7 @@ public class xmldom {
         XmlNode nd=null;
         try {
             nd=loadFile(getFileName(ocm,sname+"_"+ocm.argv("_GID")+"_"+ocm.argv("_AppID")),nodename);
-            return(true);
+            return(nd!=null);
         } catch (Exception ex) {
              return(false);
          }
@@ -300,7 +299,7 @@ public class xmldom {
                 }
             }
             if(tempNode==null)
-                nd.InnerXml=value1+nd.InnerXml;
+                nd.PrependChild(nd.OwnerDocument.CreateTextNode(value1));
             if(isTrace) trace("value = "+value1);
         }
     } catch (Exception e) {
@@ -467,10 +466,11 @@ public class xmldom {
                 }
                 value=getAttr("value",nd);
                 if(value!="") {
-                    ptr=selectNode("./SubList/Row[@cp='"+value+"' or @value='"+value+"']",nd);
+                    String q=value.IndexOf('\'')<0?"'":"\"";
+                    ptr=selectNode("./SubList/Row[@cp="+q+value+q+" or @value="+q+value+q+"]",nd);
                     if(ptr!=null) {
                         setAttr("selected","",ptr);
-                        setAttr("cpvalue",getAttr("value",ptr));
+                        setAttr("cpvalue",getAttr("value",ptr),nd);
                     }
                 }
 
@@ -624,7 +624,7 @@ public class xmldom {
  public virtual bool genTree(common ocm, DB db, String NodeName,String sType) {
     addElem(sType,selectNode(NodeName));
     setAttr("cp",sType);
-    addLevel(db,node);
+    if(db.next()) addLevel(db,node);
     return(true);
  }// end genTree
  private int addLevel(DB db,XmlNode cnode) {
@@ -633,7 +633,7 @@ public class xmldom {
     bool isFirst=true;
     XmlNode iid=null;
     try {
-        while(db.next()) {
+        do {
             nextleve=int.Parse(db.rs("depth"));
             if(isFirst) {
                 level=nextleve;
@@ -651,7 +651,7 @@ public class xmldom {
             setAttr("cp",db.rs("objname"));
             setAttr("link",db.rs("link"));
             setAttr("id",db.rs("objid").Trim());
-        }
+        } while(db.next());
         return(-1);
     }  catch (Exception e) {
         return(-1);
@@ -662,7 +662,7 @@ public class xmldom {
      return(ocm.Application("xmlCache")+ocm.Session("token")+"/");
  }
  private String getFileName(common ocm, String s) {
-    return(ocm.Application("xmlCache")+ocm.Session("token")+"/_"+s+".xml");
+    return(getFileName(ocm)+Path.GetFileName("_"+s+".xml"));
  }
 
 
@@ -739,7 +739,7 @@ public class xmldom {
      if (xslt == null) {
           xslt = new XslTransform();
           xslt.Load(stylesheet);
-          if(bCacheXsl) htxslSync.Add(stylesheet,xslt);
+          if(bCacheXsl) htxslSync[stylesheet]=xslt;
      }
      return xslt;
  }
@@ -905,7 +905,7 @@ public class xmldom {
                          htError[nd1.Name]=nd1.InnerText;
                     }
                 }
-                hterrSync.Add(fname,htError);
+                hterrSync[fname]=htError;
             } catch (Exception e) {
                 htError=null;
             }
