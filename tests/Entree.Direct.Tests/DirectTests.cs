@@ -1,9 +1,13 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web.UI;
+using System.Xml;
 using com.entree.utility;
 using Xunit;
 
@@ -12,7 +16,8 @@ namespace Entree.Direct.Tests
 	/// <summary>
 	/// issue 11: what the engine offers its applications' code and no page of the tree calls, called as such code calls it:
 	/// io's cascade deletes of the administration on a database of its own (entree_direct_&lt;pid&gt;, from Entree/entree.sql),
-	/// DB.checkID, and CRC32
+	/// DB.checkID, CRC32, a picture's thumbnail without the watermark, a view over an XML file queried again, the tree of portals,
+	/// a document kept after its xmldom
 	/// </summary>
 	public class DirectTests : IDisposable
 	{
@@ -75,6 +80,67 @@ namespace Entree.Direct.Tests
 		{
 			Assert.Equal(0xCBF43926u, new CRC32().getCrc32(new MemoryStream(Encoding.ASCII.GetBytes("123456789"))));
 			Assert.Equal(0xB26B8940u, new CRC32().getCrc32(new MemoryStream(Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray()))); // three reads
+		}
+
+		[Fact]
+		public void ThumbnailOfAJpegWithoutAWatermarkIsTheSources()
+		{
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name)).FullName;
+			using (var b = new Bitmap(640, 480)) b.Save(Path.Combine(dir, "p.jpg"), ImageFormat.Jpeg);
+			new MImage().GenImages(Path.Combine(dir, "p.jpg"), Path.Combine(dir, "w.jpg"), Path.Combine(dir, "thn_p.jpg"));
+			using (var t = Image.FromFile(Path.Combine(dir, "thn_p.jpg"))) Assert.Equal((100, 75), (t.Width, t.Height));
+			Directory.Delete(dir, true);
+		}
+
+		xmlDB Rows(string rows)
+		{
+			string file = Path.Combine(Path.GetTempPath(), name);
+			File.WriteAllText(file + ".xml", "<Rows>" + rows + "</Rows>");
+			var db = new xmlDB();
+			db.createDB(file);
+			File.Delete(file + ".xml");
+			return db;
+		}
+
+		[Fact]
+		public void ViewOverXmlQueriedAgainReadsTheNewColumns()
+		{
+			var db = Rows("<Row code='AN' name='Andalucía'/>");
+			db.Execute("v.code,v.name|//Row");
+			db.Execute("v.name|//Row");
+			Assert.True(db.next());
+			Assert.Equal("Andalucía", db.rs(1));
+		}
+
+		[Fact]
+		public void TreeOfPortalsHoldsTheFirstOfEachLevel()
+		{
+			var db = Rows("<Row depth='0' objid='PT01' objname='Entree' link=''/><Row depth='1' objid='WG01' objname='Sales' link=''/>"
+				+ "<Row depth='1' objid='WG02' objname='Support' link=''/><Row depth='0' objid='PT02' objname='Intranet' link=''/>");
+			db.Execute("objid|//Row");
+			var x = new xmldom();
+			x.loadXML("<Clips/>");
+			x.genTree(null, db, "/Clips", "Portal");
+			Assert.Equal("PT01:WG01,WG02 PT02:", string.Join(" ", x.selectNodes("/Clips/Portal/Level").Cast<XmlNode>()
+				.Select(l => l.Attributes["id"].Value + ":" + string.Join(",", l.ChildNodes.Cast<XmlNode>().Select(c => c.Attributes["id"].Value)))));
+		}
+
+		// a document (or a node of it) kept when its xmldom is gone, as dispatch keeps the node of _en_xsltcp.xml it appends
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static XmlDocument Loaded()
+		{
+			var x = new xmldom();
+			x.loadXML("<Content><Form/></Content>");
+			return x.dom;
+		}
+
+		[Fact]
+		public void DocumentOutlivesItsXmldom()
+		{
+			var d = Loaded();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Equal("<Content><Form /></Content>", d.OuterXml);
 		}
 	}
 }
