@@ -110,6 +110,30 @@ namespace Entree.Tests
 		}
 
 		[Fact]
+		public void SaveAuditsValuesWithQuotesWhole()
+		{
+			var b = site.SignIn();
+			b.OpenContact("C07", "_EDIT");
+			b.Submit(("_Action", "_SAVE"), ("df.note", "'Yes', she said, 'call me'"));
+			b.OpenContact("C07", "_EDIT");
+			string note = new string('x', 255) + "'s"; // the audit keeps 256 characters
+			b.Submit(("_Action", "_SAVE"), ("df.note", note));
+			Assert.Equal(note, site.Sql("select note from contacts where id = 'C07'"));
+			Assert.Equal("'Yes', she said, 'call me'\t" + note.Substring(0, 256) + "\n\t'Yes', she said, 'call me'", site.Sql("select prevalue, postvalue "
+				+ "from _en_logupdate where field = 'note' and logid in (select logid from _en_logupdate where postvalue = 'id=''C07''') order by prevalue desc"));
+		}
+
+		[Fact]
+		public void ExecuteRunsOnlyThePagesStatements()
+		{
+			var b = site.SignIn();
+			b.OpenContact("C09");
+			b.Submit(("_Action", "_EXECUTE"), ("_statement", "update contacts set phone = '0' where id = 'C09'"));
+			Assert.Contains("You are not allowed to do this.", b.Page);
+			Assert.Equal("600100109", site.Sql("select phone from contacts where id = 'C09'"));
+		}
+
+		[Fact]
 		public void CustomActionOfTheBOCopiesTheContactAndOpensTheCopy()
 		{
 			var b = site.SignIn();
@@ -130,6 +154,16 @@ namespace Entree.Tests
 			Assert.Contains("<span class=\"value\">Andalucía</span>", b.Page);
 			Assert.Contains("name=\"df.phone\" value=\"611\"", b.Page);
 			Assert.Equal("Zaragoza\t600100105", site.Sql("select city, phone from contacts where id = 'C05'"));
+		}
+
+		[Fact]
+		public void RefreshComputesTheRegionOfACityWithAnApostrophe()
+		{
+			site.Sql("insert ignore into places (code, name, parent) values ('ELI', 'L''Eliana', 'VC')");
+			var b = site.SignIn();
+			b.OpenContact("C11", "_EDIT");
+			b.Submit(("REFRESHACTION", "true"), ("df.city", "L'Eliana"));
+			Assert.Contains("<span class=\"value\">Comunitat Valenciana</span>", b.Page);
 		}
 
 		[Fact]

@@ -342,10 +342,10 @@ namespace com.entree.kernel
 					k = checkFormat( k,f1 );
 					if ( oXML.selectNode("PK[@id='true' and @name='"+f+"']",t) == null ) 
 					{
-						islongtxt = k!=null && oXML.getAttr("auto",f1)=="" && oXML.getAttr("format",f1)=="" ;
+						islongtxt = k!=null && oXML.getAttr("auto",f1)=="" && ocm.getExtDateTime(oXML.getAttr("format",f1))=="" ;
 						if ( update ) {
 							updateAppend( f, k ,islongtxt);
-							if (bLogDtl) log.add( f, oXML.getAttr("cp",f1), p, k1);
+							if (bLogDtl) log.add( f, oXML.getAttr("cp",f1), setQuote( ocm.EscapeSQL(p) ), setQuote( ocm.EscapeSQL(k1) ));
 						}
 						else insertAppend( f, k,oXML.getAttr("cp",f1),islongtxt,bLogDtl);
 					}
@@ -545,11 +545,11 @@ namespace com.entree.kernel
 					DB	db = new DB( ocm );
 
 					for (int i =0; i< log.field.Count;i++)
-						db.ExecuteUpdate("insert into \"_en_logupdate\" (logid, sort, field, prevalue, postvalue) values ('"
-							+tranid+"',"+((i+1))+",N'"+
-							ocm.trim( (string)(log.field[i]),128)+NCODE+
-							ocm.trim( (string)(log.prevalue[i]),256)+NCODE+
-							ocm.trim((string)(log.postvalue[i]),256)+"')");
+						db.ExecuteUpdate("insert into \"_en_logupdate\" (logid, sort, field, prevalue, postvalue) values (?,"+((i+1))+",?,?,?)",
+							new ArrayList( new string[] { tranid,
+							ocm.trim( (string)(log.field[i]),128),
+							ocm.trim( (string)(log.prevalue[i]),256),
+							ocm.trim((string)(log.postvalue[i]),256) } ));
 					db.close();
 				}
 
@@ -694,6 +694,10 @@ namespace com.entree.kernel
 		public void executeForm() {
 			string	stm = ocm.argv("_statement");
 			string vname="";
+			// only a statement of the page's own buttons runs
+			bool	bPage = false;
+			foreach (XmlNode b in oXML.selectNodes("//Button[@statement]")) bPage = bPage || oXML.getAttr("statement",b).Equals(stm);
+			if (!bPage) throw new EntreeKernelException("AclNotAllowed");
 			int ii = stm.IndexOf("|");
 			if (ii >= 0) 
 			{
@@ -738,7 +742,7 @@ namespace com.entree.kernel
 				}
 			else	if (format.Equals("money") || format.IndexOf("number")==0)
 				if (value1.Equals("")) return "NULL"; else 
-					return value1;
+					return "'" + ocm.EscapeSQL(value1) + "'";
 
 			return NCD + ocm.EscapeSQL(value1) + "'";
 		}
@@ -1714,7 +1718,7 @@ namespace com.entree.kernel
 
 			foreach (XmlNode f1 in oXML.selectNodes("Form//Field[@ref]"))
 			{
-				ref_val = trimQuote( getValue( oXML.getAttr( "ref",f1 ) ) );
+				ref_val = trimQuote( getValue( oXML.getAttr( "ref",f1 ) ) ).Replace("''","'");
 				if ( !string.Equals( ref_val, "") )
 				{
 					oXML.setAttr("value", ref_val,f1);
@@ -1864,7 +1868,7 @@ namespace com.entree.kernel
 			String[]	refValue = s.Split( new char[] {'|'} );
 
 			for ( int i = 1; i < refValue.Length; i++)
-				refValue[0] = refValue[0].Replace("%"+i+"%",trimQuote( getValue( refValue[i].Trim( ) ) ) );
+				refValue[0] = refValue[0].Replace("%"+i+"%",trimQuote( getValue( refValue[i].Trim( ) ) ).Replace("''","'") );
 
 			return refValue[0];
 
@@ -1873,7 +1877,7 @@ namespace com.entree.kernel
 		public string[] processSubstArray( string s ) {
 			String[]	refValue = s.Split( new char[] {'|'} );
 			for ( int i = 0; i < refValue.Length; i++ )
-				refValue[i] = trimQuote( getValue( refValue[i].Trim( ) ) );
+				refValue[i] = trimQuote( getValue( refValue[i].Trim( ) ) ).Replace("''","'");
 			return refValue;
 		}
 
@@ -1907,25 +1911,25 @@ namespace com.entree.kernel
 				if (c > 0) {
 					string nmWFAttr = s.Substring("wfapi(".Length, c - "wfapi(".Length);
 					if (oXML.selectNode("//Workflow/ProcessInstanceAttribute[@id='" + nmWFAttr + "']") != null)
-						return "'" + oXML.getAttr("value") + "'";
+						return "'" + ocm.EscapeSQL(oXML.getAttr("value")) + "'";
 				}
 			} else if ( s[0] == '_' ) {
 				if (s == "_ACL") return GetACL();
 				if (s == "_GUIDList" || s == "_PTIDList" )	return ocm.Session( s.Substring( 1 ) );
-				if ( ocm.isSession(s.Substring(1)) ) return "'" + ocm.Session( s.Substring( 1 ) ) + "'";
-				if ( ocm.isArgv( s ) ) return "'" + ocm.argv( s ) + "'";
-				if ( oXML.selectNode("//Field[@id='"+s+"']") !=null ) return "'" + oXML.getAttr( "value" )+"'";
+				if ( ocm.isSession(s.Substring(1)) ) return "'" + ocm.EscapeSQL(ocm.Session( s.Substring( 1 ) )) + "'";
+				if ( ocm.isArgv( s ) ) return "'" + ocm.EscapeSQL(ocm.argv( s )) + "'";
+				if ( oXML.selectNode("//Field[@id='"+s+"']") !=null ) return "'" + ocm.EscapeSQL(oXML.getAttr( "value" ))+"'";
 			}
 			else if ( s[0] == '$' ) { s = s.Substring(1);
 				s = extractDockey("_KEY."+getAlias(s),s);
 				return string.Equals( s,"" ) ? "''" : s;
 			}
-			else if (s[0] == '#') return "'"+ ocm.argv( s.Substring(1) )+"'";
+			else if (s[0] == '#') return "'"+ ocm.EscapeSQL(ocm.argv( s.Substring(1) ))+"'";
 			else if (s.IndexOf(".") >= 0) {
 				if ( oXML.selectNode("//Field[@id='"+s+"']") !=null ) {
 					string n = oXML.getAttr("value");
 					if ( n.Length == 0 && ocm.isArgv( s ) ) n = ocm.argv(s);
-					return "'" + n+"'";
+					return "'" + ocm.EscapeSQL(n)+"'";
 				}
 			}
 			else	
@@ -2461,8 +2465,18 @@ namespace com.entree.kernel
 			else return "";
 		}
 
+		private bool isViewCol( XmlNode v, string id ) {
+			foreach (XmlNode c in oXML.selectNodes("Header//Col",v))
+				if ( id.Equals( oXML.getAttr("id",c) ) || id.Equals( oXML.getAttr("sortID",c) ) ) return true;
+			return false;
+		}
+
 		private string getSortString(XmlNode v,String vname, String sSort, String sSortext, String OrderString ) {
 			string s = "";
+			// a sort is a column of the view, its order asc or desc
+			if ( !isViewCol( v, sSort ) ) sSort = "";
+			if ( !isViewCol( v, sSortext ) ) sSortext = "";
+			if ( !OrderString.ToLower().Equals("asc") && !OrderString.ToLower().Equals("desc") ) OrderString = "";
 
 			if (!sSort.Equals("") || !sOrder.Equals(""))
 				if (!string.Equals(sSort, "" )) {
@@ -3513,7 +3527,7 @@ namespace com.entree.kernel
 					return rt;
 				}
 				else if ( isnullKey( rt[0] = getValue(rt[0]) ) ) {
-					rt[0] = "'" + ocm.argv( "_DocID" )+"'";
+					rt[0] = "'" + ocm.EscapeSQL(ocm.argv( "_DocID" ))+"'";
 					s_from = "\"_sf_doc\" where id=" + rt[0];
 					key = ",\"timestamp\"";
 				}
@@ -3568,7 +3582,7 @@ namespace com.entree.kernel
 			string	valueStyle = "style";
 			string	from;
 			if ( isnullKey( key = getValue(key) ) ) {
-				key = "'" + ocm.argv( "_DocID" ) + "'";
+				key = "'" + ocm.EscapeSQL(ocm.argv( "_DocID" )) + "'";
 				from = "\"_sf_doc\" where id=" + key;
 			}
 			else {
@@ -3704,7 +3718,7 @@ namespace com.entree.kernel
 			decimal fsize = Convert.ToDecimal(filesize) / 1000;
 
 			db.ExecuteUpdate("insert into \"_en_attachobject\" (pid, tp, id, name, \"size\", \"date\", folder, path) values ('"+
-				trimQuote(id)+sept+tp+sept+fileid+sept+ocm.EscapeSQL(ocm.argv(name))+sept+fsize.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)+"'," + ocm.saveDateTime(DateTime.Now) +" ,'"+ path + sept + refpath.Replace("\\", "/") +"')");
+				ocm.EscapeSQL(trimQuote(id))+sept+tp+sept+fileid+sept+ocm.EscapeSQL(ocm.argv(name))+sept+fsize.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)+"'," + ocm.saveDateTime(DateTime.Now) +" ,'"+ path + sept + refpath.Replace("\\", "/") +"')");
 			if (tp.ToLower()=="image") 
 			{
 				string	sw = "";
@@ -3754,7 +3768,7 @@ namespace com.entree.kernel
 
 					s2 = "insert into \"_en_attachobject\" (pid, tp, id, folder, path, name, \"date\", \"size\") values ('"+
 						parentID + sept + db.rs("tp") + sept + newID + sept + absPath + sept +
-						refPath + sept + name + "'," + ocm.saveDateTime(DateTime.Now) +"," +db.rs("size")+")";
+						refPath + sept + ocm.EscapeSQL(name) + "'," + ocm.saveDateTime(DateTime.Now) +"," +db.rs("size")+")";
 					db.ExecuteUpdate( s2 );
 				}
 				return newID;
@@ -4166,7 +4180,7 @@ namespace com.entree.kernel
 			string[] rt = ocm.prepareUploadPath(false);
 			string	path = rt[0];
 			string	refpath = rt[1];
-			db.Execute( "select * from \"_en_attachobject\" where pid='"+sOldPid+"'");
+			db.Execute( "select * from \"_en_attachobject\" where pid='"+ocm.EscapeSQL(sOldPid)+"'");
 			while ( db.next() ) {
 				ArrayList	rec = new ArrayList();
 				for ( int k = db.getResultSetColumnCount( ); k > 0 ; k-- ) {

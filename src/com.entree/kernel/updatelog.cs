@@ -5,8 +5,9 @@ namespace com.entree.kernel
 	/// <summary>
 	/// The changes of one save, for the field audit (_en_logupdate): a field with its previous and new value;
 	/// a marker row (">UPDATE", ">INSERT") has no field and keeps its caption there, with the table and the key.
-	/// io.insertLog writes them as they are inside N'...': they are kept as SQL text, a value that comes as an SQL
-	/// literal (an insert's N'...') as its text.
+	/// They are kept as the text of SQL literals (quotes doubled), the form in which io.insertLog hands them to
+	/// DB.ExecuteUpdate as parameters: a field's values come as SQL literals (N'...'; an insert's number or NULL as it
+	/// is written) and are kept as their text, other text (the marker's table and key) is escaped.
 	/// </summary>
 	public class updatelog
 	{
