@@ -103,7 +103,7 @@ namespace com.entree.kernel
 				string[]	k1 = ocm.Split( table_key, " and " );
 				bool	ff=false;
 				for ( int i = 0; i < k1.Length; i++ )
-					if ( k1[i].IndexOf( k ) >= 0 ) {
+					if ( keyName( k1[i] ).Equals( k ) || keyName( k1[i] ).EndsWith( "." + k ) ) {
 						k1[i] = setValue(k, value1);
 						ff = true;
 						i = k1.Length;
@@ -361,7 +361,7 @@ namespace com.entree.kernel
 			}
 		}
 
-		bool isAttachment( String tp ) { return "attachment imageref".IndexOf(tp) >= 0 ; }
+		bool isAttachment( String tp ) { return tp != "" && "attachment imageref".IndexOf(tp) >= 0 ; }
 
 		private bool isnull_Key( String key ) {
 			return ( !key.Equals("" ) & key.IndexOf( "''" ) < 0 );
@@ -1812,7 +1812,7 @@ namespace com.entree.kernel
 				if ( afilter.Equals( "" ) )
 					sql = sel + sql;
 				else
-					sql = sel + " (" + afilter + ") and " + sql;
+					sql = sel + sql.Substring( 0, orderBy ) + ( sql.IndexOf( "where" ) >= 0 ? " and (" : " where (" ) + afilter + ") " + sql.Substring( orderBy );
 			}
 			else
 			{
@@ -3752,7 +3752,7 @@ namespace com.entree.kernel
 			if (!s1.Equals("")) 
 			{
 				string	newID=ocm.CreateGUID();
-				if (prefix != "") newID =  prefix + "_"+ newID + imageID.Substring(imageID.LastIndexOf('.'));
+				if (prefix != "") newID =  prefix + "_"+ newID + (imageID.LastIndexOf('.') > 0 ? imageID.Substring(imageID.LastIndexOf('.')) : "");
 				System.IO.FileInfo f1 = new System.IO.FileInfo(db.rs("folder")+imageID);
 				if (f1.Exists) 
 				{
@@ -4156,7 +4156,7 @@ namespace com.entree.kernel
 				{
 					htids.Clear();
 					np = ocm.CreateGUID(false);
-					sPreSql = prepareCopyOneSetAttachments( ocm.argv( oXML.getAttr("id",f) ),np,htids,recs);
+					sPreSql = prepareCopyOneSetAttachments( ocm.argv( oXML.getAttr("id",f) ),np,htids,recs) ?? sPreSql;
 					foreach (String s in htids.Keys)
 						prepareCopyOneSetAttachments(s, (string)htids[s], null, recs);
 
