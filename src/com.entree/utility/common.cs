@@ -132,7 +132,11 @@ namespace com.entree.utility
 				HttpPostedFile f = req.Files[i];
 				if (f.FileName == null || f.FileName.Equals("")) continue;
 				string name = Path.GetFileName(f.FileName.Replace('\\', '/'));
-				string fileid = CreateGUID() + Path.GetExtension(name);
+				// a type that the host runs when it is asked for (its handlers' .aspx, .ashx ...) is kept without its extension,
+				// so that it cannot run where UploadPath is served
+				string ext = Path.GetExtension(name);
+				if (Array.IndexOf(new string[] { ".aspx", ".ashx", ".asmx", ".soap", ".rem", ".svc", ".xoml", ".xamlx" }, ext.ToLower()) >= 0) ext = "";
+				string fileid = CreateGUID() + ext;
 				Directory.CreateDirectory(Application("UploadPath"));
 				f.SaveAs(Application("UploadPath") + fileid);
 				setargv(req.Files.AllKeys[i], name + "|" + fileid + "|" + f.ContentLength);
@@ -404,9 +408,15 @@ namespace com.entree.utility
 			if (!id.Equals(""))
 			{
 				DB d = db != null ? db : io.db != null ? io.db : new DB(this);
-				d.Execute("select 1 from \"_en_user\" where \"uid\" = '" + EscapeSQL(Session("UID")) + "' and " + aclExists("'" + EscapeSQL(id) + "'", right));
-				ok = d.next();
-				if (d != db && d != io.db) d.close(); else d.rsClose();
+				try
+				{
+					d.Execute("select 1 from \"_en_user\" where \"uid\" = '" + EscapeSQL(Session("UID")) + "' and " + aclExists("'" + EscapeSQL(id) + "'", right));
+					ok = d.next();
+				}
+				finally
+				{
+					if (d != db && d != io.db) d.close(); else d.rsClose();
+				}
 			}
 			if (!ok && bThrow) throw new EntreeKernelException("AclNotAllowed");
 			return ok;
