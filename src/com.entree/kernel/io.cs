@@ -4180,7 +4180,7 @@ namespace com.entree.kernel
 			string[] rt = ocm.prepareUploadPath(false);
 			string	path = rt[0];
 			string	refpath = rt[1];
-			db.Execute( "select * from \"_en_attachobject\" where pid='"+ocm.EscapeSQL(sOldPid)+"'");
+			db.Execute( "select * from \"_en_attachobject\" where pid=?", new ArrayList( new string[] { sOldPid } ));
 			while ( db.next() ) {
 				ArrayList	rec = new ArrayList();
 				for ( int k = db.getResultSetColumnCount( ); k > 0 ; k-- ) {
