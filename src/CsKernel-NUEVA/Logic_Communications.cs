@@ -156,12 +156,12 @@ namespace Kernel
         {
             try
             {
-                return kernel.n_kernel.Get<ICommunications>().GetTpvVersion(ConfigurationSettings.AppSettings["url"].ToString(), kernel.Idu);
+                return kernel.n_kernel.Get<ICommunications>().GetTpvVersion(_url, _idu);
             }
             catch (Exception ex)
             {
                 if (CheckError(ex))
-                    return kernel.n_kernel.Get<ICommunications>().GetTpvVersion(ConfigurationSettings.AppSettings["url"].ToString(), kernel.Idu);
+                    return kernel.n_kernel.Get<ICommunications>().GetTpvVersion(_url, _idu);
                 else
                     throw ex;
 
@@ -218,6 +218,7 @@ namespace Kernel
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
                 int timeout = 120;
                 PingReply reply = myPing.Send(new Uri(ConfigurationSettings.AppSettings["url"].ToString()).Host, timeout, buffer, pingOptions);
+                myPing.Dispose();
                 if (reply.Status == IPStatus.Success)
                 {
                     MessageBox.Show("Ping realizado correctamente", "Información Server");

@@ -145,7 +145,11 @@ namespace Kernel
                 if (logic_print == null)
                 {
                     logic_print = new Logic_Print(this, ConfigurationSettings.AppSettings["Printer"].ToString());
-                    if (!logic_print.CheckPrinterStatus(true)) logic_print = null;
+                    if (!logic_print.CheckPrinterStatus(true))
+                    {
+                        logic_print.Dispose();
+                        logic_print = null;
+                    }
                 }
                 return logic_print;
             }
