@@ -46,7 +46,7 @@ public class KERNELPlugin : KerbalMod
 
         SaveLoad.AddFlowActionToCampaignLoadAfter(
             new PrepareBodyArt(SWLogger),
-            "Loading Celestial Body Data");
+            PrepareBodyArt.After);
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ public class LedgerTreeView
     private static VisualElement BuildUnknownArea(AreaEntry area)
     {
         List<LocationEntry> locations = area.ShownLocations.ToList();
-        var foldout = new Foldout { text = Localization.Translate("KERNEL/UI/UnknownArea"), value = false };
+        var foldout = new Foldout { text = Localization.Translate(Localization.UnknownArea), value = false };
         foldout.AddToClassList("kernel-area");
         foldout.AddToClassList("kernel-area--unknown");
         AddFoldoutIcon(foldout, AreaIcon(area));

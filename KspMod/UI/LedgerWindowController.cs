@@ -28,7 +28,7 @@ public class LedgerWindowController : MonoBehaviour
         renderer.OnWindowRoot(root =>
         {
             var shell = root.Q<AppShell>("ledger-window");
-            shell.Title = Localization.Translate("KERNEL/UI/Title");
+            shell.Title = Localization.Translate(Localization.Title);
             shell.CloseClicked += () => SetOpen(false);
             _tree = new LedgerTreeView(root.Q<ScrollView>("ledger-tree"));
             if (_pendingLedger != null)

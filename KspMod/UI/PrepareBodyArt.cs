@@ -32,7 +32,7 @@ internal class PrepareBodyArt : BaseFlowAction
 
         try
         {
-            GameManager.Instance?.Game?.UI?.SetLoadingBarText(Localization.Translate("KERNEL/Loading/PreparingPlanetArt", Description));
+            GameManager.Instance?.Game?.UI?.SetLoadingBarText(Localization.Translate(Localization.PreparingPlanetArt, Description));
             BodyArt.Preload(resolve);
         }
         catch (Exception ex)

@@ -279,7 +279,7 @@ namespace KERNEL.UI
             var locations = area.ShownLocations.ToList();
             float earned = locations.Sum(l => l.Earned);
             float possible = locations.Sum(l => l.Possible);
-            string name = area.IsKnown ? area.DisplayName : Localization.Translate("KERNEL/UI/UnknownArea");
+            string name = area.IsKnown ? area.DisplayName : Localization.Translate(Localization.UnknownArea);
             string key = _body.BodyName + "/" + area.Id;
 
             var model = new BiomeRowViewModel(name, Tally(earned, possible),
@@ -402,8 +402,8 @@ namespace KERNEL.UI
             _model.ReportExperiment = row?.Name ?? string.Empty;
             _model.ReportPlace = row?.Place ?? string.Empty;
             _model.ReportText = row == null
-                ? Localization.Translate("KERNEL/UI/FieldReportHint")
-                : (hasText ? row.FlavorText : Localization.Translate("KERNEL/UI/NoFieldReport"));
+                ? Localization.Translate(Localization.FieldReportHint)
+                : (hasText ? row.FlavorText : Localization.Translate(Localization.NoFieldReport));
             _model.HasReportTitle = row != null;
             _model.HasReportText = hasText;
         }
@@ -441,8 +441,8 @@ namespace KERNEL.UI
             // Data first, then the sample.
             foreach (var (report, descriptions, heading) in new[]
             {
-                (location.Data, def.DataFlavorDescriptions, "KERNEL/UI/DataReport"),
-                (location.Sample, def.SampleFlavorDescriptions, "KERNEL/UI/SampleReport")
+                (location.Data, def.DataFlavorDescriptions, Localization.DataReport),
+                (location.Sample, def.SampleFlavorDescriptions, Localization.SampleReport)
             })
             {
                 if (report is not { IsSubmitted: true })

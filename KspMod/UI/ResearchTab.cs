@@ -152,7 +152,7 @@ public class ResearchTab : MonoBehaviour
         _tab.transform.SetAsLastSibling();
         _tab.SetIsOnWithoutNotify(false);
 
-        string title = Localization.Translate("KERNEL/UI/Title");
+        string title = Localization.Translate(Localization.Title);
         foreach (var label in _tab.GetComponentsInChildren<TextMeshProUGUI>(true))
         {
             label.text = title;

@@ -44,7 +44,7 @@ public static class ToolbarButtons
         SetIcon(clone, iconImage, icon);
 
         var tooltip = clone.GetComponent<ObjectAssemblyBuilderTooltipDisplay>();
-        tooltip?.SetTooltipText(Localization.Translate("KERNEL/UI/Title"));
+        tooltip?.SetTooltipText(Localization.Translate(Localization.Title));
 
         FinishWithToggle(clone, OabButtonId, onToggled, logger);
     }
@@ -61,7 +61,7 @@ public static class ToolbarButtons
         if (iconImage != null) SetIcon(clone, iconImage, icon);
 
         if (clone.GetComponent<BasicTextTooltipData>() is { } tooltip)
-            tooltip.TooltipTitleKey = "KERNEL/UI/Title";
+            tooltip.TooltipTitleKey = Localization.Title;
 
         FinishWithProperty(clone, FlightButtonId, onToggled, logger);
     }
