@@ -592,7 +592,7 @@ namespace KERNEL.UI
 
         // What a body pokes above its own sphere: its rings, or nothing.
         static float HalfHeight(BodyEntry body, float size) =>
-            Mathf.Max(size / 2, size / 2 * BodyArt.RingReach(body) * 0.32f);
+            Mathf.Max(size / 2, size / 2 * BodyArt.RingReach(body) * BodyArt.RingTilt);
 
         static float Footprint(BodyEntry body, float size) =>
             Mathf.Max(size, size * BodyArt.RingReach(body) + 8);
@@ -615,7 +615,7 @@ namespace KERNEL.UI
         static void SetLine(VisualElement line, Vector2 from, Vector2 to)
         {
             Vector2 d = to - from;
-            Place(line, (from + to) / 2, new Vector2(Mathf.Max(Mathf.Abs(d.x), 2), Mathf.Max(Mathf.Abs(d.y), 2)));
+            Place(line, (from + to) / 2, new Vector2(Mathf.Max(Mathf.Abs(d.x), LineWidth), Mathf.Max(Mathf.Abs(d.y), LineWidth)));
         }
 
         void Select(BodyNode node)
