@@ -396,11 +396,11 @@ namespace KERNEL.UI
 
                 // Each moon hangs under its parent, holding the line to it.
                 float half = HalfHeight(body, size);
-                float subBottom = _rowCentre + half + LabelGap + LabelHeight + TitleHeight;
+                float subBottom = _rowCentre + half + LabelGap + LabelHeight + RowGap;
                 if (Orbiting(body).Any())
                     SubTree(column, body, centre, _rowCentre + half + LabelGap + LabelHeight,
                         ref subBottom);
-                bottom = Mathf.Max(bottom, subBottom - TitleHeight);
+                bottom = Mathf.Max(bottom, subBottom - RowGap);
 
                 x += width + ColumnGap;
             }
@@ -722,7 +722,7 @@ namespace KERNEL.UI
                 AddLine(column, new Vector2(x, lineFrom), new Vector2(x, node));
                 AddBody(column, moon, new Vector2(x, node), size);
                 lineFrom = node + half + LabelGap + LabelHeight;
-                y += 2 * half + LabelGap + LabelHeight + TitleHeight;
+                y += 2 * half + LabelGap + LabelHeight + RowGap;
 
                 if (Orbiting(moon).Any())
                 {
