@@ -838,8 +838,8 @@ internal static class BodyArt
         {
             var dr = c.r - colour.r;
             var dg = c.g - colour.g;
-            var bb = c.b - colour.b;
-            var d = (dr * dr) + (dg * dg) + (bb * bb);
+            var db = c.b - colour.b;
+            var d = (dr * dr) + (dg * dg) + (db * db);
             if (d < bestDist)
             {
                 best = c;

@@ -435,7 +435,7 @@ namespace KERNEL.UI
                 return string.Empty;
             }
 
-            bool hasData = location.Data != null && location.Sample != null;
+            bool hasBoth = location.Data != null && location.Sample != null;
             var lines = new List<string>();
 
             // Data first, then the sample.
@@ -453,7 +453,7 @@ namespace KERNEL.UI
                     PickFlavorText(descriptions, location.Location.ResearchLocationId), string.Empty);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    lines.Add(hasData ? ReportHeading(heading) + "\n" + text : text);
+                    lines.Add(hasBoth ? ReportHeading(heading) + "\n" + text : text);
                 }
             }
             return string.Join("\n\n", lines);

@@ -707,9 +707,9 @@ namespace KERNEL.UI
         // counting wider, so every moon's centre stays under its column.
         float SubtreeWidth(BodyEntry body, int depth)
         {
-            float outungroup = Footprint(body, SizeOf(body)) + 112 * depth;
+            float ownSpan = Footprint(body, SizeOf(body)) + 112 * depth;
             return Orbiting(body).Select(child => SubtreeWidth(child, depth + 1))
-                .Append(outungroup).Max();
+                .Append(ownSpan).Max();
         }
 
         void SubTree(VisualElement column, BodyEntry parent, float x, float lineFrom, ref float y)

@@ -55,10 +55,10 @@ internal class SystemMapPanel : MonoBehaviour
     {
         if (uxml == null || this == null) return; // the asset handle fires if we were destroyed mid-load
 
-        var rnd = GetComponentInParent<RDCenterUIController>(true);
+        var rdCenter = GetComponentInParent<RDCenterUIController>(true);
         var options = WindowOptions.Default;
         options.WindowId = "KERNEL_SystemMap";
-        options.Parent = rnd != null ? rnd.transform : transform;
+        options.Parent = rdCenter != null ? rdCenter.transform : transform;
         options.UseStockScale = true;
         options.BringToFrontOnPointerDown = false;
         options.MoveOptions = new MoveOptions { IsMovingEnabled = false, CheckScreenBounds = false };
