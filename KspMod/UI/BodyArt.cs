@@ -451,7 +451,7 @@ internal static class BodyArt
         }
 
         var radius = pixels / 2f;
-        var bands = body.Rings.Select(ring => ((float)(ring.Item1 / body.Radius), (float)(ring.Item2 / body.Radius))).ToList();
+        var bands = body.Rings.Select(ring => ((float)(ring.Inner / body.Radius), (float)(ring.Outer / body.Radius))).ToList();
         var reach = bands.Max(band => band.Item2);
         var width = Even(Mathf.CeilToInt(2f * radius * reach) + 4, pixels);
         var height = Even(Mathf.Max(pixels, Mathf.CeilToInt(2f * radius * reach * RingTilt)) + 4, pixels);
@@ -533,7 +533,7 @@ internal static class BodyArt
             return 1f;
         }
 
-        return Mathf.Max(1f, (float)(body.Rings.Max(ring => ring.Item2) / body.Radius));
+        return Mathf.Max(1f, (float)(body.Rings.Max(ring => ring.Outer) / body.Radius));
     }
 
     /// <summary>The ring band any part of this pixel falls in, or -1 for none.</summary>
