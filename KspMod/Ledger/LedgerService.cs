@@ -90,7 +90,7 @@ public class LedgerService : KerbalMonoBehaviour
             return;
         }
 
-        Assets.Load(galaxyKey, (Action<TextAsset>)(asset =>
+        Assets.Load<TextAsset>(galaxyKey, asset =>
         {
             if (asset == null)
             {
@@ -104,7 +104,7 @@ public class LedgerService : KerbalMonoBehaviour
             }
 
             Rebuild();
-        }), true);
+        }, true);
     }
 
     /// <summary>
