@@ -483,8 +483,7 @@ internal static class BodyArt
                     : ProfileColour(profile, (RingDistance(x, y, centerX, centerY, radius) - inner) / (outer - inner));
                 if (colour.HasValue)
                 {
-                    Color32 bright = Brighten(colour.Value);
-                    colours[(y * width) + x] = bright;
+                    colours[(y * width) + x] = Brighten(colour.Value);
                 }
             }
         }
@@ -671,8 +670,7 @@ internal static class BodyArt
 
                 var colour = Brighten(new Color(red / samples / 255f, green / samples / 255f, blue / samples / 255f));
                 var lighting = 0.72f + (0.33f * Mathf.Max(0f, Vector3.Dot(new Vector3(x, y, z), Light)));
-                Color32 lit = colour * lighting;
-                shaded[(row * pixels) + column] = lit;
+                shaded[(row * pixels) + column] = colour * lighting;
             }
         }
 
@@ -914,12 +912,11 @@ internal static class BodyArt
 
     private static Texture2D NewTexture(int width, int height)
     {
-        var texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
+        return new Texture2D(width, height, TextureFormat.RGBA32, false)
         {
             filterMode = FilterMode.Point,
             wrapMode = TextureWrapMode.Clamp,
         };
-        return texture;
     }
 
     private static Sprite ToSprite(Texture2D texture)
