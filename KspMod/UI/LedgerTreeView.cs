@@ -123,9 +123,9 @@ public class LedgerTreeView
         return row;
     }
 
-    private UnityEngine.UIElements.Foldout CreateFoldout(string key, string title, IEnumerable<LocationEntry> locations, string className)
+    private Foldout CreateFoldout(string key, string title, IEnumerable<LocationEntry> locations, string className)
     {
-        var foldout = new UnityEngine.UIElements.Foldout { text = title, value = _expanded.Contains(key) };
+        var foldout = new Foldout { text = title, value = _expanded.Contains(key) };
         foldout.AddToClassList(className);
         var locationList = locations.ToList();
         foldout.Q<Toggle>()?.Add(CreateValueLabel(

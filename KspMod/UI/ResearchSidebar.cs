@@ -339,7 +339,7 @@ namespace KERNEL.UI
         private VisualElement ExperimentRow(LocationEntry location, string key, string place,
             bool showSituation)
         {
-            var situation = EnumExtensions.GetTranslatedDescription(location.Location.ScienceSituation);
+            var situation = location.Location.ScienceSituation.GetTranslatedDescription();
             var model = new ExperimentRowViewModel(
                 key + "/" + location.Experiment.ExperimentID,
                 Localization.Translate(location.Experiment.DisplayName, location.Experiment.ExperimentID),
