@@ -161,7 +161,7 @@ internal static class BodyArt
                 continue;
             }
 
-            if (pair.Value.data.ringGroupData is { Count: > 0 } ringData)
+            if (pair.Value.data.ringGroupData is { Count: > 0 })
             {
                 remaining++;
                 GetRingProfiles(name, _ => Finished());
