@@ -36,7 +36,7 @@ public class KERNELPlugin : KerbalMod
     public LedgerService Ledger { get; private set; }
 
     /// <summary>
-    ///     Redux patch-set setup, settings and the campaign loading hook.
+    ///     The R&amp;D screen's prefab patch, settings and the campaign loading hook.
     /// </summary>
     public override void OnPreInitialized()
     {

@@ -10,7 +10,7 @@ using KSP.Sim.Definitions;
 namespace KERNEL.Ledger;
 
 /// <summary>
-/// Builds the subject tree for the engine-science view: every research
+/// Builds the subject tree for the ledger's views: every research
 /// subject in the game, grouped by planet and situation, with what has been
 /// earned against each.
 /// </summary>

@@ -131,8 +131,8 @@ namespace KERNEL.UI
         }
 
         /// <summary>
-        /// Whether the panel is wanted at all: KERNEL's body window is what
-        /// decides, and it re-evaluates when handovers hide Container.
+        /// Whether the panel is wanted at all: the mod's R&amp;D tab decides,
+        /// each frame, by whether it is selected.
         /// </summary>
         public void SetShown(bool shown)
         {
@@ -180,9 +180,8 @@ namespace KERNEL.UI
         }
 
         /// <summary>
-        /// True while the cursor is over the list: the card-browser scroll
-        /// claims MouseScrollDelta ahead of its overlay stack, so it must stand
-        /// down for us - the same polling arrangement KERNEL uses over Career.
+        /// True while the cursor is over the list: the R&amp;D tab's scroll input
+        /// stands down there, so that the list takes the scroll.
         /// </summary>
         public bool IsPointerOverList(Vector2 screenPoint)
         {
@@ -190,7 +189,7 @@ namespace KERNEL.UI
             {
                 return false;
             }
-            // IMGUI mouse space is bottom-left; panels are top-left.
+            // Mouse positions run bottom-left; panels are top-left.
             var point = RuntimePanelUtils.ScreenToPanel(_list.panel,
                 new Vector2(screenPoint.x, Screen.height - screenPoint.y));
             return _list.worldBound.Contains(point);
@@ -255,7 +254,7 @@ namespace KERNEL.UI
             _model.ScienceGained = Tally(locations.Sum(l => l.Earned), locations.Sum(l => l.Possible));
 
             var scroll = _list.scrollOffset;
-            // Cards are rebuilt on every redraw; a held reference to the last
+            // Rows are rebuilt on every redraw; a held reference to the last
             // one would still clear whatever has since been entered.
             _hovered = _selected = null;
             _selectedRow = null;
