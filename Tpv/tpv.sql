@@ -1,4 +1,4 @@
--- Esquema del TPV (MariaDB/MySQL): una tabla por entidad de src/Model, una columna por propiedad.
+-- Esquema del TPV (MariaDB/MySQL): una tabla por entidad de Tpv/Model, una columna por propiedad.
 -- Sin nombre de base de datos: se carga en la que se elija, p. ej. mariadb -h127.0.0.1 -ubackend -pbackend tpv < Tpv/tpv.sql
 
 CREATE TABLE usuario (

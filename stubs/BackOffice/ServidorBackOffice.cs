@@ -1,5 +1,5 @@
 // Stand-in for the TPV's back-office server (outside, can't be had). An HttpListener on 127.0.0.1 that answers each route the
-// kernel's client (src/Communications/CsCommunications.cs) calls, url + "tpv/<route>", computing every answer from its data
+// kernel's client (Tpv/Communications/CsCommunications.cs) calls, url + "tpv/<route>", computing every answer from its data
 // file (backoffice.json: users with MD5 passwords, groups and roles, campaigns, seasons, brands, attributes, products with their
 // attributes, data and SKUs, VIP cards) and the request. validateTPV checks the terminal's user and password and opens a session
 // (idu); every other tpv/ route needs that idu ("idu_empty" / "idu_error" otherwise). What is posted to it (tpv/venta,
