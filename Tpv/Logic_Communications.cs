@@ -48,7 +48,7 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                kernel.Logic_Log.WriteLog(csLog.LogTypus.eRROR, ex);
+                kernel.Logic_Log.WriteLog(csLog.LogTypus.ERROR, ex);
                 return false;
             }
         }

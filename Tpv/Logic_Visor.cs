@@ -23,7 +23,7 @@ namespace Kernel
             }
             catch (Exception ex)
             {
-                kernel.Logic_Log.WriteLog(csLog.LogTypus.eRROR, new Exception("No se ha podido conectar con el visor", ex));
+                kernel.Logic_Log.WriteLog(csLog.LogTypus.ERROR, new Exception("No se ha podido conectar con el visor", ex));
             }
         }
         public bool CheckStatus()

@@ -1668,7 +1668,7 @@ namespace Kernel
             try
             {              
                 // Obtiene los datos de las operaciones de caja
-                CsHistorico_operacion açtualizacion_apertura = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Abrir_caja);
+                CsHistorico_operacion actualizacion_apertura = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Abrir_caja);
                 CsHistorico_operacion actualizacion_cierre = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Cerrar_caja);              
 
                 if (!Initialize()) return false;
@@ -1676,7 +1676,7 @@ namespace Kernel
                 PrintLogo();
                 PrintText("Fecha: " + _datos_arqueo_caja.Created_at.ToString(), Logic_Print.AlignTypus.Center);
                 Feed();
-                PrintText("Fecha Apertura de Caja: " + açtualizacion_apertura.Created_at.ToString(), Logic_Print.AlignTypus.Left);
+                PrintText("Fecha Apertura de Caja: " + actualizacion_apertura.Created_at.ToString(), Logic_Print.AlignTypus.Left);
                 PrintText("Fecha Cierre de Caja: " + actualizacion_cierre.Created_at.ToString(), Logic_Print.AlignTypus.Left);
                 PrintText("Responsable Apertura Caja: " + _datos_arqueo_caja.Responsable_apertura, Logic_Print.AlignTypus.Left);
                 PrintText("Responsable Cierre Caja: " + _datos_arqueo_caja.Responsable_cierre, Logic_Print.AlignTypus.Left);
@@ -1692,11 +1692,11 @@ namespace Kernel
                 PrintText("Diferencia:", _datos_arqueo_caja.Total_arqueo.ToString("0.00") + " Eur");
                 PrintText("Reposicion Cambio:", _datos_arqueo_caja.Reposicion_caja.ToString("0.00") + " Eur");
                 PrintText("Ingreso/entrega a oficina:", _datos_arqueo_caja.Retirado.ToString("0.00") + " Eur");
-                if(açtualizacion_apertura.Observaciones != "")
+                if(actualizacion_apertura.Observaciones != "")
                 {
                     Feed();
                     PrintText("Observaciones Apertura de Caja:",Logic_Print.AlignTypus.Left);
-                    PrintText(açtualizacion_apertura.Observaciones,Logic_Print.AlignTypus.Left);
+                    PrintText(actualizacion_apertura.Observaciones,Logic_Print.AlignTypus.Left);
                 }
 
                 if (actualizacion_cierre.Observaciones != "")

@@ -13,12 +13,11 @@ namespace Log
     /// </summary>
     public class csLog : ILog
     {
-        // los nombres con los que lo llaman sus llamadas: eRROR, Error y Exception son ERROR
+        // los nombres con los que lo llaman sus llamadas: Error y Exception son ERROR
         public enum LogTypus
         {
             ERROR,
             WARNING,
-            eRROR = ERROR,
             Error = ERROR,
             Exception = ERROR
         }
