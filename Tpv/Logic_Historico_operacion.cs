@@ -108,9 +108,9 @@ namespace Kernel
 
                     if (detalle.Count() > 0)
                     {
-                        CsHistorico_operacion_detalle horario = detalle[0];
-                        horario.Historico_operacion_id = historico_operacion.Id;
-                        ((Record<CsHistorico_operacion_detalle>)horario).Save();
+                        CsHistorico_operacion_detalle recuento = detalle[0];
+                        recuento.Historico_operacion_id = historico_operacion.Id;
+                        ((Record<CsHistorico_operacion_detalle>)recuento).Save();
                     }
                 }
 

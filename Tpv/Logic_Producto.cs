@@ -236,14 +236,14 @@ namespace Kernel
                 throw ex;
             }
         }
-        private Int32 SaveTipo_iva(decimal _tipo_iva_id)
+        private Int32 SaveTipo_iva(decimal _tipo_iva)
         {
             try
             {
                 CsTipo_iva tipo_iva = new CsTipo_iva();
-                List<CsTipo_iva> tipo_iva_db = Database.TPVRepo.Record<CsTipo_iva>.GetObjectBy("tipo_iva", _tipo_iva_id).ToList();
+                List<CsTipo_iva> tipo_iva_db = Database.TPVRepo.Record<CsTipo_iva>.GetObjectBy("tipo_iva", _tipo_iva).ToList();
                 if (tipo_iva_db.Count > 0) return tipo_iva_db[0].Id;
-                tipo_iva.Tipo_iva = _tipo_iva_id;
+                tipo_iva.Tipo_iva = _tipo_iva;
                 tipo_iva.Save();
                 return tipo_iva.Id;
             }
@@ -592,10 +592,10 @@ namespace Kernel
         {
             try
             {
-                CsProducto_datos producto_sku = GetProducto_datos(_producto_datos_id);
-                if (producto_sku != null)
+                CsProducto_datos producto_datos = GetProducto_datos(_producto_datos_id);
+                if (producto_datos != null)
                 {
-                    _control_description.Text = producto_sku.ProductoAtributos.Producto.Descripcion;
+                    _control_description.Text = producto_datos.ProductoAtributos.Producto.Descripcion;
                 }
             }
             catch (Exception ex)
@@ -897,13 +897,13 @@ namespace Kernel
             {
                 if (_sku != null)
                 {
-                    String matricula = null;
+                    String sku = null;
                     String campanya_id = null;
                     String marca_id = null;
                     String atributo_1 = null;
                     String atributo_2 = null;
                     String temporada_id = null;
-                    String sku = null;
+                    String matricula = null;
 
                     long tmp;
                     if (_sku != null && _sku != "")
@@ -911,13 +911,13 @@ namespace Kernel
                         if (long.TryParse(_sku, out tmp))
                         {
                             if (_sku.Length > 12)
-                                matricula = _sku.Remove(12);
+                                sku = _sku.Remove(12);
                             else
-                                matricula = _sku.PadLeft(12, '0');
+                                sku = _sku.PadLeft(12, '0');
                         }
                         else
                         {
-                            sku = _sku;
+                            matricula = _sku;
                         }
                     }
 
@@ -935,7 +935,7 @@ namespace Kernel
                         )
                         temporada_id = (_temporada as CsTemporada).Id;
 
-                    List<CsProductoServer> productosServer = kernel.Logic_Communications.GetProducto(matricula, campanya_id, marca_id, atributo_1, atributo_2, _nombre, temporada_id, sku, 0, 0, true, null);
+                    List<CsProductoServer> productosServer = kernel.Logic_Communications.GetProducto(sku, campanya_id, marca_id, atributo_1, atributo_2, _nombre, temporada_id, matricula, 0, 0, true, null);
                     if (productosServer.Count > 0)
                     {
                         List<CsProducto_datos> producto_datos_db = new List<CsProducto_datos>();
