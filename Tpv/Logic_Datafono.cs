@@ -674,7 +674,7 @@ namespace Kernel
                     buffer.Clear();
                     int res = ClienteTpvpcLatente.ClsTpvpcLatente.fnDllOperConsulta(null,null,_factura, null,null, _tipo_operacion, resultado, "0", buffer, buffer.Capacity);
 
-                    string strError3 = "";
+                    string strError = "";
                     switch(res)
                     {
                         case 0:
@@ -682,21 +682,21 @@ namespace Kernel
                             break;
                         case -1:
                             r = false;
-                            strError3 = "No se han establecido correctamente los datos de configuración. Es necesario volver a llamar a la función fnDllIniTpvpcLatente. Si el problema persiste contactar con la entidad.";
+                            strError = "No se han establecido correctamente los datos de configuración. Es necesario volver a llamar a la función fnDllIniTpvpcLatente. Si el problema persiste contactar con la entidad.";
                             break;
                         case -2:
                             r = false;
-                            strError3 = "Se produjo un error interno del sistema al realizar la operación. Si el problema persiste contacte con su entidad.";
+                            strError = "Se produjo un error interno del sistema al realizar la operación. Si el problema persiste contacte con su entidad.";
                             break;
                         case -3:
                             r = false;
-                            strError3 = "Error en los parámetros de entrada. Si el problema persiste contactar con la entidad.";
+                            strError = "Error en los parámetros de entrada. Si el problema persiste contactar con la entidad.";
                             break;
                     }
 
                     if (r == false)
                     {
-                        this.kernel.Logic_Log.WriteLog(Log.csLog.LogTypus.WARNING, new Exception("Error consultando la operacion " + _factura + " (" + res + "): " + strError3), null);
+                        this.kernel.Logic_Log.WriteLog(Log.csLog.LogTypus.WARNING, new Exception("Error consultando la operacion " + _factura + " (" + res + "): " + strError), null);
                     }
                     else
                     {
