@@ -13,7 +13,7 @@ namespace Kernel
 
                 if ((operacion_en_curso as Logic_Operacion_en_curso).CheckMetodoPago(Logic_Operacion.Metodo_Pago.Efectivo, importe))
                 {
-                    if (importe != Convert.ToDecimal(0))
+                    if (importe != 0)
                         correcto = (operacion_en_curso as Logic_Operacion_en_curso).RealizarOperacionEfectivo(importe, efectivo);
                     else
                         correcto = true;

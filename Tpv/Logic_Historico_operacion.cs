@@ -27,7 +27,7 @@ namespace Kernel
         {
             try
             {
-                return this.SetHistorico_operacion(_tipo_historico_operacion, (CsTransaccion)null, _importe, _responsable, _historico_operacion_detalle_id, _observaciones);
+                return this.SetHistorico_operacion(_tipo_historico_operacion, null, _importe, _responsable, _historico_operacion_detalle_id, _observaciones);
             }
             catch (Exception ex)
             {
@@ -100,7 +100,7 @@ namespace Kernel
                         return false;
                 }
 
-                ((Record<CsHistorico_operacion>)historico_operacion).Save();
+                historico_operacion.Save();
 
                 if (_historico_operacion_detalle_id >= 0)
                 {
@@ -110,7 +110,7 @@ namespace Kernel
                     {
                         CsHistorico_operacion_detalle recuento = detalle[0];
                         recuento.Historico_operacion_id = historico_operacion.Id;
-                        ((Record<CsHistorico_operacion_detalle>)recuento).Save();
+                        recuento.Save();
                     }
                 }
 
@@ -171,7 +171,7 @@ namespace Kernel
                 detalle.Created_at = System.DateTime.Now;
                 detalle.Total = _total;
 
-                ((Record<CsHistorico_operacion_detalle>)detalle).Save();
+                detalle.Save();
 
                 return detalle.Id;
             }
