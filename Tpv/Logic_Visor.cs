@@ -49,7 +49,7 @@ namespace Kernel
             {
                 if (serialPort.IsOpen)
                 {
-                    byte[] array = { byte.Parse("1B", System.Globalization.NumberStyles.HexNumber), byte.Parse("49", System.Globalization.NumberStyles.HexNumber) };
+                    byte[] array = { 0x1B, 0x49 };
 
                     serialPort.Write(array, 0, array.Length);
 
@@ -65,7 +65,7 @@ namespace Kernel
             {
                 if (serialPort.IsOpen)
                 {
-                    byte[] array = { byte.Parse("0D", System.Globalization.NumberStyles.HexNumber) };
+                    byte[] array = { 0x0D };
                     serialPort.Write(array, 0, array.Length);
                 }
             }
@@ -78,7 +78,7 @@ namespace Kernel
             {
                 if (serialPort.IsOpen)
                 {
-                    byte[] array = { byte.Parse("16", System.Globalization.NumberStyles.HexNumber) };
+                    byte[] array = { 0x16 };
                     serialPort.Write(array, 0, array.Length);
                 }
             }

@@ -1223,10 +1223,10 @@ namespace Kernel
                 switch (_mode)
                 {
                     case FontMode.A:
-                        bytes = new Byte[] { 0x1B, Byte.Parse("4D", NumberStyles.HexNumber), (Byte)'0' };
+                        bytes = new Byte[] { 0x1B, 0x4D, (Byte)'0' };
                         break;
                     case FontMode.B:
-                        bytes = new Byte[] { 0x1B, Byte.Parse("4D", NumberStyles.HexNumber), (Byte)'1' };
+                        bytes = new Byte[] { 0x1B, 0x4D, (Byte)'1' };
                         break;
                 }
                 return SendToPrinter(bytes);
@@ -1246,7 +1246,7 @@ namespace Kernel
         {
             try
             {
-                Byte[] bytes = { Byte.Parse("0D", NumberStyles.HexNumber) };
+                Byte[] bytes = { 0x0D };
                 return SendToPrinter(bytes);
             }
             catch (Exception ex)
@@ -1275,7 +1275,7 @@ namespace Kernel
                 {
                     if (StartPagePrinter(hPrinter))
                     {
-                        Byte[] bytes = new Byte[] { Byte.Parse("1B", NumberStyles.HexNumber), Byte.Parse("40", NumberStyles.HexNumber) };
+                        Byte[] bytes = new Byte[] { 0x1B, 0x40 };
                         return SendToPrinter(bytes);
                     }
                 }
@@ -1422,7 +1422,7 @@ namespace Kernel
         {
             try
             {
-                Byte[] bytes = new Byte[] { Byte.Parse("1D", NumberStyles.HexNumber), Byte.Parse("2F", NumberStyles.HexNumber), Byte.Parse("3", NumberStyles.Integer) };
+                Byte[] bytes = new Byte[] { 0x1D, 0x2F, 3 };
                 return SendToPrinter(bytes);
             }
             catch (Exception ex)
@@ -1577,7 +1577,7 @@ namespace Kernel
                 //XH-XL    anchura
                 //YH-YL    altura
 
-                Byte[] header = new Byte[] { Byte.Parse("1D", NumberStyles.HexNumber), Byte.Parse("2A", NumberStyles.HexNumber), Byte.Parse(Math.Ceiling(image.Width / 8.0).ToString(), NumberStyles.Integer), 
+                Byte[] header = new Byte[] { 0x1D, 0x2A, Byte.Parse(Math.Ceiling(image.Width / 8.0).ToString(), NumberStyles.Integer), 
                                                 Byte.Parse(Math.Ceiling(image.Height / 8.0).ToString(), NumberStyles.Integer)};
 
                 Byte[] result = new Byte[header.Length + logoArray_inicio_8_8.Length];
