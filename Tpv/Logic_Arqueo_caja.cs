@@ -202,10 +202,10 @@ namespace Kernel
                 fields.Add("metodo_pago_id");
                 fields.Add("created_at");
                 fields.Add("created_at");
-                values.Add(1);
+                values.Add((int)Logic_Historico_operacion.Tipo_historico_operacion.Venta);
                 values.Add(ConfigurationSettings.AppSettings["Terminal_Tpv"].ToString());
                 values.Add("> 0");
-                values.Add("1");
+                values.Add((int)Logic_Operacion.Metodo_Pago.Efectivo);
                 values.Add(">= " + _fecha_inicial.ToString("u"));
                 values.Add("<= " + _fecha_final.ToString("u"));
 
@@ -230,10 +230,10 @@ namespace Kernel
                 fields.Add("metodo_pago_id");
                 fields.Add("created_at");
                 fields.Add("created_at");
-                values.Add(1);
+                values.Add((int)Logic_Historico_operacion.Tipo_historico_operacion.Venta);
                 values.Add(ConfigurationSettings.AppSettings["Terminal_Tpv"].ToString());
                 values.Add("< 0");
-                values.Add("1");
+                values.Add((int)Logic_Operacion.Metodo_Pago.Efectivo);
                 values.Add(">= " + _fecha_inicial.ToString("u"));
                 values.Add("<= " + _fecha_final.ToString("u"));
 
@@ -258,10 +258,10 @@ namespace Kernel
                 fields.Add("metodo_pago_id");
                 fields.Add("created_at");
                 fields.Add("created_at");
-                values.Add(2);
+                values.Add((int)Logic_Historico_operacion.Tipo_historico_operacion.Retirada_o_ingreso_efectivo);
                 values.Add(ConfigurationSettings.AppSettings["Terminal_Tpv"].ToString());
                 values.Add("> 0");
-                values.Add("1");
+                values.Add((int)Logic_Operacion.Metodo_Pago.Efectivo);
                 values.Add(">= " + _fecha_inicial.ToString("u"));
                 values.Add("<= " + _fecha_final.ToString("u"));
 
@@ -286,10 +286,10 @@ namespace Kernel
                 fields.Add("metodo_pago_id");
                 fields.Add("created_at");
                 fields.Add("created_at");
-                values.Add(2);
+                values.Add((int)Logic_Historico_operacion.Tipo_historico_operacion.Retirada_o_ingreso_efectivo);
                 values.Add(ConfigurationSettings.AppSettings["Terminal_Tpv"].ToString());
                 values.Add("< 0");
-                values.Add("1");
+                values.Add((int)Logic_Operacion.Metodo_Pago.Efectivo);
                 values.Add(">= " + _fecha_inicial.ToString("u"));
                 values.Add("<= " + _fecha_final.ToString("u"));
 

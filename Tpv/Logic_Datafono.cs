@@ -442,7 +442,7 @@ namespace Kernel
                         }
 
                         if (strError == null)//Realiza operacion
-                            transaccion = _operacion_en_curso.SetTransaccion(2, Math.Round(_importe,2, MidpointRounding.AwayFromZero));
+                            transaccion = _operacion_en_curso.SetTransaccion((int)Logic_Operacion.Metodo_Pago.Tarjeta, Math.Round(_importe,2, MidpointRounding.AwayFromZero));
                         break;
                     case TipoOperacionPinPad.Devolucion:
                         //Obtiene la transaccion de la operacion realizada con tarjeta
@@ -465,7 +465,7 @@ namespace Kernel
                             }
 
                             if (strError == null)//Realiza operacion
-                                transaccion = _operacion_en_curso.SetTransaccion(2, Math.Round(_importe, 2, MidpointRounding.AwayFromZero));
+                                transaccion = _operacion_en_curso.SetTransaccion((int)Logic_Operacion.Metodo_Pago.Tarjeta, Math.Round(_importe, 2, MidpointRounding.AwayFromZero));
                         }
                         else
                         {

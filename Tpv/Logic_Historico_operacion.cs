@@ -92,7 +92,7 @@ namespace Kernel
                     if (_importe != -1.00M && _responsable != "")
                     {
                         historico_operacion.Importe = _importe;
-                        historico_operacion.Metodo_pago_id = 1;
+                        historico_operacion.Metodo_pago_id = (int)Logic_Operacion.Metodo_Pago.Efectivo;
                         historico_operacion.Responsable = _responsable;
                         historico_operacion.Observaciones = _observaciones;
                     }

@@ -311,7 +311,7 @@ namespace Kernel
 
                 foreach (CsOperacion_detalle operacion in operaciones_venta)
                 {
-                    if (_operacion_en_curso.operacion.Tipo_operacion_id > 1)
+                    if (_operacion_en_curso.operacion.Tipo_operacion_id > (int)Logic_Operacion.Tipo_operacion.Venta)
                     {
                         TimeSpan dif = operacion.Created_at.Date.Subtract(sDate.Date);
 
@@ -516,16 +516,16 @@ namespace Kernel
                         {
                             switch(transaccion.Metodo_pago_id)
                             {
-                                case 1:
+                                case (int)Logic_Operacion.Metodo_Pago.Efectivo:
                                     PrintText("Efectivo:", transaccion.Efectivo.ToString("0.00") + " Eur");
                                     if (transaccion.Cambio > 0)
                                         PrintText("Cambio:", transaccion.Cambio.ToString("0.00") + " Eur");
                                     break;
-                                case 2:
+                                case (int)Logic_Operacion.Metodo_Pago.Tarjeta:
                                     PrintText("Tarjeta: " + transaccion.TarjetaClienteRecibo, transaccion.Importe.ToString("0.00") + " Eur");
                                     PrintText("Pedido: " + transaccion.Pedido, Logic_Print.AlignTypus.Left);
                                     break;
-                                case 3:
+                                case (int)Logic_Operacion.Metodo_Pago.TPV_Externo:
                                     PrintText("TPV Externo:", transaccion.Importe.ToString("0.00") + " Eur");
                                     break;
                             }
@@ -542,13 +542,13 @@ namespace Kernel
                         {
                             switch (transaccion.Metodo_pago_id)
                             {
-                                case 1:
+                                case (int)Logic_Operacion.Metodo_Pago.Efectivo:
                                     PrintText("Efectivo.", Logic_Print.AlignTypus.Left);
                                     break;
-                                case 2:
+                                case (int)Logic_Operacion.Metodo_Pago.Tarjeta:
                                     PrintText("Tarjeta.", Logic_Print.AlignTypus.Left);
                                     break;
-                                case 3:
+                                case (int)Logic_Operacion.Metodo_Pago.TPV_Externo:
                                     PrintText("TPV Externo.", Logic_Print.AlignTypus.Left);
                                     break;
                             }
@@ -601,7 +601,7 @@ namespace Kernel
                 Boolean entra = false;
                 foreach (CsTransaccion transaccion in _operacion_en_curso.transacciones)
                 {
-                    if (transaccion.Metodo_pago_id == 2 && transaccion.TarjetaClienteRecibo != "" && transaccion.Respuesta != null)
+                    if (transaccion.Metodo_pago_id == (int)Logic_Operacion.Metodo_Pago.Tarjeta && transaccion.TarjetaClienteRecibo != "" && transaccion.Respuesta != null)
                     {
                         XmlDocument xmlDoc = new XmlDocument();
                         xmlDoc.XmlResolver = null;
