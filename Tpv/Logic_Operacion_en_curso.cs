@@ -1873,7 +1873,7 @@ namespace Kernel
                 decimal importe = _importe;
                 if (_efectivo < _importe) importe = _efectivo;
 
-                CsTransaccion transaccion = SetTransaccion((int)Logic_Operacion.Metodo_Pago.Efectivo, Math.Round(importe, 2, MidpointRounding.AwayFromZero), Math.Round(_efectivo, 2, MidpointRounding.AwayFromZero));
+                SetTransaccion((int)Logic_Operacion.Metodo_Pago.Efectivo, Math.Round(importe, 2, MidpointRounding.AwayFromZero), Math.Round(_efectivo, 2, MidpointRounding.AwayFromZero));
 
                 return true;
 
@@ -1895,7 +1895,7 @@ namespace Kernel
             try
             {
 
-                CsTransaccion transaccion = SetTransaccion((int)Logic_Operacion.Metodo_Pago.TPV_Externo, Math.Round(_importe, 2, MidpointRounding.AwayFromZero));
+                SetTransaccion((int)Logic_Operacion.Metodo_Pago.TPV_Externo, Math.Round(_importe, 2, MidpointRounding.AwayFromZero));
 
                 return true;
             }

@@ -1065,9 +1065,6 @@ namespace Kernel
 
                 String campanya_id = null;
                 String temporada_id = null;
-                String atributo_1 = _atributo1;
-                String atributo_2 = _atributo2;
-                String matricula = _matricula;
                 if (_campanya != null)
                     campanya_id = (_campanya as CsCampanya).Campanya_id;
                 if (_temporada != null &&
@@ -1076,8 +1073,7 @@ namespace Kernel
                     )
                     temporada_id = (_temporada as CsTemporada).Id;
 
-                List<CsProductoServer> productos = kernel.Logic_Communications.GetProducto(null, campanya_id, null, atributo_1, atributo_2, null, temporada_id, matricula, 0, 0, true, null);
-                return productos;
+                return kernel.Logic_Communications.GetProducto(null, campanya_id, null, _atributo1, _atributo2, null, temporada_id, _matricula, 0, 0, true, null);
             }
             catch (Exception ex)
             {

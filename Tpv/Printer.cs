@@ -1503,9 +1503,7 @@ namespace Kernel
 
             writer.Flush();
 
-            byte[] bytes = stream.ToArray();
-
-            return bytes;
+            return stream.ToArray();
         }
 
         /// <summary>
@@ -1649,8 +1647,7 @@ namespace Kernel
                     }
                 }
                 //Pasamos el array de bits a bytes
-                byte[] ret = BitArrayToByteArray(bitArry);
-                return ret;
+                return BitArrayToByteArray(bitArry);
             }
             catch (Exception ex)
             {
