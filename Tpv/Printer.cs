@@ -311,7 +311,7 @@ namespace Kernel
 
                 foreach (CsOperacion_detalle operacion in operaciones_venta)
                 {
-                    if (_operacion_en_curso.operacion.Tipo_operacion_id > 1)
+                    if (_operacion_en_curso.operacion.Tipo_operacion_id > (int)Logic_Operacion.Tipo_operacion.Venta)
                     {
                         TimeSpan dif = operacion.Created_at.Date.Subtract(sDate.Date);
 
@@ -516,16 +516,16 @@ namespace Kernel
                         {
                             switch(transaccion.Metodo_pago_id)
                             {
-                                case 1:
+                                case (int)Logic_Operacion.Metodo_Pago.Efectivo:
                                     PrintText("Efectivo:", transaccion.Efectivo.ToString("0.00") + " Eur");
                                     if (transaccion.Cambio > 0)
                                         PrintText("Cambio:", transaccion.Cambio.ToString("0.00") + " Eur");
                                     break;
-                                case 2:
+                                case (int)Logic_Operacion.Metodo_Pago.Tarjeta:
                                     PrintText("Tarjeta: " + transaccion.TarjetaClienteRecibo, transaccion.Importe.ToString("0.00") + " Eur");
                                     PrintText("Pedido: " + transaccion.Pedido, Logic_Print.AlignTypus.Left);
                                     break;
-                                case 3:
+                                case (int)Logic_Operacion.Metodo_Pago.TPV_Externo:
                                     PrintText("TPV Externo:", transaccion.Importe.ToString("0.00") + " Eur");
                                     break;
                             }
@@ -542,13 +542,13 @@ namespace Kernel
                         {
                             switch (transaccion.Metodo_pago_id)
                             {
-                                case 1:
+                                case (int)Logic_Operacion.Metodo_Pago.Efectivo:
                                     PrintText("Efectivo.", Logic_Print.AlignTypus.Left);
                                     break;
-                                case 2:
+                                case (int)Logic_Operacion.Metodo_Pago.Tarjeta:
                                     PrintText("Tarjeta.", Logic_Print.AlignTypus.Left);
                                     break;
-                                case 3:
+                                case (int)Logic_Operacion.Metodo_Pago.TPV_Externo:
                                     PrintText("TPV Externo.", Logic_Print.AlignTypus.Left);
                                     break;
                             }
@@ -601,7 +601,7 @@ namespace Kernel
                 Boolean entra = false;
                 foreach (CsTransaccion transaccion in _operacion_en_curso.transacciones)
                 {
-                    if (transaccion.Metodo_pago_id == 2 && transaccion.TarjetaClienteRecibo != "" && transaccion.Respuesta != null)
+                    if (transaccion.Metodo_pago_id == (int)Logic_Operacion.Metodo_Pago.Tarjeta && transaccion.TarjetaClienteRecibo != "" && transaccion.Respuesta != null)
                     {
                         XmlDocument xmlDoc = new XmlDocument();
                         xmlDoc.XmlResolver = null;
@@ -1223,10 +1223,10 @@ namespace Kernel
                 switch (_mode)
                 {
                     case FontMode.A:
-                        bytes = new Byte[] { 0x1B, Byte.Parse("4D", NumberStyles.HexNumber), (Byte)'0' };
+                        bytes = new Byte[] { 0x1B, 0x4D, (Byte)'0' };
                         break;
                     case FontMode.B:
-                        bytes = new Byte[] { 0x1B, Byte.Parse("4D", NumberStyles.HexNumber), (Byte)'1' };
+                        bytes = new Byte[] { 0x1B, 0x4D, (Byte)'1' };
                         break;
                 }
                 return SendToPrinter(bytes);
@@ -1246,7 +1246,7 @@ namespace Kernel
         {
             try
             {
-                Byte[] bytes = { Byte.Parse("0D", NumberStyles.HexNumber) };
+                Byte[] bytes = { 0x0D };
                 return SendToPrinter(bytes);
             }
             catch (Exception ex)
@@ -1275,7 +1275,7 @@ namespace Kernel
                 {
                     if (StartPagePrinter(hPrinter))
                     {
-                        Byte[] bytes = new Byte[] { Byte.Parse("1B", NumberStyles.HexNumber), Byte.Parse("40", NumberStyles.HexNumber) };
+                        Byte[] bytes = new Byte[] { 0x1B, 0x40 };
                         return SendToPrinter(bytes);
                     }
                 }
@@ -1422,7 +1422,7 @@ namespace Kernel
         {
             try
             {
-                Byte[] bytes = new Byte[] { Byte.Parse("1D", NumberStyles.HexNumber), Byte.Parse("2F", NumberStyles.HexNumber), Byte.Parse("3", NumberStyles.Integer) };
+                Byte[] bytes = new Byte[] { 0x1D, 0x2F, 3 };
                 return SendToPrinter(bytes);
             }
             catch (Exception ex)
@@ -1503,9 +1503,7 @@ namespace Kernel
 
             writer.Flush();
 
-            byte[] bytes = stream.ToArray();
-
-            return bytes;
+            return stream.ToArray();
         }
 
         /// <summary>
@@ -1577,7 +1575,7 @@ namespace Kernel
                 //XH-XL    anchura
                 //YH-YL    altura
 
-                Byte[] header = new Byte[] { Byte.Parse("1D", NumberStyles.HexNumber), Byte.Parse("2A", NumberStyles.HexNumber), Byte.Parse(Math.Ceiling(image.Width / 8.0).ToString(), NumberStyles.Integer), 
+                Byte[] header = new Byte[] { 0x1D, 0x2A, Byte.Parse(Math.Ceiling(image.Width / 8.0).ToString(), NumberStyles.Integer), 
                                                 Byte.Parse(Math.Ceiling(image.Height / 8.0).ToString(), NumberStyles.Integer)};
 
                 Byte[] result = new Byte[header.Length + logoArray_inicio_8_8.Length];
@@ -1649,8 +1647,7 @@ namespace Kernel
                     }
                 }
                 //Pasamos el array de bits a bytes
-                byte[] ret = BitArrayToByteArray(bitArry);
-                return ret;
+                return BitArrayToByteArray(bitArry);
             }
             catch (Exception ex)
             {
@@ -1668,7 +1665,7 @@ namespace Kernel
             try
             {              
                 // Obtiene los datos de las operaciones de caja
-                CsHistorico_operacion açtualizacion_apertura = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Abrir_caja);
+                CsHistorico_operacion actualizacion_apertura = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Abrir_caja);
                 CsHistorico_operacion actualizacion_cierre = kernel.Logic_Historico_operacion.GetHistoricoOperacionByArqueoCajaId(_datos_arqueo_caja.Id, Logic_Historico_operacion.Tipo_historico_operacion.Cerrar_caja);              
 
                 if (!Initialize()) return false;
@@ -1676,7 +1673,7 @@ namespace Kernel
                 PrintLogo();
                 PrintText("Fecha: " + _datos_arqueo_caja.Created_at.ToString(), Logic_Print.AlignTypus.Center);
                 Feed();
-                PrintText("Fecha Apertura de Caja: " + açtualizacion_apertura.Created_at.ToString(), Logic_Print.AlignTypus.Left);
+                PrintText("Fecha Apertura de Caja: " + actualizacion_apertura.Created_at.ToString(), Logic_Print.AlignTypus.Left);
                 PrintText("Fecha Cierre de Caja: " + actualizacion_cierre.Created_at.ToString(), Logic_Print.AlignTypus.Left);
                 PrintText("Responsable Apertura Caja: " + _datos_arqueo_caja.Responsable_apertura, Logic_Print.AlignTypus.Left);
                 PrintText("Responsable Cierre Caja: " + _datos_arqueo_caja.Responsable_cierre, Logic_Print.AlignTypus.Left);
@@ -1692,11 +1689,11 @@ namespace Kernel
                 PrintText("Diferencia:", _datos_arqueo_caja.Total_arqueo.ToString("0.00") + " Eur");
                 PrintText("Reposicion Cambio:", _datos_arqueo_caja.Reposicion_caja.ToString("0.00") + " Eur");
                 PrintText("Ingreso/entrega a oficina:", _datos_arqueo_caja.Retirado.ToString("0.00") + " Eur");
-                if(açtualizacion_apertura.Observaciones != "")
+                if(actualizacion_apertura.Observaciones != "")
                 {
                     Feed();
                     PrintText("Observaciones Apertura de Caja:",Logic_Print.AlignTypus.Left);
-                    PrintText(açtualizacion_apertura.Observaciones,Logic_Print.AlignTypus.Left);
+                    PrintText(actualizacion_apertura.Observaciones,Logic_Print.AlignTypus.Left);
                 }
 
                 if (actualizacion_cierre.Observaciones != "")

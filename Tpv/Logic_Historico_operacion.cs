@@ -27,7 +27,7 @@ namespace Kernel
         {
             try
             {
-                return this.SetHistorico_operacion(_tipo_historico_operacion, (CsTransaccion)null, _importe, _responsable, _historico_operacion_detalle_id, _observaciones);
+                return this.SetHistorico_operacion(_tipo_historico_operacion, null, _importe, _responsable, _historico_operacion_detalle_id, _observaciones);
             }
             catch (Exception ex)
             {
@@ -92,7 +92,7 @@ namespace Kernel
                     if (_importe != -1.00M && _responsable != "")
                     {
                         historico_operacion.Importe = _importe;
-                        historico_operacion.Metodo_pago_id = 1;
+                        historico_operacion.Metodo_pago_id = (int)Logic_Operacion.Metodo_Pago.Efectivo;
                         historico_operacion.Responsable = _responsable;
                         historico_operacion.Observaciones = _observaciones;
                     }
@@ -100,7 +100,7 @@ namespace Kernel
                         return false;
                 }
 
-                ((Record<CsHistorico_operacion>)historico_operacion).Save();
+                historico_operacion.Save();
 
                 if (_historico_operacion_detalle_id >= 0)
                 {
@@ -108,9 +108,9 @@ namespace Kernel
 
                     if (detalle.Count() > 0)
                     {
-                        CsHistorico_operacion_detalle horario = detalle[0];
-                        horario.Historico_operacion_id = historico_operacion.Id;
-                        ((Record<CsHistorico_operacion_detalle>)horario).Save();
+                        CsHistorico_operacion_detalle recuento = detalle[0];
+                        recuento.Historico_operacion_id = historico_operacion.Id;
+                        recuento.Save();
                     }
                 }
 
@@ -171,7 +171,7 @@ namespace Kernel
                 detalle.Created_at = System.DateTime.Now;
                 detalle.Total = _total;
 
-                ((Record<CsHistorico_operacion_detalle>)detalle).Save();
+                detalle.Save();
 
                 return detalle.Id;
             }
