@@ -14,7 +14,7 @@ using Xunit;
 namespace Entree.Direct.Tests
 {
 	/// <summary>
-	/// issue 11: what the engine offers its applications' code and no page of the tree calls, called as such code calls it:
+	/// what the engine offers its applications' code and no page of the tree calls, called as such code calls it:
 	/// io's cascade deletes of the administration on a database of its own (entree_direct_&lt;pid&gt;, from Entree/entree.sql),
 	/// DB.checkID, CRC32, a picture's thumbnail without the watermark, a view over an XML file queried again, the tree of portals,
 	/// a document kept after its xmldom

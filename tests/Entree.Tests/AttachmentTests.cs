@@ -7,7 +7,7 @@ using Xunit;
 namespace Entree.Tests
 {
 	/// <summary>
-	/// issue 11: a contact's files - uploaded while it is edited, attached when it is saved, a picture with its thumbnail and
+	/// a contact's files - uploaded while it is edited, attached when it is saved, a picture with its thumbnail and
 	/// the site's watermark, downloaded by who sees the contact's page and logged - and the file a BO sends (a vCard)
 	/// </summary>
 	[Collection("site")]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Entree.Tests
 {
-	/// <summary>issue 3: the signed-in user's first page, the login page's refusal, no session sent to sign in</summary>
+	/// <summary>the signed-in user's first page, the login page's refusal, no session sent to sign in</summary>
 	[Collection("site")]
 	public class FirstPageTests
 	{

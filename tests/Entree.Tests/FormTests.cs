@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Entree.Tests
 {
-	/// <summary>issue 9: a record's form on the sample site, open, new, edit, save, delete, execute, custom action, refresh, cancel, popup, keep</summary>
+	/// <summary>a record's form on the sample site, open, new, edit, save, delete, execute, custom action, refresh, cancel, popup, keep</summary>
 	[Collection("site")]
 	public class FormTests
 	{

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Entree.Tests
 {
-	/// <summary>issue 11, on the site with AllowAnonymousAccount and TimeoutPage set: an anonymous external link, the timeout page;
+	/// <summary>on the site with AllowAnonymousAccount and TimeoutPage set: an anonymous external link, the timeout page;
 	/// and a workflow without to-dos (WFSendToDoBU off there)</summary>
 	[Collection("guest site")]
 	public class GuestSiteTests

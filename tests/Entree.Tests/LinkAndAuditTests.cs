@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Entree.Tests
 {
-	/// <summary>issue 11: external links (_en_extlink) opened signed in and by signing in; the audit and system logs</summary>
+	/// <summary>external links (_en_extlink) opened signed in and by signing in; the audit and system logs</summary>
 	[Collection("site")]
 	public class LinkAndAuditTests
 	{

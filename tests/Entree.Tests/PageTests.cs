@@ -4,7 +4,7 @@ using Xunit;
 namespace Entree.Tests
 {
 	/// <summary>
-	/// issue 9: what a page of the sample site holds: computed fields, rules, frames, sub-forms, rich text, the page frame
+	/// what a page of the sample site holds: computed fields, rules, frames, sub-forms, rich text, the page frame
 	/// with its menu ACL, languages, a spreadsheet's headers, XML output and an AJAX page
 	/// </summary>
 	[Collection("site")]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Entree.Tests
 {
-	/// <summary>issue 9: the views of the sample site: list, page size, tree, calendar, a view over XML, drop-down lists</summary>
+	/// <summary>the views of the sample site: list, page size, tree, calendar, a view over XML, drop-down lists</summary>
 	[Collection("site")]
 	public class ViewTests
 	{

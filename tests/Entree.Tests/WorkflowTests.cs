@@ -8,7 +8,7 @@ using Xunit;
 namespace Entree.Tests
 {
 	/// <summary>
-	/// issue 10: a contact's flow through the diagram approval.xml on the page contacts_approval (alice submits, bob
+	/// a contact's flow through the diagram approval.xml on the page contacts_approval (alice submits, bob
 	/// approves, carol stands in for bob), the flow's commands, and the batch of delegations and standby users
 	/// </summary>
 	[Collection("site")]
