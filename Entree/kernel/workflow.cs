@@ -938,18 +938,18 @@ namespace com.entree.kernel {
 					if (db.next() && !db.rs("actid").Equals("")) isPickUpAction = true;
 				}
 
-				String actRunFunc = null;
+				String maxPath = null;
 				if (pick_user!=null && pick_user.Equals("N")) {
 					db.Execute("select max(path) as maxpath from \"_en_wk_log\" lg where lg.flowid='" + flowID + "' and lg.actionby is not null and lg.processid='" + pid + "'");
 					if (db.next()) {
-						if (db.rsIsNull("maxpath")) actRunFunc = "0";
-						else actRunFunc = db.rs("maxpath");
+						if (db.rsIsNull("maxpath")) maxPath = "0";
+						else maxPath = db.rs("maxpath");
 					}
 				} 
-				if (actRunFunc == null)
+				if (maxPath == null)
 					tmp = " = " + path;
 				else
-					tmp = " >= " + actRunFunc;
+					tmp = " >= " + maxPath;
 				if (isPickUpAction)
 					tmp = 	"\"_en_wk_action\" a, \"_en_wk_process\" p, \"_en_wk_log\" lg where p.id=a.fromid and a.toid='" + pid + "' and p.wkid='" + wkid + "' and a.wkid = '" +
 							 wkid + "' and a.actid = lg.actid " +
@@ -996,9 +996,9 @@ namespace com.entree.kernel {
 					}
 					if (!remFuncID.Equals("")) executeProcess(wkid,remFuncID,null);
 
-					if (actRunFunc != null)
-						if (ocm.toInt(actRunFunc) >= path)
-							path = ocm.toInt(actRunFunc) + 1;
+					if (maxPath != null)
+						if (ocm.toInt(maxPath) >= path)
+							path = ocm.toInt(maxPath) + 1;
 						else
 							path++;
 					logID = insertAutoLog(flowID, wkid, path, pid, actionname, toAct, tostatus);
@@ -1397,10 +1397,10 @@ namespace com.entree.kernel {
             ArrayList arr_slot = new ArrayList();
             Hashtable btnList = new Hashtable();
             Hashtable aclList = new Hashtable();
-            Hashtable dpList = new Hashtable();
-            Hashtable sqList = new Hashtable();
-            Hashtable cxLeft = new Hashtable();
-            Hashtable cyTop = new Hashtable();
+            Hashtable pickuserList = new Hashtable();
+            Hashtable nameList = new Hashtable();
+            Hashtable actidList = new Hashtable();
+            Hashtable sequenceList = new Hashtable();
             dockeyvalue = ocm.io.getDefaultKeyValue();
             esql = "select l.id, l.createdate, pr.name, lp.tp, u.name as fullname, l.flowid, lp.id as ugid";
             if (verEngine >= 3) esql += ",pr.cx,pr.cy,pr.lx,pr.ly,pr.rx,pr.ry"; else esql+=",'' as cx, '' as cy, '' as lx, '' as ly, '' as rx, '' as ry";
@@ -1436,7 +1436,7 @@ namespace com.entree.kernel {
 				}
 			}
             
-			string actByDesc;
+			string processTp;
 			if (verEngine >= 3 && flowID_forActionList!=null) {
 				db.Execute("select actid from \"_en_wk_log\" lg, \"_en_wk_process\" p where lg.flowid='" + flowID_forActionList + "' and lg.actionby is not null and p.id=lg.processid and p.tp='start' and p.wkid='" + wkid + "' order by lg.path");
 				if (db.next() && !db.rs("actid").Equals("")) waitforall = true;
@@ -1455,11 +1455,11 @@ namespace com.entree.kernel {
 			esql = esql + " where (f.docvalue='" + dockeyvalue + "' or f.docvalue='#" + dockeyvalue + "#') order by p.actiondate desc";
 
             db.Execute(esql);
-			string wkflow_MissionList = "," + ocm.Application("WFHistNoShowType").ToUpper() + ",";
+			string noShowTypes = "," + ocm.Application("WFHistNoShowType").ToUpper() + ",";
 			while (db.next()) {
 				if (flowID_forActionList==null) flowID_forActionList=db.rs("flowid");
-				actByDesc = db.rs("tp").ToUpper();
-				if (actByDesc.Equals("") || wkflow_MissionList.IndexOf(actByDesc) < 0)
+				processTp = db.rs("tp").ToUpper();
+				if (processTp.Equals("") || noShowTypes.IndexOf(processTp) < 0)
 					tn = oXML.addElem("History",n);
 				else
 					tn = oXML.addElem("HistoryHidden",n);
@@ -1509,12 +1509,12 @@ namespace com.entree.kernel {
                 while (db.next()) {
                     ntmp = db.rs("id"); 
 					arr_slot.Add(ntmp);
-					sqList.Add(ntmp,db.rs("name"));
+					nameList.Add(ntmp,db.rs("name"));
 					aclList.Add(ntmp,db.rs("acl"));
 					ctmp = db.rs("pickuser");
-					dpList.Add(ntmp,ctmp);
-					cyTop.Add(ntmp,db.rs("sequence"));
-					cxLeft.Add(ntmp,db.rs("actid"));
+					pickuserList.Add(ntmp,ctmp);
+					sequenceList.Add(ntmp,db.rs("sequence"));
+					actidList.Add(ntmp,db.rs("actid"));
 					esql = db.rs("tp");
 					if (ctmp.Equals("Y") || ctmp.Equals("M")) {
 						if (esql.Equals("") || esql.Equals("start") || esql.Equals("end")) {
@@ -1531,19 +1531,19 @@ namespace com.entree.kernel {
 					string pick_user = "";
 					if (checkACL(flowID_forActionList,(string)aclList[s])) {
                         tn = oXML.addElem("Btn",n);
-                        oXML.setAttr("cp",(string)sqList[s]);
-						oXML.setAttr("actid",(string)cxLeft[s]);
-						if (verEngine >= 1 && cyTop[s].Equals("-1")) pick_user = "Y";
-						else if (verEngine >= 1 && cyTop[s].Equals("-2")) pick_user = "N";
+                        oXML.setAttr("cp",(string)nameList[s]);
+						oXML.setAttr("actid",(string)actidList[s]);
+						if (verEngine >= 1 && sequenceList[s].Equals("-1")) pick_user = "Y";
+						else if (verEngine >= 1 && sequenceList[s].Equals("-2")) pick_user = "N";
                         oXML.setAttr("id","$WFACTBTN." + s);
-                        oXML.setAttr("href",@"javascript:workflowSubmit('" + s + "','" + pick_user + "','" + ocm.replaceAll((string)sqList[s],"'",@"\'") + @"')");
+                        oXML.setAttr("href",@"javascript:workflowSubmit('" + s + "','" + pick_user + "','" + ocm.replaceAll((string)nameList[s],"'",@"\'") + @"')");
                         if (verEngine >= 1 && flowID_forActionList!=null && !((string)btnList[s]).Equals("")) {
 							ocm.setargv("$WFACTMSG", null);
                             arrtmp = processACL((string)btnList[s],flowID_forActionList,null);
                             if (arrtmp!=null) if (arrtmp.Count>1 || ocm.Application("WFManualPickUserForSingleList").Equals("true")) {
                                 XmlNode n2 = oXML.addElem("ActionTarget",n);
 								oXML.setAttr("actid", s);
-								oXML.setAttr("pickuser", (string)dpList[s]);
+								oXML.setAttr("pickuser", (string)pickuserList[s]);
 								if (!ocm.argv("$WFACTMSG").Equals("")) oXML.setAttr("msg", ocm.getErrorMessage(ocm.argv("$WFACTMSG")));
 								esql = null;
 								foreach (string tmp1 in arrtmp)
@@ -1714,15 +1714,15 @@ namespace com.entree.kernel {
 
         public int dispatch() {
             int ret = 0;
-            string remKeyName;
+            string wkaction;
             string remKeyValue;
             remKeyValue = ocm.io.getDefaultKeyValue();
             n = oXML.selectNode("//Workflow");
 			string f;
             if ((workflowid = getWorkflowID(oXML.getAttr("id"), remKeyValue))!="") {
                 if (n!=null) wkdescription = ocm.EscapeSQL(ocm.io.parseReference(oXML.getAttr("ref")));
-                if ((remKeyName = ocm.argv("_wkaction"))!="") {
-                    nextProcess(workflowid,remKeyName);
+                if ((wkaction = ocm.argv("_wkaction"))!="") {
+                    nextProcess(workflowid,wkaction);
                     ret = 1;
 					f = oXML.getAttr("redir", n);
 					if (f.Length > 0 && ocm.argv("_URL").Length == 0) ocm.setargv("_URL", f + oXML.getAttr("param", n));
