@@ -35,7 +35,7 @@ namespace com.entree.kernel
 			oXML = null;
 		}
 
-		internal const	string	MaxTable	="10";
+		internal const	string	DefaultNrow	="10";
 
 		internal const	string	NC		=	"N";
 		internal const	string	NCD		=	"N'";
@@ -363,7 +363,7 @@ namespace com.entree.kernel
 
 		bool isAttachment( String tp ) { return tp != "" && "attachment imageref".IndexOf(tp) >= 0 ; }
 
-		private bool isnull_Key( String key ) {
+		private bool isNotNullKey( String key ) {
 			return ( !key.Equals("" ) & key.IndexOf( "''" ) < 0 );
 		}
 
@@ -524,7 +524,7 @@ namespace com.entree.kernel
 
 		private bool isUpdateTable( String table, string key )
 		{
-			if ( isnull_Key( key ) ) {
+			if ( isNotNullKey( key ) ) {
 				db.Execute( "select count(*) from "+table + " where " + key );
 				if ( db.next() ) {
 					int  i = ocm.toInt( db.rs( 1 ) );
@@ -1021,7 +1021,7 @@ namespace com.entree.kernel
 		private int parseToEndParatheses( string s,int iStart )
 		{
 			bool	inQuoteString = false;
-			int		iLong = 0;
+			int		depth = 0;
 
 			int i = iStart;
 			while ( i < s.Length )
@@ -1033,11 +1033,11 @@ namespace com.entree.kernel
 				else
 				{
 					if (s[i] == '\'') inQuoteString = true;
-					else if (s[i] == '(') iLong ++ ;
+					else if (s[i] == '(') depth ++ ;
 					else if (s[i] == ')')
 					{
-						if (iLong > 0)
-							iLong--;
+						if (depth > 0)
+							depth--;
 						else
 						{
 							break;
@@ -1522,7 +1522,7 @@ namespace com.entree.kernel
 			scondition =xmldb?getKeyXML(tab) : getKeyValues(oXML.selectNodes("//Form/Database/Table[@alias='" + alias +"']/PK"),alias);
 
 			ocm.setargv("_KEY."+alias,addAlias(scondition,alias));
-			if ( isnull_Key( scondition ) && fl != null ) 
+			if ( isNotNullKey( scondition ) && fl != null ) 
 			{
 				sfield ="";
 				if ((ff = oXML.getAttr("condition", tab )) != "") scondition = scondition + " and " + ff;
@@ -1834,9 +1834,9 @@ namespace com.entree.kernel
 				oXML.setAttr("cp",db.rs(1) );
 				if (acceptnull || !db.rsIsNull(form))
 				{
-					String spsql = db.rs(form);
-					oXML.setAttr("value",spsql );
-					if (sf!=null && sf.Equals(spsql)) hasMatchedValue=true;
+					String rowValue = db.rs(form);
+					oXML.setAttr("value",rowValue );
+					if (sf!=null && sf.Equals(rowValue)) hasMatchedValue=true;
 				}else
 					oXML.setAttr("value",nullvalue );
 				oXML.setAttr("src","db");
@@ -1968,14 +1968,14 @@ namespace com.entree.kernel
 			fieldReference(false);
 			XmlNode	vphidden, vpdata;
 			String	id,view_name="",kk,lvtp;
-			int		i,j,ii,f,max_page;
+			int		i,j,ii,f,maxNrow;
 			string	kv;
 			string	p = "", s = "";
 
 			view_name="";
 
-			max_page = ocm.toInt( ocm.Application( "MaxUserViewNrow" ) );
-			if (max_page <= 0)
+			maxNrow = ocm.toInt( ocm.Application( "MaxUserViewNrow" ) );
+			if (maxNrow <= 0)
 				htUserNrow = null;
 			else
 			{
@@ -2004,7 +2004,7 @@ namespace com.entree.kernel
 					if ( !ppg.Equals( cpg ) ) {
 						ii = ocm.toInt( ppg );
 						if ( ii > 0 ) {
-							if ( ii > max_page ) ppg = "" + max_page;
+							if ( ii > maxNrow ) ppg = "" + maxNrow;
 							htUserNrow[ view_name ] = ppg;
 							System.Collections.ArrayList	prm = new System.Collections.ArrayList();
 							prm.Add( ppg );
@@ -2995,31 +2995,31 @@ namespace com.entree.kernel
 			int		i,j,k,start,lastp,cnt=0;
 			string  sub_sfield,table1;
 			string	sqlcommand;
-			string	key_name="",kk;
+			string	nrow="",kk;
 			string[]	v = null;
-			string	s11,curr_pg,paging;
+			string	s11,vname,paging;
 
 			string	s1;
-			curr_pg = oXML.getAttr("name",ndPage);
+			vname = oXML.getAttr("name",ndPage);
 			// get nrow
-			key_name = oXML.getAttr( "nrow", ndPage );
+			nrow = oXML.getAttr( "nrow", ndPage );
 			paging = oXML.getAttr( "paging", ndPage );
 			if ( oXML.getAttr("pgstyle").Equals("") ) {
 				s1 = ocm.Application("DefaultPaginationStyle");
 				if ( s1.Length > 0 ) oXML.setAttr( "pgstyle", s1 );
 			}
 
-			if ( key_name.Equals( "" ) ) {
-				if ((htUserNrow!=null) && curr_pg.Length > 0) {
-					String	uval = (String)htUserNrow[ curr_pg ];
-					if ( uval != null ) key_name = uval;
+			if ( nrow.Equals( "" ) ) {
+				if ((htUserNrow!=null) && vname.Length > 0) {
+					String	uval = (String)htUserNrow[ vname ];
+					if ( uval != null ) nrow = uval;
 				}
 
-				if ( key_name.Equals( "" ) ) key_name = ocm.Application( "DefaultViewNrow" );
-				if ( key_name.Equals( "" ) ) key_name = MaxTable;
-				oXML.setAttr( "nrow", key_name );
+				if ( nrow.Equals( "" ) ) nrow = ocm.Application( "DefaultViewNrow" );
+				if ( nrow.Equals( "" ) ) nrow = DefaultNrow;
+				oXML.setAttr( "nrow", nrow );
 			}
-			i = Int32.Parse( key_name );
+			i = Int32.Parse( nrow );
 			if (i > 0 && paging.Equals( "3" )) {
 				i = -1; // infinite nrow
 				oXML.setAttr( "jump2page",""+PageNum );
@@ -4047,24 +4047,24 @@ namespace com.entree.kernel
 				pendingAttNewFldr.Clear();
 			}
 
-			string	keep_attFile, objkey, objtp, objpid, objtype, path, s;
+			string	verAttObj, objkey, tranid, objpid, objtype, path, s;
 
-			keep_attFile = ocm.Session("E2DBVerAttObj");
-			if (keep_attFile.Length <= 0) {
+			verAttObj = ocm.Session("E2DBVerAttObj");
+			if (verAttObj.Length <= 0) {
 				try {
 					db.Execute("select status from \"_en_attachobject\" where 0=1");
-					keep_attFile = "1";
+					verAttObj = "1";
 				} catch (Exception) {
-					keep_attFile = "0";
+					verAttObj = "0";
 				}
-				ocm.setSession("E2DBVerAttObj", keep_attFile);
+				ocm.setSession("E2DBVerAttObj", verAttObj);
 			}
 
-			if (keep_attFile.Equals("1")) 
+			if (verAttObj.Equals("1")) 
 			{
 				ArrayList	pidList = new ArrayList();
 				ArrayList	delImages = new ArrayList();
-				objtp = "'"+ocm.EscapeSQL(ocm.argv("_TranID"))+"'";
+				tranid = "'"+ocm.EscapeSQL(ocm.argv("_TranID"))+"'";
 
 				ArrayList	ai;
 				foreach (XmlNode t in oXML.selectNodes("//Field[@tp='Attachment' or @tp='ImageRef']")) {
@@ -4073,7 +4073,7 @@ namespace com.entree.kernel
 					objkey = "'"+ocm.EscapeSQL(objkey)+"'";
 
 					db.Execute("select id, pid, tp, folder, status from \"_en_attachobject\" where status='PENDING_DELETE' and pid = " + 
-						objkey + " and LogID=" + objtp );
+						objkey + " and LogID=" + tranid );
 					while (db.next())
 					{
 						ai = new ArrayList();
@@ -4090,16 +4090,16 @@ namespace com.entree.kernel
 				{
 					objkey = "'"+ ocm.EscapeSQL((String)pidList[i]) +"'";
 					s="update \"_en_attachobject\" set status='', LogID='' where status='PENDING_UPLOAD'" + 
-						" and pid = "+ objkey + " and LogID=" + objtp;
+						" and pid = "+ objkey + " and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 					s="update \"_en_attachobject\" set status='', LogID='' where status='PENDING_UPLOAD'" + 
-						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + objtp;
+						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 					s="delete from \"_en_attachobject\" where status='PENDING_REPLACE'" + 
-						" and pid = "+ objkey + " and LogID=" + objtp;
+						" and pid = "+ objkey + " and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 					s="delete from \"_en_attachobject\" where status='PENDING_REPLACE'" + 
-						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + objtp;
+						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 				}
 
@@ -4114,7 +4114,7 @@ namespace com.entree.kernel
 					path = ai[3].ToString();
 
 					db.ExecuteUpdate( "delete from \"_en_attachobject\" where status='PENDING_DELETE' and id='"+objkey
-						+"' and pid='"+objpid+"' and LogID=" + objtp );
+						+"' and pid='"+objpid+"' and LogID=" + tranid );
 
 					db.Execute("select id from \"_en_attachobject\" where id='"+ objkey +"'");
 					if (!db.next() && !bKeepAtt)		// Check the physical file will never exists, remove it
