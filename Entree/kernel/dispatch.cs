@@ -92,7 +92,7 @@ public class controller
 	{
 		string action = "";
 		string classname;
-		string extfldname, redir;
+		string title, redir;
 		string closeIf = null;
 		bool actionfail = false;
 		bool isNoDefaultBrowserCache = false;
@@ -580,7 +580,7 @@ public class controller
 				{
 					oXML.setAttr("status", action);
 					oXML.setAttr("popup", ocm.argv("_PopUP").Equals("") ? ocm.argv("_CtFrm") : ocm.argv("_PopUP"));
-					if ((extfldname = ocm.Session("ContentFormTitle")) != "") oXML.setAttr("title", extfldname);
+					if ((title = ocm.Session("ContentFormTitle")) != "") oXML.setAttr("title", title);
 					if (oXML.hasAttr("autorefresh") && !oXML.hasAttr("autointerval"))
 					{
 						i = ocm.toInt(ocm.Application("AutoRefreshInterval"));
@@ -648,18 +648,18 @@ public class controller
 					else xfunc = "closeme(\"" + HttpUtility.JavaScriptStringEncode(xfunc) + "\")";
 					oXML.setAttr("onload", xfunc);
 				}
-				string afterlogin_appref = ocm.Session("E2DBVerAppSpPopup");
-				if (afterlogin_appref.Length <= 0)
+				string verAppSpPopup = ocm.Session("E2DBVerAppSpPopup");
+				if (verAppSpPopup.Length <= 0)
 				{
 					try
 					{
 						ocm.io.db.Execute("select specialpopupurl, specialpopupparam from \"_en_application\" where 0=1");
-						afterlogin_appref = "1";
+						verAppSpPopup = "1";
 					}
-					catch (Exception) { afterlogin_appref = "0"; }
-					ocm.setSession("E2DBVerAppSpPopup", afterlogin_appref);
+					catch (Exception) { verAppSpPopup = "0"; }
+					ocm.setSession("E2DBVerAppSpPopup", verAppSpPopup);
 				}
-				if (afterlogin_appref.Equals("1") && op_appid != null && !op_appid.Equals(ocm.Session("~prvTbAppid")))
+				if (verAppSpPopup.Equals("1") && op_appid != null && !op_appid.Equals(ocm.Session("~prvTbAppid")))
 				{
 					ocm.io.db.Execute("select specialpopupurl, specialpopupparam from \"_en_application\" where objid='" + ocm.EscapeSQL(op_appid) + "'");
 					if (ocm.io.db.next())
@@ -1023,7 +1023,7 @@ public class controller
 		}
 		else
 		{
-			string enidOld;
+			string appid;
 			string[] tmpStrArr;
 			if (ocm.argv("_GID").Equals("") && ocm.argv("_AppID").Equals(""))
 			{
@@ -1041,15 +1041,15 @@ public class controller
 				db.Execute("select defsobjid from \"_en_group\" where objid='" + ocm.EscapeSQL(ocm.argv("_GID")) + "'");
 				if (db.next())
 				{
-					enidOld = db.rs("defsobjid");
-					if (!ocm.isAclAllowTo("rd", enidOld, db, false))
+					appid = db.rs("defsobjid");
+					if (!ocm.isAclAllowTo("rd", appid, db, false))
 					{
 						db.Execute("select v.objid from \"_en_application\" v " + ocm.getApplicationACL("v", "rd") + " and v.status='A' and v.pobjid ='" + ocm.EscapeSQL(ocm.argv("_GID")) + "' order by v.\"sequence\"");
-						if (db.next()) enidOld = db.rs("objid");
-						else enidOld = "";
+						if (db.next()) appid = db.rs("objid");
+						else appid = "";
 					}
-					if (enidOld.Equals("")) { db.close(); throw new Exception("AclNotAllowed"); }
-					ocm.setargv("_AppID", enidOld);
+					if (appid.Equals("")) { db.close(); throw new Exception("AclNotAllowed"); }
+					ocm.setargv("_AppID", appid);
 				}
 			}
 			db.Execute("select defmenuid, rootdocid, defaultapp, pobjid, a.description, a.objname from \"_en_appclass\" c, \"_en_application\" a  where c.classid = a.classid and objid = '" + ocm.EscapeSQL(ocm.argv("_AppID")) + "'");
@@ -1156,11 +1156,11 @@ public class controller
 				openExternal = true;
 			}
 			prepareE2DBVer(ocm, db);
-			string PidMax = ocm.argv("_enid");
-			if ((idx = PidMax.IndexOf(",")) > 0) PidMax = PidMax.Substring(0, idx);
+			string pageto = ocm.argv("_enid");
+			if ((idx = pageto.IndexOf(",")) > 0) pageto = pageto.Substring(0, idx);
 			if ((idx = pagefrom.IndexOf(",")) > 0) pagefrom = pagefrom.Substring(0, idx);
 			string strSqlIn1 = "insert into \"_en_log\" (id, userid, username, \"date\", action, pagefrom, pageto";
-			string strSqlIn2 = " values ('" + id + "','" + ocm.EscapeSQL(ocm.argv("_LoginID")) + "','" + ocm.EscapeSQL(ocm.Session("FullName")) + "'," + ocm.timeStamp() + ",'" + ocm.EscapeSQL(action) + "','" + ocm.EscapeSQL(pagefrom) + "','" + ocm.EscapeSQL(PidMax) + "'";
+			string strSqlIn2 = " values ('" + id + "','" + ocm.EscapeSQL(ocm.argv("_LoginID")) + "','" + ocm.EscapeSQL(ocm.Session("FullName")) + "'," + ocm.timeStamp() + ",'" + ocm.EscapeSQL(action) + "','" + ocm.EscapeSQL(pagefrom) + "','" + ocm.EscapeSQL(pageto) + "'";
 			if (ocm.toInt(ocm.Session("E2DBVer")) >= 1)
 			{
 				strSqlIn1 += ",realuid,appid)";
@@ -1178,7 +1178,7 @@ public class controller
 
 	private bool handleLinkFromExternal(common ocm, bool isAuthenticated)
 	{
-		string linkid, varLinkid, tmpURL;
+		string linkid, linkAppid, linkdetail;
 		bool returnValue = false;
 		if (!ocm.isSession("$ONLYENID$") && req.HttpMethod.Equals("GET"))
 		{
@@ -1214,20 +1214,20 @@ public class controller
 							lnkdb.Execute("select appid, linkdetail from \"_en_extlink\" where linkid = '" + ocm.EscapeSQL(linkid) + "'");
 							if (lnkdb.next())
 							{
-								if (lnkdb.rsIsNull("appid")) varLinkid = getQueryOrSession(ocm, "$LINKID$", "_PopUP").Equals("1") || getQueryOrSession(ocm, "$LINKID$", "_CtFrm").Equals("1") ? null : "";
-								else varLinkid = lnkdb.rs("appid");
-								tmpURL = lnkdb.rs("linkdetail");
+								if (lnkdb.rsIsNull("appid")) linkAppid = getQueryOrSession(ocm, "$LINKID$", "_PopUP").Equals("1") || getQueryOrSession(ocm, "$LINKID$", "_CtFrm").Equals("1") ? null : "";
+								else linkAppid = lnkdb.rs("appid");
+								linkdetail = lnkdb.rs("linkdetail");
 								ocm.xml.loadXML("<Content><Form/></Content>");
 								bool aclOk;
-								if (varLinkid == null)
+								if (linkAppid == null)
 								{
 									locateDefaultApps(ocm, null);
 									aclOk = !ocm.argv("_AppID").Equals("");
 								}
-								else aclOk = ocm.isAclAllowTo("rd", varLinkid, lnkdb);
+								else aclOk = ocm.isAclAllowTo("rd", linkAppid, lnkdb);
 								if (aclOk)
 								{
-									ocm.initArgvFromLink(tmpURL);
+									ocm.initArgvFromLink(linkdetail);
 									if (ocm.isArgv("$LNKPopUP")) ocm.setargv("_PopUP", ocm.argv("$LNKPopUP"));
 									else ocm.setargv("_PopUP", getQueryOrSession(ocm, "$LINKID$", "_PopUP"));
 									ocm.setargv("_CtFrm",  getQueryOrSession(ocm, "$LINKID$", "_CtFrm"));
