@@ -367,25 +367,25 @@ public class DB
 			{
 				for (int j=0; j<paramSet1.Count; j++)
 				{
-					OdbcParameter oleDbparam;
+					OdbcParameter odbcParam;
 					if (paramSet1[j] == null)
 					{
-						oleDbparam = objCom.Parameters.Add("",OdbcType.NVarChar);
-						oleDbparam.IsNullable= true;
-						oleDbparam.Value=DBNull.Value;
+						odbcParam = objCom.Parameters.Add("",OdbcType.NVarChar);
+						odbcParam.IsNullable= true;
+						odbcParam.Value=DBNull.Value;
 					}
 					else 
 					{
 						if (paramSet1[j].GetType().ToString().Equals("System.Byte[]"))
 						{
-							oleDbparam = objCom.Parameters.Add("",OdbcType.VarBinary);
+							odbcParam = objCom.Parameters.Add("",OdbcType.VarBinary);
 							byte[] o = (byte[])paramSet1[j];
-							oleDbparam.Size=o.Length;
-							oleDbparam.Direction=ParameterDirection.Input;
+							odbcParam.Size=o.Length;
+							odbcParam.Direction=ParameterDirection.Input;
 						}
 						else
-							oleDbparam = objCom.Parameters.Add("", OdbcType.NVarChar);
-						oleDbparam.Value=paramSet1[j];
+							odbcParam = objCom.Parameters.Add("", OdbcType.NVarChar);
+						odbcParam.Value=paramSet1[j];
 					}
 				}
 			}
@@ -393,26 +393,26 @@ public class DB
 			{
 				for (int j=0; j<paramSet2.Count; j++)
 				{
-					OdbcParameter oleDbparam;
+					OdbcParameter odbcParam;
 					if (paramSet2[j] == null)
 					{
-						oleDbparam = objCom.Parameters.Add("",OdbcType.NVarChar);
-						oleDbparam.IsNullable= true;
-						oleDbparam.Value=DBNull.Value;
+						odbcParam = objCom.Parameters.Add("",OdbcType.NVarChar);
+						odbcParam.IsNullable= true;
+						odbcParam.Value=DBNull.Value;
 					}
 					else
 					{
 						if (paramSet2[j].GetType().ToString().Equals("System.Byte[]"))
 						{
-							oleDbparam = objCom.Parameters.Add("",OdbcType.VarBinary);
+							odbcParam = objCom.Parameters.Add("",OdbcType.VarBinary);
 							byte[] o = (byte[])paramSet2[j];
-							oleDbparam.Size=o.Length;
-							oleDbparam.Direction=ParameterDirection.Input;
+							odbcParam.Size=o.Length;
+							odbcParam.Direction=ParameterDirection.Input;
 						}
 						else
-							oleDbparam = objCom.Parameters.Add("", OdbcType.NVarChar);
+							odbcParam = objCom.Parameters.Add("", OdbcType.NVarChar);
 
-						oleDbparam.Value=paramSet2[j];
+						odbcParam.Value=paramSet2[j];
 					}
 				}
 			}
@@ -450,17 +450,17 @@ public class DB
 			objCom.CommandText= sSql;
 			foreach (Object o in param)
 			{
-				OdbcParameter oleDbparam;
+				OdbcParameter odbcParam;
 				if (o == null) 
 				{
-					oleDbparam = objCom.Parameters.Add("",OdbcType.NVarChar);
-					oleDbparam.IsNullable= true;
-					oleDbparam.Value=DBNull.Value;
+					odbcParam = objCom.Parameters.Add("",OdbcType.NVarChar);
+					odbcParam.IsNullable= true;
+					odbcParam.Value=DBNull.Value;
 				}
 				else 
 				{
-					oleDbparam = objCom.Parameters.Add("", OdbcType.NVarChar);
-					oleDbparam.Value=o.ToString().Replace("''", "'");
+					odbcParam = objCom.Parameters.Add("", OdbcType.NVarChar);
+					odbcParam.Value=o.ToString().Replace("''", "'");
 				}
 			}
 			objCom.ExecuteNonQuery();

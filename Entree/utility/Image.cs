@@ -54,19 +54,19 @@ namespace com.entree.utility
 			switch (myExt.ToUpper())
 			{
 				case ".JPE" : case ".JPG": case ".JPEG" :
-					JPEGAddWatermark(srcImgName, destImgName);
-					JPEGGenThumbnail(waterMarkPath == "" ? srcImgName : destImgName, destThumbName);
+					AddWatermark(srcImgName, destImgName);
+					GenThumbnail(waterMarkPath == "" ? srcImgName : destImgName, destThumbName);
 					break;
 				case ".GIF" : 
-					JPEGAddWatermark(srcImgName, destImgName);
-					JPEGGenThumbnail(srcImgName, destThumbName);
+					AddWatermark(srcImgName, destImgName);
+					GenThumbnail(srcImgName, destThumbName);
 					break;
 				default: 
 					break;
 			}
 		}
 		
-		private void JPEGAddWatermark(string srcImgName, string destImgName)
+		private void AddWatermark(string srcImgName, string destImgName)
 		{	
 			if(waterMarkPath == "") return;
 
@@ -112,7 +112,7 @@ namespace com.entree.utility
 		}
 		
 		// from high resolution to a thumbnail no larger than 100x100, keeping the source ratio.
-		private void JPEGGenThumbnail(string srcImgName, String destImgName)
+		private void GenThumbnail(string srcImgName, String destImgName)
 		{
 			using (System.Drawing.Image imgPhoto = System.Drawing.Image.FromFile(srcImgName))
 			{

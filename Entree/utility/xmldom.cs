@@ -629,25 +629,25 @@ public class xmldom {
  }// end genTree
  private int addLevel(DB db,XmlNode cnode) {
     int level=-1;
-    int nextleve;
+    int nextLevel;
     bool isFirst=true;
-    XmlNode iid=null;
+    XmlNode levelNode=null;
     try {
         do {
-            nextleve=int.Parse(db.rs("depth"));
+            nextLevel=int.Parse(db.rs("depth"));
             if(isFirst) {
-                level=nextleve;
+                level=nextLevel;
                 isFirst=false;
             }
             else {
-                if(nextleve>level)
-                    nextleve=addLevel(db,iid);
-                if(nextleve<level)
-                    return(nextleve);
+                if(nextLevel>level)
+                    nextLevel=addLevel(db,levelNode);
+                if(nextLevel<level)
+                    return(nextLevel);
             }
 
             node=cnode;
-            iid=addElem("Level");
+            levelNode=addElem("Level");
             setAttr("cp",db.rs("objname"));
             setAttr("link",db.rs("link"));
             setAttr("id",db.rs("objid").Trim());
@@ -814,9 +814,9 @@ public class xmldom {
     Hashtable HT=(Hashtable)httrlSync[fname],htl;
     if(HT==null) return;
     
-    bool isReadOnly;
+    bool isEdit;
     String tempStr;
-    isReadOnly=ocm.argv("_Action").Equals("_EDIT")||ocm.argv("_Action").Equals("_NEW");
+    isEdit=ocm.argv("_Action").Equals("_EDIT")||ocm.argv("_Action").Equals("_NEW");
     
     htl=(Hashtable) HT[""];
     foreach(XmlNode nd in selectNodes("/Content/Form[@title != '' and not(@translate)] | //Element[@title != '' and not(@translate)]")) {
@@ -849,7 +849,7 @@ public class xmldom {
                 subHT=(Hashtable) htl[fname+"|"+attrs[1]];
                 if(subHT!=null) {
                     if((tempStr=translateUsingHT(subHT,getAttr(attrs[0],nd)))!=null) {
-                     if (!attrs[0].Equals("value") || !nd.Name.Equals("Field") || !isReadOnly)
+                     if (!attrs[0].Equals("value") || !nd.Name.Equals("Field") || !isEdit)
                         setAttr(attrs[0],tempStr,nd);
                     }
                 }
@@ -857,7 +857,7 @@ public class xmldom {
                 if((tempStr=translateUsingHT(HT,getAttr(attrs[0],nd)))!=null) {
                     
                  //Do not translate value attribute of Field element in edit or new case
-                 if (!attrs[0].Equals("value") || !nd.Name.Equals("Field") || !isReadOnly)
+                 if (!attrs[0].Equals("value") || !nd.Name.Equals("Field") || !isEdit)
                     setAttr(attrs[0],tempStr,nd);
                 }
             }
@@ -948,23 +948,23 @@ public class xmldom {
                 if (prefix == null || sns.Equals(prefix)) {
                     String sns1=ndParent.GetAttribute("Onu");
                     String sns2="";
-                    String innerXml=ndParent.OuterXml;
+                    String outerXml=ndParent.OuterXml;
                     int i2=-1;
-                    int i1=innerXml.IndexOf(">");
+                    int i1=outerXml.IndexOf(">");
                     if (i1 > 0) {
-                        if ((i2=innerXml.LastIndexOf("</"))<=i1) i2=-1;
-                        if (innerXml.IndexOf("xmlns:"+sns+"=",0,i1) < 0) sns2="xmlns:"+sns+"=\""+sns1+"\"";
-                        i1=innerXml.IndexOf("xmlns=\"\"",0,i1);
+                        if ((i2=outerXml.LastIndexOf("</"))<=i1) i2=-1;
+                        if (outerXml.IndexOf("xmlns:"+sns+"=",0,i1) < 0) sns2="xmlns:"+sns+"=\""+sns1+"\"";
+                        i1=outerXml.IndexOf("xmlns=\"\"",0,i1);
                     }
                     if (i1 > 0) {
-                        if (i2 > 0) innerXml="<"+sns+":"+innerXml.Substring(1,i1-1)+sns2+innerXml.Substring(i1+8,i2-(i1+8)+2)+sns+":"+innerXml.Substring(i2+2);
-                        else innerXml="<"+sns+":"+innerXml.Substring(1,i1-1)+sns2+innerXml.Substring(i1+8);
+                        if (i2 > 0) outerXml="<"+sns+":"+outerXml.Substring(1,i1-1)+sns2+outerXml.Substring(i1+8,i2-(i1+8)+2)+sns+":"+outerXml.Substring(i2+2);
+                        else outerXml="<"+sns+":"+outerXml.Substring(1,i1-1)+sns2+outerXml.Substring(i1+8);
                         if (ndParent == ndParent.OwnerDocument.DocumentElement) {
                             XmlDocument doc1=ndParent.OwnerDocument;
-                            doc1.LoadXml(innerXml);
+                            doc1.LoadXml(outerXml);
                             ndParent=doc1.DocumentElement;
                         } else {
-                            doc.LoadXml(innerXml);
+                            doc.LoadXml(outerXml);
                             XmlNode nd1=ndParent.OwnerDocument.ImportNode(doc.DocumentElement,true);
                             ndParent.ParentNode.InsertAfter(nd1,ndParent);
                             ndParent.ParentNode.RemoveChild(ndParent);
