@@ -247,19 +247,19 @@ namespace com.entree.kernel
 				if (isApplicationMenuAcl())
 				{
 					xmldom oXML = new xmldom();
-					XmlNode symbolNode;
-					XmlNode nextSymbolNode;
-					for (symbolNode = appList.FirstChild; symbolNode != null; symbolNode = nextSymbolNode)
+					XmlNode appNode;
+					XmlNode nextAppNode;
+					for (appNode = appList.FirstChild; appNode != null; appNode = nextAppNode)
 					{
-						nextSymbolNode = symbolNode.NextSibling;
+						nextAppNode = appNode.NextSibling;
 						
-						String myappid = newdom.getAttr("appid", symbolNode);
-						String myclassid = newdom.getAttr("classid", symbolNode);
-						String mymenuid = newdom.getAttr("menuid", symbolNode);
+						String myappid = newdom.getAttr("appid", appNode);
+						String myclassid = newdom.getAttr("classid", appNode);
+						String mymenuid = newdom.getAttr("menuid", appNode);
 
 						if (!findAllowedMenuItem(db, myappid, mymenuid, null))
 						{
-							newdom.removeNode(symbolNode);
+							newdom.removeNode(appNode);
 						}
 					}
 				}
@@ -381,7 +381,7 @@ namespace com.entree.kernel
 		// returns false and changes the application and page to an allowable menu item.  Returns true if no appmenuacl
 		// rule exists or the user has access to the requested menu item.
 		//
-		// Used by entreeRun.cs
+		// Used by dispatch.cs (controller.locateDefaultApps)
 		public bool findAllowedMenuItem(DB db)
 		{
 			return findAllowedMenuItem(db, ocm.argv("_AppID"), ocm.argv("_MenuID"), ocm.argv("_enid"));
@@ -414,7 +414,7 @@ namespace com.entree.kernel
 						}
 						else if (enid != null)
 						{
-							// tell entreeRun which page to load by default
+							// tell the controller which page to load by default
 							ocm.setargv("_enid", mySelectedMenuDom.getAttr("pageid", node));
 							ocm.setargv("_Action", mySelectedMenuDom.getAttr("action", node));
 						}
