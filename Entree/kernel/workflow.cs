@@ -559,7 +559,7 @@ namespace com.entree.kernel {
             }
 
 			prmlist = new ArrayList();
-			allowNext = waitForAllUserAction(wkid, curpid, curt, logdockey, logdocvalue, flowID, logID, act, path, curactid, logtostatus, duedt, todoid, actname, ocm.argv("wkflow_Comment"), ts, logfromid, logfromname, prmlist, acl.Length > 0 && acl.Substring(0,1).Equals("*"));
+			allowNext = waitForAllUserAction(wkid, curpid, curt, logdockey, logdocvalue, flowID, logID, act, path, curactid, logtostatus, duedt, todoid, actname, ocm.argv("wkflow_Comment"), ts, logfromid, logfromname, prmlist, acl.Length > 0 && acl.Substring(0,1).Equals(WAITALLMARKER));
 			if (allowNext) {
 				try {
 					ocm.io.db = dbApp;
@@ -651,7 +651,7 @@ namespace com.entree.kernel {
             string pendtp;
 			string timestamp = ocm.timeStamp();
 			bool isReady = false;
-			db.Execute("select * from \"_en_wk_logpending\" where logid='" + logID + "' and id in ('" + uid + "'" + (actAsDummyUser?",'543210ABCDEFGHIJKLMNOPQRSTUVWXYZ'":"") + ")");
+			db.Execute("select * from \"_en_wk_logpending\" where logid='" + logID + "' and id in ('" + uid + "'" + (actAsDummyUser?",'" + SPECIALDUMMYUSER + "'":"") + ")");
 			isReady = db.next();
 			if (!isReady) {
 				db.Execute("select * from \"_en_wk_logpending\" where logid='" + logID + "' and id in (" + ocm.Session("GUIDList") + ")");
@@ -793,7 +793,7 @@ namespace com.entree.kernel {
 					updatePath(path,flowID);
 				}
 				else {
-					db.Execute("select toid from \"_en_wk_action\" where wkid='" + wkid + "' and fromid='" + pid + "' and acl like '*%'");
+					db.Execute("select toid from \"_en_wk_action\" where wkid='" + wkid + "' and fromid='" + pid + "' and acl like '" + WAITALLMARKER + "%'");
 					if (db.next()) actionby = null;
 				}
 			}
@@ -1374,7 +1374,7 @@ namespace com.entree.kernel {
 		}
 		
 		bool checkACL(string flowid, string acl) {
-			if (acl.Length > 0 && acl.Substring(0, 1).Equals("*")) acl = acl.Substring(1).Trim();
+			if (acl.Length > 0 && acl.Substring(0, 1).Equals(WAITALLMARKER)) acl = acl.Substring(1).Trim();
 			if (acl.Length==0) return true;
 			
 			acl = ocm.io.processSqlSubst(acl);
@@ -1612,7 +1612,7 @@ namespace com.entree.kernel {
 					db.Execute(g + " and l.id = '" + ocm.EscapeSQL(ocm.argv("_wklogID")) + "'");
 				}
 				else {
-					db.Execute(g + " and p.id in (" + ocm.Session("GUIDList") + (actAsDummyUser?",'543210ABCDEFGHIJKLMNOPQRSTUVWXYZ'":"") + ") order by createdate");
+					db.Execute(g + " and p.id in (" + ocm.Session("GUIDList") + (actAsDummyUser?",'" + SPECIALDUMMYUSER + "'":"") + ") order by createdate");
 				}
 				if (db.next()) {
 					ok = true;

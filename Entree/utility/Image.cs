@@ -123,7 +123,7 @@ namespace com.entree.utility
 				if (imgPhoto.Height > thumbnailMax)
 				{
 					height = thumbnailMax;
-					width = (int)(imgPhoto.Width/((double)imgPhoto.Height/100));
+					width = (int)(imgPhoto.Width/((double)imgPhoto.Height/thumbnailMax));
 				}
 			}
 			else
@@ -131,7 +131,7 @@ namespace com.entree.utility
 				if (imgPhoto.Width > thumbnailMax)
 				{
 					width = thumbnailMax;
-					height = (int)(imgPhoto.Height/((double)imgPhoto.Width/100));
+					height = (int)(imgPhoto.Height/((double)imgPhoto.Width/thumbnailMax));
 				}
 			}
 				
