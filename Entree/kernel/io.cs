@@ -610,7 +610,7 @@ namespace com.entree.kernel
 								richtext.Add( "rt_"+ cpv + "|" + atv );
 						}
 
-						setRichText( extractKeyXML(stb_key), ((XmlNode)xml.dom).OuterXml,"FLD");
+						setRichText( extractKeyXML(stb_key), xml.dom.OuterXml,"FLD");
 					}
 					else
 					{
@@ -1532,10 +1532,10 @@ namespace com.entree.kernel
 					if ( isRichText( xkey ) )
 					{
 						com.entree.utility.xmldom t = new com.entree.utility.xmldom();
-						t.loadXML((String)getRichtext( xkey ));
+						t.loadXML(getRichtext( xkey ));
 						foreach (XmlNode f in fl)
 						{
-							String f_id = (String)oXML.getAttr("id",f);
+							String f_id = oXML.getAttr("id",f);
 							if (t.selectNode("//Field[@id='" + f_id + "']") != null)
 							{
 								val = t.getAttr("value");
@@ -2816,7 +2816,7 @@ namespace com.entree.kernel
 						if ( kn[j][0] != '\'') {
 							sfield_ext = sfield_ext + "," + kn[j];
 							kk = kk + " and " + kn[j] + EqKEY;
-							kv = kv + "|" + getFieldname( kn[j].ToString() );
+							kv = kv + "|" + getFieldname( kn[j] );
 						}
 					}
 				}
@@ -3643,7 +3643,7 @@ namespace com.entree.kernel
 
 				foreach (XmlNode no in oXML.selectNodes("//Section[@styleid != '' and not(@preload = 'true') ]")) loadElement(no, rn, n[2]);
 				foreach (XmlElement v in rn.selectNodes("//Element/View")) {
-					if (!v.HasAttribute("style")) rn.setAttr("style",rn.getAttr("style",v.ParentNode),(XmlNode)v);
+					if (!v.HasAttribute("style")) rn.setAttr("style",rn.getAttr("style",v.ParentNode),v);
 					if (rn.selectNode("Hidden",v) != null) rn.removeNode();
 
 					foreach (XmlNode no in rn.selectNodes("//Row/@expand"))
@@ -3651,7 +3651,7 @@ namespace com.entree.kernel
 				}
 
 				foreach (XmlNode no in oXML.selectNodes("//Block[not(@tp='internal')]")) loadBlock(no,rn); 
-				setRichText( n[0], ((XmlNode)rn.dom).OuterXml,"A");
+				setRichText( n[0], rn.dom.OuterXml,"A");
 			}
 			else {
 				foreach (XmlNode no in oXML.selectNodes("//Section[@styleid != ''] | //Block")) oXML.removeNode(no);

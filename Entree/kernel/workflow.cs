@@ -307,7 +307,7 @@ namespace com.entree.kernel {
 			if (verEngine >= 1 && all!=null && dlgtuser!=null) {
 				for (j=0;j<all.Count;j++) {
 					foundValue = false;
-					sqlStr = "select touid from \"_en_wk_delegation\" where fromuid='" + (string)all[j] + "' and tp='WF' and status='A' and startdt <= " +  
+					sqlStr = "select touid from \"_en_wk_delegation\" where fromuid='" + all[j] + "' and tp='WF' and status='A' and startdt <= " +  
 							currentTime + " and " + currentTime + " <= enddt ";
 					if (!currentWFDIAGSET.Equals("")) {
 						db.Execute(sqlStr + " and diagid = '" + currentWFDIAGSET + "'");
@@ -668,7 +668,7 @@ namespace com.entree.kernel {
 					while(db.next()) prmuids.Add(db.rs("fromuid"));
 					if (bWaitForAll) {
 						ntmp = "delete from \"_en_wk_logpending\" where logid='" + logID + "' and id=";
-						for (i=0;i<prmuids.Count;i++) db.ExecuteUpdate(ntmp + "'" + (string)prmuids[i] + "'");
+						for (i=0;i<prmuids.Count;i++) db.ExecuteUpdate(ntmp + "'" + prmuids[i] + "'");
 						db.ExecuteUpdate(ntmp + "'" + uid + "'");
 					}
 					if (verEngine >= 2) {
@@ -692,7 +692,7 @@ namespace com.entree.kernel {
 					while (db.next()) prmuids.Add(db.rs("id"));
 					
 					for (i=0;i<prmuids.Count;i++) {
-						ntmp = "select distinct fromuid from \"_en_wk_delegation\" where status='A' and tp='WF' and touid='" + (string)prmuids[i] + "' and startdt <= " + timestamp + " and enddt >= " + timestamp;
+						ntmp = "select distinct fromuid from \"_en_wk_delegation\" where status='A' and tp='WF' and touid='" + prmuids[i] + "' and startdt <= " + timestamp + " and enddt >= " + timestamp;
 						ntmp += " and (diagid='" + ocm.argv("$WFDIAGSET") + "' or diagid='' or diagid is null)";
 						ntmp = "select id from \"_en_wk_logpending\" where logid='" + logID + "' and tp='P' and id in (" + ntmp + ")";
 						db.Execute(ntmp);
@@ -702,7 +702,7 @@ namespace com.entree.kernel {
 					i = 0;
 					while (i<prmuids.Count) {
 						if (prmuids[i]==null) prmuids.RemoveAt(i);
-						else db.ExecuteUpdate(ntmp + "'" + (string)prmuids[i++] + "'");
+						else db.ExecuteUpdate(ntmp + "'" + prmuids[i++] + "'");
 					}
 
 					prmuids.Clear();
@@ -714,7 +714,7 @@ namespace com.entree.kernel {
 					while (db.next()) prmuids.Add(db.rs("id"));
 					
 					for (i=0;i<prmuids.Count;i++) {
-						ntmp = "select distinct fromuid from \"_en_wk_standby\" where status='A' and touid='" + (string)prmuids[i] + "'";
+						ntmp = "select distinct fromuid from \"_en_wk_standby\" where status='A' and touid='" + prmuids[i] + "'";
 						ntmp += " and (diagid='" + ocm.argv("$WFDIAGSET") + "' or diagid='' or diagid is null)";
 						ntmp = "select id from \"_en_wk_logpending\" where logid='" + logID + "' and tp='P' and id in (" + ntmp + ")";
 						db.Execute(ntmp);
@@ -724,7 +724,7 @@ namespace com.entree.kernel {
 					i = 0;
 					while (i<prmuids.Count) {
 						if (prmuids[i]==null) prmuids.RemoveAt(i);
-						else db.ExecuteUpdate(ntmp + "'" + (string)prmuids[i++] + "'");
+						else db.ExecuteUpdate(ntmp + "'" + prmuids[i++] + "'");
 					}
 				}
 

@@ -14,7 +14,7 @@ namespace com.entree.utility
 			{
 				if (crc32Table == null)
 				{
-					const uint poly  = (uint) 0xEDB88320;
+					const uint poly  = 0xEDB88320;
 					crc32Table = new uint[256];
 					for(uint i = 0; i < 256; i++)
 					{
