@@ -60,8 +60,7 @@ namespace com.entree.kernel
 
 			if ( (efLib.next()) && (! efLib.rs("lineage").Equals("") ))
 			{
-				string A = efLib.rs("lineage");
-				string[] parentlvl = A.Split(new char[]{'/'} );
+				string[] parentlvl = efLib.rs("lineage").Split(new char[]{'/'} );
 		        for (short i=0; i < parentlvl.Length; i++)
 		        {
 					if ( ! string.Equals(parentlvl[i] ,""))

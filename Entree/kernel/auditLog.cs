@@ -60,8 +60,7 @@ namespace com.entree.kernel
 
 		private void insertLog(string id, string pid, int lv, int tp, string msg, string param)
 		{
-			var _with1 = db;
-			_with1.Execute("insert zen_auditlog (id, pid, lv, uid, msg, param, timestamp, type ) values ("
+			db.Execute("insert zen_auditlog (id, pid, lv, uid, msg, param, timestamp, type ) values ("
 												   + id + "," + pid + "," + lv + ",'" + ocm.EscapeSQL(userid ?? "") + "','" + ocm.EscapeSQL(msg ?? "") + "','" + ocm.EscapeSQL(trim(param ?? "", 256)) + "'," + ocm.saveDateTime(System.DateTime.Now) + "," + tp + ")");
 		}
 

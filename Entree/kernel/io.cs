@@ -1196,7 +1196,6 @@ namespace com.entree.kernel
 					db.getColumnMetaData(oXML.getAttr("name",tab),htf);
 
 					foreach (XmlNode f in oXML.selectNodes(FIELDS(s, " and (@tp = 'TextBox' or @tp != 'MessageBox' )") ) ) {
-						qd = getFieldname( oXML.getAttr("id",f) ).ToUpper( );
 						vlen = System.Convert.ToInt32( htf[ getFieldname( oXML.getAttr("id",f) ).ToUpper( ) ] );
 						if ( vlen > 0) {
 							IsNumber = oXML.getAttr("format",f).IndexOf("number")==0;
@@ -2283,7 +2282,7 @@ namespace com.entree.kernel
 
 		private void processConstructView(DB db, XmlNode prow,XmlNodeList nlCols) 
 		{
-			String str1 = spattern.Substring(1), sdata;
+			String sdata;
 			string dt;
 
 			int		i, j, k, ii, pos, a;
@@ -2294,7 +2293,7 @@ namespace com.entree.kernel
 			int		icChildCnt = 0;
 			int		iColSeq = 0;
 
-			s = str1.Split( new char[] { '|' } );
+			s = spattern.Substring(1).Split( new char[] { '|' } );
 			a = 0;
 			i = 0;
 

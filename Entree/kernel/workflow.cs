@@ -1851,7 +1851,6 @@ namespace com.entree.kernel {
 			xmldom wfdom = new xmldom();
 			string s = "";
 			string oldv = "";
-			int tmpPath = 2;
 			try {
 				oldv = deleteWorkflow(classid,docvalue,true);
 				orgdom = prepareArgvXml(ht, wfdom, classid, docvalue, appid, startbyuid);
@@ -1861,7 +1860,7 @@ namespace com.entree.kernel {
 					wfdom.setAttr("id",xmldiag);
 					wfdom.setAttr("ref","%1%|#wkdesc");
 					ocm.setargv("wkdesc", desc);
-					wfStartPath = tmpPath;
+					wfStartPath = 2;
 					dispatch();
 					s = ocm.argv("$WFFLOWID");
 				}

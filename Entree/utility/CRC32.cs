@@ -40,15 +40,14 @@ namespace com.entree.utility
 		{
 			uint crc32Result = uint.MaxValue;
 			byte[] buffer = new byte[BUFFER_SIZE];
-			int bufferLength = BUFFER_SIZE;
-			int readSize = stream.Read(buffer, 0, bufferLength);
+			int readSize = stream.Read(buffer, 0, BUFFER_SIZE);
 			while (readSize > 0)
 			{
 				for(int i = 0; i < readSize; i ++)
 				{
 					crc32Result = ((crc32Result) >> 8) ^ crc32Table[(buffer[i]) ^ ((crc32Result) & 0x000000FF)];
 				}
-				readSize = stream.Read(buffer, 0, bufferLength);
+				readSize = stream.Read(buffer, 0, BUFFER_SIZE);
 			}
 			return ~crc32Result;
 		}

@@ -645,13 +645,7 @@ public class DB
 
 	public DB clone()
 	{
-		DB newDB;
-
-		string tmpStr = (isTrace) ? "true":"false";
-
-      	newDB = new DB(conn, tmpStr, dbtype, iTimeout);
-
-		return newDB;
+		return new DB(conn, (isTrace) ? "true":"false", dbtype, iTimeout);
 	}
 
 	public string checkID

@@ -34,8 +34,7 @@ namespace com.entree.utility {
         /// </summary>
         /// <param name="sSql">查詢語法</param>
         public override void Execute(string sSql) {
-            var s = sSql;
-            string[] s1 = s.Split('|');
+            string[] s1 = sSql.Split('|');
             char[] delimiterChar = { ',' };
 
 
