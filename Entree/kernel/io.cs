@@ -2992,7 +2992,7 @@ namespace com.entree.kernel
 		{
 			int[]	rt = {-1,-1};
 			int		i,j,k,start,lastp,cnt=0;
-			string  sub_sfield,table1;
+			string  sub_sfield,rowKey;
 			string	sqlcommand;
 			string	nrow="",kk;
 			string[]	v = null;
@@ -3094,7 +3094,7 @@ namespace com.entree.kernel
 					if (cnt == start) sub_sfield = "";
 					if ( cnt < i || ( start <= cnt && cnt < lastp ) ) {
 						j = 0;
-						table1 = "";
+						rowKey = "";
 						string aa;
 						while ( j < v.Length ) {
 							if ( db.isDateTimeType( dt=db.oRS.GetFieldType(j).FullName ) ) aa = ocm.saveDateTime(db.rsDateTime(j+1));
@@ -3102,15 +3102,15 @@ namespace com.entree.kernel
 							else
 								aa = "'"+ocm.EscapeSQL(db.rs(j+1))+"'";
 
-							if (v.Length<=1)	table1 = aa;
+							if (v.Length<=1)	rowKey = aa;
 							else if ( j == 0 )
-								table1 = v[j] + "=" + aa;
+								rowKey = v[j] + "=" + aa;
 							else
-								table1 = table1 + " and " + v[j] + "=" + aa;
+								rowKey = rowKey + " and " + v[j] + "=" + aa;
 
 							j++;
 						}
-						sub_sfield = sub_sfield + s11 + table1;
+						sub_sfield = sub_sfield + s11 + rowKey;
 					} else if (paging.Equals("2") && cnt > lastp)	// until last page+1
 						break;
 					cnt++;
