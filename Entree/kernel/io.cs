@@ -35,7 +35,7 @@ namespace com.entree.kernel
 			oXML = null;
 		}
 
-		internal const	string	MaxTable	="10";
+		internal const	string	DefaultNrow	="10";
 
 		internal const	string	NC		=	"N";
 		internal const	string	NCD		=	"N'";
@@ -363,7 +363,7 @@ namespace com.entree.kernel
 
 		bool isAttachment( String tp ) { return tp != "" && "attachment imageref".IndexOf(tp) >= 0 ; }
 
-		private bool isnull_Key( String key ) {
+		private bool isNotNullKey( String key ) {
 			return ( !key.Equals("" ) & key.IndexOf( "''" ) < 0 );
 		}
 
@@ -524,7 +524,7 @@ namespace com.entree.kernel
 
 		private bool isUpdateTable( String table, string key )
 		{
-			if ( isnull_Key( key ) ) {
+			if ( isNotNullKey( key ) ) {
 				db.Execute( "select count(*) from "+table + " where " + key );
 				if ( db.next() ) {
 					int  i = ocm.toInt( db.rs( 1 ) );
@@ -610,7 +610,7 @@ namespace com.entree.kernel
 								richtext.Add( "rt_"+ cpv + "|" + atv );
 						}
 
-						setRichText( extractKeyXML(stb_key), ((XmlNode)xml.dom).OuterXml,"FLD");
+						setRichText( extractKeyXML(stb_key), xml.dom.OuterXml,"FLD");
 					}
 					else
 					{
@@ -1021,7 +1021,7 @@ namespace com.entree.kernel
 		private int parseToEndParatheses( string s,int iStart )
 		{
 			bool	inQuoteString = false;
-			int		iLong = 0;
+			int		depth = 0;
 
 			int i = iStart;
 			while ( i < s.Length )
@@ -1033,11 +1033,11 @@ namespace com.entree.kernel
 				else
 				{
 					if (s[i] == '\'') inQuoteString = true;
-					else if (s[i] == '(') iLong ++ ;
+					else if (s[i] == '(') depth ++ ;
 					else if (s[i] == ')')
 					{
-						if (iLong > 0)
-							iLong--;
+						if (depth > 0)
+							depth--;
 						else
 						{
 							break;
@@ -1196,7 +1196,6 @@ namespace com.entree.kernel
 					db.getColumnMetaData(oXML.getAttr("name",tab),htf);
 
 					foreach (XmlNode f in oXML.selectNodes(FIELDS(s, " and (@tp = 'TextBox' or @tp != 'MessageBox' )") ) ) {
-						qd = getFieldname( oXML.getAttr("id",f) ).ToUpper( );
 						vlen = System.Convert.ToInt32( htf[ getFieldname( oXML.getAttr("id",f) ).ToUpper( ) ] );
 						if ( vlen > 0) {
 							IsNumber = oXML.getAttr("format",f).IndexOf("number")==0;
@@ -1522,7 +1521,7 @@ namespace com.entree.kernel
 			scondition =xmldb?getKeyXML(tab) : getKeyValues(oXML.selectNodes("//Form/Database/Table[@alias='" + alias +"']/PK"),alias);
 
 			ocm.setargv("_KEY."+alias,addAlias(scondition,alias));
-			if ( isnull_Key( scondition ) && fl != null ) 
+			if ( isNotNullKey( scondition ) && fl != null ) 
 			{
 				sfield ="";
 				if ((ff = oXML.getAttr("condition", tab )) != "") scondition = scondition + " and " + ff;
@@ -1532,10 +1531,10 @@ namespace com.entree.kernel
 					if ( isRichText( xkey ) )
 					{
 						com.entree.utility.xmldom t = new com.entree.utility.xmldom();
-						t.loadXML((String)getRichtext( xkey ));
+						t.loadXML(getRichtext( xkey ));
 						foreach (XmlNode f in fl)
 						{
-							String f_id = (String)oXML.getAttr("id",f);
+							String f_id = oXML.getAttr("id",f);
 							if (t.selectNode("//Field[@id='" + f_id + "']") != null)
 							{
 								val = t.getAttr("value");
@@ -1834,9 +1833,9 @@ namespace com.entree.kernel
 				oXML.setAttr("cp",db.rs(1) );
 				if (acceptnull || !db.rsIsNull(form))
 				{
-					String spsql = db.rs(form);
-					oXML.setAttr("value",spsql );
-					if (sf!=null && sf.Equals(spsql)) hasMatchedValue=true;
+					String rowValue = db.rs(form);
+					oXML.setAttr("value",rowValue );
+					if (sf!=null && sf.Equals(rowValue)) hasMatchedValue=true;
 				}else
 					oXML.setAttr("value",nullvalue );
 				oXML.setAttr("src","db");
@@ -1968,14 +1967,14 @@ namespace com.entree.kernel
 			fieldReference(false);
 			XmlNode	vphidden, vpdata;
 			String	id,view_name="",kk,lvtp;
-			int		i,j,ii,f,max_page;
+			int		i,j,ii,f,maxNrow;
 			string	kv;
 			string	p = "", s = "";
 
 			view_name="";
 
-			max_page = ocm.toInt( ocm.Application( "MaxUserViewNrow" ) );
-			if (max_page <= 0)
+			maxNrow = ocm.toInt( ocm.Application( "MaxUserViewNrow" ) );
+			if (maxNrow <= 0)
 				htUserNrow = null;
 			else
 			{
@@ -2004,7 +2003,7 @@ namespace com.entree.kernel
 					if ( !ppg.Equals( cpg ) ) {
 						ii = ocm.toInt( ppg );
 						if ( ii > 0 ) {
-							if ( ii > max_page ) ppg = "" + max_page;
+							if ( ii > maxNrow ) ppg = "" + maxNrow;
 							htUserNrow[ view_name ] = ppg;
 							System.Collections.ArrayList	prm = new System.Collections.ArrayList();
 							prm.Add( ppg );
@@ -2283,7 +2282,7 @@ namespace com.entree.kernel
 
 		private void processConstructView(DB db, XmlNode prow,XmlNodeList nlCols) 
 		{
-			String str1 = spattern.Substring(1), sdata;
+			String sdata;
 			string dt;
 
 			int		i, j, k, ii, pos, a;
@@ -2294,7 +2293,7 @@ namespace com.entree.kernel
 			int		icChildCnt = 0;
 			int		iColSeq = 0;
 
-			s = str1.Split( new char[] { '|' } );
+			s = spattern.Substring(1).Split( new char[] { '|' } );
 			a = 0;
 			i = 0;
 
@@ -2816,7 +2815,7 @@ namespace com.entree.kernel
 						if ( kn[j][0] != '\'') {
 							sfield_ext = sfield_ext + "," + kn[j];
 							kk = kk + " and " + kn[j] + EqKEY;
-							kv = kv + "|" + getFieldname( kn[j].ToString() );
+							kv = kv + "|" + getFieldname( kn[j] );
 						}
 					}
 				}
@@ -2993,33 +2992,33 @@ namespace com.entree.kernel
 		{
 			int[]	rt = {-1,-1};
 			int		i,j,k,start,lastp,cnt=0;
-			string  sub_sfield,table1;
+			string  sub_sfield,rowKey;
 			string	sqlcommand;
-			string	key_name="",kk;
+			string	nrow="",kk;
 			string[]	v = null;
-			string	s11,curr_pg,paging;
+			string	s11,vname,paging;
 
 			string	s1;
-			curr_pg = oXML.getAttr("name",ndPage);
+			vname = oXML.getAttr("name",ndPage);
 			// get nrow
-			key_name = oXML.getAttr( "nrow", ndPage );
+			nrow = oXML.getAttr( "nrow", ndPage );
 			paging = oXML.getAttr( "paging", ndPage );
 			if ( oXML.getAttr("pgstyle").Equals("") ) {
 				s1 = ocm.Application("DefaultPaginationStyle");
 				if ( s1.Length > 0 ) oXML.setAttr( "pgstyle", s1 );
 			}
 
-			if ( key_name.Equals( "" ) ) {
-				if ((htUserNrow!=null) && curr_pg.Length > 0) {
-					String	uval = (String)htUserNrow[ curr_pg ];
-					if ( uval != null ) key_name = uval;
+			if ( nrow.Equals( "" ) ) {
+				if ((htUserNrow!=null) && vname.Length > 0) {
+					String	uval = (String)htUserNrow[ vname ];
+					if ( uval != null ) nrow = uval;
 				}
 
-				if ( key_name.Equals( "" ) ) key_name = ocm.Application( "DefaultViewNrow" );
-				if ( key_name.Equals( "" ) ) key_name = MaxTable;
-				oXML.setAttr( "nrow", key_name );
+				if ( nrow.Equals( "" ) ) nrow = ocm.Application( "DefaultViewNrow" );
+				if ( nrow.Equals( "" ) ) nrow = DefaultNrow;
+				oXML.setAttr( "nrow", nrow );
 			}
-			i = Int32.Parse( key_name );
+			i = Int32.Parse( nrow );
 			if (i > 0 && paging.Equals( "3" )) {
 				i = -1; // infinite nrow
 				oXML.setAttr( "jump2page",""+PageNum );
@@ -3095,7 +3094,7 @@ namespace com.entree.kernel
 					if (cnt == start) sub_sfield = "";
 					if ( cnt < i || ( start <= cnt && cnt < lastp ) ) {
 						j = 0;
-						table1 = "";
+						rowKey = "";
 						string aa;
 						while ( j < v.Length ) {
 							if ( db.isDateTimeType( dt=db.oRS.GetFieldType(j).FullName ) ) aa = ocm.saveDateTime(db.rsDateTime(j+1));
@@ -3103,15 +3102,15 @@ namespace com.entree.kernel
 							else
 								aa = "'"+ocm.EscapeSQL(db.rs(j+1))+"'";
 
-							if (v.Length<=1)	table1 = aa;
+							if (v.Length<=1)	rowKey = aa;
 							else if ( j == 0 )
-								table1 = v[j] + "=" + aa;
+								rowKey = v[j] + "=" + aa;
 							else
-								table1 = table1 + " and " + v[j] + "=" + aa;
+								rowKey = rowKey + " and " + v[j] + "=" + aa;
 
 							j++;
 						}
-						sub_sfield = sub_sfield + s11 + table1;
+						sub_sfield = sub_sfield + s11 + rowKey;
 					} else if (paging.Equals("2") && cnt > lastp)	// until last page+1
 						break;
 					cnt++;
@@ -3643,7 +3642,7 @@ namespace com.entree.kernel
 
 				foreach (XmlNode no in oXML.selectNodes("//Section[@styleid != '' and not(@preload = 'true') ]")) loadElement(no, rn, n[2]);
 				foreach (XmlElement v in rn.selectNodes("//Element/View")) {
-					if (!v.HasAttribute("style")) rn.setAttr("style",rn.getAttr("style",v.ParentNode),(XmlNode)v);
+					if (!v.HasAttribute("style")) rn.setAttr("style",rn.getAttr("style",v.ParentNode),v);
 					if (rn.selectNode("Hidden",v) != null) rn.removeNode();
 
 					foreach (XmlNode no in rn.selectNodes("//Row/@expand"))
@@ -3651,7 +3650,7 @@ namespace com.entree.kernel
 				}
 
 				foreach (XmlNode no in oXML.selectNodes("//Block[not(@tp='internal')]")) loadBlock(no,rn); 
-				setRichText( n[0], ((XmlNode)rn.dom).OuterXml,"A");
+				setRichText( n[0], rn.dom.OuterXml,"A");
 			}
 			else {
 				foreach (XmlNode no in oXML.selectNodes("//Section[@styleid != ''] | //Block")) oXML.removeNode(no);
@@ -4047,24 +4046,24 @@ namespace com.entree.kernel
 				pendingAttNewFldr.Clear();
 			}
 
-			string	keep_attFile, objkey, objtp, objpid, objtype, path, s;
+			string	verAttObj, objkey, tranid, objpid, objtype, path, s;
 
-			keep_attFile = ocm.Session("E2DBVerAttObj");
-			if (keep_attFile.Length <= 0) {
+			verAttObj = ocm.Session("E2DBVerAttObj");
+			if (verAttObj.Length <= 0) {
 				try {
 					db.Execute("select status from \"_en_attachobject\" where 0=1");
-					keep_attFile = "1";
+					verAttObj = "1";
 				} catch (Exception) {
-					keep_attFile = "0";
+					verAttObj = "0";
 				}
-				ocm.setSession("E2DBVerAttObj", keep_attFile);
+				ocm.setSession("E2DBVerAttObj", verAttObj);
 			}
 
-			if (keep_attFile.Equals("1")) 
+			if (verAttObj.Equals("1")) 
 			{
 				ArrayList	pidList = new ArrayList();
 				ArrayList	delImages = new ArrayList();
-				objtp = "'"+ocm.EscapeSQL(ocm.argv("_TranID"))+"'";
+				tranid = "'"+ocm.EscapeSQL(ocm.argv("_TranID"))+"'";
 
 				ArrayList	ai;
 				foreach (XmlNode t in oXML.selectNodes("//Field[@tp='Attachment' or @tp='ImageRef']")) {
@@ -4073,7 +4072,7 @@ namespace com.entree.kernel
 					objkey = "'"+ocm.EscapeSQL(objkey)+"'";
 
 					db.Execute("select id, pid, tp, folder, status from \"_en_attachobject\" where status='PENDING_DELETE' and pid = " + 
-						objkey + " and LogID=" + objtp );
+						objkey + " and LogID=" + tranid );
 					while (db.next())
 					{
 						ai = new ArrayList();
@@ -4090,16 +4089,16 @@ namespace com.entree.kernel
 				{
 					objkey = "'"+ ocm.EscapeSQL((String)pidList[i]) +"'";
 					s="update \"_en_attachobject\" set status='', LogID='' where status='PENDING_UPLOAD'" + 
-						" and pid = "+ objkey + " and LogID=" + objtp;
+						" and pid = "+ objkey + " and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 					s="update \"_en_attachobject\" set status='', LogID='' where status='PENDING_UPLOAD'" + 
-						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + objtp;
+						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 					s="delete from \"_en_attachobject\" where status='PENDING_REPLACE'" + 
-						" and pid = "+ objkey + " and LogID=" + objtp;
+						" and pid = "+ objkey + " and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 					s="delete from \"_en_attachobject\" where status='PENDING_REPLACE'" + 
-						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + objtp;
+						" and pid in (select id from \"_en_attachobject\" where pid = "+ objkey + ") and LogID=" + tranid;
 					db.ExecuteUpdate(s);
 				}
 
@@ -4114,7 +4113,7 @@ namespace com.entree.kernel
 					path = ai[3].ToString();
 
 					db.ExecuteUpdate( "delete from \"_en_attachobject\" where status='PENDING_DELETE' and id='"+objkey
-						+"' and pid='"+objpid+"' and LogID=" + objtp );
+						+"' and pid='"+objpid+"' and LogID=" + tranid );
 
 					db.Execute("select id from \"_en_attachobject\" where id='"+ objkey +"'");
 					if (!db.next() && !bKeepAtt)		// Check the physical file will never exists, remove it

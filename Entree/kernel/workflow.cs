@@ -307,7 +307,7 @@ namespace com.entree.kernel {
 			if (verEngine >= 1 && all!=null && dlgtuser!=null) {
 				for (j=0;j<all.Count;j++) {
 					foundValue = false;
-					sqlStr = "select touid from \"_en_wk_delegation\" where fromuid='" + (string)all[j] + "' and tp='WF' and status='A' and startdt <= " +  
+					sqlStr = "select touid from \"_en_wk_delegation\" where fromuid='" + all[j] + "' and tp='WF' and status='A' and startdt <= " +  
 							currentTime + " and " + currentTime + " <= enddt ";
 					if (!currentWFDIAGSET.Equals("")) {
 						db.Execute(sqlStr + " and diagid = '" + currentWFDIAGSET + "'");
@@ -559,7 +559,7 @@ namespace com.entree.kernel {
             }
 
 			prmlist = new ArrayList();
-			allowNext = waitForAllUserAction(wkid, curpid, curt, logdockey, logdocvalue, flowID, logID, act, path, curactid, logtostatus, duedt, todoid, actname, ocm.argv("wkflow_Comment"), ts, logfromid, logfromname, prmlist, acl.Length > 0 && acl.Substring(0,1).Equals("*"));
+			allowNext = waitForAllUserAction(wkid, curpid, curt, logdockey, logdocvalue, flowID, logID, act, path, curactid, logtostatus, duedt, todoid, actname, ocm.argv("wkflow_Comment"), ts, logfromid, logfromname, prmlist, acl.Length > 0 && acl.Substring(0,1).Equals(WAITALLMARKER));
 			if (allowNext) {
 				try {
 					ocm.io.db = dbApp;
@@ -651,7 +651,7 @@ namespace com.entree.kernel {
             string pendtp;
 			string timestamp = ocm.timeStamp();
 			bool isReady = false;
-			db.Execute("select * from \"_en_wk_logpending\" where logid='" + logID + "' and id in ('" + uid + "'" + (actAsDummyUser?",'543210ABCDEFGHIJKLMNOPQRSTUVWXYZ'":"") + ")");
+			db.Execute("select * from \"_en_wk_logpending\" where logid='" + logID + "' and id in ('" + uid + "'" + (actAsDummyUser?",'" + SPECIALDUMMYUSER + "'":"") + ")");
 			isReady = db.next();
 			if (!isReady) {
 				db.Execute("select * from \"_en_wk_logpending\" where logid='" + logID + "' and id in (" + ocm.Session("GUIDList") + ")");
@@ -668,7 +668,7 @@ namespace com.entree.kernel {
 					while(db.next()) prmuids.Add(db.rs("fromuid"));
 					if (bWaitForAll) {
 						ntmp = "delete from \"_en_wk_logpending\" where logid='" + logID + "' and id=";
-						for (i=0;i<prmuids.Count;i++) db.ExecuteUpdate(ntmp + "'" + (string)prmuids[i] + "'");
+						for (i=0;i<prmuids.Count;i++) db.ExecuteUpdate(ntmp + "'" + prmuids[i] + "'");
 						db.ExecuteUpdate(ntmp + "'" + uid + "'");
 					}
 					if (verEngine >= 2) {
@@ -692,7 +692,7 @@ namespace com.entree.kernel {
 					while (db.next()) prmuids.Add(db.rs("id"));
 					
 					for (i=0;i<prmuids.Count;i++) {
-						ntmp = "select distinct fromuid from \"_en_wk_delegation\" where status='A' and tp='WF' and touid='" + (string)prmuids[i] + "' and startdt <= " + timestamp + " and enddt >= " + timestamp;
+						ntmp = "select distinct fromuid from \"_en_wk_delegation\" where status='A' and tp='WF' and touid='" + prmuids[i] + "' and startdt <= " + timestamp + " and enddt >= " + timestamp;
 						ntmp += " and (diagid='" + ocm.argv("$WFDIAGSET") + "' or diagid='' or diagid is null)";
 						ntmp = "select id from \"_en_wk_logpending\" where logid='" + logID + "' and tp='P' and id in (" + ntmp + ")";
 						db.Execute(ntmp);
@@ -702,7 +702,7 @@ namespace com.entree.kernel {
 					i = 0;
 					while (i<prmuids.Count) {
 						if (prmuids[i]==null) prmuids.RemoveAt(i);
-						else db.ExecuteUpdate(ntmp + "'" + (string)prmuids[i++] + "'");
+						else db.ExecuteUpdate(ntmp + "'" + prmuids[i++] + "'");
 					}
 
 					prmuids.Clear();
@@ -714,7 +714,7 @@ namespace com.entree.kernel {
 					while (db.next()) prmuids.Add(db.rs("id"));
 					
 					for (i=0;i<prmuids.Count;i++) {
-						ntmp = "select distinct fromuid from \"_en_wk_standby\" where status='A' and touid='" + (string)prmuids[i] + "'";
+						ntmp = "select distinct fromuid from \"_en_wk_standby\" where status='A' and touid='" + prmuids[i] + "'";
 						ntmp += " and (diagid='" + ocm.argv("$WFDIAGSET") + "' or diagid='' or diagid is null)";
 						ntmp = "select id from \"_en_wk_logpending\" where logid='" + logID + "' and tp='P' and id in (" + ntmp + ")";
 						db.Execute(ntmp);
@@ -724,7 +724,7 @@ namespace com.entree.kernel {
 					i = 0;
 					while (i<prmuids.Count) {
 						if (prmuids[i]==null) prmuids.RemoveAt(i);
-						else db.ExecuteUpdate(ntmp + "'" + (string)prmuids[i++] + "'");
+						else db.ExecuteUpdate(ntmp + "'" + prmuids[i++] + "'");
 					}
 				}
 
@@ -793,7 +793,7 @@ namespace com.entree.kernel {
 					updatePath(path,flowID);
 				}
 				else {
-					db.Execute("select toid from \"_en_wk_action\" where wkid='" + wkid + "' and fromid='" + pid + "' and acl like '*%'");
+					db.Execute("select toid from \"_en_wk_action\" where wkid='" + wkid + "' and fromid='" + pid + "' and acl like '" + WAITALLMARKER + "%'");
 					if (db.next()) actionby = null;
 				}
 			}
@@ -938,18 +938,18 @@ namespace com.entree.kernel {
 					if (db.next() && !db.rs("actid").Equals("")) isPickUpAction = true;
 				}
 
-				String actRunFunc = null;
+				String maxPath = null;
 				if (pick_user!=null && pick_user.Equals("N")) {
 					db.Execute("select max(path) as maxpath from \"_en_wk_log\" lg where lg.flowid='" + flowID + "' and lg.actionby is not null and lg.processid='" + pid + "'");
 					if (db.next()) {
-						if (db.rsIsNull("maxpath")) actRunFunc = "0";
-						else actRunFunc = db.rs("maxpath");
+						if (db.rsIsNull("maxpath")) maxPath = "0";
+						else maxPath = db.rs("maxpath");
 					}
 				} 
-				if (actRunFunc == null)
+				if (maxPath == null)
 					tmp = " = " + path;
 				else
-					tmp = " >= " + actRunFunc;
+					tmp = " >= " + maxPath;
 				if (isPickUpAction)
 					tmp = 	"\"_en_wk_action\" a, \"_en_wk_process\" p, \"_en_wk_log\" lg where p.id=a.fromid and a.toid='" + pid + "' and p.wkid='" + wkid + "' and a.wkid = '" +
 							 wkid + "' and a.actid = lg.actid " +
@@ -996,9 +996,9 @@ namespace com.entree.kernel {
 					}
 					if (!remFuncID.Equals("")) executeProcess(wkid,remFuncID,null);
 
-					if (actRunFunc != null)
-						if (ocm.toInt(actRunFunc) >= path)
-							path = ocm.toInt(actRunFunc) + 1;
+					if (maxPath != null)
+						if (ocm.toInt(maxPath) >= path)
+							path = ocm.toInt(maxPath) + 1;
 						else
 							path++;
 					logID = insertAutoLog(flowID, wkid, path, pid, actionname, toAct, tostatus);
@@ -1374,7 +1374,7 @@ namespace com.entree.kernel {
 		}
 		
 		bool checkACL(string flowid, string acl) {
-			if (acl.Length > 0 && acl.Substring(0, 1).Equals("*")) acl = acl.Substring(1).Trim();
+			if (acl.Length > 0 && acl.Substring(0, 1).Equals(WAITALLMARKER)) acl = acl.Substring(1).Trim();
 			if (acl.Length==0) return true;
 			
 			acl = ocm.io.processSqlSubst(acl);
@@ -1397,10 +1397,10 @@ namespace com.entree.kernel {
             ArrayList arr_slot = new ArrayList();
             Hashtable btnList = new Hashtable();
             Hashtable aclList = new Hashtable();
-            Hashtable dpList = new Hashtable();
-            Hashtable sqList = new Hashtable();
-            Hashtable cxLeft = new Hashtable();
-            Hashtable cyTop = new Hashtable();
+            Hashtable pickuserList = new Hashtable();
+            Hashtable nameList = new Hashtable();
+            Hashtable actidList = new Hashtable();
+            Hashtable sequenceList = new Hashtable();
             dockeyvalue = ocm.io.getDefaultKeyValue();
             esql = "select l.id, l.createdate, pr.name, lp.tp, u.name as fullname, l.flowid, lp.id as ugid";
             if (verEngine >= 3) esql += ",pr.cx,pr.cy,pr.lx,pr.ly,pr.rx,pr.ry"; else esql+=",'' as cx, '' as cy, '' as lx, '' as ly, '' as rx, '' as ry";
@@ -1436,7 +1436,7 @@ namespace com.entree.kernel {
 				}
 			}
             
-			string actByDesc;
+			string processTp;
 			if (verEngine >= 3 && flowID_forActionList!=null) {
 				db.Execute("select actid from \"_en_wk_log\" lg, \"_en_wk_process\" p where lg.flowid='" + flowID_forActionList + "' and lg.actionby is not null and p.id=lg.processid and p.tp='start' and p.wkid='" + wkid + "' order by lg.path");
 				if (db.next() && !db.rs("actid").Equals("")) waitforall = true;
@@ -1455,11 +1455,11 @@ namespace com.entree.kernel {
 			esql = esql + " where (f.docvalue='" + dockeyvalue + "' or f.docvalue='#" + dockeyvalue + "#') order by p.actiondate desc";
 
             db.Execute(esql);
-			string wkflow_MissionList = "," + ocm.Application("WFHistNoShowType").ToUpper() + ",";
+			string noShowTypes = "," + ocm.Application("WFHistNoShowType").ToUpper() + ",";
 			while (db.next()) {
 				if (flowID_forActionList==null) flowID_forActionList=db.rs("flowid");
-				actByDesc = db.rs("tp").ToUpper();
-				if (actByDesc.Equals("") || wkflow_MissionList.IndexOf(actByDesc) < 0)
+				processTp = db.rs("tp").ToUpper();
+				if (processTp.Equals("") || noShowTypes.IndexOf(processTp) < 0)
 					tn = oXML.addElem("History",n);
 				else
 					tn = oXML.addElem("HistoryHidden",n);
@@ -1509,12 +1509,12 @@ namespace com.entree.kernel {
                 while (db.next()) {
                     ntmp = db.rs("id"); 
 					arr_slot.Add(ntmp);
-					sqList.Add(ntmp,db.rs("name"));
+					nameList.Add(ntmp,db.rs("name"));
 					aclList.Add(ntmp,db.rs("acl"));
 					ctmp = db.rs("pickuser");
-					dpList.Add(ntmp,ctmp);
-					cyTop.Add(ntmp,db.rs("sequence"));
-					cxLeft.Add(ntmp,db.rs("actid"));
+					pickuserList.Add(ntmp,ctmp);
+					sequenceList.Add(ntmp,db.rs("sequence"));
+					actidList.Add(ntmp,db.rs("actid"));
 					esql = db.rs("tp");
 					if (ctmp.Equals("Y") || ctmp.Equals("M")) {
 						if (esql.Equals("") || esql.Equals("start") || esql.Equals("end")) {
@@ -1531,19 +1531,19 @@ namespace com.entree.kernel {
 					string pick_user = "";
 					if (checkACL(flowID_forActionList,(string)aclList[s])) {
                         tn = oXML.addElem("Btn",n);
-                        oXML.setAttr("cp",(string)sqList[s]);
-						oXML.setAttr("actid",(string)cxLeft[s]);
-						if (verEngine >= 1 && cyTop[s].Equals("-1")) pick_user = "Y";
-						else if (verEngine >= 1 && cyTop[s].Equals("-2")) pick_user = "N";
+                        oXML.setAttr("cp",(string)nameList[s]);
+						oXML.setAttr("actid",(string)actidList[s]);
+						if (verEngine >= 1 && sequenceList[s].Equals("-1")) pick_user = "Y";
+						else if (verEngine >= 1 && sequenceList[s].Equals("-2")) pick_user = "N";
                         oXML.setAttr("id","$WFACTBTN." + s);
-                        oXML.setAttr("href",@"javascript:workflowSubmit('" + s + "','" + pick_user + "','" + ocm.replaceAll((string)sqList[s],"'",@"\'") + @"')");
+                        oXML.setAttr("href",@"javascript:workflowSubmit('" + s + "','" + pick_user + "','" + ocm.replaceAll((string)nameList[s],"'",@"\'") + @"')");
                         if (verEngine >= 1 && flowID_forActionList!=null && !((string)btnList[s]).Equals("")) {
 							ocm.setargv("$WFACTMSG", null);
                             arrtmp = processACL((string)btnList[s],flowID_forActionList,null);
                             if (arrtmp!=null) if (arrtmp.Count>1 || ocm.Application("WFManualPickUserForSingleList").Equals("true")) {
                                 XmlNode n2 = oXML.addElem("ActionTarget",n);
 								oXML.setAttr("actid", s);
-								oXML.setAttr("pickuser", (string)dpList[s]);
+								oXML.setAttr("pickuser", (string)pickuserList[s]);
 								if (!ocm.argv("$WFACTMSG").Equals("")) oXML.setAttr("msg", ocm.getErrorMessage(ocm.argv("$WFACTMSG")));
 								esql = null;
 								foreach (string tmp1 in arrtmp)
@@ -1612,7 +1612,7 @@ namespace com.entree.kernel {
 					db.Execute(g + " and l.id = '" + ocm.EscapeSQL(ocm.argv("_wklogID")) + "'");
 				}
 				else {
-					db.Execute(g + " and p.id in (" + ocm.Session("GUIDList") + (actAsDummyUser?",'543210ABCDEFGHIJKLMNOPQRSTUVWXYZ'":"") + ") order by createdate");
+					db.Execute(g + " and p.id in (" + ocm.Session("GUIDList") + (actAsDummyUser?",'" + SPECIALDUMMYUSER + "'":"") + ") order by createdate");
 				}
 				if (db.next()) {
 					ok = true;
@@ -1714,15 +1714,15 @@ namespace com.entree.kernel {
 
         public int dispatch() {
             int ret = 0;
-            string remKeyName;
+            string wkaction;
             string remKeyValue;
             remKeyValue = ocm.io.getDefaultKeyValue();
             n = oXML.selectNode("//Workflow");
 			string f;
             if ((workflowid = getWorkflowID(oXML.getAttr("id"), remKeyValue))!="") {
                 if (n!=null) wkdescription = ocm.EscapeSQL(ocm.io.parseReference(oXML.getAttr("ref")));
-                if ((remKeyName = ocm.argv("_wkaction"))!="") {
-                    nextProcess(workflowid,remKeyName);
+                if ((wkaction = ocm.argv("_wkaction"))!="") {
+                    nextProcess(workflowid,wkaction);
                     ret = 1;
 					f = oXML.getAttr("redir", n);
 					if (f.Length > 0 && ocm.argv("_URL").Length == 0) ocm.setargv("_URL", f + oXML.getAttr("param", n));
@@ -1851,7 +1851,6 @@ namespace com.entree.kernel {
 			xmldom wfdom = new xmldom();
 			string s = "";
 			string oldv = "";
-			int tmpPath = 2;
 			try {
 				oldv = deleteWorkflow(classid,docvalue,true);
 				orgdom = prepareArgvXml(ht, wfdom, classid, docvalue, appid, startbyuid);
@@ -1861,7 +1860,7 @@ namespace com.entree.kernel {
 					wfdom.setAttr("id",xmldiag);
 					wfdom.setAttr("ref","%1%|#wkdesc");
 					ocm.setargv("wkdesc", desc);
-					wfStartPath = tmpPath;
+					wfStartPath = 2;
 					dispatch();
 					s = ocm.argv("$WFFLOWID");
 				}
